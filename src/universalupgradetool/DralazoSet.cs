@@ -1,0 +1,530 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace DRALAZO
+{
+    internal class DralazoSet : Dictionary<string, DralazoElement>
+    {
+        private uint tag = 0;
+
+        public EventHandler<DralazoSetChangeEventArgs> ValueChanged;
+
+        public DralazoSet()
+            : base()
+        {
+        }
+
+        public DralazoSet(IEnumerable<KeyValuePair<string, DralazoElement>> values)
+        {
+            foreach (var kvp in values)
+            {
+                this.Add(kvp.Key, kvp.Value);
+            }
+        }
+
+        public DralazoSet(params string[] keys)
+        {
+            foreach (string value in keys)
+            {
+                this.Add(value, new DralazoElement(this, (DralazoElement)null));
+            }
+        }
+
+        protected void OnValueChanged(DralazoSetChangeEventArgs args)
+        {
+            if (this.ValueChanged != null)
+            {
+                ValueChanged(this, args);
+            }
+        }
+
+        public bool Locked { get; set; }
+
+
+        public void sub_value_change(object sender, EventArgs e)
+        {
+            DralazoElement elt = (sender as DralazoElement);
+            if(elt == null) return;
+
+            string key = this.FirstOrDefault(x => x.Value == elt).Key;
+            if (string.IsNullOrEmpty(key)) return;
+
+            if((elt.Constraints is DralazoBitMaskConstraints))
+            {
+                (elt.Constraints as DralazoBitMaskConstraints).update_sub_values(this, key, elt);
+            }
+            else if(elt.Constraints is DralazoBitConstraints)
+            {
+                (elt.Constraints as DralazoBitConstraints).update_parent(this, elt);
+            }
+            else if (elt.Constraints is DralazoMaskConstraints)
+            {
+                (elt.Constraints as DralazoMaskConstraints).update_parent(this, elt);
+            }
+
+            DralazoSetChangeEventArgs args = new DralazoSetChangeEventArgs(key, elt);
+            OnValueChanged(args);
+        }
+
+        public List<string> GetKeyList(string keyBase)
+        {
+            SortedList<uint, string> keySort = new SortedList<uint, string>();
+            string newKeyBase;
+            if (keyBase == null || keyBase.Length == 0)
+                newKeyBase = "";
+            else if (keyBase[keyBase.Length - 1] != '.')
+                newKeyBase = keyBase + '.';
+            else newKeyBase = keyBase;
+            foreach (var kvp in this)
+            {
+                if (kvp.Key.Length > newKeyBase.Length
+                   && kvp.Key.Substring(0, newKeyBase.Length) == newKeyBase
+                   && kvp.Value.Access != DralazoElement.AccessType.None)
+                {
+                    uint tag = kvp.Value.Tag;
+                    if (tag == 0 && keySort.Count > 0)
+                    {
+                        tag = keySort.Keys.Max() + 1;
+                    }
+
+                    keySort.Add(tag, kvp.Key);
+                }
+            }
+            return new List<string>(keySort.Values);
+        }
+
+        public List<Tuple<string, DralazoElement>> GetList(string keyBase)
+        {
+            SortedList<uint, Tuple<string, DralazoElement>> itemSort = new SortedList<uint, Tuple<string, DralazoElement>>();
+            string newKeyBase;
+            if (keyBase == null || keyBase.Length == 0)
+                newKeyBase = "";
+            else if (keyBase[keyBase.Length - 1] != '.')
+                newKeyBase = keyBase + '.';
+            else newKeyBase = keyBase;
+            foreach (var kvp in this)
+            {
+                if (kvp.Key.Length > newKeyBase.Length
+                    && kvp.Key.Substring(0, newKeyBase.Length) == newKeyBase
+                    && kvp.Value.Access != DralazoElement.AccessType.None)
+                {
+                    itemSort.Add(kvp.Value.Tag, new Tuple<string, DralazoElement>(kvp.Key, kvp.Value));
+                }
+            }
+            return new List<Tuple<string, DralazoElement>>(itemSort.Values);
+        }
+
+        public DralazoElement TryGetValue(string key)
+        {
+            if (!Accessable(key)) return null;
+            return this[key];
+        }
+
+        public bool TryGetValueNP(string key, out DralazoElement work)
+        {
+            work = null;
+            if (TryGetValue(key, out work)) return true;
+            if (work != null) return true;
+            return false;
+        }
+
+        public bool ContainsNonEmptyKey(string key)
+        {
+            DralazoElement value;
+            if (TryGetValue(key, out value))
+            {
+                if (value == null) return false;
+                if (value.IsError) return false;
+                if (!value.IsValid) return false;
+                if (value.BaseType == DralazoElement.Base.String)
+                    return !string.IsNullOrEmpty(value.String);
+                else if (value.BaseType == DralazoElement.Base.Binary)
+                    return !string.IsNullOrEmpty(value.String);
+                else
+                    return true;
+            }
+            return false;
+        }
+
+        public bool TryGetValue(string key, out DralazoElement work)
+        {
+           
+            if (!base.TryGetValue(key, out work))
+                return false;
+            if (work.Access == DralazoElement.AccessType.None)
+                return false;
+            if (work.IsError)
+            {
+                work = null;
+                return false;
+            }
+            return true;
+        }
+
+        public bool Accessable(string key)
+        {
+            if (!ContainsKey(key)) return false;
+            if (base[key].Access == DralazoElement.AccessType.None) return false;
+            return true;
+        }
+
+        public DralazoElement.AccessType Access(string key)
+        {
+            if (!ContainsKey(key)) return DralazoElement.AccessType.None;
+            return base[key].Access;
+        }
+
+        public DralazoElement Get(string key)
+        {
+            if (ContainsKey(key))
+                return base[key];
+            else
+                return null;
+        }
+
+        public bool SetError(string key, DralazoElement.Error err)
+        {
+            if (ContainsKey(key))
+            {
+                base[key].Value = new DralazoElement(this, err);
+                return false;
+            }
+            else
+            {
+                Add(key, new DralazoElement(this, err));
+                return true;
+            }
+        }
+
+        public uint Set(DralazoSet input, bool merge = false)
+        {
+            if (input == null) return 0;
+
+            uint updates = 0;
+            DralazoElement work;
+            foreach (var kvp in input)
+            {
+                if(kvp.Value.IsError) continue;
+
+                if (base.TryGetValue(kvp.Key, out work))
+                {
+                    if(!merge)
+                    {
+                        work.BaseType = kvp.Value.BaseType;
+                        work.Access = kvp.Value.Access;
+                        work.Tag = kvp.Value.Tag;
+                    }
+
+                    if (kvp.Value.IsSet())
+                        work.set_payload(work.BaseType, kvp.Value.String);
+                    else
+                        work.set_payload(work.BaseType, null);
+                    
+                }
+                else
+                {
+                    updates++;
+                    DralazoElement value;
+                    Add(kvp.Key, value = new DralazoElement(this, kvp.Value));
+                    OnValueChanged(new DralazoSetChangeEventArgs(kvp.Key, value));
+                }
+            }
+            return updates;
+        }
+
+        public uint Set(DralazoSet input, IEnumerable<string> keys)
+        {
+            if (input == null) return 0;
+            uint updates = 0;
+            foreach (string key in keys)
+            {
+                DralazoElement value = null;
+                if (input.ContainsKey(key) && !input[key].IsError)
+                {
+                    if (ContainsKey(key))
+                        this[key].Value = input[key];
+                    else
+                    {
+                        this.Add(key, value = new DralazoElement(this, input[key]));
+                        updates++;
+                    }
+                    this[key].Access = input[key].Access;
+                    this[key].Tag = input[key].Tag;
+                    if (value != null)
+                        OnValueChanged(new DralazoSetChangeEventArgs(key, value));
+                }
+            }
+            return updates;
+        }
+
+        public bool Set(string key, int index, object value)
+        {
+            return Set(key + '.' + index, value);
+        }
+
+        public bool Set(string key, object value)
+        {
+            if (ContainsKey(key))
+            {
+                if (value is DralazoElement) 
+                { 
+                    this[key] = (value as DralazoElement); 
+                    OnValueChanged(new DralazoSetChangeEventArgs(key, (value as DralazoElement)));
+                }
+                else
+                    this[key].Value = value;
+                return false;
+            }
+            else
+            {
+                DralazoElement newValue;
+                if (value is DralazoElement)
+                    Add(key, newValue = (value as DralazoElement));
+                else
+                    Add(key, newValue = new DralazoElement(this, value));
+                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                return true;
+            }
+        }
+
+        public bool Set(string key, object value, Comms.ObjectMetadata metadata)
+        {
+            if (ContainsKey(key))
+            {
+                if (value is DralazoElement) 
+                { 
+                    this[key] = (value as DralazoElement); 
+                    OnValueChanged(new DralazoSetChangeEventArgs(key, (value as DralazoElement)));
+                }
+                else
+                    this[key].Value = value;
+                return false;
+            }
+            else
+            {
+                DralazoElement newValue;
+                if (value is DralazoElement)
+                    Add(key, newValue = (value as DralazoElement));
+                else
+                    Add(key, newValue = new DralazoElement(this, value));
+                Comms.ObjectInfo oi;
+                Comms.ObjectName name = new Comms.ObjectName(key);
+                if(metadata.TryGetValue(name, out oi))
+                {
+                    newValue.Access = oi.GetAccess(name.SubDeviceIndex);
+                    newValue.Tag = oi.Ordering;
+                }
+
+                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                return true;
+            }
+        }
+
+        public bool Set(string key, string value, DralazoElement.Base btype)
+        {
+            if (!ContainsKey(key))
+            {
+                DralazoElement newValue = new DralazoElement(this, (DralazoElement)null);
+                Add(key, newValue);
+                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+            }
+            this[key].set_payload(btype, value);
+            return true;
+        }
+
+        public bool Set(string key, object value, DralazoElement.AccessType access)
+        {
+            if (ContainsKey(key))
+            {
+                if (value is DralazoElement)
+                {
+                    this[key] = (value as DralazoElement);
+                    OnValueChanged(new DralazoSetChangeEventArgs(key, (value as DralazoElement)));
+                }
+                else
+                    this[key].Value = value;
+
+                return false;
+            }
+            else
+            {
+                DralazoElement newValue;
+                if (value is DralazoElement)
+                    Add(key, newValue = (value as DralazoElement));
+                else
+                    Add(key, newValue = new DralazoElement(this, value));
+                this[key].Access = access;
+                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                return true;
+            }
+        }
+
+        public DralazoElement.AccessType MaximumAccess(IEnumerable<string> keys)
+        {
+            DralazoElement.AccessType max = DralazoElement.AccessType.None;
+            foreach (string key in keys)
+            {
+                if (ContainsKey(key) && this[key].Access > max)
+                    max = this[key].Access;
+            }
+            return max;
+        }
+
+        public DralazoElement.AccessType MinimumAccess(IEnumerable<string> keys)
+        {
+            DralazoElement.AccessType min = DralazoElement.AccessType.ReadWrite;
+            DralazoElement tmp;
+            foreach (string key in keys)
+            {
+                if(!TryGetValue(key, out tmp))
+                return DralazoElement.AccessType.None;
+
+                if (this[key].Access < min)
+                    min = this[key].Access;
+            }
+            return min;
+        }
+
+        public bool SetAccess(string key, DralazoElement.AccessType access, uint tag)
+        {
+            if (ContainsKey(key))
+            {
+                if (this[key] == null) this[key] = new DralazoElement(this, DralazoElement.Error.NoObject);
+                this[key].Access = access;
+                this[key].Tag = tag;
+                return false;
+            }
+            else
+            {
+                this.Add(key, new DralazoElement(this, (DralazoElement)null));
+                this[key].Access = access;
+                this[key].Tag = tag;
+                return true;
+            }
+        }
+
+        public bool SetAccess(string key, DralazoElement.AccessType access)
+        {
+            if (ContainsKey(key))
+            {
+                this[key].Access = access;
+                return false;
+            }
+            else
+            {
+                this.Add(key, new DralazoElement(this, (DralazoElement)null));
+                this[key].Access = access;
+                return true;
+            }
+        }
+
+        public Tuple<DralazoSet, DralazoSet, DralazoSet> Difference(DralazoSet compare)
+        {
+            DralazoSet inserting = new DralazoSet();
+            DralazoSet deleting = new DralazoSet();
+            DralazoSet changed = new DralazoSet();
+
+            SortedSet<string> source = new SortedSet<string>(this.Keys);
+            SortedSet<string> target = new SortedSet<string>(compare.Keys);
+            bool moreSource = true;
+            bool moreTarget = true;
+            SortedSet<string>.Enumerator sEnum = source.GetEnumerator();
+            SortedSet<string>.Enumerator tEnum = target.GetEnumerator();
+            moreSource = sEnum.MoveNext();
+            moreTarget = tEnum.MoveNext();
+            while (moreSource || moreTarget)
+            {
+                if (!moreSource && moreTarget)
+                {
+                    inserting.Add(tEnum.Current, compare[tEnum.Current]);
+                    moreTarget = tEnum.MoveNext();
+                    continue;
+                }
+                if (!moreTarget && moreSource)
+                {
+                    deleting.Add(sEnum.Current, this[sEnum.Current]);
+                    moreSource = sEnum.MoveNext();
+                    continue;
+                }
+                int cmp = String.Compare(sEnum.Current, tEnum.Current);
+                if (cmp < 0)
+                {
+                    deleting.Add(sEnum.Current, this[sEnum.Current]);
+                    moreSource = sEnum.MoveNext();
+                }
+                else if (cmp > 0)
+                {
+                    inserting.Add(tEnum.Current, compare[tEnum.Current]);
+                    moreTarget = tEnum.MoveNext();
+                }
+                else
+                {
+                    if (this[sEnum.Current].String != compare[tEnum.Current].String)
+                        changed.Add(sEnum.Current, compare[tEnum.Current]);
+                    moreSource = sEnum.MoveNext();
+                    moreTarget = tEnum.MoveNext();
+                }
+            }
+            return new Tuple<DralazoSet, DralazoSet, DralazoSet>(inserting, deleting, changed); 
+        }
+
+        public void assume(DralazoSet input)
+        {
+            foreach (string key in input.Keys)
+            {
+                if (ContainsKey(key))
+                    this[key].Value = input[key];
+            }
+        }
+
+        public void merge(DralazoSet input)
+        {
+            foreach (string key in input.Keys)
+            {
+                if (ContainsKey(key))
+                    this[key] = new DralazoElement(this, input[key]);
+                else
+                {
+                    this.Add(key, new DralazoElement(this, input[key]));
+                    this[key].Access = input[key].Access;
+                    this[key].Tag = input[key].Tag;
+                }
+            }
+        }
+
+        public bool Remove(string key)
+        {
+            if (base.Remove(key))
+            {
+                OnValueChanged(new DralazoSetChangeEventArgs(key, null));
+                return true;
+            }
+            else
+                return false;
+        }
+
+        public override string ToString()
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append("{");
+            foreach (var kvp in this)
+            {
+                sb.Append(kvp.Key);
+                sb.Append(':');
+                sb.Append(kvp.Value.String);
+                sb.Append(", ");
+            }
+            sb.Append("}");
+            return sb.ToString();
+        }
+
+        public uint Tag
+        {
+            get { return tag; }
+            set { tag = value; }
+        }
+
+    }
+}
