@@ -57,7 +57,7 @@ namespace Comms
 
 
         // Parses strings of the form address:port for an IP end point
-        public static IPEndPoint StringToEP(string address, int defaultPort)
+        public static IPEndPoint StringToEP(string address, int defaultPort = 0)
         {
             if (address == null) return new IPEndPoint(IPAddress.Broadcast, defaultPort);
 

@@ -51,6 +51,7 @@ namespace Comms
                 RESTART = 3,
                 DISCOVERY = 4,
                 READID = 5,
+                DESCRIPTOR = READID | ACK,
                 SETID = 6,
                 ACK = 0x40,
                 NAK = 0x80

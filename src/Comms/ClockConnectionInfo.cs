@@ -5,6 +5,11 @@ using System.Text;
 
 namespace Comms
 {
+	public static class ClockProtocol
+	{
+		public const uint USB = ClockConnectionInfo.ProtocolSerialV3, SNMPDesfireUsb = ClockConnectionInfo.ProtocolSerialV1;
+	}
+
 	public class ClockConnectionInfo : IComparable<ClockConnectionInfo>,IEquatable<ClockConnectionInfo>
 	{
 		public const uint
@@ -26,6 +31,12 @@ namespace Comms
 			ProtocolWorking = ProtocolSerial | ProtocolNetworkV1 | ProtocolNetworkV2 | ProtocolNetworkV3,
 
 			ProtocolV3 = ProtocolSerialV3 | ProtocolNetworkV3;
+
+		public static class DeviceProtocol
+		{
+			public const uint Serial = ProtocolSerialV3, Legacy = ProtocolNetworkV1, Encrypted = ProtocolNetworkV2,
+				Network = ProtocolNetworkV3, TFTP = ProtocolBootLoader2, IRIGB = ProtocolSerialBT;
+		}
 
 		uint protocol = 0;
 		string clockId = null;
@@ -183,6 +194,7 @@ namespace Comms
 			IRIGBTESTER,
 
 			NTS100,
+			NTS01B1,
 			UNKNOWN
 		}
 

@@ -10,7 +10,7 @@ namespace UniversalUpgradeTool
 	class UpgradePlan : List<UpgradeStep>
 	{
         private Comms.ClockConnectionInfo target;
-        private Archive.BeltaraArchive firmwareSet;
+        private Archive.TekArchive firmwareSet;
         public string targetDescription;
         public string newVersions;
         public int totalDataSize;
@@ -29,7 +29,7 @@ namespace UniversalUpgradeTool
         }
 
 
-		public bool develop(Comms.ClockConnectionInfo info, Archive.BeltaraArchive firmwareSet, bool force)
+		public bool develop(Comms.ClockConnectionInfo info, Archive.TekArchive firmwareSet, bool force)
 		{
 			this.Clear();
 			this.totalDataSize = 0;
@@ -74,7 +74,7 @@ namespace UniversalUpgradeTool
 
 			var newVersions = new StringBuilder();
 
-			Archive.BeltaraArchive.Section item = null;
+			Archive.TekArchive.Section item = null;
 
 			switch (info.Protocol)
 			{
@@ -208,7 +208,7 @@ namespace UniversalUpgradeTool
 					{
 						if ((info.Model.ToUpper().Contains("TCG") && currentNetVer > 0x02180000 && netInfo.subDevice == 0) || (netInfo.hostVerString[0] == 'G'))
 						{
-							Archive.BeltaraArchive.Section clock = null;
+							Archive.TekArchive.Section clock = null;
 							int clockLen = 0;
 							byte[] clockData = null;
 							string clockVerString = "";
@@ -621,7 +621,7 @@ namespace UniversalUpgradeTool
 							}
 						}
 
-						Archive.BeltaraArchive.Section loaderItem = null; // loader
+						Archive.TekArchive.Section loaderItem = null; // loader
 						if (netInfo.device == Comms.ClockConnectionInfo.ModelType.PRPTP)
 						{
 							loaderItem = firmwareSet.Get(23); // clock loader

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using SolrenorDebug;
 using DRALAZO;
-using DRALAZO.AdvancedConfig;
+using static DRALAZO.AdvancedConfig;
 
 namespace Comms
 {

@@ -589,7 +589,8 @@ namespace UniversalUpgradeTool
             {
                 flEULA.Visible = false;
             }
-            this.check_for_attached_firmware();
+            if (!IsDisposed)
+                this.check_for_attached_firmware();
         }
 
         void CustomButtonText(object sender, JR.Utils.GUI.Forms.FlexibleMessageBoxButtonTextEventArgs args)

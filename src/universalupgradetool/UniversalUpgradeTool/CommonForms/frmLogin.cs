@@ -4,7 +4,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ResHelpers;
-using ApplicationBranding;
+using static ApplicationBranding;
 
 namespace CommonForms
 {

@@ -1,0 +1,4 @@
+// DiscoveryHelper names this namespace; nothing in it is used.
+namespace Solrenor.Networking
+{
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace UniversalUpgradeTool.Tests
+{
+    // Runs a form on its own STA thread, as the program does, and lets a test act on its open windows.
+    static class Ui
+    {
+        public static void Run(Func<Form> create, Action<Form, Func<Form[]>> act, int timeoutMs = 30000)
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    var form = create();
+                    var timer = new System.Windows.Forms.Timer { Interval = 300 };
+                    bool busy = false;
+                    var started = DateTime.Now;
+                    timer.Tick += (s, e) =>
+                    {
+                        if (busy)
+                            return;
+                        busy = true;
+                        try
+                        {
+                            if ((DateTime.Now - started).TotalMilliseconds > timeoutMs)
+                                throw new TimeoutException("the windows did not reach the expected state");
+                            act(form, () => Application.OpenForms.Cast<Form>().ToArray());
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                            timer.Stop();
+                            foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
+                                f.Close();
+                        }
+                        busy = false;
+                    };
+                    timer.Start();
+                    Application.Run(form);
+                    timer.Stop();
+                }
+                catch (Exception ex)
+                {
+                    failure = failure ?? ex;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!thread.Join(timeoutMs + 30000))
+                throw new TimeoutException("the form's thread did not end");
+            if (failure != null)
+                throw new Exception("UI step failed", failure);
+        }
+
+        public static Form Find(Func<Form[]> forms, string text)
+        {
+            return forms().FirstOrDefault(f => f.Visible && f.Text == text);
+        }
+
+        public static Button Button(Control parent, string text)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                var b = c as Button;
+                if (b != null && b.Text == text)
+                    return b;
+                var inner = Button(c, text);
+                if (inner != null)
+                    return inner;
+            }
+            return null;
+        }
+    }
+}
