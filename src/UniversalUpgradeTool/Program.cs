@@ -21,7 +21,11 @@ namespace UniversalUpgradeTool
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new UniversalUpgrader());
+            var form = new UniversalUpgrader();
+            // Mono's font scaling shrinks the window below the MinimumSize that its layout needs; Windows keeps it.
+            form.Load += (sender, e) => form.Size = new System.Drawing.Size(Math.Max(form.Width, form.MinimumSize.Width),
+                Math.Max(form.Height, form.MinimumSize.Height));
+            Application.Run(form);
         }
     }
 }
