@@ -812,7 +812,7 @@ namespace Comms
             LocalAddress = other.LocalAddress;
             Model = other.Model;
 			// We can see this being stupid with TSCs
-			if (other.Name.ToString().Contains(other.ClockSerial.ToString())) 
+			if (other.Name.ToString().Contains(other.ClockSerial ?? "")) 
 				Name = other.Name;
 			else
 			{
@@ -841,7 +841,7 @@ namespace Comms
 		{
 			protocol = other.protocol;
 			Model = other.Model;
-			if (other.Name.ToString().Contains(other.ClockSerial.ToString())) 
+			if (other.Name.ToString().Contains(other.ClockSerial ?? "")) 
 				Name = other.Name;
 			else
 			{

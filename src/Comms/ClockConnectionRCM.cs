@@ -1,25 +1,422 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using DRALAZO;
 
 namespace Comms
 {
+    /// <summary>
+    /// Connection to a legacy clock (protocol 4, or 8 when scrambled) and to a clock in its loader (32) or in TFTP
+    /// recovery (64). These clocks are insecure: Login succeeds once the clock answers.
+    ///
+    /// Requests go to UDP 9997 as the 8-byte legacy request of ClockDiscovery.BuildLegacyDiscovery (byte 1 the
+    /// command, bytes 3-6 the unique id, the whole scrambled with byte 7 its key for protocol 8). The clock answers from
+    /// 9997 with byte 0 = 1 and byte 1 = the command, in the layouts of RCMTranslator (protocol 8 answers are scrambled):
+    /// command 1 with the config block, command 3 with the status block, command 4 (set time: the request carries
+    /// after its 8 bytes the UTC year (2 bytes, big-endian), month, day, hour, minute, second and then one byte for each
+    /// of RCMTranslator's TIME objects) with its own 8-byte header.
+    ///
+    /// Files go by a TFTP-style write (RFC 1350 opcodes, numbers big-endian) to UDP 9992, the port that the TFTP_READ
+    /// discovery uses: the tool sends WRQ (opcode 2) "name\0octet\0" with the name "loader", "rcm" or "tcg"; the clock
+    /// answers ACK (4) of block 0 from the port it keeps for the transfer; the tool then sends DATA (3) blocks of 512
+    /// bytes numbered from 1 to that port, each answered by an ACK of its number; a block shorter than 512 bytes (empty
+    /// when the size is a multiple of 512) ends the file. A block (or the WRQ) is sent again after a second without its
+    /// ACK, at most 5 times. ERROR (5, code, text\0) from the clock fails the transfer; the tool sends ERROR code 0
+    /// "cancelled" when the upgrade is cancelled.
+    /// </summary>
     class ClockConnectionRCM : ClockConnection
     {
+        public const int RequestPort = 9997;
+        public const int TransferPort = 9992;
+        const int BlockSize = 512;
+        const int Tries = 5;
+
         public DralazoSet Status;
+        public DralazoSet Config;
+
+        private RCMTranslator translator;
+        private CancellationTokenSource tasks = new CancellationTokenSource();
+        private Scrambler scrambler = new Scrambler();
 
         public ClockConnectionRCM(ClockConnectionInfo info)
         {
             connectionInfo = info;
+            translator = new RCMTranslator(info.Protocol == ClockConnectionInfo.DeviceProtocol.Legacy);
+        }
+
+        private bool Recovery
+        {
+            get
+            {
+                return connectionInfo.Protocol != ClockConnectionInfo.DeviceProtocol.Legacy &&
+                    connectionInfo.Protocol != ClockConnectionInfo.DeviceProtocol.Encrypted;
+            }
+        }
+
+        private IPAddress Address
+        {
+            get { return Helpers.StringToIP(connectionInfo.RemoteAddress, false); }
+        }
+
+        private byte[] BuildRequest(byte cmd, byte[] payload)
+        {
+            bool encrypted = connectionInfo.Protocol == ClockConnectionInfo.DeviceProtocol.Encrypted;
+            if (payload == null)
+            {
+                return ClockDiscovery.BuildLegacyDiscovery(connectionInfo.ClockId, cmd, encrypted);
+            }
+            byte[] request = new byte[8 + payload.Length];
+            Array.Copy(ClockDiscovery.BuildLegacyDiscovery(connectionInfo.ClockId, cmd, false), request, 8);
+            Array.Copy(payload, 0, request, 8, payload.Length);
+            return encrypted ? scrambler.Scramble(request, 1) : request;
+        }
+
+        // Sends a legacy request and returns the clock's (descrambled) answer to it, or null.
+        private byte[] Request(byte cmd, byte[] payload, CancellationToken ct)
+        {
+            byte[] request = BuildRequest(cmd, payload);
+            IPEndPoint clock = new IPEndPoint(Address, RequestPort);
+            using (UdpClient sock = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+            {
+                for (int attempt = 0; attempt < 3 && !ct.IsCancellationRequested; ++attempt)
+                {
+                    sock.Send(request, request.Length, clock);
+                    byte[] reply;
+                    while ((reply = Receive(sock, clock.Address, 1000, ct)) != null)
+                    {
+                        if (reply.Length >= 8 && reply[0] != 0x01)
+                        {
+                            reply = scrambler.DeScramble(reply, reply[7]);
+                        }
+                        if (reply.Length >= 8 && reply[0] == 0x01 && reply[1] == cmd)
+                        {
+                            return reply;
+                        }
+                    }
+                }
+            }
+            return null;
+        }
+
+        private static byte[] Receive(UdpClient sock, IPAddress from, int timeout, CancellationToken ct)
+        {
+            int port;
+            return ReceiveFrom(sock, from, timeout, ct, out port);
+        }
+
+        // Waits for a datagram from the given address; null on timeout or cancellation.
+        private static byte[] ReceiveFrom(UdpClient sock, IPAddress from, int timeout, CancellationToken ct, out int port)
+        {
+            port = 0;
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeout);
+            while (!ct.IsCancellationRequested)
+            {
+                int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
+                if (left <= 0)
+                {
+                    return null;
+                }
+                if (!sock.Client.Poll(Math.Min(left, 100) * 1000, SelectMode.SelectRead))
+                {
+                    continue;
+                }
+                IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
+                byte[] data;
+                try
+                {
+                    data = sock.Receive(ref ep);
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                if (ep.Address.Equals(from))
+                {
+                    port = ep.Port;
+                    return data;
+                }
+            }
+            return null;
+        }
+
+        private Task<Result> Run(Func<CancellationToken, Result> work, CancellationToken ct)
+        {
+            if (!ct.CanBeCanceled)
+            {
+                ct = tasks.Token;
+            }
+            return Task<Result>.Factory.StartNew(() =>
+            {
+                Result r = work(ct);
+                return ct.IsCancellationRequested ? Result.CANCELLED : r;
+            });
+        }
+
+        private Result ReadConfig(CancellationToken ct)
+        {
+            byte[] config = Request(1, null, ct);
+            if (config == null)
+            {
+                return Result.TIMEOUT;
+            }
+            DralazoSet values = translator.binary_to_config(config);
+            if (values == null)
+            {
+                return Result.PROTOCOL_ERROR;
+            }
+            Config = values;
+            return Result.SUCCESS;
+        }
+
+        private Result ReadStatus(CancellationToken ct)
+        {
+            byte[] status = Request(3, null, ct);
+            if (status == null)
+            {
+                return Result.TIMEOUT;
+            }
+            DralazoSet values = translator.binary_to_status(status);
+            if (values == null)
+            {
+                return Result.PROTOCOL_ERROR;
+            }
+            Status = values;
+            return Result.SUCCESS;
         }
 
         public bool send_set_time(DateTime time)
         {
-            return false;
+            List<byte> payload = new List<byte>();
+            payload.Add((byte)(time.Year >> 8));
+            payload.Add((byte)time.Year);
+            payload.Add((byte)time.Month);
+            payload.Add((byte)time.Day);
+            payload.Add((byte)time.Hour);
+            payload.Add((byte)time.Minute);
+            payload.Add((byte)time.Second);
+            foreach (KeyValuePair<string, RCMTranslator.RCMObject> o in translator.objects)
+            {
+                if (o.Value.dataSet == RCMTranslator.RCMObject.DataSet.TIME)
+                {
+                    // source.test.state: 3 is the test (set) time, as binary_to_status reports it
+                    payload.Add((byte)(o.Key == "source.test.state" ? 3 : 0));
+                }
+            }
+            if (Recovery || Request(4, payload.ToArray(), tasks.Token) == null)
+            {
+                return false;
+            }
+            ReadStatus(tasks.Token);
+            return true;
         }
 
+        /// <summary>
+        /// Joins a TCG loader and a TCG clock image into the one image sent as "tcg": each present part as a
+        /// 4-byte big-endian length followed by its bytes, the loader first; a missing part has length 0.
+        /// </summary>
         public static byte[] combine_tcg_firmware(byte[] loader, byte[] clock)
         {
-            return null;
+            if (loader == null)
+            {
+                loader = new byte[0];
+            }
+            if (clock == null)
+            {
+                clock = new byte[0];
+            }
+            byte[] image = new byte[8 + loader.Length + clock.Length];
+            int pos = 0;
+            foreach (byte[] part in new byte[][] { loader, clock })
+            {
+                image[pos++] = (byte)(part.Length >> 24);
+                image[pos++] = (byte)(part.Length >> 16);
+                image[pos++] = (byte)(part.Length >> 8);
+                image[pos++] = (byte)part.Length;
+                Array.Copy(part, 0, image, pos, part.Length);
+                pos += part.Length;
+            }
+            return image;
+        }
+
+        public override Task<Result> RefreshMetadata(CancellationToken ct = default(CancellationToken))
+        {
+            return Run((c) =>
+            {
+                if (Recovery)
+                {
+                    return Result.SUCCESS;
+                }
+                Result r = ReadConfig(c);
+                if (r == Result.SUCCESS)
+                {
+                    ReadStatus(c);
+                }
+                return r;
+            }, ct);
+        }
+
+        public override Task<Result> Login(string userName, string passwordAuth, string passwordPriv, CancellationToken ct = default(CancellationToken))
+        {
+            return Run((c) =>
+            {
+                if (!Recovery)
+                {
+                    return ReadConfig(c);
+                }
+                byte[] probe = ClockDiscovery.BuildTFTPDiscovery();
+                using (UdpClient sock = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+                {
+                    for (int attempt = 0; attempt < 3 && !c.IsCancellationRequested; ++attempt)
+                    {
+                        sock.Send(probe, probe.Length, new IPEndPoint(Address, TransferPort));
+                        if (Receive(sock, Address, 1000, c) != null)
+                        {
+                            return Result.SUCCESS;
+                        }
+                    }
+                }
+                return Result.TIMEOUT;
+            }, ct);
+        }
+
+        public override LoginStatus GetLoginStatus()
+        {
+            return LoginStatus.LOGIN_ONLINE;
+        }
+
+        public override bool IsOpen { get { return true; } }
+
+        public override Result Open(ClockConnectionInfo info)
+        {
+            connectionInfo = info;
+            return Result.SUCCESS;
+        }
+
+        public override Task<Result> Get(DralazoSet values, CancellationToken ct = default(CancellationToken))
+        {
+            return Run((c) =>
+            {
+                if (Recovery)
+                {
+                    return Result.UNIMPLEMENTED;
+                }
+                Result r = ReadConfig(c);
+                if (r != Result.SUCCESS)
+                {
+                    return r;
+                }
+                DralazoSet results = new DralazoSet();
+                results.Set(Config, false);
+                if (ReadStatus(c) == Result.SUCCESS)
+                {
+                    results.Set(Status, false);
+                }
+                values.assume(results);
+                return Result.SUCCESS;
+            }, ct);
+        }
+
+        public override Task<Result> Close(CancellationToken ct = default(CancellationToken))
+        {
+            tasks.Cancel();
+            tasks = new CancellationTokenSource();
+            TaskCompletionSource<Result> result = new TaskCompletionSource<Result>();
+            result.SetResult(Result.SUCCESS);
+            return result.Task;
+        }
+
+        public override Task<Result> PutFile(string filename, byte[] data, Func<string, int, int, bool> progress, CancellationToken ct = default(CancellationToken))
+        {
+            return Task<Result>.Factory.StartNew(() =>
+            {
+                if (filename != "loader" && filename != "rcm" && filename != "tcg")
+                {
+                    return Result.BAD_OBJECT;
+                }
+
+                IPAddress clock = Address;
+                byte[] name = Encoding.ASCII.GetBytes(filename + "\0octet\0");
+                byte[] packet = new byte[2 + name.Length];
+                packet[1] = 2;
+                Array.Copy(name, 0, packet, 2, name.Length);
+
+                using (UdpClient sock = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+                {
+                    IPEndPoint dest = new IPEndPoint(clock, TransferPort);
+                    int blocks = data.Length / BlockSize + 1;
+                    for (int block = 0; block <= blocks; ++block)
+                    {
+                        if (block > 0)
+                        {
+                            int offset = (block - 1) * BlockSize;
+                            int size = Math.Min(BlockSize, data.Length - offset);
+                            packet = new byte[4 + size];
+                            packet[1] = 3;
+                            packet[2] = (byte)(block >> 8);
+                            packet[3] = (byte)block;
+                            Array.Copy(data, offset, packet, 4, size);
+                        }
+
+                        bool acked = false;
+                        for (int attempt = 0; attempt < Tries && !acked; ++attempt)
+                        {
+                            sock.Send(packet, packet.Length, dest);
+                            DateTime end = DateTime.UtcNow.AddMilliseconds(1000);
+                            while (!acked)
+                            {
+                                int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
+                                int port = 0;
+                                byte[] reply = left > 0 ? ReceiveFrom(sock, clock, left, ct, out port) : null;
+                                if (ct.IsCancellationRequested)
+                                {
+                                    SendError(sock, dest);
+                                    return Result.CANCELLED;
+                                }
+                                if (reply == null)
+                                {
+                                    break;
+                                }
+                                if (reply.Length >= 4 && reply[0] == 0 && reply[1] == 5)
+                                {
+                                    return Result.PROTOCOL_ERROR;
+                                }
+                                if (reply.Length >= 4 && reply[0] == 0 && reply[1] == 4 && ((reply[2] << 8) | reply[3]) == (block & 0xffff))
+                                {
+                                    acked = true;
+                                    if (block == 0)
+                                    {
+                                        dest = new IPEndPoint(clock, port);
+                                    }
+                                }
+                            }
+                        }
+                        if (!acked)
+                        {
+                            return Result.TIMEOUT;
+                        }
+                        if (block > 0 && progress != null && !progress(null, Math.Min(block * BlockSize, data.Length), data.Length))
+                        {
+                            SendError(sock, dest);
+                            return Result.CANCELLED;
+                        }
+                    }
+                }
+                return Result.SUCCESS;
+            });
+        }
+
+        private static void SendError(UdpClient sock, IPEndPoint dest)
+        {
+            byte[] text = Encoding.ASCII.GetBytes("cancelled\0");
+            byte[] packet = new byte[4 + text.Length];
+            packet[1] = 5;
+            Array.Copy(text, 0, packet, 4, text.Length);
+            sock.Send(packet, packet.Length, dest);
         }
     }
 }

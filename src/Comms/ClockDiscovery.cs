@@ -1362,7 +1362,7 @@ namespace Comms
 				ep.Address = temp;
 			}
 
-			RCMTranslator t = new RCMTranslator((min == 7) ? true : false);
+			RCMTranslator t = new RCMTranslator((min == 20) ? true : false);
 
 			if (data[1] == 0x03)
 			{

@@ -240,6 +240,7 @@ namespace Comms
 		{
 			List<string> ports = new List<string> ();
 			List<string> irig3 = new List<string> ();
+			if (Type.GetType ("Mono.Runtime") != null) return ports; // no WMI under Mono: no ports, network discovery goes on
 			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnpEntity WHERE ClassGuid=\"{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}\"")) {
 				var opt = new EnumerationOptions ();
 				opt.ReturnImmediately = false;

@@ -28,7 +28,13 @@ namespace UniversalUpgradeTool.Tests
                         {
                             if ((DateTime.Now - started).TotalMilliseconds > timeoutMs)
                                 throw new TimeoutException("the windows did not reach the expected state");
-                            act(form, () => Application.OpenForms.Cast<Form>().ToArray());
+                            var open = Application.OpenForms.Cast<Form>().ToArray();
+                            // Mono's file dialog warns when the folder it remembers is gone; that box is not the program's.
+                            var warning = open.FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+                            if (warning != null && open.Any(f => f.Visible && f.GetType().Name == "DialogForm"))
+                                warning.Close();
+                            else
+                                act(form, () => Application.OpenForms.Cast<Form>().ToArray());
                         }
                         catch (Exception ex)
                         {
@@ -48,6 +54,7 @@ namespace UniversalUpgradeTool.Tests
                     failure = failure ?? ex;
                 }
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             if (!thread.Join(timeoutMs + 30000))

@@ -2480,11 +2480,11 @@ namespace Comms
                 text.Append(",low sats");
             }
 
-            if (status["alarms.active.power_fail_a"].Bool)
+            if (!legacy && status["alarms.active.power_fail_a"].Bool)
             {
                 text.Append(",power A fail");
             }
-            else if (status["alarms.active.power_fail_b"].Bool)
+            else if (!legacy && status["alarms.active.power_fail_b"].Bool)
             {
                 text.Append(",power B fail");
             }
