@@ -4,15 +4,15 @@ using System.Windows.Forms;
 
 namespace CommonForms
 {
-    // A message box with an icon, a heading, the text and its buttons. One button gives OK; two give Yes and No
-    // (a third gives Cancel). A button text of "[**]" shows the default name of its result.
+    // A message box with an icon, a heading, the text and its buttons. One button gives OK; two give Yes and No.
+    // A button text of "[**]" shows the default name of its result.
     class frmSimpleMessage : Form
     {
         public frmSimpleMessage(Icon icon, string heading, string message, params string[] buttons)
         {
             DialogResult[] results = buttons.Length == 1
                 ? new DialogResult[] { DialogResult.OK }
-                : new DialogResult[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel };
+                : new DialogResult[] { DialogResult.Yes, DialogResult.No };
 
             Text = heading;
             FormBorderStyle = FormBorderStyle.FixedDialog;
