@@ -1,6 +1,6 @@
 // Stand-in for JR.Utils.GUI.Forms.FlexibleMessageBox, outside code that no package registry serves.
-// A message box whose text scrolls, with the buttons asked for; GetCustomButtonText may rename each
-// button by its index: 0 OK, 1 Cancel, 2 Yes, 3 No, 4 Abort, 5 Retry, 6 Ignore.
+// A message box whose text scrolls, with Yes and No buttons (the program asks for no others);
+// GetCustomButtonText may rename each by its index: 2 Yes, 3 No.
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -17,22 +17,6 @@ namespace JR.Utils.GUI.Forms
     {
         public static event EventHandler<FlexibleMessageBoxButtonTextEventArgs> GetCustomButtonText;
 
-        static readonly DialogResult[] Results = { DialogResult.OK, DialogResult.Cancel, DialogResult.Yes,
-            DialogResult.No, DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore };
-
-        static int[] ButtonIndexes(MessageBoxButtons buttons)
-        {
-            switch (buttons)
-            {
-                case MessageBoxButtons.OKCancel: return new[] { 0, 1 };
-                case MessageBoxButtons.YesNo: return new[] { 2, 3 };
-                case MessageBoxButtons.YesNoCancel: return new[] { 2, 3, 1 };
-                case MessageBoxButtons.RetryCancel: return new[] { 5, 1 };
-                case MessageBoxButtons.AbortRetryIgnore: return new[] { 4, 5, 6 };
-                default: return new[] { 0 };
-            }
-        }
-
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons)
         {
             using (var form = new Form())
@@ -47,16 +31,14 @@ namespace JR.Utils.GUI.Forms
                     Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", Environment.NewLine)
                 };
                 var panel = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 40 };
-                int[] indexes = ButtonIndexes(buttons);
-                for (int i = indexes.Length - 1; i >= 0; --i)
+                foreach (var result in new[] { DialogResult.No, DialogResult.Yes })
                 {
-                    var args = new FlexibleMessageBoxButtonTextEventArgs { Index = indexes[i], Text = Results[indexes[i]].ToString() };
+                    var args = new FlexibleMessageBoxButtonTextEventArgs { Index = result == DialogResult.Yes ? 2 : 3, Text = result.ToString() };
                     if (GetCustomButtonText != null)
                         GetCustomButtonText(null, args);
-                    var button = new Button { Text = args.Text, DialogResult = Results[indexes[i]], Name = "button" + args.Text };
+                    var button = new Button { Text = args.Text, DialogResult = result };
                     panel.Controls.Add(button);
-                    if (i == 0)
-                        form.AcceptButton = button;
+                    form.AcceptButton = button; // the last one, Yes
                 }
                 form.Shown += (sender, e) => textBox.Select(0, 0);
                 form.Controls.Add(textBox);

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -10,25 +8,8 @@ using DRALAZO;
 
 namespace Comms
 {
-    /// <summary>
-    /// Connection to a legacy clock (protocol 4, or 8 when scrambled) and to a clock in its loader (32) or in TFTP
-    /// recovery (64). These clocks are insecure: Login succeeds once the clock answers.
-    ///
-    /// Requests go to UDP 9997 as the 8-byte legacy request of ClockDiscovery.BuildLegacyDiscovery (byte 1 the
-    /// command, bytes 3-6 the unique id, the whole scrambled with byte 7 its key for protocol 8). The clock answers from
-    /// 9997 with byte 0 = 1 and byte 1 = the command, in the layouts of RCMTranslator (protocol 8 answers are scrambled):
-    /// command 1 with the config block, command 3 with the status block, command 4 (set time: the request carries
-    /// after its 8 bytes the UTC year (2 bytes, big-endian), month, day, hour, minute, second and then one byte for each
-    /// of RCMTranslator's TIME objects) with its own 8-byte header.
-    ///
-    /// Files go by a TFTP-style write (RFC 1350 opcodes, numbers big-endian) to UDP 9992, the port that the TFTP_READ
-    /// discovery uses: the tool sends WRQ (opcode 2) "name\0octet\0" with the name "loader", "rcm" or "tcg"; the clock
-    /// answers ACK (4) of block 0 from the port it keeps for the transfer; the tool then sends DATA (3) blocks of 512
-    /// bytes numbered from 1 to that port, each answered by an ACK of its number; a block shorter than 512 bytes (empty
-    /// when the size is a multiple of 512) ends the file. A block (or the WRQ) is sent again after a second without its
-    /// ACK, at most 5 times. ERROR (5, code, text\0) from the clock fails the transfer; the tool sends ERROR code 0
-    /// "cancelled" when the upgrade is cancelled.
-    /// </summary>
+    // Connection to a legacy clock (protocol 4, or 8 scrambled) or to one in its loader (32) or TFTP recovery (64).
+    // The README's "Protocols" section describes the legacy requests and the TFTP-style file transfer.
     class ClockConnectionRCM : ClockConnection
     {
         public const int RequestPort = 9997;
@@ -63,23 +44,11 @@ namespace Comms
             get { return Helpers.StringToIP(connectionInfo.RemoteAddress, false); }
         }
 
-        private byte[] BuildRequest(byte cmd, byte[] payload)
-        {
-            bool encrypted = connectionInfo.Protocol == ClockConnectionInfo.DeviceProtocol.Encrypted;
-            if (payload == null)
-            {
-                return ClockDiscovery.BuildLegacyDiscovery(connectionInfo.ClockId, cmd, encrypted);
-            }
-            byte[] request = new byte[8 + payload.Length];
-            Array.Copy(ClockDiscovery.BuildLegacyDiscovery(connectionInfo.ClockId, cmd, false), request, 8);
-            Array.Copy(payload, 0, request, 8, payload.Length);
-            return encrypted ? scrambler.Scramble(request, 1) : request;
-        }
-
         // Sends a legacy request and returns the clock's (descrambled) answer to it, or null.
-        private byte[] Request(byte cmd, byte[] payload, CancellationToken ct)
+        private byte[] Request(byte cmd, CancellationToken ct)
         {
-            byte[] request = BuildRequest(cmd, payload);
+            byte[] request = ClockDiscovery.BuildLegacyDiscovery(connectionInfo.ClockId, cmd,
+                connectionInfo.Protocol == ClockConnectionInfo.DeviceProtocol.Encrypted);
             IPEndPoint clock = new IPEndPoint(Address, RequestPort);
             using (UdpClient sock = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
             {
@@ -159,7 +128,7 @@ namespace Comms
 
         private Result ReadConfig(CancellationToken ct)
         {
-            byte[] config = Request(1, null, ct);
+            byte[] config = Request(1, ct);
             if (config == null)
             {
                 return Result.TIMEOUT;
@@ -175,7 +144,7 @@ namespace Comms
 
         private Result ReadStatus(CancellationToken ct)
         {
-            byte[] status = Request(3, null, ct);
+            byte[] status = Request(3, ct);
             if (status == null)
             {
                 return Result.TIMEOUT;
@@ -187,32 +156,6 @@ namespace Comms
             }
             Status = values;
             return Result.SUCCESS;
-        }
-
-        public bool send_set_time(DateTime time)
-        {
-            List<byte> payload = new List<byte>();
-            payload.Add((byte)(time.Year >> 8));
-            payload.Add((byte)time.Year);
-            payload.Add((byte)time.Month);
-            payload.Add((byte)time.Day);
-            payload.Add((byte)time.Hour);
-            payload.Add((byte)time.Minute);
-            payload.Add((byte)time.Second);
-            foreach (KeyValuePair<string, RCMTranslator.RCMObject> o in translator.objects)
-            {
-                if (o.Value.dataSet == RCMTranslator.RCMObject.DataSet.TIME)
-                {
-                    // source.test.state: 3 is the test (set) time, as binary_to_status reports it
-                    payload.Add((byte)(o.Key == "source.test.state" ? 3 : 0));
-                }
-            }
-            if (Recovery || Request(4, payload.ToArray(), tasks.Token) == null)
-            {
-                return false;
-            }
-            ReadStatus(tasks.Token);
-            return true;
         }
 
         /// <summary>
@@ -284,13 +227,6 @@ namespace Comms
             }, ct);
         }
 
-        public override LoginStatus GetLoginStatus()
-        {
-            return LoginStatus.LOGIN_ONLINE;
-        }
-
-        public override bool IsOpen { get { return true; } }
-
         public override Result Open(ClockConnectionInfo info)
         {
             connectionInfo = info;
@@ -334,11 +270,6 @@ namespace Comms
         {
             return Task<Result>.Factory.StartNew(() =>
             {
-                if (filename != "loader" && filename != "rcm" && filename != "tcg")
-                {
-                    return Result.BAD_OBJECT;
-                }
-
                 IPAddress clock = Address;
                 byte[] name = Encoding.ASCII.GetBytes(filename + "\0octet\0");
                 byte[] packet = new byte[2 + name.Length];

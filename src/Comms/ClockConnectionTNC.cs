@@ -13,46 +13,8 @@ using DRALAZO;
 
 namespace Comms
 {
-    /// <summary>
-    /// Session with a V3 clock (protocols 16 and 256 over UDP port 9997, protocol 2 over the serial port that
-    /// SerialProbe found, framed as SerialProbe frames it: one F0 message, nothing around it).
-    ///
-    /// Every message is one F0 envelope, as discovery builds and reads it (ClockDiscovery):
-    ///   F0 { INT version (17), OCTET engine id (ClockId), OCTET user name, INT message id (the answer echoes it),
-    ///        INT engine boots, INT engine time, INT largest message the sender takes (65507),
-    ///        INT flags (1 = authenticated, 2 = PDU encrypted, 4 = answer expected),
-    ///        OCTET authentication parameters (HMAC-96, 12 bytes, else empty),
-    ///        OCTET privacy parameters (8 byte salt, else empty), OCTET context name (empty), PDU }
-    /// The PDU is the plain PDU, or with flag 2 an OCTET holding the encrypted PDU.
-    ///
-    /// Security (the SNMPv3 user-based model, RFC 3414 / RFC 3826):
-    ///   key    = LocalisePassword(method, password, AuthID bytes): MD5 (16 bytes) or SHA-1 (20 bytes).
-    ///   HMAC   = first 12 bytes of HMAC-MD5 / HMAC-SHA1 with the auth key over the whole encoded message, the
-    ///            authentication parameters holding 12 zero bytes while it is computed.
-    ///   privacy key = the privacy password localised with the auth method, first 16 bytes used:
-    ///            DES-CBC (key = bytes 0-7, IV = bytes 8-15 XOR salt, salt = boots + counter, zero padded) or
-    ///            AES-128-CFB (IV = boots, time, salt), as the OIDs of ObjectMetadata.PrivMethodToOID name them.
-    ///   A request outside the clock's time window (boots differ, or time more than 150 s apart) is answered by an
-    ///   unauthenticated report RETRY carrying the clock's boots and time; the request is sent again once with them.
-    ///
-    /// PDUs (tags of BerTag); an object id is INT ordering | (sub-device index &lt;&lt; 13), the ordering coming from
-    /// the clock's info file (ObjectMetadata.ParseInfo); values are typed as DralazoElement (bool: 1 true, 2 false):
-    ///   A6 Login {}               -> A7 LoginRes { INT result, OID auth protocol, OID privacy protocol }
-    ///      sent first without authentication (the clock names the user's methods; AUTH_FAILURE for an unknown
-    ///      user; a clock that needs no login answers protocol "none"), then authenticated: SUCCESS, or
-    ///      PASSWORD_CHANGE when the user must change the password (the session can then Get and Set user.own.*).
-    ///   A0 Get { id, NULL ... }   -> A9 Result { id, value ... }
-    ///   A3 Set { id, value ... }  -> A9 Result { id, value ... }   (nothing is applied if any object fails)
-    ///      a failed object carries an empty value tagged 80/81 (no object), 83 (no access), 84 (bad value).
-    ///   A1 ProxySet { OCTET packet ... } (packets from ProxyCalc: B0 { OCTET user, A3 { id, value ... }, OCTET
-    ///      HMAC-96 of user name + the A3 encoding with the user's key }) -> A9 Result
-    ///   AB FilePut { OCTET name, INT offset, INT total size, OCTET data } -> AD FileRes { INT result, INT bytes
-    ///      held, INT total size, OCTET "" }, in 1024 byte pieces from offset 0.
-    ///   AC FileGet { OCTET name, INT offset, INT max length } -> AD FileRes { INT result, INT offset, INT total
-    ///      size, OCTET data }. The file "info" (the object table) is served without login.
-    ///   AA Logout {}              -> A9 Result {}
-    ///   A8 Report { INT result }  the clock's answer to a request it refuses (Comms.Result code).
-    /// </summary>
+    // Session with a V3 clock: F0 messages over UDP 9997, or over the serial port that SerialProbe found (protocol 2).
+    // The README's "Protocols" section describes the messages and their security.
     class ClockConnectionTNC : ClockConnection
     {
         public const int MessageVersion = 17;
@@ -65,8 +27,6 @@ namespace Comms
         const int Port = 9997;
 
         private ObjectMetadata metadata = new ObjectMetadata();
-        private List<Tuple<string, uint>> objectList = new List<Tuple<string, uint>>();
-        private byte[] infoFile;
         private UdpClient udp;
         private IPEndPoint remote;
         private SerialProbe serial;
@@ -84,14 +44,11 @@ namespace Comms
         private byte[] authKey;
         private byte[] privKey;
         private bool secured;
-        private LoginStatus loginStatus = LoginStatus.LOGIN_OFFLINE;
 
         public ClockConnectionTNC(ClockConnectionInfo info)
         {
             connectionInfo = info;
         }
-
-        #region message format
 
         /// <summary>One F0 message, decoded or to be encoded.</summary>
         internal class Message
@@ -430,10 +387,6 @@ namespace Comms
             }
         }
 
-        #endregion
-
-        #region transport
-
         public override Result Open(ClockConnectionInfo info)
         {
             lock (exchangeLock)
@@ -640,10 +593,6 @@ namespace Comms
             return s == null ? new byte[0] : s.Select(x => (byte)x).ToArray();
         }
 
-        #endregion
-
-        #region login
-
         public override Task<Result> Login(string userName, string passwordAuth, string passwordPriv, CancellationToken ct = new CancellationToken())
         {
             return Task.Factory.StartNew(() => DoLogin(userName, passwordAuth, passwordPriv, ct));
@@ -654,7 +603,6 @@ namespace Comms
             BerElement answer;
             int code;
 
-            loginStatus = LoginStatus.LOGIN_CONNECTING;
             secured = false;
             user = userName ?? "";
 
@@ -692,13 +640,11 @@ namespace Comms
             {
                 authPassword = passwordAuth;
                 privPassword = passwordPriv;
-                loginStatus = LoginStatus.LOGIN_ONLINE;
             }
             else
             {
                 secured = false;
                 user = authPassword = privPassword = null;
-                loginStatus = r == Result.TIMEOUT ? LoginStatus.LOGIN_TIMEDOUT : LoginStatus.LOGIN_FAILED;
             }
             return r;
         }
@@ -720,23 +666,9 @@ namespace Comms
             return true;
         }
 
-        public Result ReLogin(CancellationToken ct)
-        {
-            if (user == null)
-            {
-                return Result.AUTH_FAILURE;
-            }
-            return DoLogin(user, authPassword, privPassword, ct);
-        }
-
         public override bool CheckPassword(bool priv, string password)
         {
             return password == (priv ? privPassword : authPassword);
-        }
-
-        public override LoginStatus GetLoginStatus()
-        {
-            return loginStatus;
         }
 
         public override Task<Result> ReOpen(bool andLogin, CancellationToken ct)
@@ -764,16 +696,11 @@ namespace Comms
                         Exchange(new BerElement(BerTag.SolrenorLogout), true, ct, out answer, 300, 1);
                     }
                     secured = false;
-                    loginStatus = LoginStatus.LOGIN_OFFLINE;
                     CloseTransport();
                 }
                 return Result.SUCCESS;
             });
         }
-
-        #endregion
-
-        #region objects
 
         private uint ObjectId(string key, out ObjectInfo info, out ObjectName name)
         {
@@ -788,13 +715,13 @@ namespace Comms
 
         public override Task<Result> Get(DralazoSet values, CancellationToken ct = new CancellationToken())
         {
-            return Task.Factory.StartNew(() => DoGet(values, values.Keys.ToList(), ct));
+            return Task.Factory.StartNew(() => DoGet(values, ct));
         }
 
-        private Result DoGet(DralazoSet values, List<string> keys, CancellationToken ct)
+        private Result DoGet(DralazoSet values, CancellationToken ct)
         {
             var wanted = new List<Tuple<string, uint, ObjectInfo, ObjectName>>();
-            foreach (string key in keys)
+            foreach (string key in values.Keys.ToList())
             {
                 ObjectInfo info;
                 ObjectName name;
@@ -861,21 +788,6 @@ namespace Comms
             return Result.SUCCESS;
         }
 
-        public override Task<Result> GetAll(DralazoSet values, CancellationToken ct = new CancellationToken())
-        {
-            return Task.Factory.StartNew(() =>
-            {
-                foreach (var o in objectList)
-                {
-                    if (!values.ContainsKey(o.Item1))
-                    {
-                        values.Add(o.Item1, new DralazoElement(values, (DralazoElement)null));
-                    }
-                }
-                return DoGet(values, objectList.Select(x => x.Item1).ToList(), ct);
-            });
-        }
-
         public override Task<Result> Set(DralazoSet values, CancellationToken ct = new CancellationToken())
         {
             return Set(values.ToList(), ct);
@@ -931,47 +843,17 @@ namespace Comms
         {
             return Task.Factory.StartNew(() =>
             {
-                var file = DoGetFile("info", null, ct);
+                var file = DoGetFile("info", ct);
                 if (file.Item1 != Result.SUCCESS)
                 {
                     return file.Item1;
                 }
                 ObjectMetadata m = new ObjectMetadata();
                 m.ParseInfo(new MemoryStream(file.Item2));
-                var list = new List<Tuple<string, uint>>();
-                foreach (string line in Encoding.UTF8.GetString(file.Item2).Split('\n'))
-                {
-                    string[] parts = line.Split(';')[0].Split(',');
-                    uint ordering;
-                    if (parts.Length > 5 && parts[3] != "na" && uint.TryParse(parts[5], out ordering) && ordering != 0)
-                    {
-                        list.Add(Tuple.Create(parts[0], ordering));
-                    }
-                }
                 metadata = m;
-                objectList = list;
-                infoFile = file.Item2;
                 return Result.SUCCESS;
             });
         }
-
-        public Task<Result> RefreshPermissions(CancellationToken ct)
-        {
-            // the info file fetched within the session gives this user's access to each object
-            return RefreshMetadata(ct);
-        }
-
-        public override void UpdateObjectMetadata(ObjectMetadata target)
-        {
-            if (infoFile != null)
-            {
-                target.ParseInfo(new MemoryStream(infoFile));
-            }
-        }
-
-        #endregion
-
-        #region files
 
         public override Task<Result> PutFile(string filename, byte[] data, Func<string, int, int, bool> progress, CancellationToken ct = new CancellationToken())
         {
@@ -1020,12 +902,7 @@ namespace Comms
             });
         }
 
-        public override Task<Tuple<Result, byte[]>> GetFile(string filename, Func<string, int, int, bool> progress, CancellationToken ct = new CancellationToken())
-        {
-            return Task.Factory.StartNew(() => DoGetFile(filename, progress, ct));
-        }
-
-        private Tuple<Result, byte[]> DoGetFile(string filename, Func<string, int, int, bool> progress, CancellationToken ct)
+        private Tuple<Result, byte[]> DoGetFile(string filename, CancellationToken ct)
         {
             MemoryStream file = new MemoryStream();
             int total = 0;
@@ -1057,81 +934,9 @@ namespace Comms
                     return Tuple.Create(Result.PROTOCOL_ERROR, (byte[])null);
                 }
                 file.Write(data, 0, data.Length);
-                if (progress != null && !progress(null, (int)file.Length, total))
-                {
-                    return Tuple.Create(Result.CANCELLED, (byte[])null);
-                }
             } while (file.Length < total);
             return Tuple.Create(Result.SUCCESS, file.ToArray());
         }
-
-        #endregion
-
-        #region proxy sets
-
-        public Task<Result> ProxySet(List<byte[]> packets, List<KeyValuePair<string, DralazoElement>> values, CancellationToken ct)
-        {
-            return Task.Factory.StartNew(() =>
-            {
-                BerElement pdu = new BerElement(BerTag.SolrenorProxySet);
-                foreach (byte[] p in packets)
-                {
-                    pdu.AddChild().Set(p, 0, (uint)p.Length, BerTag.UniversalOctetString);
-                }
-                BerElement answer;
-                Result r = Exchange(pdu, true, ct, out answer);
-                return r == Result.SUCCESS ? ResultOf(answer) : r;
-            });
-        }
-
-        /// <summary>
-        /// Pack values into proxy set packets signed for a user. With an empty auth list the values are split into
-        /// packets and each packet's (object count, HMAC) is added to it; otherwise the given counts and HMACs are used.
-        /// Returns (packet, HMAC) for each packet, or null if the counts do not fit the values.
-        /// </summary>
-        public static List<Tuple<byte[], byte[]>> ProxyCalc(string user, List<KeyValuePair<string, DralazoElement>> values,
-            List<Tuple<int, byte[]>> auth, AuthenticationMethod method, byte[] secret)
-        {
-            var ret = new List<Tuple<byte[], byte[]>>();
-            bool calc = auth.Count == 0;
-            int pos = 0;
-            for (int i = 0; calc ? pos < values.Count : i < auth.Count; i++)
-            {
-                int count = calc ? Math.Min(ObjectsPerMessage, values.Count - pos) : auth[i].Item1;
-                if (pos + count > values.Count)
-                {
-                    return null;
-                }
-                BerElement set = new BerElement(BerTag.SolrenorSet);
-                foreach (var kv in values.GetRange(pos, count))
-                {
-                    set.AddChild().Set((long)kv.Value.Tag, BerTag.UniversalInteger);
-                    EncodeValue(set.AddChild(), kv.Value);
-                }
-                pos += count;
-                byte[] body = StringBytes(user).Concat(Encode(set)).ToArray();
-                byte[] mac;
-                if (calc)
-                {
-                    mac = (method == AuthenticationMethod.AUTH_NONE || secret == null) ? new byte[0] : Hmac(method, secret, body);
-                    auth.Add(new Tuple<int, byte[]>(count, mac));
-                }
-                else
-                {
-                    mac = auth[i].Item2 ?? new byte[0];
-                }
-                BerElement packet = new BerElement(BerTag.SolrenorSecurity);
-                packet.AddChild().Set(user ?? "", BerTag.UniversalOctetString);
-                packet.AddChild(set);
-                packet.AddChild().Set(mac, 0, (uint)mac.Length, BerTag.UniversalOctetString);
-                ret.Add(new Tuple<byte[], byte[]>(Encode(packet), mac));
-            }
-            return ret;
-        }
-
-        #endregion
-
-        #region keys
 
         /// <summary>RFC 3414 A.2: the password hashed over 1 MB, then localised to the engine id.</summary>
         public static byte[] LocalisePassword(AuthenticationMethod method, string password, byte[] engineId)
@@ -1189,7 +994,5 @@ namespace Comms
             }
             return random.Concat(delta).ToArray();
         }
-
-        #endregion
     }
 }

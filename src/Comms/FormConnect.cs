@@ -17,7 +17,7 @@ internal class Subscription
     /// <summary>
     /// The rate at which this subscription should be checked for events
     /// </summary>
-    public enum Rate { STATIC=0, SLOW, FAST, ALL }
+    public enum Rate { STATIC=0, SLOW, FAST }
     public Rate rate;
     /// <summary>
     /// The handler function that is called when an event is detected. 

@@ -500,7 +500,7 @@ internal class ObjectMetadata
             return true;
         return info.ReadOnly;
     }
-    public DralazoElement.AccessType GetAccess(ObjectName id, int dev = 0)
+    public DralazoElement.AccessType GetAccess(ObjectName id, int dev)
     {
         ObjectInfo info;
 

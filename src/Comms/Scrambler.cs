@@ -11,10 +11,7 @@ namespace Comms
         public byte[] Scramble(byte[] data, int key)
         {
             byte[] output = Apply(data, (byte)key);
-            if (output.Length > 7)
-            {
-                output[7] = (byte)key;
-            }
+            output[7] = (byte)key;
             return output;
         }
 

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using SolrenorDebug;
 using DRALAZO;
-using static DRALAZO.AdvancedConfig;
+using DRALAZO.AdvancedConfig;
 
 namespace Comms
 {
