@@ -1,9 +1,8 @@
 // Stand-in for a Solrenor clock (a device): a console program that plays one or more clocks on this machine.
-// Usage: FakeClock.exe "key=value,key=value,..." ...   or   FakeClock.exe --file PATH (one such line per clock).
+// Usage: FakeClock.exe "key=value,key=value,..." ...   (one such argument per clock).
 // Prints "ready" once every clock's sockets are bound, then runs until killed.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -54,25 +53,13 @@ namespace FakeClock
     {
         static int Main(string[] args)
         {
-            var lines = new List<string>();
-            for (int i = 0; i < args.Length; i++)
+            if (args.Length == 0)
             {
-                if (args[i] == "--file" && i + 1 < args.Length)
-                {
-                    foreach (var l in File.ReadAllLines(args[++i]))
-                        if (l.Trim().Length > 0 && !l.TrimStart().StartsWith("#"))
-                            lines.Add(l);
-                }
-                else
-                    lines.Add(args[i]);
-            }
-            if (lines.Count == 0)
-            {
-                Console.Error.WriteLine("usage: FakeClock.exe \"address=127.0.0.2,module_serial=5001,...\" ... | --file PATH");
+                Console.Error.WriteLine("usage: FakeClock.exe \"address=127.0.0.2,module_serial=5001,...\" ...");
                 return 2;
             }
             var clocks = new List<Clock>();
-            foreach (var line in lines)
+            foreach (var line in args)
             {
                 var settings = ClockSettings.Parse(line);
                 if (settings.Get("persona", "v3") == "v3")
