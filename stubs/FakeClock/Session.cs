@@ -230,24 +230,9 @@ namespace FakeClock
                 case BerTag.SolrenorSet:
                     res = Set(pdu, u, out after);
                     break;
-                case BerTag.SolrenorProxySet:
-                    res.Clear(BerTag.SolrenorResult);
-                    foreach (var p in pdu.Children ?? new List<BerElement>())
-                    {
-                        BerElement set = ProxyPacket(p);
-                        if (set == null)
-                            return Report(m, Result.AUTH_FAILURE);
-                        Action more;
-                        res.Children = (res.Children ?? new List<BerElement>()).Concat(Set(set, null, out more).Children ?? new List<BerElement>()).ToList();
-                        after += more;
-                    }
-                    break;
                 case BerTag.SolrenorFilePut:
                     res = FilePut(pdu);
                     delay = Setting("chunk_delay_ms", 0);
-                    break;
-                case BerTag.SolrenorFileGet:
-                    res = FileGet(pdu);
                     break;
                 case BerTag.SolrenorLogout:
                     res.Clear(BerTag.SolrenorResult);
@@ -408,20 +393,6 @@ namespace FakeClock
             return key;
         }
 
-        // A proxied set packet, B0 { user, A3 {...}, HMAC }: its A3 if the HMAC is that user's, else null.
-        BerElement ProxyPacket(BerElement p)
-        {
-            BerElement packet = ClockConnectionTNC.DecodePdu(p.RawData);
-            User pu;
-            if (packet == null || packet.ChildCount != 3 || !users.TryGetValue(Text(packet, 0) ?? "", out pu))
-                return null;
-            byte[] body = ClockConnectionTNC.StringBytes(pu.Name).Concat(ClockConnectionTNC.Encode(packet.Children[1])).ToArray();
-            using (HMAC h = pu.Auth == AuthenticationMethod.AUTH_MD5 ? (HMAC)new HMACMD5(pu.AuthKey) : new HMACSHA1(pu.AuthKey))
-                if (!h.ComputeHash(body).Take(12).SequenceEqual(packet.Children[2].RawData ?? new byte[0]))
-                    return null;
-            return packet.Children[1];
-        }
-
         void Restart()
         {
             restarts++;
@@ -460,8 +431,7 @@ namespace FakeClock
             {
                 files[name] = s.ToArray();
                 incoming.Remove(name);
-                if (name != "user")
-                    pendingFirmware = FirstLine(files[name]);
+                pendingFirmware = FirstLine(files[name]);
             }
             return FileRes(Result.SUCCESS, s.Length, total, new byte[0]);
         }
@@ -476,19 +446,10 @@ namespace FakeClock
 
         BerElement FileGet(BerElement pdu)
         {
-            string name = Text(pdu, 0);
             long offset, max;
-            byte[] file;
-            if (name == null || pdu.ChildCount < 3 || !pdu.Children[1].Get(out offset) || !pdu.Children[2].Get(out max))
+            if (pdu.ChildCount < 3 || !pdu.Children[1].Get(out offset) || !pdu.Children[2].Get(out max))
                 return FileRes(Result.PROTOCOL_ERROR, 0, 0, new byte[0]);
-            if (name == "info")
-                file = InfoFile();
-            else if (!files.TryGetValue(name, out file))
-            {
-                if (name != "user")
-                    return FileRes(Result.BAD_OBJECT, 0, 0, new byte[0]);
-                file = Encoding.UTF8.GetBytes("0,");
-            }
+            byte[] file = InfoFile();
             offset = Math.Min(offset, file.Length);
             byte[] part = file.Skip((int)offset).Take((int)Math.Min(max, 4096)).ToArray();
             return FileRes(Result.SUCCESS, offset, file.Length, part);
