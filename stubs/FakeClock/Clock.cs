@@ -17,15 +17,14 @@ namespace FakeClock
 
         public readonly ClockSettings Settings;
         public readonly string ClockId;
-        public readonly uint EngineBoots;
+        public readonly uint EngineBoots = 1;
         UdpClient own, broadcast;
         volatile bool stopped;
 
         public Clock(ClockSettings settings)
         {
             Settings = settings;
-            ClockId = settings.Get("clock_id", "SC" + settings.Get("module_serial", "1000"));
-            EngineBoots = uint.Parse(settings.Get("boots", "1"));
+            ClockId = "SC" + settings.Get("module_serial", "1000");
         }
 
         // Binds a UDP socket. Linux hands a 255.255.255.255 datagram only to sockets bound to 0.0.0.0 or to
@@ -170,11 +169,11 @@ namespace FakeClock
                 case 11: text = Settings.Get("name", "Clock " + clockSerial); break;
                 case 12: text = FirmwareModel ?? Settings.Get("model", "MULTISYNC 3.10r1"); break;
                 case 13: text = Settings.Get("status", "Normal"); break;
-                case 14: number = long.Parse(Settings.Get("passcount", "1")); break;
-                case 18: text = Settings.Get("product_code", "MS310"); break;
+                case 14: number = 1; break;
+                case 18: text = "MS310"; break;
                 case 22: number = long.Parse(Settings.Get("insecure", "0")); break;
                 case 24: text = clockSerial; break;
-                case 715: number = long.Parse(Settings.Get("supervisor", "0")); break;
+                case 715: number = 0; break;
                 case 319: text = Settings.Get("sub" + sub, null); return text != null;
                 case 823: number = long.Parse(Settings.Get("sub" + sub + "_state", "0")); return Settings.Get("sub" + sub, null) != null;
                 default: return false;

@@ -1,14 +1,12 @@
 // Stand-in for a Solrenor V3 clock (a device): its side of the session messages (ClockConnectionTNC's format),
 // with its users and keys, its objects and info file, the files put to it, and its restart.
 // Settings keys read here (all optional):
-//   user=admin, password=Password, priv_password=<password>  the clock's user and passwords
-//   auth=sha|md5 (default sha), priv=aes|des|none (default aes)  the user's methods
+//   auth=sha|md5 (default sha), priv=aes|des|none (default aes)  the methods of its user admin (password Password)
 //   change_password=1   the user must change the password at the next login (login answers PASSWORD_CHANGE)
 //   dhcp=1              ipv4.dhcp.enable is true
 //   reboot_ms=4000      how long the clock stays silent after system.restart = 255
 //   chunk_delay_ms=0    delay before answering each piece of a file put (to watch a transfer)
-//   passcount (1 or 2), insecure (1: no login needed), name, status, model, boots: shared with Clock.cs
-//   policy_min=8, policy_max=32, policy_n_of_four=3, policy_no_user=1  system.security_policy.password.*
+//   insecure (1: no login needed), name, status, model: shared with Clock.cs
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -78,7 +76,7 @@ namespace FakeClock
         {
             byte[] engine = ClockConnectionTNC.StringBytes(ClockId);
             var u = new User();
-            u.Name = Settings.Get("user", "admin");
+            u.Name = "admin";
             u.Auth = u.NewAuth = Settings.Get("auth", "sha") == "md5" ? AuthenticationMethod.AUTH_MD5 : AuthenticationMethod.AUTH_SHA;
             switch (Settings.Get("priv", "aes"))
             {
@@ -86,9 +84,7 @@ namespace FakeClock
                 case "none": u.Priv = PrivacyMethod.PRIV_NONE; break;
                 default: u.Priv = PrivacyMethod.PRIV_AES; break;
             }
-            string password = Settings.Get("password", "Password");
-            u.AuthKey = ClockConnectionTNC.LocalisePassword(u.Auth, password, engine);
-            u.PrivKey = ClockConnectionTNC.LocalisePassword(u.Auth, Settings.Get("priv_password", password), engine);
+            u.AuthKey = u.PrivKey = ClockConnectionTNC.LocalisePassword(u.Auth, "Password", engine);
             u.MustChange = Settings.Get("change_password", "0") == "1";
             users = new Dictionary<string, User> { { u.Name, u } };
 
@@ -98,11 +94,11 @@ namespace FakeClock
             Add("system.name", "str", "rw", 103, Settings.Get("name", "Clock"));
             Add("system.status", "str", "ro", 104, Settings.Get("status", "Normal"));
             Add("system.version", "str", "ro", 105, "");
-            Add("system.security_policy.password_count", "e8", "rw", 110, Setting("passcount", 1));
-            Add("system.security_policy.password.min_length", "u8", "rw", 111, Setting("policy_min", 8));
-            Add("system.security_policy.password.max_length", "u8", "rw", 112, Setting("policy_max", 32));
-            Add("system.security_policy.password.n_of_four", "u8", "rw", 113, Setting("policy_n_of_four", 3));
-            Add("system.security_policy.password.cant_contain_username", "bol", "rw", 114, Setting("policy_no_user", 1) == 1);
+            Add("system.security_policy.password_count", "e8", "rw", 110, 1);
+            Add("system.security_policy.password.min_length", "u8", "rw", 111, 8);
+            Add("system.security_policy.password.max_length", "u8", "rw", 112, 32);
+            Add("system.security_policy.password.n_of_four", "u8", "rw", 113, 3);
+            Add("system.security_policy.password.cant_contain_username", "bol", "rw", 114, true);
             Add("system.security_policy.flags", "u32", "rw", 115, 0);
             Add("system.engine_id.auth", "bin", "ro", 120, engine);
             Add("user.own.name", "str", "ro", 130, "");
@@ -354,8 +350,7 @@ namespace FakeClock
                 case "user.own.auth_key_change":
                     u.AuthKey = KeyChange(u.NewAuth, u.AuthKey, v.RawData);
                     u.Auth = u.NewAuth;
-                    if (Setting("passcount", 1) == 1)
-                        u.PrivKey = u.AuthKey;
+                    u.PrivKey = u.AuthKey;
                     u.MustChange = false;
                     break;
                 case "user.own.priv_key_change":
