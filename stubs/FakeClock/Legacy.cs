@@ -1,23 +1,21 @@
 // Stand-in for the older Solrenor clocks (devices): a legacy network clock (persona=legacy, protocol 4), the same clock
 // scrambled (persona=scrambled, protocol 8), a clock in TFTP recovery (persona=tftp, protocol 64) and a clock in its
 // loader (persona=loader, protocol 32). Each takes files by the TFTP-style write on UDP 9992 that
-// Comms.ClockConnectionRCM describes, and keeps them (Files; and DIR/ADDRESS-NAME with files=DIR).
+// Comms.ClockConnectionRCM describes (and writes them to DIR/ADDRESS-NAME with files=DIR).
 //
-// legacy/scrambled: answer the 8-byte legacy request on UDP 9997 (command 1: config block, 3: status block, 4: set
-// time, answered with the header), in the layouts of RCMTranslator's field tables (legacy: the short "L" offsets;
-// scrambled: the full offsets with byte 7 the key, the whole reply scrambled with key=N, default 90). Keys:
-// unit_kind (2 = TCG01E), version (net version, "2.10r3"), loader_version ("1.0"), module_serial (0-65535, "4660"),
-// clock_serial ("12345"), name (scrambled only: the legacy block has no name; "LEGACY"), unique_id (8 hex digits,
-// default from module_serial), dhcp (1: ipv4.address 0.0.0.0, so the tool sees DHCP).
-// tftp: answers the TFTP_READ discovery (32 bytes, byte 1 = 9) on UDP 9992 with [00 1D 7F ttm serial(2) 06 model
-// bsl(2)]; keys module_serial, ttm (0/1), model (1), bsl (1).
-// loader: sends [00 1D 7F ttm serial(2) 00] every interval ms (1000) to announce:9999 (default 255.255.255.255;
-// Linux gives a broadcast only to sockets bound to 0.0.0.0, and the tool binds its own address, so give announce=the
-// tool's address) and answers a directed TFTP_READ with the same 7 bytes.
+// legacy/scrambled: answer the 8-byte legacy request on UDP 9997 (command 1: config block, 3: status block), in the
+// layouts of RCMTranslator's field tables (legacy: the short "L" offsets; scrambled: the full offsets with byte 7 the
+// key, the whole reply scrambled with key 90). Keys: unit_kind (2 = TCG01E), version (net version, "2.10r3"),
+// module_serial (0-65535, "4660"), clock_serial ("12345"), name (scrambled only: the legacy block has no name;
+// "LEGACY"), dhcp (1: ipv4.address 0.0.0.0, so the tool sees DHCP). Loader version 1.0, unique id 4C47<serial>.
+// tftp: answers the TFTP_READ discovery (32 bytes, byte 1 = 9) on UDP 9992 with [00 1D 7F 00 serial(2) 06 01 00 01]
+// (ttm 0, model 1, bsl 1); key module_serial.
+// loader: sends [00 1D 7F 00 serial(2) 00] every second to announce:9999 (default 255.255.255.255; Linux gives a
+// broadcast only to sockets bound to 0.0.0.0, and the tool binds its own address, so give announce=the tool's
+// address) and answers a directed TFTP_READ with the same 7 bytes.
 // After a file whose first line is "WORD VERSION", the clock reports VERSION as its net version ("rcm") or loader
 // version ("loader").
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -30,14 +28,11 @@ namespace FakeClock
     class LegacyClock
     {
         public readonly ClockSettings Settings;
-        public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
-        public DateTime? TestTime;
 
         readonly string persona;
-        readonly byte[] id = new byte[4];
-        readonly byte key;
-        string version, loaderVersion;
-        UdpClient requests, requestsBroadcast, transfer, transferBroadcast;
+        readonly byte[] id;
+        string version, loaderVersion = "1.0";
+        UdpClient requests, transfer;
         Timer announcer;
         string receiving;
         MemoryStream received;
@@ -47,13 +42,9 @@ namespace FakeClock
         {
             Settings = settings;
             persona = settings.Get("persona", "legacy");
-            key = byte.Parse(settings.Get("key", "90"));
             version = settings.Get("version", "2.10r3");
-            loaderVersion = settings.Get("loader_version", "1.0");
             uint serial = Serial;
-            string uid = settings.Get("unique_id", string.Format("4C47{0:X4}", serial));
-            for (int i = 0; i < 4; i++)
-                id[i] = Convert.ToByte(uid.Substring(i * 2, 2), 16);
+            id = new byte[] { 0x4C, 0x47, (byte)(serial >> 8), (byte)serial };
         }
 
         uint Serial { get { return uint.Parse(Settings.Get("module_serial", "4660")); } }
@@ -69,34 +60,20 @@ namespace FakeClock
             if (c.Legacy || c.Scrambled)
             {
                 c.requests = Clock.Bind(a, ClockConnectionRCM.RequestPort);
-                c.requestsBroadcast = Clock.Bind(IPAddress.Broadcast, ClockConnectionRCM.RequestPort);
                 c.Listen(c.requests);
-                c.Listen(c.requestsBroadcast);
+                c.Listen(Clock.Bind(IPAddress.Broadcast, ClockConnectionRCM.RequestPort));
             }
             else if (c.persona == "tftp")
-            {
-                c.transferBroadcast = Clock.Bind(IPAddress.Broadcast, ClockConnectionRCM.TransferPort);
-                c.Listen(c.transferBroadcast);
-            }
+                c.Listen(Clock.Bind(IPAddress.Broadcast, ClockConnectionRCM.TransferPort));
             else if (c.persona == "loader")
             {
                 var to = new IPEndPoint(IPAddress.Parse(settings.Get("announce", "255.255.255.255")), 9999);
                 c.transfer.EnableBroadcast = true;
-                int interval = int.Parse(settings.Get("interval", "1000"));
-                c.announcer = new Timer(x => { try { c.transfer.Send(c.LoaderAnnounce(), 7, to); } catch (Exception) { } }, null, 0, interval);
+                c.announcer = new Timer(x => { try { c.transfer.Send(c.LoaderAnnounce(), 7, to); } catch (Exception) { } }, null, 0, 1000);
             }
             else
                 throw new ArgumentException("unknown persona " + c.persona);
             return c;
-        }
-
-        public void Stop()
-        {
-            if (announcer != null)
-                announcer.Dispose();
-            foreach (var u in new[] { requests, requestsBroadcast, transfer, transferBroadcast })
-                if (u != null)
-                    u.Close();
         }
 
         void Listen(UdpClient sock)
@@ -114,8 +91,7 @@ namespace FakeClock
                         if (reply != null)
                             (isTransfer ? transfer : requests).Send(reply, reply.Length, from);
                     }
-                    catch (SocketException) { if (sock.Client == null) return; }
-                    catch (ObjectDisposedException) { return; }
+                    catch (SocketException) { }
                     catch (Exception e) { Console.Error.WriteLine("legacy clock: {0}", e); }
                 }
             });
@@ -145,12 +121,6 @@ namespace FakeClock
                 case 3:
                     reply = StatusBlock();
                     break;
-                case 4:
-                    if (data.Length < 15)
-                        return null;
-                    TestTime = new DateTime((data[8] << 8) | data[9], data[10], data[11], data[12], data[13], data[14], DateTimeKind.Utc);
-                    reply = new byte[8];
-                    break;
                 default:
                     return null;
             }
@@ -158,7 +128,7 @@ namespace FakeClock
             reply[1] = data[1];
             reply[2] = UnitKind;
             Array.Copy(id, 0, reply, 3, 4);
-            return Scrambled ? new Scrambler().Scramble(reply, key) : reply;
+            return Scrambled ? new Scrambler().Scramble(reply, 90) : reply;
         }
 
         byte UnitKind { get { return byte.Parse(Settings.Get("unit_kind", "2")); } }
@@ -204,7 +174,7 @@ namespace FakeClock
             w.write_uint32(0);
             w.write_uint16(0);
             w.write_int16(18);                  // time.utc.offset = 19 + 18
-            DateTime t = TestTime ?? DateTime.UtcNow;
+            DateTime t = DateTime.UtcNow;
             for (int i = 0; i < 2; i++)
             {
                 w.write_uint16((ushort)t.Year);
@@ -221,7 +191,7 @@ namespace FakeClock
         byte[] LoaderAnnounce()
         {
             uint serial = Serial;
-            return new byte[] { 0x00, 0x1D, 0x7F, (byte)(Settings.Get("ttm", "0") == "1" ? 1 : 0), (byte)(serial >> 8), (byte)serial, 0 };
+            return new byte[] { 0x00, 0x1D, 0x7F, 0, (byte)(serial >> 8), (byte)serial, 0 };
         }
 
         // UDP 9992: TFTP_READ discovery (tftp, loader) and the TFTP-style write (every persona).
@@ -235,22 +205,20 @@ namespace FakeClock
                     if (persona == "tftp")
                     {
                         uint serial = Serial;
-                        ushort bsl = ushort.Parse(Settings.Get("bsl", "1"));
-                        return new byte[] { 0x00, 0x1D, 0x7F, (byte)(Settings.Get("ttm", "0") == "1" ? 1 : 0), (byte)(serial >> 8), (byte)serial,
-                            0x06, byte.Parse(Settings.Get("model", "1")), (byte)(bsl >> 8), (byte)bsl };
+                        return new byte[] { 0x00, 0x1D, 0x7F, 0, (byte)(serial >> 8), (byte)serial, 0x06, 1, 0, 1 };
                     }
                     return persona == "loader" ? LoaderAnnounce() : null;
                 case 2:
                     int end = Array.IndexOf(data, (byte)0, 2);
                     if (end < 0)
-                        return Error("bad request");
+                        return null;
                     receiving = Encoding.ASCII.GetString(data, 2, end - 2);
                     received = new MemoryStream();
                     nextBlock = 1;
                     return Ack(0);
                 case 3:
                     if (receiving == null || data.Length < 4)
-                        return Error("no transfer");
+                        return null;
                     int block = (data[2] << 8) | data[3];
                     if (block == ((nextBlock - 1) & 0xffff))
                         return Ack(block);
@@ -268,10 +236,9 @@ namespace FakeClock
             return null;
         }
 
-        // A file is complete: keep it (its last block may still be sent again and is acknowledged again).
+        // A file is complete (its last block may still be sent again and is acknowledged again).
         void Keep(string name, byte[] file)
         {
-            Files[name] = file;
             string dir = Settings.Get("files", null);
             if (dir != null)
                 File.WriteAllBytes(Path.Combine(dir, Settings.Get("address", "") + "-" + name), file);
@@ -286,15 +253,6 @@ namespace FakeClock
         static byte[] Ack(int block)
         {
             return new byte[] { 0, 4, (byte)(block >> 8), (byte)block };
-        }
-
-        static byte[] Error(string text)
-        {
-            byte[] t = Encoding.ASCII.GetBytes(text + "\0");
-            byte[] e = new byte[4 + t.Length];
-            e[1] = 5;
-            Array.Copy(t, 0, e, 4, t.Length);
-            return e;
         }
     }
 }
