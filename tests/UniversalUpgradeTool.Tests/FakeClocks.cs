@@ -17,13 +17,19 @@ namespace UniversalUpgradeTool.Tests
             return Launch("mono", Quote(Exe, clockArgs));
         }
 
-        // Clocks in the private network's clock namespace (stubs/netns.sh); the tests run in its app namespace.
-        public static IDisposable StartInNetwork(params string[] clockArgs)
+        // The private network's clock namespace (stubs/netns.sh), in whose app namespace the tests run; fails elsewhere.
+        public static string Network()
         {
             string ns = Environment.GetEnvironmentVariable("UUT_CLOCK_NS");
             if (string.IsNullOrEmpty(ns))
-                throw new InvalidOperationException("UUT_CLOCK_NS is not set: discovery broadcasts, so this test runs only inside the private network (bash tests/run.sh, or NS=name stubs/netns.sh ...)");
-            return Launch("ip", "netns exec " + ns + " mono " + Quote(Exe, clockArgs));
+                throw new InvalidOperationException("UUT_CLOCK_NS is not set: discovery broadcasts, so this test runs only inside the private network: run bash tests/run.sh (or NS=name stubs/netns.sh ...)");
+            return ns;
+        }
+
+        // Clocks in the private network's clock namespace.
+        public static IDisposable StartInNetwork(params string[] clockArgs)
+        {
+            return Launch("ip", "netns exec " + Network() + " mono " + Quote(Exe, clockArgs));
         }
 
         static string Quote(string exe, string[] args)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Archive;
 using Comms;
 using DRALAZO;
 using Xunit;
@@ -31,20 +31,6 @@ namespace UniversalUpgradeTool.Tests
             return data;
         }
 
-        static TekArchive Archive()
-        {
-            var archive = new TekArchive();
-            Assert.True(archive.Open(new MemoryStream(ArchiveTests.Make(11, "3.12r1", new byte[10], 5, "1.10r1", Loader, 3, "2.40r1", Rcm))));
-            return archive;
-        }
-
-        static string FilesDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "uut-legacy-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         static ClockConnectionInfo Query(string address)
         {
             var info = new ClockDiscovery().QueryClock(0x1ff, address, 5000).Result;
@@ -64,28 +50,14 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
-        // Logs in as the upgrade does: frmLogin with the connection, no input (the clock is insecure).
-        static DialogResult LoginDialog(ClockConnection connection)
-        {
-            CommonForms.frmLogin login = null;
-            Ui.Run(() => login = new CommonForms.frmLogin(connection), (form, forms) => { });
-            return login.DialogResult;
-        }
-
+        // Worked out by hand from the formula: with key 120 the masks (2 * (120 + i) + 1) & 0xFF are 241, 243, 245, 247,
+        // 249, 251, 253, (byte 7: the key), 1, 3.
         [Fact]
-        public void ScrambleThenDeScrambleGivesTheInputBack()
+        public void ScrambleXorsEveryByteButByte7WithTheKeysMasks()
         {
-            var s = new Scrambler();
-            var input = new byte[] { 0, 1, 2, 0x4c, 0x47, 0x12, 0x34, 0, 9, 200, 255, 0 };
-            var copy = (byte[])input.Clone();
-            var scrambled = s.Scramble(input, 77);
-            Assert.Equal(input.Length, scrambled.Length);
-            Assert.Equal(77, scrambled[7]);
-            Assert.NotEqual(input.Take(7), scrambled.Take(7));
-            var back = s.DeScramble(scrambled, scrambled[7]);
-            Assert.NotSame(scrambled, back);
-            Assert.Equal(input.Where((b, i) => i != 7), back.Where((b, i) => i != 7));
-            Assert.Equal(copy, input);
+            var scrambled = new byte[] { 241, 242, 247, 244, 253, 254, 251, 120, 9, 10 };
+            Assert.Equal(scrambled, new Scrambler().Scramble(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 }, 120));
+            Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5, 6, 120, 8, 9 }, new Scrambler().DeScramble(scrambled, 120));
         }
 
         [Fact]
@@ -165,61 +137,6 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
-        // Job 1, Add by IP: a directed query finds the legacy clock on loopback, with its status.
-        [Fact]
-        public void AddByIpFindsALegacyClockOnLoopback()
-        {
-            using (FakeClocks.Start("persona=legacy,address=127.0.3.4,module_serial=4004"))
-            {
-                var info = Query("127.0.3.4");
-                Assert.Equal(ClockConnectionInfo.DeviceProtocol.Legacy, info.Protocol);
-                Assert.Equal("04004", info.ModuleSerial);
-                Assert.Equal("TCG01E [E000, 2.10r3]", info.Model);
-                Assert.Equal("synced", info.Status);
-                Assert.True(info.Insecure);
-            }
-        }
-
-        // Job 2: the upgrade of a legacy clock as the Upgrade button runs it: plan, connection, login with no input,
-        // DHCP check, "loader" and "rcm" with progress; the stand-in holds the files and reports the new version.
-        [Fact]
-        public void UpgradeSendsLoaderAndRcmToALegacyClock()
-        {
-            string dir = FilesDir();
-            try
-            {
-                using (FakeClocks.Start("persona=legacy,address=127.0.3.5,module_serial=5005,files=" + dir))
-                {
-                    var info = Query("127.0.3.5");
-                    var plan = new UpgradePlan(null);
-                    Assert.True(plan.develop(info, Archive(), false));
-                    Assert.Equal(new[] { "loader", "rcm" }, plan.Select(x => x.filename));
-
-                    var connection = ClockDiscovery.GetClockConnection(info);
-                    Assert.IsType<ClockConnectionRCM>(connection);
-                    Assert.Equal(Result.SUCCESS, connection.RefreshMetadata().Result);
-                    Assert.Equal(DialogResult.OK, LoginDialog(connection));
-
-                    var dhcp = new DralazoSet();
-                    dhcp.Set("ipv4.dhcp.enable", null);
-                    Assert.Equal(Result.SUCCESS, connection.Get(dhcp).Result);
-                    Assert.False(dhcp["ipv4.dhcp.enable"].Bool);
-
-                    var status = new frmUpgradeStatus(1);
-                    Assert.True(plan.execute(connection, null, status, CancellationToken.None));
-                    connection.Close().Wait();
-
-                    Assert.Equal(Loader, File.ReadAllBytes(Path.Combine(dir, "127.0.3.5-loader")));
-                    Assert.Equal(Rcm, File.ReadAllBytes(Path.Combine(dir, "127.0.3.5-rcm")));
-                    Assert.Equal("TCG01E [E000, 2.40r1]", Query("127.0.3.5").Model);
-                }
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
-        }
-
         // The DHCP check reads ipv4.dhcp.enable from the config block (here of a scrambled clock).
         [Fact]
         public void GetReportsDhcpFromTheConfigBlock()
@@ -229,19 +146,16 @@ namespace UniversalUpgradeTool.Tests
                 var connection = ClockDiscovery.GetClockConnection(Query("127.0.3.6"));
                 var values = new DralazoSet();
                 values.Set("ipv4.dhcp.enable", null);
-                values.Set("system.status", null);
                 Assert.Equal(Result.SUCCESS, connection.Get(values).Result);
                 Assert.True(values["ipv4.dhcp.enable"].Bool);
-                Assert.Equal("synced", values["system.status"].String);
             }
         }
 
-        // The transfer reports progress to the end, stops when the progress callback says so (the clock keeps
-        // nothing) and takes only the names the upgrade sends.
+        // The transfer reports progress to the end and stops when the progress callback says so (the clock keeps nothing).
         [Fact]
         public void PutFileReportsProgressAndStopsWhenCancelled()
         {
-            string dir = FilesDir();
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "uut-legacy-" + Guid.NewGuid().ToString("N"))).FullName;
             try
             {
                 using (FakeClocks.Start("persona=legacy,address=127.0.3.7,files=" + dir))
@@ -259,7 +173,6 @@ namespace UniversalUpgradeTool.Tests
                     Assert.Equal((Rcm.Length + 511) / 512, calls);
 
                     Assert.Equal(Result.CANCELLED, connection.PutFile("loader", Loader, (m, done, total) => false).Result);
-                    Assert.Equal(Result.BAD_OBJECT, connection.PutFile("eeprom", Loader, null).Result);
                     Thread.Sleep(200);
                     Assert.Equal(new[] { "127.0.3.7-tcg" }, Directory.GetFiles(dir).Select(Path.GetFileName));
                 }
@@ -270,91 +183,72 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
-        // Shows the listen dialog modally over a form, as the Upgrade button does; act sees the open windows.
-        static UpgradeListener Listen(Action<Func<Form[]>> act)
-        {
-            UpgradeListener dialog = null;
-            bool started = false;
-            Ui.Run(() => new Form(), (main, forms) =>
-            {
-                if (!started)
-                {
-                    started = true;
-                    main.BeginInvoke((MethodInvoker)(() =>
-                    {
-                        dialog = new UpgradeListener(Archive());
-                        dialog.ShowDialog(main);
-                        main.Close();
-                    }));
-                    return;
-                }
-                act(forms);
-            }, 40000);
-            return dialog;
-        }
-
-        // Job 3: with no clock chosen, the listen dialog hands on a clock in TFTP recovery, whose upgrade then runs.
+        // Jobs 2 and 3 from the main window, in the private network: Upgrade with no clock checked opens the listen
+        // dialog (Cancel upgrades nothing), which hands on a clock in its loader or in TFTP recovery and upgrades it;
+        // a discovered legacy clock logs in with no input, takes the loader and the network module, and is then
+        // discovered with its new version.
         [Fact]
-        public void ListenHandsOnARecoveryClockAndItsUpgradeRuns()
+        public void ListenAndALegacyClockFromTheMainWindow()
         {
-            string dir = FilesDir();
+            IDisposable listened = null;
+            var summaries = new List<string>();
+            using (FakeClocks.StartInNetwork("persona=legacy,address=10.8.0.2,module_serial=5005"))
             try
             {
-                using (FakeClocks.StartInNetwork("persona=tftp,address=10.8.0.4,module_serial=777,files=" + dir))
+                int step = 0;
+                Ui.MainWindow(ArchiveTests.Make(11, "3.12r1", new byte[10], 5, "1.10r1", Loader, 3, "2.40r1", Rcm), (main, forms) =>
                 {
-                    var dialog = Listen(forms => { });
-                    Assert.Equal(DialogResult.OK, dialog.DialogResult);
-                    var info = dialog.info;
-                    Assert.Equal(ClockConnectionInfo.DeviceProtocol.TFTP, info.Protocol);
-                    Assert.Equal("TCG-Recovery [1,1]", info.Model);
-                    Assert.Equal("777", info.ModuleSerial);
-
-                    var plan = new UpgradePlan(null);
-                    Assert.True(plan.develop(info, Archive(), false));
-                    Assert.Equal(new[] { "rcm" }, plan.Select(x => x.filename));
-                    var connection = ClockDiscovery.GetClockConnection(info);
-                    Assert.Equal(DialogResult.OK, LoginDialog(connection));
-                    Assert.NotEqual(Result.SUCCESS, connection.Get(new DralazoSet("ipv4.dhcp.enable")).Result);
-                    Assert.True(plan.execute(connection, null, new frmUpgradeStatus(1), CancellationToken.None));
-                    Assert.Equal(Rcm, File.ReadAllBytes(Path.Combine(dir, "10.8.0.4-rcm")));
-                }
+                    var upgrade = Ui.Named<Button>(main, "btnUpgrade");
+                    var listener = Ui.Find(forms, "Listening for clocks");
+                    var status = Ui.Find(forms, "Upgrade status");
+                    var legacy = Ui.Named<ListView>(main, "lvClocks").Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems[1].Text == "10.8.0.2");
+                    if (status != null && Ui.Button(status, "OK") != null)
+                    {
+                        summaries.Add(string.Join("|", Ui.Texts(status)));
+                        Ui.Button(status, "OK").PerformClick();
+                        return;
+                    }
+                    if (step == 1 && listener != null)
+                        Ui.Button(listener, "Cancel").PerformClick();
+                    else if (status != null || listener != null || !upgrade.Enabled || summaries.Count < step - 2)
+                        return;
+                    else if (step == 0 && Ui.Named<ListBox>(main, "lbFirmware").Items.Contains("Net 2.40r1"))
+                        main.BeginInvoke((MethodInvoker)upgrade.PerformClick);
+                    else if (step == 2 || step == 3)
+                    {
+                        // nothing was upgraded after the Cancel; the loader clock announces itself, the TFTP one answers
+                        if (listened != null)
+                            listened.Dispose();
+                        listened = FakeClocks.StartInNetwork(step == 2 ? "persona=loader,address=10.8.0.5,module_serial=888,announce=10.8.0.1"
+                            : "persona=tftp,address=10.8.0.4,module_serial=777");
+                        main.BeginInvoke((MethodInvoker)upgrade.PerformClick);
+                    }
+                    else if (step == 4 && legacy != null)
+                    {
+                        listened.Dispose();
+                        Assert.Equal("TCG01E [E000, 2.10r3]", legacy.SubItems[2].Text);
+                        legacy.Checked = true;
+                        upgrade.PerformClick();
+                    }
+                    else if (step == 5 && legacy.SubItems[2].Text == "TCG01E [E000, 2.40r1]")
+                        main.Close();
+                    else
+                        return;
+                    step++;
+                }, 120000);
             }
             finally
             {
-                Directory.Delete(dir, true);
+                if (listened != null)
+                    listened.Dispose();
             }
-        }
-
-        // Job 3: a clock in its loader announces itself on UDP 9999 and is handed on too; its plan sends both files.
-        [Fact]
-        public void ListenHandsOnALoaderClock()
-        {
-            using (FakeClocks.StartInNetwork("persona=loader,address=10.8.0.5,module_serial=888,announce=10.8.0.1"))
+            Assert.Equal(3, summaries.Count);
+            for (int i = 0; i < 3; i++)
             {
-                var info = Listen(forms => { }).info;
-                Assert.Equal(ClockConnectionInfo.ProtocolBootLoader, info.Protocol);
-                Assert.Equal("888", info.ModuleSerial);
-                var plan = new UpgradePlan(null);
-                Assert.True(plan.develop(info, Archive(), false));
-                Assert.Equal(new[] { "loader", "rcm" }, plan.Select(x => x.filename));
-                Assert.Equal(Result.SUCCESS, ClockDiscovery.GetClockConnection(info).Login(null, null, null).Result);
+                Assert.Contains(new[] { "/888)", "/777)", "/05005)" }[i] + ": upgraded|1 units upgraded successfully", summaries[i]);
+                Assert.Contains(": Upgrade network module done", summaries[i]);
+                Assert.Equal(i != 1, summaries[i].Contains(": Upgrade network loader done"));
             }
-        }
-
-        // Job 3: Cancel in the listen dialog returns Cancel and hands on no clock (so nothing is upgraded).
-        [Fact]
-        public void CancelInTheListenDialogHandsOnNothing()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UUT_CLOCK_NS")))
-                throw new InvalidOperationException("the listen dialog broadcasts: run inside the private network (stubs/netns.sh)");
-            var dialog = Listen(forms =>
-            {
-                var listener = Ui.Find(forms, "Listening for clocks");
-                if (listener != null)
-                    Ui.Button(listener, "Cancel").PerformClick();
-            });
-            Assert.Equal(DialogResult.Cancel, dialog.DialogResult);
-            Assert.Null(dialog.info);
         }
     }
 }

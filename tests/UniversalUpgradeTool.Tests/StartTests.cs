@@ -12,14 +12,16 @@ namespace UniversalUpgradeTool.Tests
         static string Start(string eulaButton, out bool askedForFile)
         {
             string title = null;
-            bool asked = false;
+            bool asked = false, declined = false;
             Ui.Run(() => new UniversalUpgrader(), (main, forms) =>
             {
+                Assert.False(declined && !main.IsDisposed, "Decline left the window open");
                 var eula = Ui.Find(forms, "Confirm Eula");
                 if (eula != null)
                 {
                     Assert.Contains("SOLRENOR END USER LICENCE AGREEMENT", eula.Controls.OfType<TextBox>().Single().Text);
                     title = main.Text;
+                    declined = eulaButton == "Decline";
                     Ui.Button(eula, eulaButton).PerformClick();
                     return;
                 }
@@ -52,6 +54,7 @@ namespace UniversalUpgradeTool.Tests
             Settings.Default.Save();
             Assert.NotNull(Start("Decline", out askedForFile));
             Assert.False(Settings.Default.HasAcceptedEULA);
+            Assert.False(askedForFile);
         }
     }
 }

@@ -63,6 +63,47 @@ namespace UniversalUpgradeTool.Tests
                 throw new Exception("UI step failed", failure);
         }
 
+        // Runs the main window as Program does: accepts the EULA and opens the archive in the file dialog that follows;
+        // then act sees the windows at each tick.
+        public static void MainWindow(byte[] archive, Action<Form, Func<Form[]>> act, int timeoutMs)
+        {
+            string tek = System.IO.Path.GetTempFileName() + ".tek";
+            System.IO.File.WriteAllBytes(tek, archive);
+            try
+            {
+                Run(() => new UniversalUpgrader(), (main, forms) =>
+                {
+                    var eula = Find(forms, "Confirm Eula");
+                    var open = Find(forms, "Open");
+                    if (eula != null)
+                        Button(eula, "Accept").PerformClick();
+                    else if (open != null)
+                    {
+                        open.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && (c.Text == "" || c.Text == tek)).Text = tek;
+                        open.BeginInvoke((MethodInvoker)(() => Button(open, "Open").PerformClick()));
+                    }
+                    else
+                        act(main, forms);
+                }, timeoutMs);
+            }
+            finally
+            {
+                System.IO.File.Delete(tek);
+            }
+        }
+
+        public static T Named<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true).Single();
+        }
+
+        // The texts of a window's own controls and the lines of its lists.
+        public static string[] Texts(Control form)
+        {
+            return form.Controls.OfType<Control>().Select(c => c.Text).Concat(form.Controls.OfType<ListBox>()
+                .SelectMany(l => l.Items.Cast<object>().Select(i => i.ToString()))).ToArray();
+        }
+
         public static Form Find(Func<Form[]> forms, string text)
         {
             return forms().FirstOrDefault(f => f.Visible && f.Text == text);

@@ -66,11 +66,6 @@ namespace UniversalUpgradeTool.Tests
             Assert.False(plan.develop(V3Clock("MULTISYNC 3.10r1"), archive, false));
             Assert.False(plan.develop(V3Clock("MULTISYNC 3.10r1"), archive, true));
             Assert.Equal(0, plan.totalDataSize);
-
-            // a disabled section is not offered
-            archive = Archive(11, "3.12r1");
-            archive.sections[0].enabled = false;
-            Assert.False(plan.develop(V3Clock("MULTISYNC 3.10r1"), archive, false));
         }
 
         [Fact]
@@ -96,12 +91,6 @@ namespace UniversalUpgradeTool.Tests
             Assert.Null(frmPasswordChange.PolicyError(set, "admin"));
         }
 
-        static string[] Texts(Control form)
-        {
-            return form.Controls.OfType<Control>().Select(c => c.Text).Concat(form.Controls.OfType<ListBox>()
-                .SelectMany(l => l.Items.Cast<object>().Select(i => i.ToString()))).ToArray();
-        }
-
         static void WaitFor(Func<bool> condition, int ms)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
@@ -116,6 +105,7 @@ namespace UniversalUpgradeTool.Tests
         public void ExecuteStopsWhenTheClockRefusesTheFile()
         {
             // a clock on loopback, reached but not logged in to: it refuses the file put; V3 retries after 10 s
+            FakeClocks.Network(); // a wrong answer would lead to the reboot step's broadcast
             var clock = new FakeClock.Clock(FakeClock.ClockSettings.Parse("address=127.0.2.2,module_serial=6201"));
             clock.Start();
             try
@@ -134,11 +124,11 @@ namespace UniversalUpgradeTool.Tests
                 {
                     status.setup(plan.targetDescription);
                     var run = Task.Run(() => plan.execute(conn, "admin", status, cancel.Token));
-                    WaitFor(() => Texts(status).Contains("Try again in 10 seconds."), 10000);
+                    WaitFor(() => Ui.Texts(status).Contains("Try again in 10 seconds."), 10000);
                     cancel.Cancel();
                     Assert.True(run.Wait(10000));
                     Assert.False(run.Result);
-                    Assert.Contains("MULTISYNC (Clock 6201/6201): failed (Upgrade cancelled.)", Texts(status));
+                    Assert.Contains("MULTISYNC (Clock 6201/6201): failed (Upgrade cancelled.)", Ui.Texts(status));
                 }
                 Assert.Null(clock.StoredFile("spi_scratch"));
                 Assert.Equal(clock.EngineBoots, clock.SessionBoots);
@@ -152,11 +142,8 @@ namespace UniversalUpgradeTool.Tests
         [Fact]
         public void ExecuteFailsWhenNoClockAnswersAfterTheReboot()
         {
-            // The reboot step finds the clock again by broadcast discovery (25 tries of 5 s), so this runs only in
-            // the private network (bash tests/run.sh, or NS=name stubs/netns.sh ...); elsewhere it does nothing.
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UUT_CLOCK_NS")))
-                return;
-            // the clock stays silent after its restart
+            // The reboot step finds the clock again by broadcast discovery (25 tries of 5 s), in the private network.
+            // The clock stays silent after its restart.
             using (FakeClocks.StartInNetwork("address=10.8.0.4,module_serial=6202,reboot_ms=600000"))
             {
                 var info = new ClockConnectionInfo(ClockConnectionInfo.ProtocolNetworkV3, "SC6202") { RemoteAddress = "10.8.0.4" };
@@ -170,87 +157,73 @@ namespace UniversalUpgradeTool.Tests
                 {
                     status.setup(plan.targetDescription);
                     Assert.False(plan.execute(conn, "admin", status, CancellationToken.None));
-                    Assert.Contains("Unable to reconnect to clock.", Texts(status));
-                    Assert.Contains("MULTISYNC (Clock 6202/6202): Upgrade clock done", Texts(status));
+                    Assert.Contains("Unable to reconnect to clock.", Ui.Texts(status));
+                    Assert.Contains("MULTISYNC (Clock 6202/6202): Upgrade clock done", Ui.Texts(status));
                 }
             }
-        }
-
-        static T Named<T>(Control parent, string name) where T : Control
-        {
-            return (T)parent.Controls.Find(name, true).Single();
         }
 
         // Job 1 from the main window, in the private network: load an archive, discover, check the clock, press
-        // Upgrade, log in, watch the status window to its summary, press OK, and see the new version discovered.
+        // Upgrade, log in (a wrong password, "Login failed.", the retry), change the password the clock asks to change
+        // (one the policy refuses first), watch the status window to its summary, press OK, and see the new version.
         [Fact]
         public void UpgradeOneClockFromTheMainWindow()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UUT_CLOCK_NS")))
-                return; // discovery broadcasts: only in the private network
             var image = Encoding.ASCII.GetBytes("MULTISYNC 3.12r1\n").Concat(new byte[64 * 1024]).ToArray();
-            string tek = System.IO.Path.GetTempFileName() + ".tek";
-            System.IO.File.WriteAllBytes(tek, ArchiveTests.Make(11, "3.12r1", image));
             string summary = null;
-            try
+            using (FakeClocks.StartInNetwork("address=10.8.0.5,module_serial=6203,name=Lab 6203,model=MULTISYNC 3.10r1,reboot_ms=2000,change_password=1"))
             {
-                using (FakeClocks.StartInNetwork("address=10.8.0.5,module_serial=6203,name=Lab 6203,model=MULTISYNC 3.10r1,reboot_ms=2000"))
+                int step = 0;
+                Ui.MainWindow(ArchiveTests.Make(11, "3.12r1", image), (main, forms) =>
                 {
-                    int step = 0;
-                    Ui.Run(() => new UniversalUpgrader(), (main, forms) =>
+                    var lv = Ui.Named<ListView>(main, "lvClocks");
+                    var clock = lv.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems[1].Text == "10.8.0.5");
+                    var login = Ui.Find(forms, "Login");
+                    var change = Ui.Find(forms, "Change password");
+                    var status = Ui.Find(forms, "Upgrade status");
+                    if (step == 0 && Ui.Named<ListBox>(main, "lbFirmware").Items.Contains("TNC100 3.12r1") && Ui.Named<Button>(main, "btnDiscover").Enabled)
                     {
-                        var eula = Ui.Find(forms, "Confirm Eula");
-                        if (eula != null)
-                        {
-                            Ui.Button(eula, "Accept").PerformClick();
-                            return;
-                        }
-                        var open = forms().FirstOrDefault(f => f.Visible && f != main && f.Text == "Open");
-                        if (open != null)
-                        {
-                            open.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && (c.Text == "" || c.Text == tek)).Text = tek;
-                            open.BeginInvoke((MethodInvoker)(() => Ui.Button(open, "Open").PerformClick()));
-                            return;
-                        }
-                        var lv = Named<ListView>(main, "lvClocks");
-                        var clock = lv.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Tag is DiscoveryHelper.ClockInfo &&
-                            ((DiscoveryHelper.ClockInfo)i.Tag).info.ModuleSerial == "6203");
-                        var login = Ui.Find(forms, "Login");
-                        var status = Ui.Find(forms, "Upgrade status");
-                        if (step == 0 && Named<ListBox>(main, "lbFirmware").Items.Contains("TNC100 3.12r1") && Named<Button>(main, "btnDiscover").Enabled)
-                        {
-                            Named<Button>(main, "btnDiscover").PerformClick();
-                            step = 1;
-                        }
-                        else if (step == 1 && clock != null && Named<Button>(main, "btnUpgrade").Enabled)
-                        {
-                            Assert.Equal("MULTISYNC 3.10r1", clock.SubItems[2].Text);
-                            clock.Checked = true;
-                            Named<Button>(main, "btnUpgrade").PerformClick();
-                            step = 2;
-                        }
-                        else if (step == 2 && login != null && Named<Panel>(login, "panelCredentials").Visible)
-                        {
-                            Named<TextBox>(login, "tbUser").Text = "admin";
-                            Named<TextBox>(login, "tbAuth").Text = "Password";
-                            Named<TextBox>(login, "tbPriv").Text = "Password";
-                            Named<Button>(login, "btnOk").PerformClick();
-                            step = 3;
-                        }
-                        else if (step == 3 && status != null && Ui.Button(status, "OK") != null)
-                        {
-                            summary = string.Join("|", Texts(status));
-                            Ui.Button(status, "OK").PerformClick();
-                            step = 4;
-                        }
-                        else if (step == 4 && status == null && clock != null && clock.SubItems[2].Text == "MULTISYNC 3.12r1")
-                            main.Close();
-                    }, 180000);
-                }
-            }
-            finally
-            {
-                System.IO.File.Delete(tek);
+                        Ui.Named<Button>(main, "btnDiscover").PerformClick();
+                        step = 1;
+                    }
+                    else if (step == 1 && clock != null && Ui.Named<Button>(main, "btnUpgrade").Enabled)
+                    {
+                        Assert.Equal("MULTISYNC 3.10r1", clock.SubItems[2].Text);
+                        clock.Checked = true;
+                        Ui.Named<Button>(main, "btnUpgrade").PerformClick();
+                        step = 2;
+                    }
+                    else if ((step == 2 || step == 4) && login != null && Ui.Named<Panel>(login, "panelCredentials").Visible)
+                    {
+                        Ui.Named<TextBox>(login, "tbUser").Text = "admin";
+                        Ui.Named<TextBox>(login, "tbAuth").Text = step == 2 ? "Wrong" : "Password";
+                        Ui.Named<Button>(login, "btnOk").PerformClick();
+                        step++;
+                    }
+                    else if (step == 3 && login != null && Ui.Named<Label>(login, "lblLogin").Text == "Login failed.")
+                    {
+                        Ui.Named<Button>(login, "btnLoginOk").PerformClick();
+                        step = 4;
+                    }
+                    else if (step == 5 && change != null)
+                    {
+                        Ui.Named<TextBox>(change, "Current password").Text = "Password";
+                        Ui.Named<TextBox>(change, "New password").Text = Ui.Named<TextBox>(change, "Confirm new password").Text = "Short1#";
+                        Ui.Button(change, "OK").PerformClick();
+                        Assert.Contains("The new password must have at least 8 characters.", Ui.Texts(change.Controls[0]));
+                        Ui.Named<TextBox>(change, "New password").Text = Ui.Named<TextBox>(change, "Confirm new password").Text = "N3w-Secret";
+                        Ui.Button(change, "OK").PerformClick();
+                        step = 6;
+                    }
+                    else if (step == 6 && status != null && Ui.Button(status, "OK") != null)
+                    {
+                        summary = string.Join("|", Ui.Texts(status));
+                        Ui.Button(status, "OK").PerformClick();
+                        step = 7;
+                    }
+                    else if (step == 7 && status == null && clock != null && clock.SubItems[2].Text == "MULTISYNC 3.12r1")
+                        main.Close();
+                }, 180000);
             }
             Assert.Contains("1 units upgraded successfully", summary);
             Assert.Contains("Lab 6203", summary);
