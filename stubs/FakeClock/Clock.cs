@@ -159,20 +159,19 @@ namespace FakeClock
         bool Field(uint field, out string text, out long number)
         {
             string serial = Settings.Get("module_serial", "1000");
-            string clockSerial = Settings.Get("clock_serial", serial);
             text = null;
             number = 0;
             uint sub = field >> 13;
             switch (field & 0x1fff)
             {
                 case 10: text = serial; break;
-                case 11: text = Settings.Get("name", "Clock " + clockSerial); break;
+                case 11: text = Settings.Get("name", "Clock " + serial); break;
                 case 12: text = FirmwareModel ?? Settings.Get("model", "MULTISYNC 3.10r1"); break;
-                case 13: text = Settings.Get("status", "Normal"); break;
+                case 13: text = "Normal"; break;
                 case 14: number = 1; break;
                 case 18: text = "MS310"; break;
                 case 22: number = long.Parse(Settings.Get("insecure", "0")); break;
-                case 24: text = clockSerial; break;
+                case 24: text = serial; break;
                 case 715: number = 0; break;
                 case 319: text = Settings.Get("sub" + sub, null); return text != null;
                 case 823: number = long.Parse(Settings.Get("sub" + sub + "_state", "0")); return Settings.Get("sub" + sub, null) != null;

@@ -6,7 +6,7 @@
 //   dhcp=1              ipv4.dhcp.enable is true
 //   reboot_ms=4000      how long the clock stays silent after system.restart = 255
 //   chunk_delay_ms=0    delay before answering each piece of a file put (to watch a transfer)
-//   insecure (1: no login needed), name, status, model: shared with Clock.cs
+//   insecure (1: no login needed), name, model: shared with Clock.cs
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -92,7 +92,7 @@ namespace FakeClock
             Add("ipv4.dhcp.enable", "bol", "rw", 101, Settings.Get("dhcp", "0") == "1");
             Add("system.restart", "u8", "rw", 102, 0);
             Add("system.name", "str", "rw", 103, Settings.Get("name", "Clock"));
-            Add("system.status", "str", "ro", 104, Settings.Get("status", "Normal"));
+            Add("system.status", "str", "ro", 104, "Normal");
             Add("system.version", "str", "ro", 105, "");
             Add("system.security_policy.password_count", "e8", "rw", 110, 1);
             Add("system.security_policy.password.min_length", "u8", "rw", 111, 8);
