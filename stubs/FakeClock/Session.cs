@@ -106,9 +106,7 @@ namespace FakeClock
             Add("user.own.new_auth_method", "e8", "rw", 132, 0);
             Add("user.own.priv_method", "e8", "ro", 133, 0);
             Add("user.own.auth_key_change", "bin", "rw", 134, new byte[0]);
-            Add("user.own.priv_key_change", "bin", "rw", 135, new byte[0]);
             Add("user.own.must_change_password", "bol", "ro", 136, false);
-            Add("file.size.user", "u32", "rw", 140, 32768);
         }
 
         void Add(string name, string type, string access, uint id, object value)
@@ -318,8 +316,7 @@ namespace FakeClock
                     error = BerTag.NullNoAccess;
                 else if (v.Tag != (o.Type == "str" || o.Type == "bin" ? BerTag.UniversalOctetString : BerTag.UniversalInteger)
                     || (o.Type == "bol" && (!v.Get(out n) || (n != 1 && n != 2)))
-                    || (o.Name == "user.own.auth_key_change" && (u == null || Length(v) != 2 * Digest(u.NewAuth)))
-                    || (o.Name == "user.own.priv_key_change" && (u == null || Length(v) != 32)))
+                    || (o.Name == "user.own.auth_key_change" && (u == null || Length(v) != 2 * Digest(u.NewAuth))))
                     error = BerTag.NullBadValue;
                 res.AddChild().Set((long)id, BerTag.UniversalInteger);
                 res.AddChild(error != 0 ? new BerElement(error) : v);
@@ -352,13 +349,6 @@ namespace FakeClock
                     u.Auth = u.NewAuth;
                     u.PrivKey = u.AuthKey;
                     u.MustChange = false;
-                    break;
-                case "user.own.priv_key_change":
-                    u.PrivKey = KeyChange(u.NewAuth, u.PrivKey, v.RawData);
-                    break;
-                case "user.own.new_auth_method":
-                    if (n == 1 || n == 2)
-                        u.NewAuth = (AuthenticationMethod)n;
                     break;
                 case "system.restart":
                     if (n == 255)
