@@ -948,6 +948,7 @@ namespace UniversalUpgradeTool
                                                 form.tryRelogin = true;
                                                 
                                                 loginResult = form.ShowDialog(status);
+                                                form.Dispose();
                                             }));
                                             if (loginResult != DialogResult.OK)
                                             {

@@ -64,8 +64,7 @@ namespace UniversalUpgradeTool
             }
             else if (eventArgs.ButtonText.ToUpper() == "CANCEL")
             {
-                if (cancelJob != null)
-                    cancelJob.Cancel();
+                cancelJob?.Cancel();
                 eventArgs.MsgText = "Completing current operation.";
                 eventArgs.ButtonText = "Force";
             }
@@ -79,8 +78,7 @@ namespace UniversalUpgradeTool
                     eventArgs.CanClose = true;
                 else if (res == DialogResult.Yes)
                 {
-                    if (forceCancel != null)
-                        forceCancel.Cancel();
+                    forceCancel?.Cancel();
                     eventArgs.MsgText = "Aborting operation now.";
                     eventArgs.ButtonEnabled = false;
                 }
@@ -458,7 +456,7 @@ namespace UniversalUpgradeTool
             String path = Assembly.GetEntryAssembly().Location;
             FileInfo fileInfo = new FileInfo(path);
             FileStream file = File.OpenRead(path);
-            byte[] scanBuf = new byte[1024];
+            byte[] scanBuf = new byte[1024 + 127];
             List<byte> lastBytes = new List<byte>(128);
 
             Console.WriteLine("Searching");
@@ -475,7 +473,9 @@ namespace UniversalUpgradeTool
                     offs = 0;
                 }
                 file.Seek(offs, SeekOrigin.Begin);
-                file.Read(scanBuf, 0, scanLen);
+                // each chunk also takes the start of the one after it, so a marker on the boundary is whole
+                scanLen = file.Read(scanBuf, 0, scanLen + 127);
+                lastBytes.Clear();
                 for (int i = 0; i < scanLen; ++i)
                 {
                     if (lastBytes.Count > 127)
@@ -518,6 +518,7 @@ namespace UniversalUpgradeTool
                     }
                 }
             }
+            file.Close();
             if (firmwareSet.sections.Count == 0)
                 btnLoad_Click(null, null);
             else

@@ -220,7 +220,7 @@ namespace CommonForms
                             if (connectionInfo.Insecure)
                             {
                                 this.lblLogin.Text = F.S("window.login.label.unable_to_connect", "Unable to connect.");
-                                this.btnCancel.Text = F.S("button.close", "Close");
+                                this.btnLoginCancel.Text = F.S("button.close", "Close");
                             }
                             else if (autoLogin)
                             {
@@ -491,10 +491,9 @@ namespace CommonForms
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
-            {
                 components.Dispose();
+            if (disposing && (cancel != null))
                 cancel.Dispose();
-            }
             base.Dispose(disposing);
         }
 
