@@ -43,7 +43,7 @@ namespace Comms
 		{
 			double maxval;
 
-			if (double.TryParse(val.Split(' ')[0], out maxval))
+			if (double.TryParse(val.Split(' ')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out maxval))
 			{
 				if (maxval < 2)
 					return Frequency.F1_544;

@@ -151,6 +151,77 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
+        // A config block as the stand-in clock makes it (at the 412 bytes of later firmware if not legacy), with some fields set.
+        static byte[] Block(bool legacy, params object[] fields)
+        {
+            RCMTranslator.ConfigAccessor.init_fields();
+            var b = new byte[legacy ? RCMTranslator.ConfigAccessor.minLengthLegacy : 412];
+            var acc = new RCMTranslator.ConfigAccessor(b, legacy);
+            acc.defaults();
+            acc.set("alt.eth.mac_tail", "00:03:e9");
+            for (int i = 0; i < fields.Length; i += 2)
+                acc.set((string)fields[i], fields[i + 1]);
+            return b;
+        }
+
+        // Settings go to their own bits: the DTE serial option to function2 bit 0x04 (also on a legacy clock, whose
+        // block has no function3/4), the clock diagnostics to function4 bit 7, and a TTM's swapped output 1 keeps
+        // output 3's invert bit.
+        [Fact]
+        public void ConfigToBinaryWritesEachSettingToItsOwnBits()
+        {
+            var config = new DralazoSet();
+            config.Set("host.options.dte_serial", true);
+            var legacy = new RCMTranslator(true);
+            var written = new RCMTranslator.ConfigAccessor(legacy.config_to_binary(Block(true), config), true);
+            Assert.Equal(0x04, Convert.ToByte(written.get("alt.function2")));
+            Assert.Equal(0, Convert.ToByte(written.get("alt.function1")));
+            Assert.True(legacy.binary_to_config(written.data)["host.options.dte_serial"].Bool);
+
+            config = new DralazoSet();
+            config.Set("test.clock.diagnostics", true);
+            written = new RCMTranslator.ConfigAccessor(new RCMTranslator(false).config_to_binary(Block(false), config), false);
+            Assert.Equal(0x80, Convert.ToByte(written.get("alt.function4")));
+            Assert.Equal(0, Convert.ToUInt16(written.get("alt.switch1")) & 0x80);
+
+            config = new DralazoSet();
+            config.Set("output.pulse.frequency.1", 2u);
+            written = new RCMTranslator.ConfigAccessor(new RCMTranslator(false).config_to_binary(
+                Block(false, "alt.system.unit_kind", (byte)1, "alt.output.pulse.day.1", (byte)0x81, "alt.output.pulse.day.3", (byte)0x01), config), false);
+            Assert.Equal(0x02, Convert.ToByte(written.get("alt.output.pulse.day.3")));
+            Assert.Equal(0x81, Convert.ToByte(written.get("alt.output.pulse.day.1")));
+        }
+
+        // Inaccuracy suppression comes with firmware x2.25p51 and later (here F2.25p1 and F2.25r).
+        [Fact]
+        public void InaccuracySuppressionFollowsTheFirmwareVersion()
+        {
+            var old = new RCMTranslator(false).binary_to_config(Block(false, "alt.host.eversion", (byte)0xF2, "alt.build", (byte)25, "alt.release", (byte)0x41));
+            Assert.False(old.ContainsKey("clock.inaccuracy_threshold"));
+            Assert.True(old.ContainsKey("clock.suppress_outputs_when_out_of_sync"));
+            var later = new RCMTranslator(false).binary_to_config(Block(false, "alt.host.eversion", (byte)0xF2, "alt.build", (byte)25, "alt.release", (byte)0));
+            Assert.True(later.ContainsKey("clock.inaccuracy_threshold"));
+            Assert.False(later.ContainsKey("clock.suppress_outputs_when_out_of_sync"));
+        }
+
+        // T1/E1 frequency texts use a dot whatever the system's decimal separator.
+        [Fact]
+        public void T1E1FrequencyTextIsReadWithADot()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                var regs = new T1E1Regs();
+                regs.from_simple(new Dictionary<string, string> { { "t1e1.mode", "E1" }, { "t1e1.p13.frequency", "2.048 MHz" } });
+                Assert.Equal(1, regs.to_dralazo()["telecoms.frequency.1"].Int32); // F2_048
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         // The transfer reports progress to the end and stops when the progress callback says so (the clock keeps nothing).
         [Fact]
         public void PutFileReportsProgressAndStopsWhenCancelled()

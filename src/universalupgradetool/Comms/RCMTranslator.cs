@@ -728,7 +728,7 @@ namespace Comms
                                 break;
                         }
 
-			            if ((uint)(hostEVersion << 24 | build << 16 | code << 8 | (release & 0x3F)) >= 35221555)
+			            if ((uint)((hostEVersion & 0x0F) << 24 | build << 16 | code << 8 | (release & 0x3F)) >= 35221555)
 			            {
 				            INACC_SUPPRESSIONS = true;
 			            }
@@ -1468,20 +1468,21 @@ namespace Comms
             byte ntpFlags = (byte) dest.get("alt.ntp.flags");
 
             byte ptpFlags = (byte) dest.get("alt.ptp.flags");
-            byte ptpFlags2 = (byte) dest.get("alt.ptp.flags_2");
+            byte ptpFlags2 = Convert.ToByte(dest.get("alt.ptp.flags_2"));
 
             byte function1 = (byte) dest.get("alt.function1");
             byte function2 = (byte) dest.get("alt.function2");
-            byte function3 = (byte) dest.get("alt.function3");
+            byte function3 = Convert.ToByte(dest.get("alt.function3"));
+            byte function4 = Convert.ToByte(dest.get("alt.function4"));
 
             ushort switch1 = (ushort) dest.get("alt.switch1");
             byte switch2 = (byte) dest.get("alt.switch2");
-            byte switch3 = (byte) dest.get("alt.switch3");
+            byte switch3 = Convert.ToByte(dest.get("alt.switch3"));
             
             byte serialFlag = (byte) dest.get("alt.serial.bpa.flag");
-            byte serialConfigFlags = (byte) dest.get("alt.serial.config.flags");
+            byte serialConfigFlags = Convert.ToByte(dest.get("alt.serial.config.flags"));
             byte outputConfig = (byte) dest.get("alt.output_config");
-            byte securityFlags = (byte) dest.get("alt.security.options");
+            byte securityFlags = Convert.ToByte(dest.get("alt.security.options"));
             
             int index = 1;
 	        int snmptrap = 1;
@@ -1782,7 +1783,7 @@ namespace Comms
                         }    
                     case "host.options.dte_serial":
                         {
-                            function1 = (byte)bc(value.Value, function1, 0x04);
+                            function2 = (byte)bc(value.Value, function2, 0x04);
                             handled.Add(value.Key);
                             break;
                         }
@@ -1870,6 +1871,11 @@ namespace Comms
                             break;
                         }   
                     case "test.clock.diagnostics":
+                        {
+                            function4 = (byte)bc(value.Value, function4, 0x80U);
+                            handled.Add(value.Key);
+                            break;
+                        }
                     case "clock.suppress_outputs_when_out_of_sync":
                         {  
                             switch1 = (ushort)bc(value.Value, switch1, 0x80U);
@@ -2037,7 +2043,7 @@ namespace Comms
                                                                  current[k("output.pulse.frequency",idx)].UInt32, 
                                                                  current[k("output.pulse.offset",idx)].UInt32);
 
-					        d = (byte)dest.get(k("alt.output.pulse.day",idx));
+					        d = (byte)dest.get(k("alt.output.pulse.day",outputIndex));
 					        d &= 0x80;
 					        d |= (byte) (ps.day & 0x7F);
 
@@ -2212,6 +2218,7 @@ namespace Comms
             dest.set("alt.function1", function1);
             dest.set("alt.function2", function2);
             dest.set("alt.function3", function3);
+            dest.set("alt.function4", function4);
 
             dest.set("alt.switch1", switch1);
             dest.set("alt.switch2", switch2);
