@@ -44,6 +44,7 @@ namespace Comms
         bool timedOut = false;  // if no ifc activity for a period of time
         bool kickedOff = false; // if someone else logged in with this ifc
         bool disposed = false;
+        bool hijacked = false;  // the connection was handed over by HijackConnection, so it is not ours to close
 
         public void Dispose()
         {
@@ -57,10 +58,19 @@ namespace Comms
             {
                 if (disposing)
                 {
+                    // stop the manager thread first, it waits on these handles
+                    Thread thread = managerThread;
+                    if (thread != null && thread.IsAlive)
+                    {
+                        Cancel();
+                        pendingTransactions.Enqueue(new Transaction());
+                        transactionWaiting.Set();
+                        thread.Join();
+                    }
                     cancelTransactions.Dispose();
                     transactionWaiting.Dispose();
                     
-                    if (conn != null && conn is IDisposable)
+                    if (conn != null && conn is IDisposable && !hijacked)
                     {
                         (conn as IDisposable).Dispose();
                     }
@@ -108,6 +118,7 @@ namespace Comms
         /// </summary>
         public ClockConnection HijackConnection()
         {
+            hijacked = true;
             Disassociate(null);
             return conn;
         }
@@ -197,12 +208,12 @@ namespace Comms
                             }
                         }
 
-                        if (conn != null)
+                        if (conn != null && !hijacked)
                         {
                             conn.Close().Wait(5000);
                         }
 
-                        if (owner != null)
+                        if (owner != null && NoMoreUsers != null)
                         {
                             NoMoreUsers.BeginInvoke(this, new EventArgs(), null, null);
                         }
@@ -707,7 +718,8 @@ namespace Comms
                     }
                 }
 
-                handler(this, new NotificationEventArgs(0, args));
+                if (handler != null)
+                    { handler(this, new NotificationEventArgs(0, args)); }
             }
 
             return true;
@@ -802,6 +814,7 @@ namespace Comms
                     {
                         tact.result = transactionResult = Result.PROTOCOL_ERROR;
                         tact.ev.Set();
+                        return false;
                     }
 
                     int index = 0;
@@ -1221,10 +1234,11 @@ namespace Comms
                 return true;
             }
 
+            // only the TNC has files
             tact.fileData = null;
+            tact.ev.Set();
 
-
-            return false;
+            return true;
         }
 
         private bool GetAll(Transaction tact)
@@ -1475,7 +1489,7 @@ namespace Comms
                         {
                             nextSlowQuery = TimeAdvance(nextSlowQuery, 4 * 1000);
                             nextFastQuery = TimeAdvance(nextFastQuery, 1 * 1000);
-                            if (!QueryClock(Subscription.Rate.STATIC))
+                            if (!QueryClock(Subscription.Rate.ALL))
                             {
                                 conn.Close().Wait(5000);
                                 NotifyError(ConnectionLostEventArgs.Reason.AUTO_REQUEST_FAILED);
