@@ -30,7 +30,7 @@ namespace Solrenor.Config
                 char[] chars = new UTF8Encoding().GetChars(md5);
                 foreach (char i in chars)
                 {
-                    if (Char.IsControl(i))
+                    if (Char.IsControl(i) || i == '\uFFFD') // a control, or a byte that is not UTF-8
                         return item.Value = BitConverter.ToString(md5);
                 }
 

@@ -118,9 +118,9 @@ namespace Solrenor.Config
             number = F.S("number_postfix.fourth", "th");
             switch (dom)
             {
-                case 1: number = F.S("number_postfix.first", "st"); break;
-                case 2: number = F.S("number_postfix.second", "nd"); break;
-                case 3: number = F.S("number_postfix.third", "rd"); break;
+                case 1: case 21: case 31: number = F.S("number_postfix.first", "st"); break;
+                case 2: case 22: number = F.S("number_postfix.second", "nd"); break;
+                case 3: case 23: number = F.S("number_postfix.third", "rd"); break;
             }
 
             return item.Value = F.S("config_translator.time_and_date.format", "{hour:d2}:{minute:d2}:{second:d2} on {dom}{suffix} {month} {year}").FormatWith(

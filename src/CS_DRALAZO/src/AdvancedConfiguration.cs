@@ -630,8 +630,8 @@ namespace DRALAZO
 					}
 					if (!found)
 					{
-						key[key.Count - 1].SetAttribute("index", key.Last().name);
-						key.Insert(key.Count - 1, new KeySeg(String.Format("{0}s", key[key.Count - 1].name), null));
+						key[key.Count - 2].SetAttribute("index", key.Last().name);
+						key.Insert(key.Count - 2, new KeySeg(String.Format("{0}s", key[key.Count - 2].name), null));
 						key.RemoveAt(key.Count - 1);
 					}
 				}
@@ -1215,10 +1215,11 @@ namespace DRALAZO
 				Array.Resize(ref enckey, 16);
 			}
 
-			while (!reader.EndOfStream)
+			int c = 0;
+			while (c != -1)
 			{
 				// fast read, since we can read in anything that's ascii
-				int c = reader.Read();
+				c = reader.Read();
 
 				// handle escapes
 				if (!inEscape && c == '"')
@@ -1241,8 +1242,8 @@ namespace DRALAZO
 					continue;
 				}
 
-				// hit a command terminator
-				if (!inEscape && !inStr && (c == '\n' || c == '\r'))
+				// hit a command terminator (or the end of the file)
+				if (!inEscape && !inStr && (c == '\n' || c == '\r' || c == -1))
 				{
 					// result is not escaped, and is not a string
 
@@ -1469,9 +1470,10 @@ namespace DRALAZO
 			var action = new StringBuilder();
 			var nameValues = new Dictionary<string, string>();
 
-			while (!reader.EndOfStream)
+			int c = 0;
+			while (c != -1)
 			{
-				int c = reader.Read();
+				c = reader.Read();
 
 				// handle escapes
 				if (!inEscape && c == '"')
@@ -1492,8 +1494,8 @@ namespace DRALAZO
 					continue;
 				}
 
-				// hit a command terminator
-				if (!inEscape && !inStr && (c == ',' || c == '\n' || c == '\r'))
+				// hit a command terminator (or the end of the file)
+				if (!inEscape && !inStr && (c == ',' || c == '\n' || c == '\r' || c == -1))
 				{
 					keyValue = action.ToString();
 

@@ -384,11 +384,11 @@ namespace Solrenor.Config
         public string unitConversion(string value, string unit, out string unit_)
         {
             Decimal reValue;
+            unit_ = unit;
             if (!Decimal.TryParse(value, out reValue))
             {
-                reValue = 0;
+                return value;
             }
-            unit_ = unit;
             switch (unit)
             {
                 case "Minute to Hour":
@@ -402,7 +402,7 @@ namespace Solrenor.Config
                 default:
                 break;
             }
-            return string.Format("{0}", (float)reValue);
+            return string.Format("{0}", (double)reValue);
         }
     }
 }

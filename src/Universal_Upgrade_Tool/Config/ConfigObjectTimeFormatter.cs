@@ -142,7 +142,7 @@ namespace Solrenor.Config
 
                         long duration = (long)(ti >> 16);
                         long seconds = duration / 1000000000;
-                        long nanos = (long)(((long)ti - (seconds * 1000000000)) / 65536);
+                        long nanos = duration - (seconds * 1000000000);
 
                         // print just nanos if no time has elapsed yet
                         if (seconds != 0)
