@@ -719,7 +719,7 @@ namespace Comms
                 }
 
                 if (handler != null)
-                    { handler(this, new NotificationEventArgs(0, args)); }
+                    handler(this, new NotificationEventArgs(0, args));
             }
 
             return true;
