@@ -46,10 +46,10 @@ namespace Asn1Ber
                     else if (stack.Count() != 0)
                     {
                         stack.First().elt.AddChild(decoded);
-                        if (stack.First().length != 0 && stack.First().elt.Length >= stack.First().length) stack.Pop();
+                        while (stack.Count() != 0 && stack.First().length != 0 && stack.First().elt.Length >= stack.First().length) stack.Pop();
                     }
 
-                    if ((decoded.Tag & 0x20) != 0) { stack.Push(new StackVal(decoded, lastDecodedLength)); }
+                    if ((decoded.Tag & 0x20) != 0 && lastDecodedLength != 0) { stack.Push(new StackVal(decoded, lastDecodedLength)); }
                 }
             }
 
@@ -164,6 +164,7 @@ namespace Asn1Ber
                     data = new byte[position];
                     tempInt = reader.Read(data, 0, (int)position);
                     if (tempInt > 0) totalRead += (UInt32)tempInt;
+                    if (tempInt != (int)position) return null;
                 }
                 result = new BerElement(tag);
                 result.RawData = data;

@@ -138,6 +138,7 @@ namespace Asn1Ber
 
             if (children != null) { if (children.Count != 0) { return false; } }
             if ((tag & 0x20) != 0) { return false; }
+            if (rawData == null) { return false; }
 
             int pairId = 0; // 0 = objectId, 1 = arrayIndex
             uint accumulator = 0;
@@ -166,7 +167,7 @@ namespace Asn1Ber
         {
             if (children != null) { if (children.Count != 0) { return false; } }
             if ((tag & 0x20) != 0) { return false; }
-            if (rawData.Length == 0) { res.Add(0); return true; }
+            if (rawData == null || rawData.Length == 0) { res.Add(0); return true; }
 
             uint accumulator = 0;
             uint pairId = 0;
@@ -238,7 +239,7 @@ namespace Asn1Ber
 
                     case DralazoElement.Base.Decimal:
                         decimal fVal = (decimal)elt.Value;
-                        Set(fVal.ToString(), (newTag != 0) ? newTag : BerTag.UniversalOctetString); // Un-optimal
+                        Set(fVal.ToString(System.Globalization.CultureInfo.InvariantCulture), (newTag != 0) ? newTag : BerTag.UniversalOctetString); // Un-optimal
                         break;
 
                     case DralazoElement.Base.String:

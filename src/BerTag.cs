@@ -11,7 +11,7 @@ namespace Asn1Ber
         public const uint UniversalOctetString = 0x04;
         public const uint UniversalNull = 0x05;
         public const uint UniversalOid = 0x06;
-        public const uint Real = 0x07;
+        public const uint Real = 0x09;
         public const uint UniversalSequence = 0x30;
 
         // Solrenor specific base types
