@@ -22,6 +22,7 @@ namespace Comms
                 {
                     if ((++nibbleCount) != 2) { continue; }
                 }
+                else { val >>= 4; } // A separator is no digit: undo its shift
                 if (nibbleCount > 0) { output.Add(val); }
                 val = 0;
                 nibbleCount = 0;
@@ -39,7 +40,8 @@ namespace Comms
 
             if (bits.Length >= 2)
             {
-                if (!IPAddress.TryParse(String.Join(":", bits, 0, bits.Length - 1), out addr)) { addr = null; }
+                address = String.Join(":", bits, 0, bits.Length - 1);
+                if (!IPAddress.TryParse(address, out addr)) { addr = null; }
             }
             else
             {
@@ -67,7 +69,8 @@ namespace Comms
 
             if (bits.Length >= 2)
             {
-                if (!IPAddress.TryParse(String.Join(":", bits, 0, bits.Length - 1), out addr)) { addr = null; }
+                address = String.Join(":", bits, 0, bits.Length - 1);
+                if (!IPAddress.TryParse(address, out addr)) { addr = null; }
                 if (!Int32.TryParse(bits[bits.Length-1], out port)) port = defaultPort;
             }
             else
@@ -108,7 +111,7 @@ namespace Comms
 					  new DateTime (1995, 12, 31), new DateTime (1997,  6, 30),
 					  new DateTime (1998, 12, 31), new DateTime (2005, 12, 31),
                       new DateTime (2008, 12, 31), new DateTime (2012,  6, 30),
-					  new DateTime (2015,  6, 30)
+					  new DateTime (2015,  6, 30), new DateTime (2016, 12, 31)
 			};
 
 
@@ -118,7 +121,7 @@ namespace Comms
 
 
             foreach (DateTime date in changes)
-                if (date <= Ctime)
+                if (date.AddDays(1) <= Ctime) // The leap second ends the day, so counts from the next
                 {
                     change = date;
                     Tai++;
