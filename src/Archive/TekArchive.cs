@@ -44,6 +44,8 @@ namespace Archive
                     sec.type = (int)reader.ReadUInt32();
                     sec.version = Encoding.ASCII.GetString(reader.ReadBytes(reader.ReadByte()));
                     int length = (int)reader.ReadUInt32();
+                    if (length < 0)
+                        return false;
                     sec.data = reader.ReadBytes(length);
                     if (sec.data.Length != length)
                         return false;

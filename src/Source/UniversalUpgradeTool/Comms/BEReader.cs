@@ -157,7 +157,8 @@ namespace Comms
         public byte[] read_bytes(int max)
         {
             byte[] bytes = new byte[max];
-            input.Read(bytes, 0, max);
+            int done = 0, n;
+            while (done < max && (n = input.Read(bytes, done, max - done)) > 0) done += n; // A stream may give fewer at a time
             return bytes;
         }
 
@@ -167,6 +168,10 @@ namespace Comms
             if (input.CanSeek)
             {
                 input.Seek(amount, System.IO.SeekOrigin.Current);
+            }
+            else
+            {
+                read_bytes(amount);
             }
         }
 
