@@ -216,12 +216,12 @@ namespace DRALAZO
             {
                 byte extension = 0;
                 buffer = new byte[(int)len];
-                Array.Copy(bytes, buffer, bytes.Length);
+                Array.Copy(bytes, 0, buffer, len - bytes.Length, bytes.Length);
 
-                if (signed && bytes.Length > 0 && (buffer[bytes.Length - 1] & 0x80) != 0)
+                if (signed && bytes.Length > 0 && (bytes[0] & 0x80) != 0)
                     extension = 0xFF;
 
-                for( int i = bytes.Length; i < len; i++ )
+                for( int i = 0; i < len - bytes.Length; i++ )
                     buffer[i] = extension;
             }
             else
@@ -497,7 +497,7 @@ namespace DRALAZO
                 case Base.Decimal:
                     {
                         Decimal val;
-                        if( payload != null && Decimal.TryParse( payload, out val ) )
+                        if( payload != null && Decimal.TryParse( payload, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val ) )
                             return val;
                         else
                             return 0M;
@@ -594,7 +594,7 @@ namespace DRALAZO
                         else
                             baseType = Base.String;
 
-                        set_payload( baseType, value.ToString() );
+                        set_payload( baseType, Convert.ToString( value, System.Globalization.CultureInfo.InvariantCulture ) );
                     }
                 }
                 else
@@ -780,7 +780,7 @@ namespace DRALAZO
 
             set
             {
-                set_payload(Base.Decimal, value.ToString());
+                set_payload(Base.Decimal, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
         }
 
@@ -803,7 +803,7 @@ namespace DRALAZO
 
             set
             {
-                set_payload(Base.Decimal, value.ToString());
+                set_payload(Base.Decimal, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
         }
 
@@ -1053,7 +1053,7 @@ namespace DRALAZO
                         { "July",      7}, 
                         { "August",    8}, 
                         { "September", 9},
-                        { "Octobe"    ,10}, 
+                        { "October"   ,10}, 
                         { "November"  ,11}, 
                         { "December"  ,12}
                     });

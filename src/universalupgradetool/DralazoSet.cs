@@ -88,6 +88,7 @@ namespace DRALAZO
                     {
                         tag = keySort.Keys.Max() + 1;
                     }
+                    while (keySort.ContainsKey(tag)) tag++; // A tag already taken moves on to the next free one
 
                     keySort.Add(tag, kvp.Key);
                 }
@@ -110,7 +111,9 @@ namespace DRALAZO
                     && kvp.Key.Substring(0, newKeyBase.Length) == newKeyBase
                     && kvp.Value.Access != DralazoElement.AccessType.None)
                 {
-                    itemSort.Add(kvp.Value.Tag, new Tuple<string, DralazoElement>(kvp.Key, kvp.Value));
+                    uint tag = kvp.Value.Tag;
+                    while (itemSort.ContainsKey(tag)) tag++; // A tag already taken moves on to the next free one
+                    itemSort.Add(tag, new Tuple<string, DralazoElement>(kvp.Key, kvp.Value));
                 }
             }
             return new List<Tuple<string, DralazoElement>>(itemSort.Values);
