@@ -57,6 +57,9 @@ namespace UniversalUpgradeTool.Tests
             archive.Open(new MemoryStream(Sample));
             Assert.False(archive.Open(new MemoryStream(Sample, 0, Sample.Length - 10)));
             Assert.False(archive.Open(new MemoryStream(Encoding.ASCII.GetBytes("MZ not an archive at all"))));
+            var huge = Make(11, "1", new byte[0]);
+            huge[17] = 0x80; // the section's data length: 2^31
+            Assert.False(archive.Open(new MemoryStream(huge)));
             Assert.Equal(3, archive.sections.Count);
         }
 
