@@ -594,7 +594,7 @@ namespace DRALAZO
                         else
                             baseType = Base.String;
 
-                        set_payload( baseType, Convert.ToString( value, System.Globalization.CultureInfo.InvariantCulture ) );
+                        set_payload( baseType, baseType == Base.Decimal ? Convert.ToString( value, System.Globalization.CultureInfo.InvariantCulture ) : value.ToString() );
                     }
                 }
                 else
