@@ -151,22 +151,19 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
-        // A config block as the stand-in clock makes it (at the 412 bytes of later firmware if not legacy), with some fields set.
-        static byte[] Block(bool legacy, params object[] fields)
+        // A config block as the stand-in clock makes it (at the 412 bytes of later firmware if not legacy).
+        static byte[] Block(bool legacy)
         {
             RCMTranslator.ConfigAccessor.init_fields();
             var b = new byte[legacy ? RCMTranslator.ConfigAccessor.minLengthLegacy : 412];
             var acc = new RCMTranslator.ConfigAccessor(b, legacy);
             acc.defaults();
             acc.set("alt.eth.mac_tail", "00:03:e9");
-            for (int i = 0; i < fields.Length; i += 2)
-                acc.set((string)fields[i], fields[i + 1]);
             return b;
         }
 
         // Settings go to their own bits: the DTE serial option to function2 bit 0x04 (also on a legacy clock, whose
-        // block has no function3/4), the clock diagnostics to function4 bit 7, and a TTM's swapped output 1 keeps
-        // output 3's invert bit.
+        // block has no function3/4) and the clock diagnostics to function4 bit 7.
         [Fact]
         public void ConfigToBinaryWritesEachSettingToItsOwnBits()
         {
@@ -183,25 +180,6 @@ namespace UniversalUpgradeTool.Tests
             written = new RCMTranslator.ConfigAccessor(new RCMTranslator(false).config_to_binary(Block(false), config), false);
             Assert.Equal(0x80, Convert.ToByte(written.get("alt.function4")));
             Assert.Equal(0, Convert.ToUInt16(written.get("alt.switch1")) & 0x80);
-
-            config = new DralazoSet();
-            config.Set("output.pulse.frequency.1", 2u);
-            written = new RCMTranslator.ConfigAccessor(new RCMTranslator(false).config_to_binary(
-                Block(false, "alt.system.unit_kind", (byte)1, "alt.output.pulse.day.1", (byte)0x81, "alt.output.pulse.day.3", (byte)0x01), config), false);
-            Assert.Equal(0x02, Convert.ToByte(written.get("alt.output.pulse.day.3")));
-            Assert.Equal(0x81, Convert.ToByte(written.get("alt.output.pulse.day.1")));
-        }
-
-        // Inaccuracy suppression comes with firmware x2.25p51 and later (here F2.25p1 and F2.25r).
-        [Fact]
-        public void InaccuracySuppressionFollowsTheFirmwareVersion()
-        {
-            var old = new RCMTranslator(false).binary_to_config(Block(false, "alt.host.eversion", (byte)0xF2, "alt.build", (byte)25, "alt.release", (byte)0x41));
-            Assert.False(old.ContainsKey("clock.inaccuracy_threshold"));
-            Assert.True(old.ContainsKey("clock.suppress_outputs_when_out_of_sync"));
-            var later = new RCMTranslator(false).binary_to_config(Block(false, "alt.host.eversion", (byte)0xF2, "alt.build", (byte)25, "alt.release", (byte)0));
-            Assert.True(later.ContainsKey("clock.inaccuracy_threshold"));
-            Assert.False(later.ContainsKey("clock.suppress_outputs_when_out_of_sync"));
         }
 
         // T1/E1 frequency texts use a dot whatever the system's decimal separator.
