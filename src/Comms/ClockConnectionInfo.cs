@@ -775,7 +775,7 @@ namespace Comms
         }
         public override int GetHashCode()
         {
-            return HashString.GetHashCode();
+            return normalise_protocol(protocol).GetHashCode(); // the protocol alone: CompareTo finds equal module serials equal whatever the clock id or address
         }
 
         public int CompareTo(ClockConnectionInfo other)

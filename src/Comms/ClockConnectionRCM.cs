@@ -268,6 +268,10 @@ namespace Comms
 
         public override Task<Result> PutFile(string filename, byte[] data, Func<string, int, int, bool> progress, CancellationToken ct = default(CancellationToken))
         {
+            if (!ct.CanBeCanceled)
+            {
+                ct = tasks.Token;
+            }
             return Task<Result>.Factory.StartNew(() =>
             {
                 IPAddress clock = Address;

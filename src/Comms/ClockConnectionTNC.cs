@@ -702,10 +702,11 @@ namespace Comms
             });
         }
 
+        // The wire id: the ordering in the low 13 bits and the sub-device above them, as discovery's fields go.
         private uint ObjectId(string key, out ObjectInfo info, out ObjectName name)
         {
             name = new ObjectName(key);
-            if (name.SubDeviceIndex < 0 || !metadata.TryGetValue(name, out info) || info.Ordering == 0 || (info.Ordering & 0xFFFF0000) != 0)
+            if (name.SubDeviceIndex < 0 || !metadata.TryGetValue(name, out info) || info.Ordering == 0 || (info.Ordering & 0xFFFFE000) != 0)
             {
                 info = null;
                 return 0;

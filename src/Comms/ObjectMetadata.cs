@@ -420,7 +420,7 @@ internal class ObjectMetadata
                 {
                     string[] pair = hint.Split(':');
                     UInt32 val;
-                    if (UInt32.TryParse(hint.Substring(pair.First().Length + 1).Trim(), out val))
+                    if (pair.Length > 1 && UInt32.TryParse(hint.Substring(pair.First().Length + 1).Trim(), out val))
                         info.hints.Add(new Tuple<UInt32, string, char>(
                             val, pair.First().Trim(new char[] { ' ', '\"' }), ':'));
                 }
@@ -451,9 +451,8 @@ internal class ObjectMetadata
     }
     public bool Remove(ObjectName nme)
     {
-        try { data.Remove(nme); } 
+        try { return data.Remove(nme.WithIndex); } 
         catch { return false; }
-        return true;
     }
     public bool Set(ObjectName nme, ObjectInfo info)
     {
@@ -468,6 +467,8 @@ internal class ObjectMetadata
             v.BaseType = info.BaseType;
             v.constraints = info.constraints;
             v.hints = info.hints;
+            v.Enum = info.Enum;
+            v.VArrayLength = info.VArrayLength;
             if (info.Parent != v.Parent || info.Bit != v.Bit)
             {
                 if (info.Parent < UInt32.MaxValue)

@@ -141,18 +141,18 @@ internal class ObjectName : IComparable<ObjectName>, IEquatable<ObjectName>
         prefix = null;
         string[] parts = full.Split('.');
 
-        if (parts.First() == "default")
+        if (parts.Length > 1 && parts.First() == "default")
         {
             subDeviceIndex = -1;
             start = parts.First().Length + 1;
         }
-        else if ( parts.First().StartsWith("device_") &&
+        else if ( parts.Length > 1 && parts.First().StartsWith("device_") &&
             Int32.TryParse(parts.First().Substring(7), out subDeviceIndex))
         {
             if (subDeviceIndex != 0)
                 start = parts.First().Length + 1;
         }
-        if (Int32.TryParse(parts.Last(), out arrayIndex))
+        if (end - start > parts.Last().Length && Int32.TryParse(parts.Last(), out arrayIndex))
         {
             if (arrayIndex != 0)
                 end -= parts.Last().Length + 1;
@@ -184,7 +184,7 @@ internal class ObjectName : IComparable<ObjectName>, IEquatable<ObjectName>
     }
     public bool Equals(ObjectName b)
     {
-        return CompareTo(b) == 0;
+        return b != null && CompareTo(b) == 0;
     }
     public override int GetHashCode()
     {

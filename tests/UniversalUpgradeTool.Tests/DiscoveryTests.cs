@@ -93,6 +93,47 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
+        // Infos that CompareTo finds equal (the same module serial, reached at two addresses) hash alike.
+        [Fact]
+        public void EqualClockInfosHashAlike()
+        {
+            var a = new ClockConnectionInfo(ClockConnectionInfo.ProtocolNetworkV3, "SC5301") { ModuleSerial = "5301", RemoteAddress = "10.8.0.2:9997" };
+            var b = new ClockConnectionInfo(ClockConnectionInfo.ProtocolNetworkV3, "SC5301x") { ModuleSerial = "5301", RemoteAddress = "10.8.0.3:9997" };
+            Assert.True(a.Equals(b));
+            Assert.Single(new System.Collections.Generic.HashSet<ClockConnectionInfo> { a, b });
+        }
+
+        // The clock list: a deselection that follows another before the first tick leaves no earlier timer running
+        // (whose later tick threw), and saving a list with a clock that has no name writes its serial.
+        [Fact]
+        public void ClockListDeselectsTwiceAndSavesAClockWithoutName()
+        {
+            int ticks = 0;
+            Ui.Run(() => new Form(), (form, forms) =>
+            {
+                if (ticks++ > 0)
+                {
+                    if (ticks == 5)
+                        form.Close();
+                    return;
+                }
+                var lv = new ListView();
+                var btn = new Button();
+                form.Controls.Add(lv);
+                form.Controls.Add(btn);
+                var helper = new DiscoveryHelper(form, lv, btn);
+                var item = new ListViewItem(new string[3]);
+                item.Tag = new DiscoveryHelper.ClockInfo(new ClockConnectionInfo(ClockConnectionInfo.ProtocolNetworkV3, "SC5302") { ClockSerial = "5302", RemoteAddress = "10.8.0.2:9997" });
+                lv.Items.Add(item);
+                helper.lvClocks_ItemSelectionChanged(lv, new ListViewItemSelectionChangedEventArgs(item, 0, false));
+                helper.lvClocks_ItemSelectionChanged(lv, new ListViewItemSelectionChangedEventArgs(item, 0, false));
+
+                var saved = new System.IO.MemoryStream();
+                Assert.True(helper.save_clock_list(saved, "Lab"));
+                Assert.EndsWith("10.8.0.2 protocol:3 uniqueID:53-43-35-33-30-32 name:5302", System.Text.Encoding.UTF8.GetString(saved.ToArray()).Trim());
+            });
+        }
+
         // The reply parser rejects a reply with a wrong tag or without the name field.
         [Fact]
         public void ReplyParserRejectsMalformedReplies()

@@ -140,13 +140,13 @@ namespace Comms {
                  .ContinueWith(x => {
                      try {
                          form.Invoke(new MethodInvoker(delegate {
+                             discoInProgress = false;
+                             btnDiscover.Enabled = true;
                              refresh_clock_list();
 
                              if (!selChanged && SelectionChanged != null) {
                                  SelectionChanged(this, EventArgs.Empty);
                              }
-                             discoInProgress = false;
-                             btnDiscover.Enabled = true;
 
                              if (DiscoveryComplete != null) {
                                  DiscoveryComplete(this, EventArgs.Empty);
@@ -405,9 +405,9 @@ namespace Comms {
                         var kvp = line.Substring(lastIdx, idx - lastIdx);
                         int colIdx = kvp.IndexOf(':');
                         if (colIdx < 0) {
-                            entryParams.Add("address", kvp);
+                            entryParams["address"] = kvp;
                         } else {
-                            entryParams.Add(kvp.Substring(0, colIdx).Trim(), kvp.Substring(colIdx + 1).Trim());
+                            entryParams[kvp.Substring(0, colIdx).Trim()] = kvp.Substring(colIdx + 1).Trim();
                         }
                         lastIdx = idx + 1;
                     }
@@ -452,7 +452,7 @@ namespace Comms {
                         }
                         IPAddress connAddr;
                         if (IPAddress.TryParse(cinfo.info.RemoteAddress.Split(':').First(), out connAddr)) {
-                            writer.WriteLine("{0} protocol:3 uniqueID:{1} name:{2}", connAddr.ToString(), BitConverter.ToString(idBytes.ToArray()), cinfo.info.Name.Length > 0 ? cinfo.info.Name : cinfo.info.ClockSerial.ToString());
+                            writer.WriteLine("{0} protocol:3 uniqueID:{1} name:{2}", connAddr.ToString(), BitConverter.ToString(idBytes.ToArray()), !string.IsNullOrEmpty(cinfo.info.Name) ? cinfo.info.Name : cinfo.info.ClockSerial);
                         }
                     } else {
                         UInt32 uid = 0;
@@ -462,7 +462,7 @@ namespace Comms {
                         }
                         IPAddress connAddr;
                         if (IPAddress.TryParse(cinfo.info.RemoteAddress.Split(':').First(), out connAddr)) {
-                            writer.WriteLine("{0} uniqueID:{1} name:{2}", connAddr.ToString(), uid, cinfo.info.Name.Length > 0 ? cinfo.info.Name : cinfo.info.ClockSerial.ToString());
+                            writer.WriteLine("{0} uniqueID:{1} name:{2}", connAddr.ToString(), uid, !string.IsNullOrEmpty(cinfo.info.Name) ? cinfo.info.Name : cinfo.info.ClockSerial);
                         }
                     }
                 }
@@ -518,6 +518,9 @@ namespace Comms {
                     SelectionChanged(this, EventArgs.Empty);
                 }
             } else {
+                if (selTimer != null) {
+                    selTimer.Stop();
+                }
                 selTimer = new System.Windows.Forms.Timer();
                 selTimer.Interval = 100;
                 selTimer.Tick += SelTimer_Tick;
@@ -564,6 +567,7 @@ namespace Comms {
                     }
                 }
             }
+            g.Dispose();
             var sum = colWidths.Sum(); // Where we adjust values, include required width to avoid truncation
             for (int i = 0; i < lvClocks.Columns.Count; ++i) {
                 float adjusted = (colWidths[i] / sum) * (lvClocks.Width - 5);
