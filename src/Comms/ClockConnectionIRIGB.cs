@@ -394,8 +394,9 @@ namespace Comms
                     {
                         evt.Reset();
                         Packet received;
-                        if (inputQueue.TryDequeue(out received) && received.type == (request.type | Packet.Type.ACK))
-                            return received;
+                        while (inputQueue.TryDequeue(out received))
+                            if (received.type == (request.type | Packet.Type.ACK))
+                                return received;
                     }
                 }
                 return null;
@@ -707,11 +708,11 @@ namespace Comms
             closing = Task<Result>.Factory.StartNew(() =>
             {
                 tasks.Cancel();
+                tasks = new CancellationTokenSource();
                 if (serialComms != null && !serialComms.IsDisposed)
                 {
                     serialComms.Dispose();
                 }
-                serialComms = null;
                 return Result.SUCCESS;
             });
             return closing;
@@ -719,6 +720,8 @@ namespace Comms
 
         public override Task<Result> PutFile(string filename, byte[] data, Func<string, int, int, bool> progress, CancellationToken ct = default(CancellationToken))
         {
+            if (!ct.CanBeCanceled)
+                ct = tasks.Token;
             return Task<Result>.Factory.StartNew(() =>
             {
                 UInt32 flashaddr = 0x08000000 + 128*1024;

@@ -181,7 +181,7 @@ namespace Comms
 				encoder.Encode(stream, p);
 			}
 
-			return stream.GetBuffer();
+			return stream.ToArray();
 		}
 
 		/// <summary>
@@ -227,7 +227,7 @@ namespace Comms
 				encoder.Encode(stream, p);
 			}
 
-			return stream.GetBuffer();
+			return stream.ToArray();
 		}
 
 		/// <summary>
@@ -467,75 +467,80 @@ namespace Comms
 							return info;
 					}
 
-					if (lg != null)
+					try
 					{
-						IPEndPoint cep;
-						if (info.LocalAddress != null)
+						if (lg != null)
 						{
-							cep = Helpers.StringToEP(info.LocalAddress.Split(':')[0]);
-						}
-						else
-						{
-							cep = new IPEndPoint(IPAddress.Any, 0);
-						}
-
-						IPEndPoint remoteClock = Helpers.StringToEP(info.RemoteAddress, 9997);
-
-						if (info.BroadcastOnly)
-						{
-							remoteClock.Address = IPAddress.Broadcast;
-						}
-
-						sock = new UdpClient(cep);
-
-						while (q < n)
-						{
-							sock.Send(lg, lg.Length, remoteClock);
-							if(++q < n)
+							IPEndPoint cep;
+							if (info.LocalAddress != null)
 							{
-								Thread.Sleep(100);
+								cep = Helpers.StringToEP(info.LocalAddress.Split(':')[0]);
 							}
-						}
-
-						DiscoveryState state = new DiscoveryState();
-						state.u = sock;
-						state.e = cep;
-						state.mask = null;
-						Stopwatch sw = new Stopwatch();
-						sw.Reset();
-						sw.Start();
-
-						while (sw.ElapsedMilliseconds < (long)timeout)
-						{
-							Task<byte[]> t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
-							if (t.Wait((int)((long)timeout - sw.ElapsedMilliseconds)))
+							else
 							{
-								if (!f)
+								cep = new IPEndPoint(IPAddress.Any, 0);
+							}
+
+							IPEndPoint remoteClock = Helpers.StringToEP(info.RemoteAddress, 9997);
+
+							if (info.BroadcastOnly)
+							{
+								remoteClock.Address = IPAddress.Broadcast;
+							}
+
+							sock = new UdpClient(cep);
+
+							while (q < n)
+							{
+								sock.Send(lg, lg.Length, remoteClock);
+								if(++q < n)
 								{
-									ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)info.Protocol, ep, info.RemoteAddress);
-									if (ret != null && ret.ClockId == info.ClockId)
+									Thread.Sleep(100);
+								}
+							}
+
+							DiscoveryState state = new DiscoveryState();
+							state.u = sock;
+							state.e = cep;
+							state.mask = null;
+							Stopwatch sw = new Stopwatch();
+							sw.Reset();
+							sw.Start();
+
+							while (sw.ElapsedMilliseconds < (long)timeout)
+							{
+								Task<byte[]> t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
+								if (t.Wait((int)((long)timeout - sw.ElapsedMilliseconds)))
+								{
+									if (!f)
 									{
-										f = true;
-										if (q <= 1)
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)info.Protocol, ep, info.RemoteAddress);
+										if (ret != null && ret.ClockId == info.ClockId)
 										{
-											break;
+											f = true;
+											if (q <= 1)
+											{
+												break;
+											}
+											sw.Restart();
+											timeout = 100;
 										}
-										sw.Restart();
-										timeout = 100;
-									}
-									else
-									{
-										ret = null;
+										else
+										{
+											ret = null;
+										}
 									}
 								}
 							}
+							sw.Restart();
 						}
-						sw.Restart();
 					}
-
-					if (sock != null)
+					finally
 					{
-						sock.Close();
+						if (sock != null)
+						{
+							sock.Close();
+						}
 					}
 					return ret;
 				}
@@ -754,7 +759,13 @@ namespace Comms
 									{
 										remote.Address = IPAddress.Broadcast;
 									}
-									c.Send(di.request, di.request.Length, remote);
+									try
+									{
+										c.Send(di.request, di.request.Length, remote);
+									}
+									catch (SocketException)
+									{
+									}
 								}
 								else
 								{
@@ -817,7 +828,7 @@ namespace Comms
 
 							ClockConnectionInfo info = null;
 
-							if (receivers[widx].Result != null)
+							if (receivers[widx].Status == TaskStatus.RanToCompletion && receivers[widx].Result != null)
 							{
 								IPEndPoint ep = state == null ? null : state.e;
 								UdpClient client = state == null ? null : state.u;
@@ -1012,98 +1023,103 @@ namespace Comms
 					IPEndPoint listen = new IPEndPoint(IPAddress.Any, 0);
 					IPEndPoint remoteClock = Helpers.StringToEP(address, 9997);
 					sock = new UdpClient(listen);
-
-					sock.Send(advdisc, advdisc.Length, remoteClock.Address.ToString(), 9997);
-					Thread.Sleep(10);
-
-					int i = 1;
-					// send legacy twice to elicit name & v2 discoveries
-					for (i = 0; i < 2; ++i)
+					try
 					{
-						sock.Send(enclegdisc, enclegdisc.Length, remoteClock.Address.ToString(), 9997);
+						sock.Send(advdisc, advdisc.Length, remoteClock.Address.ToString(), 9997);
 						Thread.Sleep(10);
-						sock.Send(legdisc, legdisc.Length, remoteClock.Address.ToString(), 9997);
+
+						int i = 1;
+						// send legacy twice to elicit name & v2 discoveries
+						for (i = 0; i < 2; ++i)
+						{
+							sock.Send(enclegdisc, enclegdisc.Length, remoteClock.Address.ToString(), 9997);
+							Thread.Sleep(10);
+							sock.Send(legdisc, legdisc.Length, remoteClock.Address.ToString(), 9997);
+							Thread.Sleep(10);
+						}
+
+						sock.Send(tftpdisc, tftpdisc.Length, remoteClock.Address.ToString(), 9992);
 						Thread.Sleep(10);
-					}
 
-					sock.Send(tftpdisc, tftpdisc.Length, remoteClock.Address.ToString(), 9992);
-					Thread.Sleep(10);
+						DiscoveryState state = new DiscoveryState();
+						state.u = sock;
+						state.e = listen;
+						state.mask = null;
+						Stopwatch sw = new Stopwatch();
+						sw.Reset();
+						sw.Start();
+						ClockConnectionInfoList detail = null;
+						int origTimeout = timeout;
+						Task<byte[]> t = null;
 
-					DiscoveryState state = new DiscoveryState();
-					state.u = sock;
-					state.e = listen;
-					state.mask = null;
-					Stopwatch sw = new Stopwatch();
-					sw.Reset();
-					sw.Start();
-					ClockConnectionInfoList detail = null;
-					int origTimeout = timeout;
-					Task<byte[]> t = null;
-
-					while (sw.ElapsedMilliseconds < timeout && !ct.IsCancellationRequested)
-					{
-						t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
-						try
+						while (sw.ElapsedMilliseconds < timeout && !ct.IsCancellationRequested)
 						{
-							if (t.Wait((int)(timeout - sw.ElapsedMilliseconds), ct))
+							t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
+							try
 							{
-								if (ret == null)
+								if (t.Wait((int)(timeout - sw.ElapsedMilliseconds), ct))
 								{
-									ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)ClockConnectionInfo.DeviceProtocol.Network, state.e, address);
-									if (ret != null)
+									if (ret == null)
 									{
-										ret.RemoteAddress = state.e.ToString();
-										ret.LocalNetwork = is_on_local_network(state.e.Address);
-										timeout = (int)sw.ElapsedMilliseconds + 100;
-									}
-								}
-							}
-						}
-						catch (OperationCanceledException)
-						{
-							break;
-						}
-					}
-
-					if (ct.IsCancellationRequested)
-					{
-						ret = null;
-					}
-
-					if (ret != null)
-					{
-						if (ret.RequireDetail && SendDetailRequest(ret, sock, remoteClock))
-						{
-							detail = new ClockConnectionInfoList();
-							detail.Add(ret);
-							timeout = origTimeout;
-							while (sw.ElapsedMilliseconds < timeout && !ct.IsCancellationRequested)
-							{
-								if (t.IsCompleted)
-								{
-									t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
-								}
-								try
-								{
-									if (t.Wait((int)(timeout - sw.ElapsedMilliseconds), ct))
-									{
-										ProcessDiscoveryResult(true, detail, sock, t.Result, ret.Protocol, state.e, null);
-										if (!ret.RequireDetail || !SendDetailRequest(ret, sock, remoteClock))
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)ClockConnectionInfo.DeviceProtocol.Network, state.e, address);
+										if (ret != null)
 										{
+											ret.RemoteAddress = state.e.ToString();
+											ret.LocalNetwork = is_on_local_network(state.e.Address);
 											timeout = (int)sw.ElapsedMilliseconds + 100;
 										}
 									}
 								}
-								catch (OperationCanceledException)
+							}
+							catch (OperationCanceledException)
+							{
+								break;
+							}
+						}
+
+						if (ct.IsCancellationRequested)
+						{
+							ret = null;
+						}
+
+						if (ret != null)
+						{
+							if (ret.RequireDetail && SendDetailRequest(ret, sock, remoteClock))
+							{
+								detail = new ClockConnectionInfoList();
+								detail.Add(ret);
+								timeout = origTimeout;
+								while (sw.ElapsedMilliseconds < timeout && !ct.IsCancellationRequested)
 								{
-									break;
+									if (t.IsCompleted)
+									{
+										t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
+									}
+									try
+									{
+										if (t.Wait((int)(timeout - sw.ElapsedMilliseconds), ct))
+										{
+											ProcessDiscoveryResult(true, detail, sock, t.Result, ret.Protocol, state.e, null);
+											if (!ret.RequireDetail || !SendDetailRequest(ret, sock, remoteClock))
+											{
+												timeout = (int)sw.ElapsedMilliseconds + 100;
+											}
+										}
+									}
+									catch (OperationCanceledException)
+									{
+										break;
+									}
 								}
 							}
 						}
 					}
-					if (sock != null)
+					finally
 					{
-						sock.Close();
+						if (sock != null)
+						{
+							sock.Close();
+						}
 					}
 
 					if (ct.IsCancellationRequested)

@@ -19,6 +19,8 @@ namespace Comms
 		private int length;
 		private int lengthLength;
 		private MemoryStream rs = new MemoryStream();
+		private byte[] response;
+		private readonly object sync = new object();
 		private ClockConnectionIRIGB.Packet parser = new ClockConnectionIRIGB.Packet();
 		private ManualResetEvent evt = new ManualResetEvent(false);
 		private ManualResetEvent giveup = new ManualResetEvent(false);
@@ -87,45 +89,48 @@ namespace Comms
 			if (bytes > 0) {
 				byte [] buffer = new byte[bytes];
 				sp.Read (buffer, 0, bytes);
-				foreach (var c in buffer) {
-					switch (state) {
-					case 0:
-						if (c == 0xf0) {
-							state = 1;
+				lock (sync) {
+					foreach (var c in buffer) {
+						switch (state) {
+						case 0:
+							if (c == 0xf0) {
+								state = 1;
+							}
+							break;
+						case 1:
+							if ((c & 0x7f) == 0) {
+								length = 0;
+								state = 4;
+							} else if ((c & 0x80) != 0) {
+								lengthLength = c & 0x7f;
+								length = 0;
+								state = 2;
+							} else {
+								length = c & 0x7f;
+								state = 3;
+							}
+							break;
+						case 2:
+							length <<= 8;
+							length |= c;
+							if (--lengthLength == 0) {
+								state = length == 0 ? (byte)4 : (byte)3;
+							}
+							break;
+						case 3:
+							if (--length == 0) {
+								state = 4;
+							}
+							break;
 						}
-						break;
-					case 1:
-						if ((c & 0x7f) == 0) {
-							length = 0;
-							state = 3;
-						} else if ((c & 0x80) != 0) {
-							lengthLength = c & 0x7f;
-							length = 0;
-							state = 2;
-						} else {
-							length = c & 0x7f;
-							state = 3;
+						if (state > 0) {
+							rs.WriteByte (c);
 						}
-						break;
-					case 2:
-						length <<= 8;
-						length |= c;
-						if (--lengthLength == 0) {
-							state = 3;
+						if (state == 4) {
+							response = rs.ToArray ();
+							evt.Set ();
+							state = 0;
 						}
-						break;
-					case 3:
-						if (--length == 0) {
-							state = 4;
-						}
-						break;
-					}
-					if (state > 0) {
-						rs.WriteByte (c);
-					}
-					if (state == 4) {
-						evt.Set ();
-						state = 0;
 					}
 				}
 			}
@@ -138,20 +143,23 @@ namespace Comms
 			if (bytes > 0) {
 				byte [] buffer = new byte[bytes];
 				sp.Read (buffer, 0, bytes);
-				foreach (var c in buffer) {
-					switch (parser.ParseChar (c)) {
-					case -1:
-						rs.SetLength (0);
-						break;
-					case 0:
-						rs.WriteByte (c);
-						break;
-					case 1:
-						rs.WriteByte (c);
-						evt.Set ();
-						break;
-					default:
-						break;
+				lock (sync) {
+					foreach (var c in buffer) {
+						switch (parser.ParseChar (c)) {
+						case -1:
+							rs.SetLength (0);
+							break;
+						case 0:
+							rs.WriteByte (c);
+							break;
+						case 1:
+							rs.WriteByte (c);
+							response = rs.ToArray ();
+							evt.Set ();
+							break;
+						default:
+							break;
+						}
 					}
 				}
 			} 
@@ -159,11 +167,13 @@ namespace Comms
 
 		public bool Send(byte[] request)
 		{
-			state = 0;
-			length = 0;
-			lengthLength = 0;
-			rs = new MemoryStream ();
-			parser.reset ();
+			lock (sync) {
+				state = 0;
+				length = 0;
+				lengthLength = 0;
+				rs = new MemoryStream ();
+				parser.reset ();
+			}
 			try
 			{
 				this.port.Write(request, 0, request.Length);
@@ -186,11 +196,13 @@ namespace Comms
 					WaitHandle[] waitHandles = new WaitHandle[] { evt, ct.WaitHandle, giveup };
 					for (int i = 0; i < retries; i++) {
 						if (request != null) {
-							state = 0;
-							length = 0;
-							lengthLength = 0;
-							rs = new MemoryStream ();
-							parser.reset ();
+							lock (sync) {
+								state = 0;
+								length = 0;
+								lengthLength = 0;
+								rs = new MemoryStream ();
+								parser.reset ();
+							}
 							try {
 								this.port.Write (request, 0, request.Length);
 							} catch (Exception) {
@@ -206,7 +218,7 @@ namespace Comms
 							break;
 						}
 						if (signalled) {
-							return rs.ToArray();
+							return response;
 						}
 					}
 					return null;
