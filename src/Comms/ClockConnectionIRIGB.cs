@@ -713,6 +713,7 @@ namespace Comms
                 {
                     serialComms.Dispose();
                 }
+                serialComms = null;
                 return Result.SUCCESS;
             });
             return closing;

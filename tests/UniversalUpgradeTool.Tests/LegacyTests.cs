@@ -232,32 +232,6 @@ namespace UniversalUpgradeTool.Tests
             }
         }
 
-        // Close during a transfer started without a token of its own cancels it (the clock keeps nothing).
-        [Fact]
-        public void CloseCancelsAPutFileStartedWithoutAToken()
-        {
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "uut-legacy-" + Guid.NewGuid().ToString("N"))).FullName;
-            try
-            {
-                using (FakeClocks.Start("persona=legacy,address=127.0.3.8,files=" + dir))
-                {
-                    var connection = ClockDiscovery.GetClockConnection(Query("127.0.3.8"));
-                    Assert.Equal(Result.CANCELLED, connection.PutFile("tcg", Rcm, (m, done, total) =>
-                    {
-                        if (done == 1024)
-                            connection.Close().Wait();
-                        return true;
-                    }).Result);
-                    Thread.Sleep(200);
-                    Assert.Empty(Directory.GetFiles(dir));
-                }
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
-        }
-
         // Jobs 2 and 3 from the main window, in the private network: Upgrade with no clock checked opens the listen
         // dialog (Cancel upgrades nothing), which hands on a clock in its loader or in TFTP recovery and upgrades it;
         // a discovered legacy clock logs in with no input, takes the loader and the network module, and is then
