@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using DRALAZO;
+using Snmp;
 
 namespace Asn1Ber
 {
@@ -198,62 +198,62 @@ namespace Asn1Ber
             return true;
         }
 
-        public void Set(DralazoElement elt, uint newTag = 0)
+        public void Set(SnmpElement elt, uint newTag = 0)
         {
             if (elt.IsSet())
             {
-                DralazoElement.Base baseType = elt.BaseType;
+                SnmpElement.Base baseType = elt.BaseType;
 
                 switch (baseType)
                 {
-                    case DralazoElement.Base.Null:
+                    case SnmpElement.Base.Null:
                         tag = (newTag != 0) ? newTag : BerTag.UniversalNull;
                         children = null;
                         rawData = null;
                         break;
 
-                    case DralazoElement.Base.Boolean:
+                    case SnmpElement.Base.Boolean:
                         bool bVal = (bool)elt.Value;
                         Set(bVal ? 1 : 2, (newTag != 0) ? newTag : BerTag.UniversalInteger);
                         break;
 
-                    case DralazoElement.Base.Integer:
+                    case SnmpElement.Base.Integer:
                         int iVal = (int)elt.Value;
                         Set(iVal, (newTag != 0) ? newTag : BerTag.UniversalInteger);
                         break;
 
-                    case DralazoElement.Base.Unsigned:
+                    case SnmpElement.Base.Unsigned:
                         uint uVal = (uint)elt.Value;
                         Set(uVal, (newTag != 0) ? newTag : BerTag.UniversalInteger);
                         break;
 
-                    case DralazoElement.Base.Integer64:
+                    case SnmpElement.Base.Integer64:
                         Int64 lVal = (Int64)elt.Value;
                         Set(lVal, (newTag != 0) ? newTag : BerTag.UniversalInteger);
                         break;
 
-                    case DralazoElement.Base.Unsigned64:
+                    case SnmpElement.Base.Unsigned64:
                         UInt64 ulVal = (UInt64)elt.Value;
                         Set(ulVal, (newTag != 0) ? newTag : BerTag.UniversalInteger);
                         break;
 
-                    case DralazoElement.Base.Decimal:
+                    case SnmpElement.Base.Decimal:
                         decimal fVal = (decimal)elt.Value;
                         Set(fVal.ToString(System.Globalization.CultureInfo.InvariantCulture), (newTag != 0) ? newTag : BerTag.UniversalOctetString); // Un-optimal
                         break;
 
-                    case DralazoElement.Base.String:
+                    case SnmpElement.Base.String:
                         string sVal = ((String)elt.Value);
                         Set(sVal, (newTag != 0) ? newTag : BerTag.UniversalOctetString);
                         break;
 
-                    case DralazoElement.Base.OID:
+                    case SnmpElement.Base.OID:
                         List<UInt32> oVal = new List<UInt32>(elt.OID);
                         Set(oVal, (newTag != 0) ? newTag : BerTag.UniversalOid);
                         break;
 
-                    case DralazoElement.Base.Binary:
-                    case DralazoElement.Base.IPAddress:
+                    case SnmpElement.Base.Binary:
+                    case SnmpElement.Base.IPAddress:
                         byte[] bytVal = elt.ByteArray;
                         Set(bytVal, 0, (uint)bytVal.Length, (newTag != 0) ? newTag : BerTag.UniversalOctetString);
                         break;

@@ -1,5 +1,5 @@
 using Comms;
-using DRALAZO;
+using Snmp;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -251,7 +251,7 @@ namespace CommonForms
             {
                 Form pc;
                 //must call get to get the extra details
-                DralazoSet kb = new DralazoSet();
+                SnmpSet kb = new SnmpSet();
                 kb.Set("system.security_policy.password_count", null);
                 kb.Set("system.security_policy.password.min_length", null);
                 kb.Set("system.security_policy.password.max_length", null);
@@ -282,7 +282,7 @@ namespace CommonForms
                 AuthenticationMethod oldMethod = (AuthenticationMethod)kb["user.own.auth_method"].Int32;
                 AuthenticationMethod newMethod = (AuthenticationMethod)kb["user.own.new_auth_method"].Int32;
                 byte[] ss = kb["system.engine_id.auth"].ByteArray;
-                DralazoElement res2;
+                SnmpElement res2;
                 if (kb.TryGetValue("system.security_policy.password_count", out res2))
                 {
                     passwordCount = res2.UInt32;
@@ -307,7 +307,7 @@ namespace CommonForms
                     return Result.CANCELLED;
                 }
 
-                DralazoSet k2 = new DralazoSet();
+                SnmpSet k2 = new SnmpSet();
                 if (kb.ContainsKey("password.auth.current"))
                 {
                     if (dispatcher != null && !dispatcher.CheckPassword(false, kb.Get("password.auth.current").String))

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using DRALAZO;
+using Snmp;
 using static ApplicationBranding;
 
 namespace CommonForms
@@ -12,7 +12,7 @@ namespace CommonForms
     // confirm: ask for the new password twice.
     class frmPasswordChange : Form
     {
-        protected DralazoSet values;
+        protected SnmpSet values;
         protected bool checkPolicy;
         protected TableLayoutPanel table;
         protected Label lblMessage;
@@ -22,7 +22,7 @@ namespace CommonForms
         private TextBox tbNew;
         private TextBox tbConfirm;
 
-        public frmPasswordChange(DralazoSet values, bool confirm, bool checkPolicy)
+        public frmPasswordChange(SnmpSet values, bool confirm, bool checkPolicy)
         {
             this.values = values;
             this.checkPolicy = checkPolicy;
@@ -34,14 +34,14 @@ namespace CommonForms
             AddButtons();
         }
 
-        protected frmPasswordChange(DralazoSet values, bool checkPolicy)
+        protected frmPasswordChange(SnmpSet values, bool checkPolicy)
         {
             this.values = values;
             this.checkPolicy = checkPolicy;
         }
 
         // The first rule of the security policy in the set that the password breaks, or null.
-        public static string PolicyError(DralazoSet values, string password)
+        public static string PolicyError(SnmpSet values, string password)
         {
             uint min = PolicyValue(values, "system.security_policy.password.min_length");
             uint max = PolicyValue(values, "system.security_policy.password.max_length");
@@ -55,16 +55,16 @@ namespace CommonForms
                 (password.Any(char.IsDigit) ? 1 : 0) + (password.Any(c => !char.IsLetterOrDigit(c)) ? 1 : 0);
             if (found < kinds)
                 return String.Format("The new password must contain {0} of: lower case letters, upper case letters, digits, other characters.", kinds);
-            DralazoElement name = values.Get("user.own.name");
+            SnmpElement name = values.Get("user.own.name");
             if (noName && name != null && !String.IsNullOrEmpty(name.String) &&
                 password.IndexOf(name.String, StringComparison.OrdinalIgnoreCase) >= 0)
                 return "The new password must not contain the user name.";
             return null;
         }
 
-        private static uint PolicyValue(DralazoSet values, string key)
+        private static uint PolicyValue(SnmpSet values, string key)
         {
-            DralazoElement e = values.Get(key);
+            SnmpElement e = values.Get(key);
             if (e != null && !e.IsError)
                 return e.UInt32; // a boolean reads as 1 (true) or 2 (false)
             return 0;
@@ -157,7 +157,7 @@ namespace CommonForms
     {
         private TextBox tbAuthCurrent, tbAuthNew, tbAuthConfirm, tbPrivCurrent, tbPrivNew, tbPrivConfirm;
 
-        public frmDualPasswordChange(DralazoSet values, bool confirm, bool checkPolicy)
+        public frmDualPasswordChange(SnmpSet values, bool confirm, bool checkPolicy)
             : base(values, checkPolicy)
         {
             InitializeComponent("Change passwords");

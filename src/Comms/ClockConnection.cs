@@ -35,7 +35,7 @@ class ClockConnection {
 	public virtual void UpdateConnectionInfo() {
 	}
 	
-	public virtual void UpdateSessionObjects(DRALAZO.DralazoSet values) {
+	public virtual void UpdateSessionObjects(Snmp.SnmpSet values) {
 	}
 
 	public virtual void UpdateObjectMetadata(ObjectMetadata metadata) {
@@ -67,7 +67,7 @@ class ClockConnection {
 	}
 
 	
-	public virtual Result Unwatch(DRALAZO.DralazoSet values){
+	public virtual Result Unwatch(Snmp.SnmpSet values){
 		return Result.UNIMPLEMENTED;
 	}
 		
@@ -78,25 +78,25 @@ class ClockConnection {
 	}
 
 	
-	public virtual Task<Result> Get(DRALAZO.DralazoSet values, CancellationToken ct = new CancellationToken()) {
+	public virtual Task<Result> Get(Snmp.SnmpSet values, CancellationToken ct = new CancellationToken()) {
 		var tcs = new TaskCompletionSource<Result>();
 		tcs.SetResult(Result.UNIMPLEMENTED);
 		return tcs.Task;
 	}
 	
-	public virtual Task<Result> Set(DRALAZO.DralazoSet values, CancellationToken ct = new CancellationToken()) {
+	public virtual Task<Result> Set(Snmp.SnmpSet values, CancellationToken ct = new CancellationToken()) {
 		var tcs = new TaskCompletionSource<Result>();
 		tcs.SetResult(Result.UNIMPLEMENTED);
 		return tcs.Task;
 	}
 	
-	public virtual Task<Result> Set(List<KeyValuePair<string,DRALAZO.DralazoElement>> values, CancellationToken ct = new CancellationToken()) {
+	public virtual Task<Result> Set(List<KeyValuePair<string,Snmp.SnmpElement>> values, CancellationToken ct = new CancellationToken()) {
 		var tcs = new TaskCompletionSource<Result>();
 		tcs.SetResult(Result.UNIMPLEMENTED);
 		return tcs.Task;
 	}
 	
-	public virtual Task<Result> GetAll(DRALAZO.DralazoSet values, CancellationToken ct = new CancellationToken()){
+	public virtual Task<Result> GetAll(Snmp.SnmpSet values, CancellationToken ct = new CancellationToken()){
 		values = null;
 		var tcs = new TaskCompletionSource<Result>();
 		tcs.SetResult(Result.UNIMPLEMENTED);
@@ -147,8 +147,8 @@ class ClockConnection {
 		return tcs.Task;
 	}
 
-	public virtual DRALAZO.DralazoSet GetAvailableObjectList() {
-		return new DRALAZO.DralazoSet();
+	public virtual Snmp.SnmpSet GetAvailableObjectList() {
+		return new Snmp.SnmpSet();
 	}
 	
 	public virtual bool HasAccess(string var,bool write) {

@@ -440,7 +440,7 @@ namespace Comms
             base.Cancel();
         }
 
-        public override void UpdateSessionObjects(DRALAZO.DralazoSet values)
+        public override void UpdateSessionObjects(Snmp.SnmpSet values)
         {
             base.UpdateSessionObjects(values);
         }
@@ -477,20 +477,20 @@ namespace Comms
             return base.Watch(interval, keys);
         }
 
-        public override Result Unwatch(DRALAZO.DralazoSet values)
+        public override Result Unwatch(Snmp.SnmpSet values)
         {
             return base.Unwatch(values);
         }
 
         public override bool IsOpen { get { return true; } }
 
-        public override Task<Result> Get(DRALAZO.DralazoSet values, CancellationToken ct = default(CancellationToken))
+        public override Task<Result> Get(Snmp.SnmpSet values, CancellationToken ct = default(CancellationToken))
         {
             if (!ct.CanBeCanceled)
                 ct = tasks.Token;
             return Task<Result>.Factory.StartNew((a) =>
             {
-                DRALAZO.DralazoSet results = new DRALAZO.DralazoSet();
+                Snmp.SnmpSet results = new Snmp.SnmpSet();
                 Result r = GetAll(results).Result;
                 if (r != Result.SUCCESS)
                     return r;
@@ -499,14 +499,14 @@ namespace Comms
             }, ct);
         }
 
-        public override Task<Result> Set(DRALAZO.DralazoSet values, CancellationToken ct = default(CancellationToken))
+        public override Task<Result> Set(Snmp.SnmpSet values, CancellationToken ct = default(CancellationToken))
         {
             if (!ct.CanBeCanceled)
                 ct = tasks.Token;
             return Task<Result>.Factory.StartNew((a) =>
             {
                 uint bseversion = new ClockConnectionInfo.NewVersionBreakdown(connectionInfo.Model).netVersion;
-                DRALAZO.DralazoElement key;
+                Snmp.SnmpElement key;
                 Byte[] packet = null;
 
                 if (bseversion < 0x01030000) // EEPROM map: serial number is at $000000
@@ -569,15 +569,15 @@ namespace Comms
             }, ct);
         }
 
-        public override Task<Result> Set(List<KeyValuePair<string, DRALAZO.DralazoElement>> values, CancellationToken ct = default(CancellationToken))
+        public override Task<Result> Set(List<KeyValuePair<string, Snmp.SnmpElement>> values, CancellationToken ct = default(CancellationToken))
         {
-            DRALAZO.DralazoSet set = new DRALAZO.DralazoSet();
-            foreach (KeyValuePair<string, DRALAZO.DralazoElement> kv in values)
+            Snmp.SnmpSet set = new Snmp.SnmpSet();
+            foreach (KeyValuePair<string, Snmp.SnmpElement> kv in values)
                 set.Add(kv.Key, kv.Value);
             return Set(set, ct);
         }
 
-        public override Task<Result> GetAll(DRALAZO.DralazoSet values, CancellationToken ct = default(CancellationToken))
+        public override Task<Result> GetAll(Snmp.SnmpSet values, CancellationToken ct = default(CancellationToken))
         {
             if (!ct.CanBeCanceled)
                 ct = tasks.Token;
@@ -649,24 +649,24 @@ namespace Comms
                     }
 
                     string descr = String.Format("IRIG-B Tester [{0}.{1}, {2}.{3}]", flashVers >> 8, flashVers & 0xff, ldrVers >> 8, ldrVers & 0xff);
-                    values.Set("snmp.sysDescr", descr, DRALAZO.DralazoElement.AccessType.ReadOnly);
-                    values.Set("system.version", String.Format("{0}.{1}", flashVers >> 8, flashVers & 0xff), DRALAZO.DralazoElement.AccessType.ReadOnly);
-                    values.Set("system.loader_version", String.Format("{0}.{1}", ldrVers >> 8, ldrVers & 0xff), DRALAZO.DralazoElement.AccessType.ReadOnly);
-                    values.Set("system.serial_number", serialString, DRALAZO.DralazoElement.AccessType.ReadWrite);
-                    values.Set("system.eeprom_id", id, DRALAZO.DralazoElement.AccessType.ReadOnly);
-                    values.Set("system.restart", (UInt32)0, DRALAZO.DralazoElement.AccessType.ReadWrite);
-                    values.Set("system.bluescreen", bluescreen, DRALAZO.DralazoElement.AccessType.ReadWrite);
-                    values.Set("user.own.name", "user", DRALAZO.DralazoElement.AccessType.ReadOnly);
-                    values.Set("user.own.group", (UInt32)1, DRALAZO.DralazoElement.AccessType.ReadOnly);
-                    values.Set("file.size.loader", (UInt32)32*1024, DRALAZO.DralazoElement.AccessType.ReadWrite);
-                    values.Set("file.size.mainline", (UInt32)224*1024, DRALAZO.DralazoElement.AccessType.ReadWrite);
-                    values.Set("file.size.full", (UInt32)256*1024, DRALAZO.DralazoElement.AccessType.ReadWrite);
+                    values.Set("snmp.sysDescr", descr, Snmp.SnmpElement.AccessType.ReadOnly);
+                    values.Set("system.version", String.Format("{0}.{1}", flashVers >> 8, flashVers & 0xff), Snmp.SnmpElement.AccessType.ReadOnly);
+                    values.Set("system.loader_version", String.Format("{0}.{1}", ldrVers >> 8, ldrVers & 0xff), Snmp.SnmpElement.AccessType.ReadOnly);
+                    values.Set("system.serial_number", serialString, Snmp.SnmpElement.AccessType.ReadWrite);
+                    values.Set("system.eeprom_id", id, Snmp.SnmpElement.AccessType.ReadOnly);
+                    values.Set("system.restart", (UInt32)0, Snmp.SnmpElement.AccessType.ReadWrite);
+                    values.Set("system.bluescreen", bluescreen, Snmp.SnmpElement.AccessType.ReadWrite);
+                    values.Set("user.own.name", "user", Snmp.SnmpElement.AccessType.ReadOnly);
+                    values.Set("user.own.group", (UInt32)1, Snmp.SnmpElement.AccessType.ReadOnly);
+                    values.Set("file.size.loader", (UInt32)32*1024, Snmp.SnmpElement.AccessType.ReadWrite);
+                    values.Set("file.size.mainline", (UInt32)224*1024, Snmp.SnmpElement.AccessType.ReadWrite);
+                    values.Set("file.size.full", (UInt32)256*1024, Snmp.SnmpElement.AccessType.ReadWrite);
 
                     UInt32 tag = 10;
-                    foreach (KeyValuePair<string, DRALAZO.DralazoElement> kv in values)
+                    foreach (KeyValuePair<string, Snmp.SnmpElement> kv in values)
                     {
                         kv.Value.Tag = ++tag;
-                        kv.Value.Constraints = DRALAZO.DralazoElement.CommonConstraints(new ObjectName(kv.Key).NameOnly, false, null);
+                        kv.Value.Constraints = Snmp.SnmpElement.CommonConstraints(new ObjectName(kv.Key).NameOnly, false, null);
                     }
 
                     return Result.SUCCESS;
@@ -811,7 +811,7 @@ namespace Comms
             }, ct);
         }
 
-        public override DRALAZO.DralazoSet GetAvailableObjectList()
+        public override Snmp.SnmpSet GetAvailableObjectList()
         {
             return base.GetAvailableObjectList();
         }

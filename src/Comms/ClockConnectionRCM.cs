@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DRALAZO;
+using Snmp;
 
 namespace Comms
 {
@@ -17,8 +17,8 @@ namespace Comms
         const int BlockSize = 512;
         const int Tries = 5;
 
-        public DralazoSet Status;
-        public DralazoSet Config;
+        public SnmpSet Status;
+        public SnmpSet Config;
 
         private RCMTranslator translator;
         private CancellationTokenSource tasks = new CancellationTokenSource();
@@ -133,7 +133,7 @@ namespace Comms
             {
                 return Result.TIMEOUT;
             }
-            DralazoSet values = translator.binary_to_config(config);
+            SnmpSet values = translator.binary_to_config(config);
             if (values == null)
             {
                 return Result.PROTOCOL_ERROR;
@@ -149,7 +149,7 @@ namespace Comms
             {
                 return Result.TIMEOUT;
             }
-            DralazoSet values = translator.binary_to_status(status);
+            SnmpSet values = translator.binary_to_status(status);
             if (values == null)
             {
                 return Result.PROTOCOL_ERROR;
@@ -233,7 +233,7 @@ namespace Comms
             return Result.SUCCESS;
         }
 
-        public override Task<Result> Get(DralazoSet values, CancellationToken ct = default(CancellationToken))
+        public override Task<Result> Get(SnmpSet values, CancellationToken ct = default(CancellationToken))
         {
             return Run((c) =>
             {
@@ -246,7 +246,7 @@ namespace Comms
                 {
                     return r;
                 }
-                DralazoSet results = new DralazoSet();
+                SnmpSet results = new SnmpSet();
                 results.Set(Config, false);
                 if (ReadStatus(c) == Result.SUCCESS)
                 {

@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Asn1Ber;
-using DRALAZO;
+using Snmp;
 
 namespace Comms
 {
@@ -319,9 +319,9 @@ namespace Comms
         }
 
         /// <summary>The value of an object as the clock's INTEGER / OCTET / OID encodes it.</summary>
-        internal static void EncodeValue(BerElement target, DralazoElement elt)
+        internal static void EncodeValue(BerElement target, SnmpElement elt)
         {
-            if (elt == null || !elt.IsSet() || elt.BaseType == DralazoElement.Base.Null)
+            if (elt == null || !elt.IsSet() || elt.BaseType == SnmpElement.Base.Null)
             {
                 target.Clear(BerTag.UniversalNull);
             }
@@ -331,31 +331,31 @@ namespace Comms
             }
         }
 
-        /// <summary>An answer's value as the managed type of the object (null, or a DralazoElement.Error).</summary>
-        internal static object DecodeValue(BerElement t, DralazoElement.Base type)
+        /// <summary>An answer's value as the managed type of the object (null, or a SnmpElement.Error).</summary>
+        internal static object DecodeValue(BerElement t, SnmpElement.Base type)
         {
             switch (t.Tag)
             {
                 case BerTag.NullNoSuchObject:
                 case BerTag.NullNoSuchInstance:
-                    return DralazoElement.Error.NoObject;
+                    return SnmpElement.Error.NoObject;
                 case BerTag.NullEndOfMibView:
-                    return DralazoElement.Error.EndOfMib;
+                    return SnmpElement.Error.EndOfMib;
                 case BerTag.NullNoAccess:
-                    return DralazoElement.Error.NoAccess;
+                    return SnmpElement.Error.NoAccess;
                 case BerTag.NullBadValue:
-                    return DralazoElement.Error.BadValue;
+                    return SnmpElement.Error.BadValue;
                 case BerTag.UniversalInteger:
                     {
                         long l;
                         t.Get(out l);
                         switch (type)
                         {
-                            case DralazoElement.Base.Boolean: return l == 1;
-                            case DralazoElement.Base.Integer: return (int)l;
-                            case DralazoElement.Base.Unsigned: return (uint)l;
-                            case DralazoElement.Base.Unsigned64: return (ulong)l;
-                            case DralazoElement.Base.Integer64: return l;
+                            case SnmpElement.Base.Boolean: return l == 1;
+                            case SnmpElement.Base.Integer: return (int)l;
+                            case SnmpElement.Base.Unsigned: return (uint)l;
+                            case SnmpElement.Base.Unsigned64: return (ulong)l;
+                            case SnmpElement.Base.Integer64: return l;
                             default: return (l >= int.MinValue && l <= int.MaxValue) ? (object)(int)l : l;
                         }
                     }
@@ -366,9 +366,9 @@ namespace Comms
                         t.Get(out s);
                         switch (type)
                         {
-                            case DralazoElement.Base.Binary: return raw;
-                            case DralazoElement.Base.IPAddress: return raw.Length == 4 ? new IPAddress(raw) : (object)raw;
-                            case DralazoElement.Base.Decimal:
+                            case SnmpElement.Base.Binary: return raw;
+                            case SnmpElement.Base.IPAddress: return raw.Length == 4 ? new IPAddress(raw) : (object)raw;
+                            case SnmpElement.Base.Decimal:
                                 {
                                     decimal d;
                                     return decimal.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d) ? (object)d : s;
@@ -714,12 +714,12 @@ namespace Comms
             return info.Ordering | ((uint)name.SubDeviceIndex << 13);
         }
 
-        public override Task<Result> Get(DralazoSet values, CancellationToken ct = new CancellationToken())
+        public override Task<Result> Get(SnmpSet values, CancellationToken ct = new CancellationToken())
         {
             return Task.Factory.StartNew(() => DoGet(values, ct));
         }
 
-        private Result DoGet(DralazoSet values, CancellationToken ct)
+        private Result DoGet(SnmpSet values, CancellationToken ct)
         {
             var wanted = new List<Tuple<string, uint, ObjectInfo, ObjectName>>();
             foreach (string key in values.Keys.ToList())
@@ -729,7 +729,7 @@ namespace Comms
                 uint id = ObjectId(key, out info, out name);
                 if (id == 0)
                 {
-                    values.SetError(key, DralazoElement.Error.NoObject);
+                    values.SetError(key, SnmpElement.Error.NoObject);
                 }
                 else
                 {
@@ -761,17 +761,17 @@ namespace Comms
                     foreach (var w in part.Where(x => x.Item2 == id))
                     {
                         object v = DecodeValue(answer.Children[c + 1], w.Item3.BaseType);
-                        if (v is DralazoElement.Error)
+                        if (v is SnmpElement.Error)
                         {
-                            values.SetError(w.Item1, (DralazoElement.Error)v);
+                            values.SetError(w.Item1, (SnmpElement.Error)v);
                         }
                         else
                         {
                             if (!values.ContainsKey(w.Item1) || values[w.Item1] == null)
                             {
-                                values[w.Item1] = new DralazoElement(values, (DralazoElement)null);
+                                values[w.Item1] = new SnmpElement(values, (SnmpElement)null);
                             }
-                            DralazoElement e = values[w.Item1];
+                            SnmpElement e = values[w.Item1];
                             e.Access = w.Item3.GetAccess(w.Item4.SubDeviceIndex);
                             e.Tag = w.Item3.Ordering;
                             if (v == null)
@@ -789,12 +789,12 @@ namespace Comms
             return Result.SUCCESS;
         }
 
-        public override Task<Result> Set(DralazoSet values, CancellationToken ct = new CancellationToken())
+        public override Task<Result> Set(SnmpSet values, CancellationToken ct = new CancellationToken())
         {
             return Set(values.ToList(), ct);
         }
 
-        public override Task<Result> Set(List<KeyValuePair<string, DralazoElement>> values, CancellationToken ct = new CancellationToken())
+        public override Task<Result> Set(List<KeyValuePair<string, SnmpElement>> values, CancellationToken ct = new CancellationToken())
         {
             return Task.Factory.StartNew(() =>
             {

@@ -1382,7 +1382,7 @@ namespace Comms
 
 			if (data[1] == 0x03)
 			{
-				DRALAZO.DralazoSet s = t.binary_to_status(data);
+				Snmp.SnmpSet s = t.binary_to_status(data);
 				// status message discovery
 				if (res != null && s != null && m != null)
 				{
@@ -1394,7 +1394,7 @@ namespace Comms
 			else
 			{
 				List<char> data_array;
-				DRALAZO.DralazoSet kv = t.binary_to_config(data);
+				Snmp.SnmpSet kv = t.binary_to_config(data);
 				if (kv == null)
 				{
 					return null;

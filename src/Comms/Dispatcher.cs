@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DRALAZO;
+using Snmp;
 
 namespace Comms
 {
@@ -10,8 +10,8 @@ namespace Comms
         public abstract ClockConnectionInfo ConnectionInfo { get; }
         public abstract string Username { get; }
         public abstract Task<Result> Login(bool relogin, string username, string authPass, string privPass);
-        public abstract Task<Result> Get(DralazoSet values);
-        public abstract Task<Result> Set(DralazoSet values);
+        public abstract Task<Result> Get(SnmpSet values);
+        public abstract Task<Result> Set(SnmpSet values);
         public abstract bool CheckPassword(bool priv, string password);
         public abstract void Cancel();
     }

@@ -1,6 +1,6 @@
 namespace Comms
 {
-    // From Management instance to DRALAZO-MP3 instance
+    // From Management instance to SNMP-MP3 instance
     enum Result { SUCCESS, BAD_OBJECT, AUTH_FAILURE, NO_ACCESS, BAD_VALUE, NEED_REBOOT,
         CANCELLED, TIMEOUT, PROTOCOL_ERROR, HARDWARE_ERROR, TOO_BIG, PASSWORD_CHANGE,
         UNIMPLEMENTED, RETRY };

@@ -32,9 +32,9 @@ namespace Comms
     internal class NotificationEventArgs : EventArgs
     {
         public uint requestId;
-        public DRALAZO.DralazoSet values;
+        public Snmp.SnmpSet values;
 
-        public NotificationEventArgs(uint requestId, DRALAZO.DralazoSet values)
+        public NotificationEventArgs(uint requestId, Snmp.SnmpSet values)
         {
         	this.requestId = requestId;
         	this.values = values;

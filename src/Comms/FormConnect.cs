@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DRALAZO;
+using Snmp;
 
 namespace Comms
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Collections.Generic;
-using DRALAZO;
+using Snmp;
 using System.Net;
 
 namespace Comms
@@ -14,19 +14,19 @@ internal class ObjectInfo
 {
     public List<Tuple<uint, string, char>> hints;
     
-    public DralazoElement.AccessType[] access;
-    public DralazoElement.Base BaseType { get; set; }
+    public SnmpElement.AccessType[] access;
+    public SnmpElement.Base BaseType { get; set; }
     public bool ReadOnly { get; set; }
     public uint Ordering { get; set; }
     public uint Parent { get; set; }
     public uint Bit { get; set; }
     public UInt32 VArrayLength { get; set; }
     public bool Enum { get; set; }
-    public DralazoConstraints constraints;
+    public SnmpConstraints constraints;
 
     public ObjectInfo()
     {
-        BaseType = DralazoElement.Base.Null;
+        BaseType = SnmpElement.Base.Null;
         ReadOnly = true;
         Ordering = 0;
         Parent = 0;
@@ -34,7 +34,7 @@ internal class ObjectInfo
         VArrayLength = 0;
         Enum = false;
     }
-    public ObjectInfo(DralazoElement.Base baseType, bool readOnly, UInt32 ordering)
+    public ObjectInfo(SnmpElement.Base baseType, bool readOnly, UInt32 ordering)
     {
         BaseType = baseType;
         ReadOnly = readOnly;
@@ -44,7 +44,7 @@ internal class ObjectInfo
         VArrayLength = 0;
         Enum = false;
     }
-    public ObjectInfo(DralazoElement.Base baseType, bool readOnly, UInt32 ordering, UInt32 parent, uint bit)
+    public ObjectInfo(SnmpElement.Base baseType, bool readOnly, UInt32 ordering, UInt32 parent, uint bit)
     {
         BaseType = baseType;
         ReadOnly = readOnly;
@@ -66,36 +66,36 @@ internal class ObjectInfo
         VArrayLength = copy.VArrayLength;
         if (copy.access != null)
         {
-            access = new DralazoElement.AccessType[copy.access.Length];
+            access = new SnmpElement.AccessType[copy.access.Length];
             Array.Copy(copy.access, access, copy.access.Length);
         }
         hints = copy.hints;
     }
-    public DralazoElement.AccessType GetAccess(int subDevice)
+    public SnmpElement.AccessType GetAccess(int subDevice)
     {
         if (access != null && access.Length > subDevice)
             return access[subDevice];
         else if (ReadOnly)
-            return DralazoElement.AccessType.ReadOnly;
+            return SnmpElement.AccessType.ReadOnly;
         else
-            return DralazoElement.AccessType.ReadWrite;
+            return SnmpElement.AccessType.ReadWrite;
     }
     public Type ManagedType {
         get
         {
             switch (BaseType)
             {
-                case DralazoElement.Base.Null: return null;
-                case DralazoElement.Base.Binary: return typeof(byte[]);
-                case DralazoElement.Base.Boolean: return typeof(bool);
-                case DralazoElement.Base.Decimal: return typeof(decimal);
-                case DralazoElement.Base.Integer: return typeof(int);
-                case DralazoElement.Base.Integer64: return typeof(Int64);
-                case DralazoElement.Base.IPAddress: return typeof(IPAddress);
-                case DralazoElement.Base.OID: return typeof(UInt32[]);
-                case DralazoElement.Base.String: return typeof(string);
-                case DralazoElement.Base.Unsigned: return typeof(UInt32);
-                case DralazoElement.Base.Unsigned64: return typeof(UInt64);
+                case SnmpElement.Base.Null: return null;
+                case SnmpElement.Base.Binary: return typeof(byte[]);
+                case SnmpElement.Base.Boolean: return typeof(bool);
+                case SnmpElement.Base.Decimal: return typeof(decimal);
+                case SnmpElement.Base.Integer: return typeof(int);
+                case SnmpElement.Base.Integer64: return typeof(Int64);
+                case SnmpElement.Base.IPAddress: return typeof(IPAddress);
+                case SnmpElement.Base.OID: return typeof(UInt32[]);
+                case SnmpElement.Base.String: return typeof(string);
+                case SnmpElement.Base.Unsigned: return typeof(UInt32);
+                case SnmpElement.Base.Unsigned64: return typeof(UInt64);
             }
             return null;
         }
@@ -118,7 +118,7 @@ internal class ObjectMetadata
         indexDirty = true;
     }
     /// <summary>
-    /// Occasionally we encounter an object that has too much protection from DRALAZO (array overflow for instance)
+    /// Occasionally we encounter an object that has too much protection from SNMP (array overflow for instance)
     /// so we might need to reset the access rights.
     /// </summary>
     public bool ResetAccess()
@@ -160,7 +160,7 @@ internal class ObjectMetadata
         {
             Set(name, new ObjectInfo
             {
-                BaseType = DralazoElement.Base.Integer,
+                BaseType = SnmpElement.Base.Integer,
                 Bit = bit,
                 Parent = parentInfo.Ordering,
                 ReadOnly = true,
@@ -168,9 +168,9 @@ internal class ObjectMetadata
             });
         }
     }
-    public DralazoSet GetFlagObjects(uint id, int index, uint changes, uint value)
+    public SnmpSet GetFlagObjects(uint id, int index, uint changes, uint value)
     {
-        DralazoSet r = null;
+        SnmpSet r = null;
 
         if (indexDirty)
             UpdateObjectIndex();
@@ -178,7 +178,7 @@ internal class ObjectMetadata
         if (!flagObjects.Contains(id))
             return r;
         if (r == null)
-            r = new DralazoSet();
+            r = new SnmpSet();
         foreach (KeyValuePair<ObjectName, ObjectInfo> idx in
             data.Where(x => x.Value.Parent == id))
         {
@@ -203,18 +203,18 @@ internal class ObjectMetadata
             parent.SubDeviceIndex = index;
             if (parent.NameOnly == "snmp.flags")
             {
-                r.Set(new ObjectName(parent,"snmp.maximum_authenticated_access").Full,(value & (3u << 8)) >> 8, DralazoElement.AccessType.ReadWrite);
-                r.Set(new ObjectName(parent,"snmp.maximum_unauthenticated_access").Full, (value & (3u << 10)) >> 10, DralazoElement.AccessType.ReadWrite);
+                r.Set(new ObjectName(parent,"snmp.maximum_authenticated_access").Full,(value & (3u << 8)) >> 8, SnmpElement.AccessType.ReadWrite);
+                r.Set(new ObjectName(parent,"snmp.maximum_unauthenticated_access").Full, (value & (3u << 10)) >> 10, SnmpElement.AccessType.ReadWrite);
             }
             else if (parent.NameOnly == "user.flags")
             {
-                r.Set(new ObjectName(parent,"user.flag_status").Full,(value & (255u << 0)) >> 0, DralazoElement.AccessType.ReadOnly);
-                r.Set(new ObjectName(parent,"user.flag_auth").Full, (value & (0x0Fu << 8)) >> 8, DralazoElement.AccessType.ReadOnly);
-                r.Set(new ObjectName(parent,"user.flag_new_auth").Full, (value & (0x0Fu << 12)) >> 12, DralazoElement.AccessType.ReadOnly);
-                r.Set(new ObjectName(parent,"user.flag_priv").Full, (value & (0x0Fu << 16)) >> 16, DralazoElement.AccessType.ReadOnly);
+                r.Set(new ObjectName(parent,"user.flag_status").Full,(value & (255u << 0)) >> 0, SnmpElement.AccessType.ReadOnly);
+                r.Set(new ObjectName(parent,"user.flag_auth").Full, (value & (0x0Fu << 8)) >> 8, SnmpElement.AccessType.ReadOnly);
+                r.Set(new ObjectName(parent,"user.flag_new_auth").Full, (value & (0x0Fu << 12)) >> 12, SnmpElement.AccessType.ReadOnly);
+                r.Set(new ObjectName(parent,"user.flag_priv").Full, (value & (0x0Fu << 16)) >> 16, SnmpElement.AccessType.ReadOnly);
             }
             else
-                r.Set(String.Format("{0}.residual_flags",parent.Full), value, DralazoElement.AccessType.ReadOnly);
+                r.Set(String.Format("{0}.residual_flags",parent.Full), value, SnmpElement.AccessType.ReadOnly);
         }
         return r;
     }
@@ -291,16 +291,16 @@ internal class ObjectMetadata
             Set("system.login_banner", info);
         }
     }
-    public void AddConfigObjects(DralazoSet set)
+    public void AddConfigObjects(SnmpSet set)
     {
-        foreach (KeyValuePair<string, DralazoElement> item in set)
+        foreach (KeyValuePair<string, SnmpElement> item in set)
         {
             ObjectName n = new ObjectName(item.Key);
             if (n.SubDeviceIndex == 0 && !ContainsKey(n.WithIndex))
             {
                 ObjectInfo info = new ObjectInfo();
 
-                if (item.Value.Access == DralazoElement.AccessType.ReadWrite)
+                if (item.Value.Access == SnmpElement.AccessType.ReadWrite)
                     info.ReadOnly = false;
                 else
                     info.ReadOnly = true;
@@ -310,7 +310,7 @@ internal class ObjectMetadata
         }
     }
     /// <summary>
-    /// Parses DRALAZO compliant infofiles to use for parsing the basetypes and access rights of objects.
+    /// Parses SNMP compliant infofiles to use for parsing the basetypes and access rights of objects.
     /// </summary>
     public bool ParseInfo(Stream input)
     {
@@ -332,7 +332,7 @@ internal class ObjectMetadata
             }
             else
                 parts = line.Split(',');
-            DralazoElement.Base items = DralazoElement.Base.Null;
+            SnmpElement.Base items = SnmpElement.Base.Null;
 
             bool ro = true;
             switch (parts[3])
@@ -343,22 +343,22 @@ internal class ObjectMetadata
             }
             switch (parts[1])
             {
-                case "i8": case "i16": case "i32": items = DralazoElement.Base.Integer; break;
-                case "i64": items = DralazoElement.Base.Integer64; break;
-                case "u8": case "u16": case "u32": items = DralazoElement.Base.Unsigned; break;
-                case "u64": items = DralazoElement.Base.Unsigned64; break;
-                case "e8": case "e16": case "e32": items = DralazoElement.Base.Unsigned; break;
-                case "bol": items = DralazoElement.Base.Boolean; break;
-                case "str": items = DralazoElement.Base.String; break;
+                case "i8": case "i16": case "i32": items = SnmpElement.Base.Integer; break;
+                case "i64": items = SnmpElement.Base.Integer64; break;
+                case "u8": case "u16": case "u32": items = SnmpElement.Base.Unsigned; break;
+                case "u64": items = SnmpElement.Base.Unsigned64; break;
+                case "e8": case "e16": case "e32": items = SnmpElement.Base.Unsigned; break;
+                case "bol": items = SnmpElement.Base.Boolean; break;
+                case "str": items = SnmpElement.Base.String; break;
                 case "bin":
                     switch (parts[2])
                     {
-                        case "ip": items = DralazoElement.Base.IPAddress; break;
-                        case "rvn": items = DralazoElement.Base.Binary; break;
-                        default: items = DralazoElement.Base.Binary; break;
+                        case "ip": items = SnmpElement.Base.IPAddress; break;
+                        case "rvn": items = SnmpElement.Base.Binary; break;
+                        default: items = SnmpElement.Base.Binary; break;
                     }
                     break;
-                case "oid": items = DralazoElement.Base.OID; break;
+                case "oid": items = SnmpElement.Base.OID; break;
                 default: break;
             }
             ObjectInfo info = new ObjectInfo();
@@ -428,7 +428,7 @@ internal class ObjectMetadata
             }
             else if (pairs != null)
                 info.hints = pairs;
-            info.constraints = DralazoElement.CommonConstraints(parts[0], info.Enum, pairs);
+            info.constraints = SnmpElement.CommonConstraints(parts[0], info.Enum, pairs);
             Set(parts[0], info);
         }
         return false;
@@ -460,7 +460,7 @@ internal class ObjectMetadata
 
         if (data.TryGetValue(nme.WithIndex, out v))
         {
-            DralazoElement.AccessType[] access = (info.access == null) ? null : info.access.ToArray();
+            SnmpElement.AccessType[] access = (info.access == null) ? null : info.access.ToArray();
 
             v.ReadOnly = info.ReadOnly;
             v.access = access;
@@ -501,21 +501,21 @@ internal class ObjectMetadata
             return true;
         return info.ReadOnly;
     }
-    public DralazoElement.AccessType GetAccess(ObjectName id, int dev)
+    public SnmpElement.AccessType GetAccess(ObjectName id, int dev)
     {
         ObjectInfo info;
 
         if (data.TryGetValue(id.WithIndex, out info))
             return info.GetAccess(dev);
-        return DralazoElement.AccessType.None;
+        return SnmpElement.AccessType.None;
     }
-    public DralazoElement.Base GetBaseType(ObjectName id)
+    public SnmpElement.Base GetBaseType(ObjectName id)
     {
         ObjectInfo info;
 
         if (data.TryGetValue(id.WithIndex, out info))
             return info.BaseType;
-        return DralazoElement.Base.Null;
+        return SnmpElement.Base.Null;
     }
     public System.Type GetType(ObjectName id)
     {
@@ -525,11 +525,11 @@ internal class ObjectMetadata
             return info.ManagedType;
         return null;
     }
-    public List<KeyValuePair<string,DralazoElement>> SortDRALAZOSet(IEnumerable<KeyValuePair<string,DralazoElement>> input, bool filter)
+    public List<KeyValuePair<string,SnmpElement>> SortSnmpSet(IEnumerable<KeyValuePair<string,SnmpElement>> input, bool filter)
     {
-        SortedList<UInt32, KeyValuePair<string,DralazoElement>> r = new SortedList<UInt32, KeyValuePair<string,DralazoElement>>();
+        SortedList<UInt32, KeyValuePair<string,SnmpElement>> r = new SortedList<UInt32, KeyValuePair<string,SnmpElement>>();
 
-        foreach (KeyValuePair<String,DralazoElement> kv in input)
+        foreach (KeyValuePair<String,SnmpElement> kv in input)
         {
             uint key = kv.Value.Tag;
             ObjectInfo info;
@@ -537,16 +537,16 @@ internal class ObjectMetadata
 
             if (data.TryGetValue(kvName.WithIndex, out info))
             {
-                if (filter && info.GetAccess(kvName.SubDeviceIndex) != DralazoElement.AccessType.ReadWrite)
+                if (filter && info.GetAccess(kvName.SubDeviceIndex) != SnmpElement.AccessType.ReadWrite)
                     continue;
                 if (info.Ordering == 0 || (info.Ordering & 0xFFFF0000) > 0)
                     continue;
                 key = info.Ordering;
                 key |= (uint)(kvName.SubDeviceIndex << 24);
-                r.Add(key, new KeyValuePair<string, DralazoElement>(kv.Key, kv.Value));
+                r.Add(key, new KeyValuePair<string, SnmpElement>(kv.Key, kv.Value));
             }
         }
-        return new List<KeyValuePair<string, DralazoElement>>(r.Values);
+        return new List<KeyValuePair<string, SnmpElement>>(r.Values);
     }
     public static UInt32[] AuthMethodToOID(AuthenticationMethod auth)
     {

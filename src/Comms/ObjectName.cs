@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 
-using DRALAZO;
+using Snmp;
 
 namespace Comms
 {

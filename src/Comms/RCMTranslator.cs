@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using DRALAZO;
+using Snmp;
 using System.IO;
 using System.Text;
 
@@ -63,34 +63,34 @@ namespace Comms
             setup_objects();
         }
 
-        private bool set_access(DRALAZO.DralazoSet values)
+        private bool set_access(Snmp.SnmpSet values)
         {
             uint currentTag= 10;
 
 	        // we've changed read/write
 	        // so this list needs maintaining at the same time
-            foreach (KeyValuePair<string, DralazoElement> value in values)
+            foreach (KeyValuePair<string, SnmpElement> value in values)
             {
                 if (objects.ContainsKey(value.Key))
                 {
                     if (objects[value.Key].readOnly)
                     {
-                        value.Value.Access = DralazoElement.AccessType.ReadOnly;
+                        value.Value.Access = SnmpElement.AccessType.ReadOnly;
                     }
                     else
                     {
-                        value.Value.Access = DralazoElement.AccessType.ReadWrite;
+                        value.Value.Access = SnmpElement.AccessType.ReadWrite;
                     }
                 }
                 else
                 {
                     // if we can't find it assume ReadOnly
-                    value.Value.Access = DralazoElement.AccessType.ReadOnly;
+                    value.Value.Access = SnmpElement.AccessType.ReadOnly;
                 }
 
                 value.Value.Tag = ++currentTag;
 		        // constraints will needs to be pushed into the values	
-                value.Value.Constraints = DralazoElement.CommonConstraints(new ObjectName(value.Key).NameOnly, false, null);
+                value.Value.Constraints = SnmpElement.CommonConstraints(new ObjectName(value.Key).NameOnly, false, null);
             }
 
             return true;
@@ -130,7 +130,7 @@ namespace Comms
             TCG02G_MPH = 18, 
         };
 
-        public DralazoSet binary_to_config(byte[] binary)
+        public SnmpSet binary_to_config(byte[] binary)
         {
             if ((binary == null) || binary.Length < (legacy ? ConfigAccessor.minLengthLegacy : ConfigAccessor.minLength))
             {
@@ -141,7 +141,7 @@ namespace Comms
 
             // we first need to read all of the default values
             ConfigAccessor extractor = new ConfigAccessor(binary, legacy);
-            DRALAZO.DralazoSet binary_config = extractor.copy_from_binary(objects);
+            Snmp.SnmpSet binary_config = extractor.copy_from_binary(objects);
 
             bool wants_ntp = false;
 	        bool wants_ptp = false;
@@ -640,7 +640,7 @@ namespace Comms
                         }
                     case "alt.t1e1.regs":
                         {
-                            // registers to dralazo elements
+                            // registers to snmp elements
                             T1E1Regs regs = new T1E1Regs();
                             binary_config.Set(regs.from_registers((byte[])extractor.get(key)), false);
                             continue;
@@ -1151,7 +1151,7 @@ namespace Comms
             }
 
             // ro-ness
-            binary_config.SetAccess("MaxSats", DralazoElement.AccessType.ReadOnly);
+            binary_config.SetAccess("MaxSats", SnmpElement.AccessType.ReadOnly);
 
 
             if (isTTM)
@@ -1190,7 +1190,7 @@ namespace Comms
 	        return string.Format("{0}.{1}", key, index);
         }
 
-        public uint bc(DralazoElement elt, uint flags, uint flag)
+        public uint bc(SnmpElement elt, uint flags, uint flag)
         {
 	        if(elt.Bool)
 	        {
@@ -1430,7 +1430,7 @@ namespace Comms
 	        return G;
         }
         
-        public byte[] config_to_binary(byte[] input, DralazoSet config)
+        public byte[] config_to_binary(byte[] input, SnmpSet config)
         {
             if (input == null) return null;
 
@@ -1441,13 +1441,13 @@ namespace Comms
             ConfigAccessor dest = new ConfigAccessor(src, legacy);
 
 	        // make sure all of our fields are there
-            DralazoSet current = binary_to_config(input);
+            SnmpSet current = binary_to_config(input);
             current.Set(config, false);
 
 	        if(isTTM)
 	        {
 		        // TTM has the pulse duration setting inverted
-		        DRALAZO.DralazoElement dd1, dd3;
+		        Snmp.SnmpElement dd1, dd3;
 		        uint d1 = 0, d3 = 0;
 		        if(config.TryGetValue("output.pulse.duration.1", out dd1))
 		        {
@@ -1459,8 +1459,8 @@ namespace Comms
 			        d3 = dd3.UInt32;
 		        }
 		        config.Remove("output.pulse.duration.3");
-		        if(d3 != 0) config.Set("output.pulse.duration.1", d3, DRALAZO.DralazoElement.AccessType.ReadWrite);
-		        if(d1 != 0) config.Set("output.pulse.duration.3", d1, DRALAZO.DralazoElement.AccessType.ReadWrite);
+		        if(d3 != 0) config.Set("output.pulse.duration.1", d3, Snmp.SnmpElement.AccessType.ReadWrite);
+		        if(d1 != 0) config.Set("output.pulse.duration.3", d1, Snmp.SnmpElement.AccessType.ReadWrite);
 	        }
 	 
             List<string> handled = dest.copy_to_binary(config);
@@ -1492,7 +1492,7 @@ namespace Comms
 	        int vlanCurrent2 = -1;
 
 
-	        foreach (KeyValuePair<string, DralazoElement> value in config)
+	        foreach (KeyValuePair<string, SnmpElement> value in config)
 	        {
 		        if (value.Key == "eth.vlan.id") {
 			        vlanCurrent1 = (int) value.Value.UInt32;
@@ -2167,7 +2167,7 @@ namespace Comms
             {
 	        T1E1Regs final = new T1E1Regs();
 	        final.from_registers((byte[])dest.get("alt.t1e1.regs"));
-	        final.from_dralazo(config);
+	        final.from_snmp(config);
 	        dest.set("alt.t1e1.regs",final.Registers);
             }
 
@@ -2266,7 +2266,7 @@ namespace Comms
             }
         }
 
-        public DralazoSet binary_to_status(byte[] binary)
+        public SnmpSet binary_to_status(byte[] binary)
         {
             if (binary == null || binary.Length < MinimumLengthStatus)
             {
@@ -2274,7 +2274,7 @@ namespace Comms
             }
 
             BEReader reader = new BEReader(new MemoryStream(binary, false));
-            DralazoSet status = new DralazoSet();
+            SnmpSet status = new SnmpSet();
 
             if (legacy)
             {
@@ -2553,7 +2553,7 @@ namespace Comms
             };
 
             public RCMObject.DataSet dataSet = RCMObject.DataSet.CONFIG;
-		    public DralazoElement.Base typeHint;
+		    public SnmpElement.Base typeHint;
 		    public bool readOnly;
 
             public System.Type type
@@ -2562,23 +2562,23 @@ namespace Comms
                 {
                     switch (typeHint)
                     {
-                        case DralazoElement.Base.Binary:
+                        case SnmpElement.Base.Binary:
                             return typeof(byte[]);
-                        case DralazoElement.Base.Boolean:
+                        case SnmpElement.Base.Boolean:
                             return typeof(bool);
-                        case DralazoElement.Base.Decimal:
+                        case SnmpElement.Base.Decimal:
                             return typeof(decimal);
-                        case DralazoElement.Base.Integer:
+                        case SnmpElement.Base.Integer:
                             return typeof(Int32);
-                        case DralazoElement.Base.Integer64:
+                        case SnmpElement.Base.Integer64:
                             return typeof(Int64);
-                        case DralazoElement.Base.IPAddress:
+                        case SnmpElement.Base.IPAddress:
                             return typeof(byte[]);
-                        case DralazoElement.Base.String:
+                        case SnmpElement.Base.String:
                             return typeof(string);
-                        case DralazoElement.Base.Unsigned:
+                        case SnmpElement.Base.Unsigned:
                             return typeof(uint);
-                        case DralazoElement.Base.Unsigned64:
+                        case SnmpElement.Base.Unsigned64:
                             return typeof(UInt64);
                         default:
                             return typeof(Int32);
@@ -2586,7 +2586,7 @@ namespace Comms
                 }
             }
 
-		    public RCMObject (DralazoElement.Base type,RCMObject.DataSet dataset,bool ro)
+		    public RCMObject (SnmpElement.Base type,RCMObject.DataSet dataset,bool ro)
             {
 			    typeHint = type;
 			    readOnly = ro;
@@ -2596,44 +2596,44 @@ namespace Comms
 
 	    private void setup_objects()
         {
-            objects.Add("source.test.state", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.TIME, false));
+            objects.Add("source.test.state", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.TIME, false));
 
-            objects.Add("system.model", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("system.product_code", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("snmp.sysDescr", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("user.own.group", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("user.own.permissions", new RCMObject(DralazoElement.Base.Binary, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("user.own.must_change_password", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("user.own.supervisor", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("user.own.name", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("system.mac_address", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("system.serial_number", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("rcm.system.unit_kind", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
-            objects.Add("rcm.system.unit_index", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
-            objects.Add("rcm.system.is_ttm", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, true));
-            objects.Add("rcm.system.unique_id", new RCMObject(DralazoElement.Base.Binary, RCMObject.DataSet.CONFIG, true));
-            objects.Add("system.version", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
-            objects.Add("ipv4.current.address", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, true));
-            objects.Add("ipv4.current.router", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, true));
-            objects.Add("ipv4.current.mask", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, true));
-            objects.Add("system.unitname", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, false));
-            objects.Add("system.sub_device_index", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.security.password.current", new RCMObject(DralazoElement.Base.Binary, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.security.password.new", new RCMObject(DralazoElement.Base.Binary, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.security.enable", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.security.change", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.security.write_check", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("eth.vlan.priority", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("eth.vlan.id", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.security_reset_code", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
-            objects.Add("ipv4.dhcp.enable", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ipv4.link_local_only", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ipv4.address", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ipv4.router", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ipv4.mask", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
-            objects.Add("notifications.sat_count.warning", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("syslog.facility", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("snmp.community.public", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, false));
+            objects.Add("system.model", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("system.product_code", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("snmp.sysDescr", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("user.own.group", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("user.own.permissions", new RCMObject(SnmpElement.Base.Binary, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("user.own.must_change_password", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("user.own.supervisor", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("user.own.name", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("system.mac_address", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("system.serial_number", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("rcm.system.unit_kind", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
+            objects.Add("rcm.system.unit_index", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
+            objects.Add("rcm.system.is_ttm", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, true));
+            objects.Add("rcm.system.unique_id", new RCMObject(SnmpElement.Base.Binary, RCMObject.DataSet.CONFIG, true));
+            objects.Add("system.version", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
+            objects.Add("ipv4.current.address", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, true));
+            objects.Add("ipv4.current.router", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, true));
+            objects.Add("ipv4.current.mask", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, true));
+            objects.Add("system.unitname", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, false));
+            objects.Add("system.sub_device_index", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.security.password.current", new RCMObject(SnmpElement.Base.Binary, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.security.password.new", new RCMObject(SnmpElement.Base.Binary, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.security.enable", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.security.change", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.security.write_check", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("eth.vlan.priority", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("eth.vlan.id", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.security_reset_code", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
+            objects.Add("ipv4.dhcp.enable", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ipv4.link_local_only", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ipv4.address", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ipv4.router", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ipv4.mask", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
+            objects.Add("notifications.sat_count.warning", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("syslog.facility", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("snmp.community.public", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, false));
             for (int i = 1; i <= 7; ++i)
             {
 		        // 0 : snmp trap/tap/ntpv4
@@ -2642,165 +2642,165 @@ namespace Comms
 		        // 7  : syslog te-style
 		        // 128 : trap - send for every ntp request
 		        // 135: syslog
-                objects.Add(string.Format("subscription.type.{0}", i), new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("subscription.ipv4_address.{0}", i), new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("subscription.security_name.{0}", i), new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("subscription.mask.{0}", i), new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("subscription.type.{0}", i), new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("subscription.ipv4_address.{0}", i), new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("subscription.security_name.{0}", i), new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("subscription.mask.{0}", i), new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
             }
-            objects.Add("ntp.ref_id", new RCMObject(DralazoElement.Base.Binary, RCMObject.DataSet.CONFIG, true));
-            objects.Add("ntp.broadcast.interval", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ntp.multicast.interval", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ntp.multicast.ipv4.address", new RCMObject(DralazoElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ntp.enable", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ntp.md5_auth", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ntp.ignore_when_unsynced", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ntp.ref_id", new RCMObject(SnmpElement.Base.Binary, RCMObject.DataSet.CONFIG, true));
+            objects.Add("ntp.broadcast.interval", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ntp.multicast.interval", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ntp.multicast.ipv4.address", new RCMObject(SnmpElement.Base.IPAddress, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ntp.enable", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ntp.md5_auth", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ntp.ignore_when_unsynced", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
             for (int i = 1; i <= 5; ++i)
             {
-                objects.Add(string.Format("ntp.key.value.{0}", i), new RCMObject(DralazoElement.Base.Binary, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("ntp.key.broadcast.{0}", i), new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("ntp.key.value.{0}", i), new RCMObject(SnmpElement.Base.Binary, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("ntp.key.broadcast.{0}", i), new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
             }
-            objects.Add("ptp.enable", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.default.two_step", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.default.slave_only", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.port.delay_mechanism.1", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.port.transport.1", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.default.pdelay_alt", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.ptp_extended", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.enable", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.default.two_step", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.default.slave_only", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.port.delay_mechanism.1", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.port.transport.1", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.default.pdelay_alt", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.ptp_extended", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
 	        // the configured options for the alternative offset required and c37_238 tlv
-            objects.Add("ptp.tlv.localtime.require", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.tlv.c37_238.require", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.c37_238.gm_identity", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.port.log_pdelay_req_interval.1", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.port.log_announce_interval.1", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.port.log_sync_interval.1", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.default.priority_1", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.default.priority_2", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("ptp.default.domain", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.tlv.localtime.require", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.tlv.c37_238.require", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.c37_238.gm_identity", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.port.log_pdelay_req_interval.1", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.port.log_announce_interval.1", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.port.log_sync_interval.1", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.default.priority_1", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.default.priority_2", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("ptp.default.domain", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
 
-            objects.Add("host.serial_number", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, false));
-            objects.Add("system.clock_serial_number", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("host.version", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
-            objects.Add("clock.sync_alarm_holdoff", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("host.serial_number", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, false));
+            objects.Add("system.clock_serial_number", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("host.version", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("clock.sync_alarm_holdoff", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
             for (int i = 1; i <= 3; ++i)
             {
-                objects.Add(string.Format("output.invert.{0}", i), new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("output.type.{0}", i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("output.pulse.duration.{0}", i), new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("output.pulse.frequency_base.{0}", i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("output.pulse.frequency.{0}", i), new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("output.pulse.offset.{0}", i), new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("output.invert.{0}", i), new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("output.type.{0}", i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("output.pulse.duration.{0}", i), new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("output.pulse.frequency_base.{0}", i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("output.pulse.frequency.{0}", i), new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("output.pulse.offset.{0}", i), new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
             }
-            objects.Add("localtime.lst_offset", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_offset", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_on.month", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_on.time.hour", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_on.time.minute", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_on.day_of_week", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_on.instance",new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_off.month", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_off.time.hour", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_off.time.minute", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_off.day_of_week", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("localtime.ldt_off.instance", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("gps.maskangle", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("rcm.gps.atmos_code", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
-            objects.Add("gps.cable_delay", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.lst_offset", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_offset", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_on.month", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_on.time.hour", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_on.time.minute", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_on.day_of_week", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_on.instance",new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_off.month", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_off.time.hour", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_off.time.minute", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_off.day_of_week", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("localtime.ldt_off.instance", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("gps.maskangle", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("rcm.gps.atmos_code", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, true));
+            objects.Add("gps.cable_delay", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
 	        //
 	        // config1
-            objects.Add("serial.bpa.station_id.1", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("alarms.delay.power", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("alarms.delay.antenna", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("host.kind", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("host.options.fibre_slave", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("host.options.bpa", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("host.options.dte_serial", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.irig.binary_seconds.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.irig.ieee1344_extensions.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.irig.afnor_nf_s87_500.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.irig.use_utc_time.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.irig.odd_parity.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.port_designator.1", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("output.port_designator.2", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("output.port_designator.3", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("output.dcf77.use_utc_time.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("serial.string.use_utc_time.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("serial.string.1", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("serial.9bit.1", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("input.irig.monitor", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("alarms.suppress.power", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("serial.bpa.station_id.1", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("alarms.delay.power", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("alarms.delay.antenna", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("host.kind", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("host.options.fibre_slave", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("host.options.bpa", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("host.options.dte_serial", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.irig.binary_seconds.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.irig.ieee1344_extensions.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.irig.afnor_nf_s87_500.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.irig.use_utc_time.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.irig.odd_parity.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.port_designator.1", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("output.port_designator.2", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("output.port_designator.3", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("output.dcf77.use_utc_time.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("serial.string.use_utc_time.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("serial.string.1", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("serial.9bit.1", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("input.irig.monitor", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("alarms.suppress.power", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
 
-            objects.Add("input.event_recording.enable",new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("clock.force_in_sync", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("clock.suppress_out_of_sync_indicators",new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("test.clock.diagnostics", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("input.event_recording.enable",new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("clock.force_in_sync", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("clock.suppress_out_of_sync_indicators",new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("test.clock.diagnostics", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
 
             // clock exported feature
-            objects.Add("clock.suppress_outputs_when_out_of_sync", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("time.local.suppress_automatic_dst",new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("clock.suppress_outputs_when_out_of_sync", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("time.local.suppress_automatic_dst",new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
 
-            objects.Add("serial.baud_rate.1", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("serial.parity.1", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("telecoms.mode", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("serial.baud_rate.1", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("serial.parity.1", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("telecoms.mode", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
             for (int i = 1; i <= 2; ++i )
             {
-                objects.Add(string.Format("telecoms.frequency.{0}", i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.framing.{0}", i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.encoding.{0}", i),new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.waveform_shaper.{0}", i),new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.transmitter_impedance_matching.{0}", i),new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.fill_pattern.{0}", i),new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.high_impedance_output.{0}", i),new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.long_haul.{0}",i),new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-                objects.Add(string.Format("telecoms.synchronous_actions_status_messaging.{0}",i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.frequency.{0}", i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.framing.{0}", i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.encoding.{0}", i),new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.waveform_shaper.{0}", i),new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.transmitter_impedance_matching.{0}", i),new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.fill_pattern.{0}", i),new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.high_impedance_output.{0}", i),new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.long_haul.{0}",i),new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+                objects.Add(string.Format("telecoms.synchronous_actions_status_messaging.{0}",i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
             }
-            objects.Add("gps.version", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.CONFIG, true));
+            objects.Add("gps.version", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.CONFIG, true));
             
 	        // Status
 	        //
-            objects.Add("system.status", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.STATUS, true));
-            objects.Add("gps.position.latitude", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("gps.position.longitude", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("gps.position.height", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.antenna_low", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.antenna_high", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.non_holdover", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.holdover", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("gps.almanac_complete", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("gps.sat_count.visible", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("system.status", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.position.latitude", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.position.longitude", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.position.height", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.antenna_low", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.antenna_high", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.non_holdover", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.holdover", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.almanac_complete", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.sat_count.visible", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
             for (int i = 1; i <= 14; ++i)
             {
-                objects.Add(string.Format("satellite.sv.{0}", i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-                objects.Add(string.Format("satellite.active.{0}", i), new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-                objects.Add(string.Format("satellite.ephemeris.{0}", i), new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-                objects.Add(string.Format("satellite.signal_to_noise.{0}", i), new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-                objects.Add(string.Format("satellite.position.elevation.{0}", i), new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.STATUS, true));
-                objects.Add(string.Format("satellite.position.azimuth.{0}", i), new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.STATUS, true));
+                objects.Add(string.Format("satellite.sv.{0}", i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+                objects.Add(string.Format("satellite.active.{0}", i), new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+                objects.Add(string.Format("satellite.ephemeris.{0}", i), new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+                objects.Add(string.Format("satellite.signal_to_noise.{0}", i), new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+                objects.Add(string.Format("satellite.position.elevation.{0}", i), new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.STATUS, true));
+                objects.Add(string.Format("satellite.position.azimuth.{0}", i), new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.STATUS, true));
             }
-            objects.Add("gps.sat_count.timing", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.offset", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.year", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.month", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.day", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.hour", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.minute", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.second", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.year", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.month", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.day", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.hour", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.minute", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.utc.second", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
-            objects.Add("time.local.offset", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("gps.status", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("clock.state", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.power_fail_a", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.power_fail_b", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
-            objects.Add("alarms.active.satellites_low", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.sat_count.timing", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.offset", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.year", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.month", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.day", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.hour", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.minute", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.second", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.year", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.month", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.day", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.hour", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.minute", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.utc.second", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.STATUS, true));
+            objects.Add("time.local.offset", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.status", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("clock.state", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.power_fail_a", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.power_fail_b", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
+            objects.Add("alarms.active.satellites_low", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.STATUS, true));
             //
-            objects.Add("gps.survey_progress", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.STATUS, true));
+            objects.Add("gps.survey_progress", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.STATUS, true));
 
             //
-            objects.Add("status.text.antenna", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.STATUS, true));
+            objects.Add("status.text.antenna", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.STATUS, true));
             //
                 
             /*
@@ -2808,21 +2808,21 @@ namespace Comms
              * ptp/ntp license enabled/disabled
              * GPS mobile mode wants to be available in EDIT mode
              */
-            objects.Add("output.plugin.type.1", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
-            objects.Add("gps.mobile_gps", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.plugin.type.1", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
+            objects.Add("gps.mobile_gps", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
 
-            objects.Add("system.licenses.ntp", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true)); 
-            objects.Add("system.licenses.ptp", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
-            objects.Add("system.licenses.block_insecure", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
-            objects.Add("system.licenses.install", new RCMObject(DralazoElement.Base.String, RCMObject.DataSet.LICENSE, false));
-            objects.Add("system.restart", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.RESET, false));
-            objects.Add("system.protocol_version", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.PASSIVE, true));
-            objects.Add("config.disable_serial_config", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("gps.disable", new RCMObject(DralazoElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
-            objects.Add("gps.constellation", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
-            objects.Add("output.suppressible_outputs", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("clock.inaccuracy_threshold", new RCMObject(DralazoElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
-            objects.Add("MaxSats", new RCMObject(DralazoElement.Base.Integer, RCMObject.DataSet.RESET, true));
+            objects.Add("system.licenses.ntp", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true)); 
+            objects.Add("system.licenses.ptp", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
+            objects.Add("system.licenses.block_insecure", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, true));
+            objects.Add("system.licenses.install", new RCMObject(SnmpElement.Base.String, RCMObject.DataSet.LICENSE, false));
+            objects.Add("system.restart", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.RESET, false));
+            objects.Add("system.protocol_version", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.PASSIVE, true));
+            objects.Add("config.disable_serial_config", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("gps.disable", new RCMObject(SnmpElement.Base.Boolean, RCMObject.DataSet.CONFIG, false));
+            objects.Add("gps.constellation", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.CONFIG, false));
+            objects.Add("output.suppressible_outputs", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("clock.inaccuracy_threshold", new RCMObject(SnmpElement.Base.Unsigned, RCMObject.DataSet.CONFIG, false));
+            objects.Add("MaxSats", new RCMObject(SnmpElement.Base.Integer, RCMObject.DataSet.RESET, true));
         }
 
         public enum ConfigType
@@ -2933,9 +2933,9 @@ namespace Comms
                 }
             }
         
-            public DRALAZO.DralazoSet copy_from_binary(Dictionary<string, RCMTranslator.RCMObject> objects)
+            public Snmp.SnmpSet copy_from_binary(Dictionary<string, RCMTranslator.RCMObject> objects)
             {
-                DRALAZO.DralazoSet instance = new DRALAZO.DralazoSet();
+                Snmp.SnmpSet instance = new Snmp.SnmpSet();
 
                 int count = 0;
                 foreach (KeyValuePair<string, ConfigField> field in fields)
@@ -2945,7 +2945,7 @@ namespace Comms
                         instance.Set(field.Key, get(field.Key));
                         if(field.Value.type == ConfigType.IPV4)
                         {
-                            instance[field.Key].BaseType = DRALAZO.DralazoElement.Base.IPAddress;
+                            instance[field.Key].BaseType = Snmp.SnmpElement.Base.IPAddress;
                         }
                         count++;
                     }
@@ -2954,7 +2954,7 @@ namespace Comms
                 return instance;
             }
 
-            public List<string> copy_to_binary(DRALAZO.DralazoSet src)
+            public List<string> copy_to_binary(Snmp.SnmpSet src)
             {
                 List<string> returned_fields = new List<string>();
 
@@ -2965,7 +2965,7 @@ namespace Comms
                     // should we set it, this is where we test ro-ness
                     if (src.ContainsKey(field.Key))
                     {
-                        if (src[field.Key].Access == DRALAZO.DralazoElement.AccessType.ReadWrite)
+                        if (src[field.Key].Access == Snmp.SnmpElement.AccessType.ReadWrite)
                         {
                             object value = src[field.Key].Value;
                             set(field.Key, value);

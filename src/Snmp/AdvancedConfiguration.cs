@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 
-namespace DRALAZO
+namespace Snmp
 {
 	internal class AdvancedConfig
 	{
@@ -261,7 +261,7 @@ namespace DRALAZO
 				get { return sets.Count > 0; }
 			}
 
-			public List<byte[]> pack(DralazoSet settings, bool verify)
+			public List<byte[]> pack(SnmpSet settings, bool verify)
 			{
 				List<byte[]> result = null;
 				foreach (ProxySet set in sets)
@@ -270,7 +270,7 @@ namespace DRALAZO
 						return null;
 					if (set.count != set.objects.Count)
 						return null;
-					var kv = new List<KeyValuePair<string, DralazoElement>>();
+					var kv = new List<KeyValuePair<string, SnmpElement>>();
 					var auth = new List<Tuple<int, byte[]>>();
 					auth.Add(new Tuple<int, byte[]>(set.count, set.auth));
 
@@ -278,7 +278,7 @@ namespace DRALAZO
 					{
 						if (name == null || !settings.ContainsKey(name))
 							return null;
-						kv.Add(new KeyValuePair<string, DralazoElement>(null, settings[name]));
+						kv.Add(new KeyValuePair<string, SnmpElement>(null, settings[name]));
 					}
 					var outTuple = ClockConnectionTNC.ProxyCalc(set.user, kv, auth, AuthenticationMethod.AUTH_NONE, null);
 					if (outTuple == null || outTuple.Count != 1)
@@ -299,7 +299,7 @@ namespace DRALAZO
 				return result;
 			}
 
-			public bool verify(DralazoSet settings)
+			public bool verify(SnmpSet settings)
 			{
 				return pack(settings, true) != null;
 			}
@@ -312,7 +312,7 @@ namespace DRALAZO
 			Verbose = false;
 		}
 
-		public bool SetProxyData(DralazoSet data)
+		public bool SetProxyData(SnmpSet data)
 		{
 			if (data.ContainsKey("user.own.name"))
 			{
@@ -384,7 +384,7 @@ namespace DRALAZO
 			}
 		}
 
-		private bool DRALAZOToXML(ObjectMetadata metadata, IEnumerable<KeyValuePair<Key, DralazoElement>> elements, XmlWriterSettings xsettings, Stream destination)
+		private bool SnmpToXML(ObjectMetadata metadata, IEnumerable<KeyValuePair<Key, SnmpElement>> elements, XmlWriterSettings xsettings, Stream destination)
 		{
 			if (xsettings == null)
 				xsettings = new XmlWriterSettings();
@@ -474,11 +474,11 @@ namespace DRALAZO
 			return true;
 		}
 
-		public List<Tuple<int, byte[], byte[]>> SortAndGenerateHashes(ObjectMetadata metadata, IEnumerable<KeyValuePair<string, DralazoElement>> changed, out Dictionary<string, Tuple<int, int>> proxyList)
+		public List<Tuple<int, byte[], byte[]>> SortAndGenerateHashes(ObjectMetadata metadata, IEnumerable<KeyValuePair<string, SnmpElement>> changed, out Dictionary<string, Tuple<int, int>> proxyList)
 		{
 			var authObjs = new List<Tuple<int, byte[]>>();
 			authObjs.Clear();
-			var ordered = metadata.SortDRALAZOSet(changed, true);
+			var ordered = metadata.SortSnmpSet(changed, true);
 
 			string[] noProxy = { "system.product_code", "system.serial_number"};
 			ordered.RemoveAll(x => noProxy.Contains(x.Key));
@@ -514,10 +514,10 @@ namespace DRALAZO
 			return ret;
 		}
 
-		private KeyValuePair<Key, DralazoElement> EncryptSection(ObjectMetadata metadata, string encryptBaseKey, IEnumerable<KeyValuePair<Key, DralazoElement>> encryptValues)
+		private KeyValuePair<Key, SnmpElement> EncryptSection(ObjectMetadata metadata, string encryptBaseKey, IEnumerable<KeyValuePair<Key, SnmpElement>> encryptValues)
 		{
 			MemoryStream stream = new MemoryStream();
-			DRALAZOToXML(metadata, encryptValues, null, stream);
+			SnmpToXML(metadata, encryptValues, null, stream);
 			Key newKey = new Key(encryptBaseKey.TrimEnd('.'));
 			newKey.Last().SetAttribute("encrypted", "true");
 
@@ -531,7 +531,7 @@ namespace DRALAZO
 
 			Convert.ToBase64CharArray(outBuff, 0, outBuff.Length, encBuff, 0);
 
-			return new KeyValuePair<Key, DralazoElement>(newKey, new DralazoElement(null, new string(encBuff)));
+			return new KeyValuePair<Key, SnmpElement>(newKey, new SnmpElement(null, new string(encBuff)));
 		}
 
 		public enum WriteResult
@@ -541,14 +541,14 @@ namespace DRALAZO
 			ERROR
 		}
 
-		public WriteResult Write(ObjectMetadata metadata, DralazoSet general, DralazoSet settings, Stream destination)
+		public WriteResult Write(ObjectMetadata metadata, SnmpSet general, SnmpSet settings, Stream destination)
 		{
-			return Write(metadata, (IEnumerable<KeyValuePair<string, DralazoElement>>)general, (IEnumerable<KeyValuePair<string, DralazoElement>>)settings, destination);
+			return Write(metadata, (IEnumerable<KeyValuePair<string, SnmpElement>>)general, (IEnumerable<KeyValuePair<string, SnmpElement>>)settings, destination);
 		}
 
-		public WriteResult Write(ObjectMetadata metadata, IEnumerable<KeyValuePair<string, DralazoElement>> general, IEnumerable<KeyValuePair<string, DralazoElement>> settings, Stream destination)
+		public WriteResult Write(ObjectMetadata metadata, IEnumerable<KeyValuePair<string, SnmpElement>> general, IEnumerable<KeyValuePair<string, SnmpElement>> settings, Stream destination)
 		{
-			SortedList<Key, DralazoElement> settingsList = new SortedList<Key, DralazoElement>();
+			SortedList<Key, SnmpElement> settingsList = new SortedList<Key, SnmpElement>();
 
 			Dictionary<string, Tuple<int, int>> proxyList = null;
 
@@ -567,19 +567,19 @@ namespace DRALAZO
 					{
 						Key key = new Key("file_info.proxy_sets.proxy_set.auth");
 						key[2].SetAttribute("index", i.ToString());
-						settingsList.Add(key, new DralazoElement(null, item.Item2));
+						settingsList.Add(key, new SnmpElement(null, item.Item2));
 
 						key = new Key("file_info.proxy_sets.proxy_set.check");
 						key[2].SetAttribute("index", i.ToString());
-						settingsList.Add(key, new DralazoElement(null, item.Item3));
+						settingsList.Add(key, new SnmpElement(null, item.Item3));
 
 						key = new Key("file_info.proxy_sets.proxy_set.count");
 						key[2].SetAttribute("index", i.ToString());
-						settingsList.Add(key, new DralazoElement(null, item.Item1));
+						settingsList.Add(key, new SnmpElement(null, item.Item1));
 
 						key = new Key("file_info.proxy_sets.proxy_set.user");
 						key[2].SetAttribute("index", i.ToString());
-						settingsList.Add(key, new DralazoElement(null, proxyUserName));
+						settingsList.Add(key, new SnmpElement(null, proxyUserName));
 
 						i++;
 					}
@@ -662,13 +662,13 @@ namespace DRALAZO
 			}
 			else if (encryptedSettings != null)
 			{
-				List<KeyValuePair<Key, DralazoElement>> encKeys = null;
+				List<KeyValuePair<Key, SnmpElement>> encKeys = null;
 				foreach (var key in settingsList.ToList())
 				{
 					if (encryptedSettings.Contains(key.Key.ToString()))
 					{
 						if (encKeys == null)
-							encKeys = new List<KeyValuePair<Key, DralazoElement>>();
+							encKeys = new List<KeyValuePair<Key, SnmpElement>>();
 						encKeys.Add(key);
 					}
 				}
@@ -685,7 +685,7 @@ namespace DRALAZO
 			else
 			{
 				string inEncBlock = null;
-				List<KeyValuePair<Key, DralazoElement>> inEncBlockList = null;
+				List<KeyValuePair<Key, SnmpElement>> inEncBlockList = null;
 				foreach (var key in settingsList.ToList())
 				{
 					if (inEncBlock != null)
@@ -700,7 +700,7 @@ namespace DRALAZO
 						}
 						else
 						{
-							inEncBlockList.Add(new KeyValuePair<Key, DralazoElement>(key.Key, key.Value));
+							inEncBlockList.Add(new KeyValuePair<Key, SnmpElement>(key.Key, key.Value));
 							settingsList.Remove(key.Key);
 							continue;
 						}
@@ -718,8 +718,8 @@ namespace DRALAZO
 							else
 							{
 								inEncBlock = key.Key.ToString().Substring(0, sect.Length + (key.Key.ToString().Length - key.Key.ObjectName.Length));
-								inEncBlockList = new List<KeyValuePair<Key, DralazoElement>>();
-								inEncBlockList.Add(new KeyValuePair<Key, DralazoElement>(key.Key, key.Value));
+								inEncBlockList = new List<KeyValuePair<Key, SnmpElement>>();
+								inEncBlockList.Add(new KeyValuePair<Key, SnmpElement>(key.Key, key.Value));
 								settingsList.Remove(key.Key);
 							}
 						}
@@ -735,7 +735,7 @@ namespace DRALAZO
 			{
 				XmlWriterSettings xsettings = new XmlWriterSettings();
 				xsettings.Indent = true;
-				if (DRALAZOToXML(metadata, settingsList, xsettings, destination))
+				if (SnmpToXML(metadata, settingsList, xsettings, destination))
 					return WriteResult.OK;
 			}
 			return WriteResult.ERROR;
@@ -752,7 +752,7 @@ namespace DRALAZO
 		}
 
 		// read from a file to a connection
-		private bool TrySetting(Key key, ObjectMetadata metadata, DralazoSet settings, ObjectName objName, string value)
+		private bool TrySetting(Key key, ObjectMetadata metadata, SnmpSet settings, ObjectName objName, string value)
 		{
 			if (settings.ContainsKey(objName.Full))
 			{
@@ -760,7 +760,7 @@ namespace DRALAZO
 				return true;
 			}
 
-			DralazoElement.Base newType;
+			SnmpElement.Base newType;
 			if (key.Last().HasAttribute("type") && Enum.TryParse(key.Last().attributes["type"], out newType))
 			{
 				uint tag = 0;
@@ -768,7 +768,7 @@ namespace DRALAZO
 				if (key.Last().HasAttribute("tag")
 					&& !uint.TryParse(key.Last().attributes["tag"], out tag))
 					tag = 0;
-				DralazoElement.AccessType accTy;
+				SnmpElement.AccessType accTy;
 				if (key.Last().HasAttribute("access")
 					&& Enum.TryParse(key.Last().attributes["access"], out accTy))
 					settings.SetAccess(objName.Full, accTy, tag);
@@ -780,7 +780,7 @@ namespace DRALAZO
 			if (metadata != null
 				&& metadata.TryGetValue(objName, out metaContent))
 			{
-				if ((metaContent.BaseType == DralazoElement.Base.Binary || metaContent.BaseType == DralazoElement.Base.IPAddress)
+				if ((metaContent.BaseType == SnmpElement.Base.Binary || metaContent.BaseType == SnmpElement.Base.IPAddress)
 					&& value.Length == 0)
 				{
 					// we'll try a null set first
@@ -840,7 +840,7 @@ namespace DRALAZO
 			return "127";
 		}
 
-		private void ImportValue(ObjectMetadata metadata, ProxyData proxy, DralazoSet settings, Key key, string value)
+		private void ImportValue(ObjectMetadata metadata, ProxyData proxy, SnmpSet settings, Key key, string value)
 		{
 			List<string> path = key.ToString().Split('.').Select(x => x.StartsWith("xsetting_") ? x.Substring(9) : x).ToList();
 
@@ -948,10 +948,10 @@ namespace DRALAZO
 			}
 
 			settings.Set(nextTest.Full, (object)value);
-			settings.SetAccess(nextTest.Full, DralazoElement.AccessType.ReadOnly);
+			settings.SetAccess(nextTest.Full, SnmpElement.AccessType.ReadOnly);
 		}
 
-		public ReadResult Read(ObjectMetadata metadata, DralazoSet settings, Stream input, bool recursive = false)
+		public ReadResult Read(ObjectMetadata metadata, SnmpSet settings, Stream input, bool recursive = false)
 		{
 			XmlReader xreader;
 			try
@@ -1192,7 +1192,7 @@ namespace DRALAZO
 		// read a file to a config set
 		public static string[] NonTargetSettings = { "ipv4.address", "ipv4.address_mode", "ipv4.dhcp_enable", "ipv4.mask", "ipv4.router", "ipv4.link_local_only", "net.hostname", "system.unitname" };
 
-		public static ReadResult ReadAVP(ObjectMetadata metadata, string password, ClockConnectionInfo targetInfo, int targetCount, DralazoSet settings, Stream source)
+		public static ReadResult ReadAVP(ObjectMetadata metadata, string password, ClockConnectionInfo targetInfo, int targetCount, SnmpSet settings, Stream source)
 		{
 			StreamReader reader = new StreamReader(source, Encoding.UTF8);
 			bool inEscape = false;
@@ -1268,8 +1268,8 @@ namespace DRALAZO
 						}
 
 						ObjectName aName = new ObjectName(nextName);
-						DralazoElement.Base newType = DralazoElement.Base.Null;
-						DralazoElement.AccessType newAccess = DralazoElement.AccessType.None;
+						SnmpElement.Base newType = SnmpElement.Base.Null;
+						SnmpElement.AccessType newAccess = SnmpElement.AccessType.None;
 						uint newTag = 0;
 						bool changed = false;
 
@@ -1361,7 +1361,7 @@ namespace DRALAZO
 			return ReadResult.OK;
 		}
 
-		public static bool WriteAVP(ObjectMetadata metadata, IEnumerable<KeyValuePair<string, DralazoElement>> settings, List<string> encryptValues, string encryptPassword, Stream destination)
+		public static bool WriteAVP(ObjectMetadata metadata, IEnumerable<KeyValuePair<string, SnmpElement>> settings, List<string> encryptValues, string encryptPassword, Stream destination)
 		{
 			StreamWriter writer = new StreamWriter(destination, Encoding.UTF8);
 			byte[] enckey = null;
@@ -1404,7 +1404,7 @@ namespace DRALAZO
 
 					outVal = new string(encBuff);
 				}
-				else if (setting.Value.BaseType == DralazoElement.Base.String)
+				else if (setting.Value.BaseType == SnmpElement.Base.String)
 				{
 					StringBuilder escaped = new StringBuilder();
 					escaped.Append('"');
@@ -1426,7 +1426,7 @@ namespace DRALAZO
 		}
 
 		// read a csv file into a set
-		public static bool ReadCSV(ObjectMetadata metadata, ClockConnectionInfo targetInfo, int targetCount, DralazoSet settings, Stream source, bool idOnly = false)
+		public static bool ReadCSV(ObjectMetadata metadata, ClockConnectionInfo targetInfo, int targetCount, SnmpSet settings, Stream source, bool idOnly = false)
 		{
 			StreamReader reader = new StreamReader(source, Encoding.UTF8);
 			string metaName = null;
@@ -1441,7 +1441,7 @@ namespace DRALAZO
 					{
 						metaName = metaStr.Substring(8).Trim();
 						settings.Set("system.config_target", metaName);
-						settings.SetAccess("system.config_target", DralazoElement.AccessType.ReadOnly);
+						settings.SetAccess("system.config_target", SnmpElement.AccessType.ReadOnly);
 						foundHeader = true;
 					}
 				}
@@ -1512,8 +1512,8 @@ namespace DRALAZO
 						if (nameValues.ContainsKey("key") && nameValues.ContainsKey("va"))
 						{
 							ObjectName nextKey = (ObjectName)nameValues["key"];
-							var nextType = DralazoElement.Base.Null;
-							var nextAccess = DralazoElement.AccessType.None;
+							var nextType = SnmpElement.Base.Null;
+							var nextAccess = SnmpElement.AccessType.None;
 							uint nextTag = 0;
 							bool found = true;
 
@@ -1541,34 +1541,34 @@ namespace DRALAZO
 								switch (nameValues["ty"].Split('(').First().ToUpper())
 								{
 									case "BIN":
-										nextType = DralazoElement.Base.Binary;
+										nextType = SnmpElement.Base.Binary;
 										break;
 									case "BOL":  // BOOLEAN not specced
-										nextType = DralazoElement.Base.Boolean;
+										nextType = SnmpElement.Base.Boolean;
 										break;
 									case "FLT":  // floating point (decimal) not specced
-										nextType = DralazoElement.Base.Decimal;
+										nextType = SnmpElement.Base.Decimal;
 										break;
 									case "I32":
-										nextType = DralazoElement.Base.Integer;
+										nextType = SnmpElement.Base.Integer;
 										break;
 									case "I64":
-										nextType = DralazoElement.Base.Integer64;
+										nextType = SnmpElement.Base.Integer64;
 										break;
 									case "IPV4": // IPV4 not specced
-										nextType = DralazoElement.Base.IPAddress;
+										nextType = SnmpElement.Base.IPAddress;
 										break;
 									case "OID":  // object ID not specced
-										nextType = DralazoElement.Base.OID;
+										nextType = SnmpElement.Base.OID;
 										break;
 									case "STR":  // returned as STR(nnnnn), where nn is extra space (ignored)
-										nextType = DralazoElement.Base.String;
+										nextType = SnmpElement.Base.String;
 										break;
 									case "U32":
-										nextType = DralazoElement.Base.Unsigned;
+										nextType = SnmpElement.Base.Unsigned;
 										break;
 									case "U64":
-										nextType = DralazoElement.Base.Unsigned64;
+										nextType = SnmpElement.Base.Unsigned64;
 										break;
 								}
 							}
@@ -1578,13 +1578,13 @@ namespace DRALAZO
 								switch (nameValues["ac"].ToUpper())
 								{
 									case "RW":
-										nextAccess = DralazoElement.AccessType.ReadWrite;
+										nextAccess = SnmpElement.AccessType.ReadWrite;
 										break;
 									case "RO":
-										nextAccess = DralazoElement.AccessType.ReadOnly;
+										nextAccess = SnmpElement.AccessType.ReadOnly;
 										break;
 									case "NO":
-										nextAccess = DralazoElement.AccessType.None;
+										nextAccess = SnmpElement.AccessType.None;
 										break;
 								}
 							}
@@ -1642,7 +1642,7 @@ namespace DRALAZO
 		}
 
 		// write a set into a csv file
-		public static bool WriteCSV(ObjectMetadata metadata, DralazoSet settings, Stream destination)
+		public static bool WriteCSV(ObjectMetadata metadata, SnmpSet settings, Stream destination)
 		{
 			StreamWriter writer = new StreamWriter(destination, Encoding.UTF8);
 			try
@@ -1683,9 +1683,9 @@ namespace DRALAZO
 
 				// write the access out
 				writer.Write(",ac:");
-				if (element.Value.Access == DralazoElement.AccessType.ReadOnly)
+				if (element.Value.Access == SnmpElement.AccessType.ReadOnly)
 					writer.Write("RO");
-				else  if (element.Value.Access == DralazoElement.AccessType.ReadWrite)
+				else  if (element.Value.Access == SnmpElement.AccessType.ReadWrite)
 					writer.Write("RW");
 				else
 					writer.Write("NO");
@@ -1693,34 +1693,34 @@ namespace DRALAZO
 				writer.Write(",ty:");
 				switch (element.Value.BaseType)
 				{
-					case DralazoElement.Base.Binary:
+					case SnmpElement.Base.Binary:
 						writer.Write("BIN");
 						break;
-					case DralazoElement.Base.Boolean:
+					case SnmpElement.Base.Boolean:
 						writer.Write("BOL");
 						break;
-					case DralazoElement.Base.Decimal:
+					case SnmpElement.Base.Decimal:
 						writer.Write("FLT");
 						break;
-					case DralazoElement.Base.Integer:
+					case SnmpElement.Base.Integer:
 						writer.Write("I32");
 						break;
-					case DralazoElement.Base.Integer64:
+					case SnmpElement.Base.Integer64:
 						writer.Write("I64");
 						break;
-					case DralazoElement.Base.IPAddress:
+					case SnmpElement.Base.IPAddress:
 						writer.Write("IPV4");
 						break;
-					case DralazoElement.Base.OID:
+					case SnmpElement.Base.OID:
 						writer.Write("OID");
 						break;
-					case DralazoElement.Base.String:
+					case SnmpElement.Base.String:
 						writer.Write("STR");
 						break;
-					case DralazoElement.Base.Unsigned:
+					case SnmpElement.Base.Unsigned:
 						writer.Write("U32");
 						break;
-					case DralazoElement.Base.Unsigned64:
+					case SnmpElement.Base.Unsigned64:
 						writer.Write("U64");
 						break;
 				}
@@ -1732,7 +1732,7 @@ namespace DRALAZO
 				string val = element.Value.String;
 				string outVal = val;
 
-				if (element.Value.BaseType == DralazoElement.Base.String)
+				if (element.Value.BaseType == SnmpElement.Base.String)
 				{
 					StringBuilder escaped = new StringBuilder();
 					escaped.Append('"');

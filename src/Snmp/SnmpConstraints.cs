@@ -1,17 +1,17 @@
 using System;
 using System.Collections.Generic;
 
-namespace DRALAZO
+namespace Snmp
 {
-    class DralazoConstraints
+    class SnmpConstraints
     {
     }
 
-    class DralazoEnumConstraints : DralazoConstraints
+    class SnmpEnumConstraints : SnmpConstraints
     {
         public Dictionary<String, int> value;
 
-        public DralazoEnumConstraints(Dictionary<String, int> values)
+        public SnmpEnumConstraints(Dictionary<String, int> values)
         {
             value = values;
         }

@@ -4,14 +4,14 @@ using System.Linq;
 using System.Net;
 using System.Text;
 
-namespace DRALAZO
+namespace Snmp
 {
     /// <summary>
-    /// A class for interpreting DRALAZO data types
+    /// A class for interpreting SNMP data types
     /// </summary>
-    class DralazoElement
+    class SnmpElement
     {
-        /// DRALAZO access types
+        /// SNMP access types
         public enum AccessType
         {
             /// Not applicable
@@ -22,7 +22,7 @@ namespace DRALAZO
             ReadWrite = 3
         };
 
-        /// DRALAZO base types
+        /// SNMP base types
         public enum Base
         {
             /// NULL
@@ -49,7 +49,7 @@ namespace DRALAZO
             IPAddress = 10,
         };
 
-        /// DRALAZO error types
+        /// SNMP error types
         public enum Error
         {
             /// No Error
@@ -67,19 +67,19 @@ namespace DRALAZO
         /// Registers to receive value change notifications
         public EventHandler ValueChanged;
 
-        private DralazoSet set;
+        private SnmpSet set;
         private UInt32 tag;
         private AccessType access;
         private String payload;
         private Error error;
         private Base baseType;
-        private DralazoConstraints constraints;
+        private SnmpConstraints constraints;
         private Boolean hasValue;
 
         /// Creates a blank but functional object
         /// <param name="set_">Set to contain the object</param>
         /// <param name='cpy'>Reference object</param>
-        public DralazoElement(DralazoSet set_, DralazoElement cpy)
+        public SnmpElement(SnmpSet set_, SnmpElement cpy)
         {
             if (cpy != null)
             {
@@ -114,7 +114,7 @@ namespace DRALAZO
         /// Creates an element with an arbitrary value
         /// <param name="set_">Set to contain the object</param>
         /// <param name='newValue'>Reference value</param>
-        public DralazoElement(DralazoSet set_, object newValue)
+        public SnmpElement(SnmpSet set_, object newValue)
         {
             Value = newValue;
             set = set_;
@@ -130,8 +130,8 @@ namespace DRALAZO
         /// Creates an element with a string value and type hint
         /// <param name="set_">Set to contain the object</param>
         /// <param name='newValue'>Reference value</param>
-        /// <param name="typeHint">Hint on the DRALAZO type of the object</param>
-        public DralazoElement(DralazoSet set_, string newValue, Base typeHint)
+        /// <param name="typeHint">Hint on the SNMP type of the object</param>
+        public SnmpElement(SnmpSet set_, string newValue, Base typeHint)
         {
             set_payload( typeHint, newValue );
             set = set_;
@@ -147,7 +147,7 @@ namespace DRALAZO
         /// Create an element that contains an error
         /// <param name="set_">Set to contain the object</param>
         /// <param name='err'>Error to contain</param>
-        public DralazoElement(DralazoSet set_, Error err)
+        public SnmpElement(SnmpSet set_, Error err)
         {
             payload = null;
             error = err;
@@ -162,10 +162,10 @@ namespace DRALAZO
             }
         }
 
-        /// Converts a DralazoElement into a raw byte array
+        /// Converts a SnmpElement into a raw byte array
         /// <param name='elt'>Element to convert</param>
         /// <returns>Element value without applying auto extension</returns>
-        public static byte[] convert_to_bytes(DralazoElement elt)
+        public static byte[] convert_to_bytes(SnmpElement elt)
         {
             byte[] ret = null;
             switch (elt.BaseType)
@@ -239,7 +239,7 @@ namespace DRALAZO
         /// Loads a byte Array directly into an element, coercing it to the correct type
         /// <param name="bytes">Source byte array</param>
         /// <param name="elt">Element to load</param>
-        public static void convert_bytes_to_value( byte[] bytes, DralazoElement elt )
+        public static void convert_bytes_to_value( byte[] bytes, SnmpElement elt )
         {
             byte[] buffer;
             Base baseType = elt.BaseType;
@@ -428,7 +428,7 @@ namespace DRALAZO
 
         /// Gets and sets the constraints attached to this value
         /// <value> <c>null</c> if unconstrained </value>
-        public DralazoConstraints Constraints
+        public SnmpConstraints Constraints
         {
             get { return constraints; }
             set { constraints = value; }
@@ -527,17 +527,17 @@ namespace DRALAZO
             {
                 if (value != null)
                 {
-                    if (value is DralazoElement)
+                    if (value is SnmpElement)
                     {
-                        access      = ((DralazoElement)value).access;
-                        error       = ((DralazoElement)value).error;
-                        baseType    = ((DralazoElement)value).baseType;
-                        constraints = ((DralazoElement)value).constraints;
-                        tag         = ((DralazoElement)value).tag;
+                        access      = ((SnmpElement)value).access;
+                        error       = ((SnmpElement)value).error;
+                        baseType    = ((SnmpElement)value).baseType;
+                        constraints = ((SnmpElement)value).constraints;
+                        tag         = ((SnmpElement)value).tag;
 
-                        if (((DralazoElement)value).payload != null)
+                        if (((SnmpElement)value).payload != null)
                         {
-                            set_payload( baseType, ((DralazoElement)value).payload );
+                            set_payload( baseType, ((SnmpElement)value).payload );
                         }
                         else
                         {
@@ -627,7 +627,7 @@ namespace DRALAZO
         /// </summary>
         public Boolean IsError { get { return payload == null && error != Error.None; } }
 
-        /// Directly sets the payload and type of this DRALAZO element
+        /// Directly sets the payload and type of this SNMP element
         public bool set_payload( Base tpe, String newPayload  )
         {
             IPAddress val;
@@ -943,13 +943,13 @@ namespace DRALAZO
             }
         }
 
-        public static DralazoConstraints CommonConstraints(string arrayBase, bool isEnum, List<Tuple<UInt32, string, char>> hints)
+        public static SnmpConstraints CommonConstraints(string arrayBase, bool isEnum, List<Tuple<UInt32, string, char>> hints)
         {
-            DralazoConstraints ret = null;
+            SnmpConstraints ret = null;
             switch (arrayBase)
             {
                 case "system.security_policy.password_count":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"one",1},
                         {"two",2}
@@ -957,7 +957,7 @@ namespace DRALAZO
                     break;
                 case "user.own.auth_method":
                 case "user.own.new_auth_method":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"none",0},
                         {"md5",1},
@@ -966,7 +966,7 @@ namespace DRALAZO
                     });
                     break;
                 case "user.own.priv_method":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"none",0},
                         {"des",1},
@@ -975,7 +975,7 @@ namespace DRALAZO
                     });
                     break;
                 case "clock.source":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"none",0},
                         {"GPS",1},
@@ -987,7 +987,7 @@ namespace DRALAZO
                     });
                     break;
                 case "clock.state":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"out of sync",0},
                         {"holdover",1},
@@ -1001,7 +1001,7 @@ namespace DRALAZO
                 case "source.peer.accuracy":
                 case "source.irig.accuracy":
                 case "source.test.accuracy":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"1 nS",0},
                         {"10 nS",1},
@@ -1027,7 +1027,7 @@ namespace DRALAZO
                     break;
                 case "localtime.ldt_on.day_of_week":
                 case "localtime.ldt_off.day_of_week":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Fixed Date",0},
                         {"Sunday",1},
@@ -1042,7 +1042,7 @@ namespace DRALAZO
                 case "localtime.ldt_on.month":
                 case "localtime.ldt_off.month":
                 case "input.irig.afnor.month":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         { "January",   1}, 
                         { "February",  2}, 
@@ -1060,7 +1060,7 @@ namespace DRALAZO
                     break;
                 case "test.gps.status":
                 case "gps.status":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Overdetermined", 0},
                         {"Doing Fixes", 1},
@@ -1069,7 +1069,7 @@ namespace DRALAZO
                     });
                     break;
                 case "ptp.port.transport":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Ethernet Default (Layer 2)", 1},
                         {"UDP (Layer 4)", 2},
@@ -1078,14 +1078,14 @@ namespace DRALAZO
                     });
                     break;
                 case "ptp.port.delay_mechanism":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"End-to-End (E2E)", 1},
                         {"Peer-to-Peer (P2P)", 2}
                     });
                     break;
                 case "ptp.port.profile_id":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Default", 0},
                         {"Power", 1},
@@ -1095,14 +1095,14 @@ namespace DRALAZO
                     });
                     break;
                 case "ptp.degredation_mode":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Alternative A", 46},
                         {"Alternative B", 181},
                     });
                     break;
                 case "output.plugin.type":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"TTL",                0 },
                         {"SERIAL",             4 },
@@ -1113,7 +1113,7 @@ namespace DRALAZO
                     });
                     break;
                 case "subscription.type":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"SNMPv1 (TTM compatable)",128},
                         {"SNMPv1",0},
@@ -1124,7 +1124,7 @@ namespace DRALAZO
                     });
                     break;
                 case "output.type":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Programmable Pulse",0},
                         {"IRIG-B (Stream 1)",1},
@@ -1138,7 +1138,7 @@ namespace DRALAZO
                     });
                     break;
                 case "output.pulse.frequency_base":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"per-day",0},
                         {"per-hour",1},
@@ -1147,7 +1147,7 @@ namespace DRALAZO
                     });
                     break;
                 case "serial.string":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"GPS",0},
                         {"NGTS",1},
@@ -1166,7 +1166,7 @@ namespace DRALAZO
                     });
                     break;
                 case "serial.baud_rate":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"1200",0},
                         {"2400",1},
@@ -1177,7 +1177,7 @@ namespace DRALAZO
                     });
                     break;
                 case "serial.parity":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"None",0},
                         {"Odd",1},
@@ -1190,7 +1190,7 @@ namespace DRALAZO
                 case "source.peer.state":
                 case "source.irig.state":
                 case "source.test.state":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Offline",0},
                         {"Unsynced",1},
@@ -1199,7 +1199,7 @@ namespace DRALAZO
                     });
                     break;
                 case "user.row_status":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Disabled",0},
                         {"Active",1},
@@ -1211,7 +1211,7 @@ namespace DRALAZO
                     });
                     break;
                 case "source.test.id":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"GPS", 1},
                         {"IRIG-B", 2},
@@ -1220,7 +1220,7 @@ namespace DRALAZO
                     });
                     break;
                 case "sub_device.access_level":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"None",0},
                         {"Device local settings",1},
@@ -1230,7 +1230,7 @@ namespace DRALAZO
                     break;
                 case "input.irig.afnor.dow.copper":
                 case "input.irig.afnor.dow.fibre":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Monday",    1}, 
                         {"Tuesday",   2}, 
@@ -1243,7 +1243,7 @@ namespace DRALAZO
                     break;
                 case "input.irig.ieee1344.quality.copper":
                 case "input.irig.ieee1344.quality.fibre":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Good",0} ,
                         {"1 nS",1},
@@ -1275,7 +1275,7 @@ namespace DRALAZO
                 case "group.access.ptp":
                 case "group.access.security":
                 case "group.access.test":
-                    ret = new DralazoEnumConstraints( new Dictionary<string,int>()
+                    ret = new SnmpEnumConstraints( new Dictionary<string,int>()
                     {
                         { "None" , 0 },
                         { "Read-only" , 1 },
@@ -1283,7 +1283,7 @@ namespace DRALAZO
                     });
                     break;
                 case "input.irig.best_source":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Copper",1}, 
                         {"Fibre",2},
@@ -1292,7 +1292,7 @@ namespace DRALAZO
 
                     break;
                 case "eth.mode":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"10 Mbit Half-Duplex", 0},
                         {"100 MBit Half-Duplex", 1},
@@ -1302,7 +1302,7 @@ namespace DRALAZO
                     });
                     break;
                 case "ipv4.address_mode":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Fixed",1},
                         {"Auto-DHCP",2},
@@ -1310,7 +1310,7 @@ namespace DRALAZO
                     });
                     break;
                 case "gps.constellation":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"GPS", 1},
                         {"GLONASS", 2},
@@ -1318,7 +1318,7 @@ namespace DRALAZO
                     });
                     break;
                 case "host.kind":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"TTM01E", 1},
                         {"TCG01E", 2},
@@ -1341,7 +1341,7 @@ namespace DRALAZO
                     });
                     break;
                 case "clock.frequency_reference":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"XO", 0},
                         {"TCXO", 1},
@@ -1352,7 +1352,7 @@ namespace DRALAZO
                     });
                     break;
                 case "eth.soft_prp.mode":
-                    ret = new DralazoEnumConstraints(new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints(new Dictionary<string, int>()
                     {
                         {"Off", 0},
                         {"Master", 1},
@@ -1360,7 +1360,7 @@ namespace DRALAZO
                     });
                     break;
                 case "user.state":
-                    ret = new DralazoEnumConstraints( new Dictionary<string, int>()
+                    ret = new SnmpEnumConstraints( new Dictionary<string, int>()
                     { 
                         {"InActive",0},
                         {"Active",1},
@@ -1373,9 +1373,9 @@ namespace DRALAZO
                     if (hints != null)
                     {
                         if (isEnum)
-                            ret = new DralazoEnumConstraints(hints.ToDictionary(x => x.Item2, x => (int)x.Item1));
+                            ret = new SnmpEnumConstraints(hints.ToDictionary(x => x.Item2, x => (int)x.Item1));
                         else
-                            ret = new DralazoBitMaskConstraints(hints.ToDictionary(x => x.Item2, x => new Tuple<char, UInt32>(x.Item3, x.Item1)));
+                            ret = new SnmpBitMaskConstraints(hints.ToDictionary(x => x.Item2, x => new Tuple<char, UInt32>(x.Item3, x.Item1)));
                     }
                     break;
                 }

@@ -3,20 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace DRALAZO
+namespace Snmp
 {
-    internal class DralazoSet : Dictionary<string, DralazoElement>
+    internal class SnmpSet : Dictionary<string, SnmpElement>
     {
         private uint tag = 0;
 
-        public EventHandler<DralazoSetChangeEventArgs> ValueChanged;
+        public EventHandler<SnmpSetChangeEventArgs> ValueChanged;
 
-        public DralazoSet()
+        public SnmpSet()
             : base()
         {
         }
 
-        public DralazoSet(IEnumerable<KeyValuePair<string, DralazoElement>> values)
+        public SnmpSet(IEnumerable<KeyValuePair<string, SnmpElement>> values)
         {
             foreach (var kvp in values)
             {
@@ -24,15 +24,15 @@ namespace DRALAZO
             }
         }
 
-        public DralazoSet(params string[] keys)
+        public SnmpSet(params string[] keys)
         {
             foreach (string value in keys)
             {
-                this.Add(value, new DralazoElement(this, (DralazoElement)null));
+                this.Add(value, new SnmpElement(this, (SnmpElement)null));
             }
         }
 
-        protected void OnValueChanged(DralazoSetChangeEventArgs args)
+        protected void OnValueChanged(SnmpSetChangeEventArgs args)
         {
             if (this.ValueChanged != null)
             {
@@ -45,26 +45,26 @@ namespace DRALAZO
 
         public void sub_value_change(object sender, EventArgs e)
         {
-            DralazoElement elt = (sender as DralazoElement);
+            SnmpElement elt = (sender as SnmpElement);
             if(elt == null) return;
 
             string key = this.FirstOrDefault(x => x.Value == elt).Key;
             if (string.IsNullOrEmpty(key)) return;
 
-            if((elt.Constraints is DralazoBitMaskConstraints))
+            if((elt.Constraints is SnmpBitMaskConstraints))
             {
-                (elt.Constraints as DralazoBitMaskConstraints).update_sub_values(this, key, elt);
+                (elt.Constraints as SnmpBitMaskConstraints).update_sub_values(this, key, elt);
             }
-            else if(elt.Constraints is DralazoBitConstraints)
+            else if(elt.Constraints is SnmpBitConstraints)
             {
-                (elt.Constraints as DralazoBitConstraints).update_parent(this, elt);
+                (elt.Constraints as SnmpBitConstraints).update_parent(this, elt);
             }
-            else if (elt.Constraints is DralazoMaskConstraints)
+            else if (elt.Constraints is SnmpMaskConstraints)
             {
-                (elt.Constraints as DralazoMaskConstraints).update_parent(this, elt);
+                (elt.Constraints as SnmpMaskConstraints).update_parent(this, elt);
             }
 
-            DralazoSetChangeEventArgs args = new DralazoSetChangeEventArgs(key, elt);
+            SnmpSetChangeEventArgs args = new SnmpSetChangeEventArgs(key, elt);
             OnValueChanged(args);
         }
 
@@ -81,7 +81,7 @@ namespace DRALAZO
             {
                 if (kvp.Key.Length > newKeyBase.Length
                    && kvp.Key.Substring(0, newKeyBase.Length) == newKeyBase
-                   && kvp.Value.Access != DralazoElement.AccessType.None)
+                   && kvp.Value.Access != SnmpElement.AccessType.None)
                 {
                     uint tag = kvp.Value.Tag;
                     if (tag == 0 && keySort.Count > 0)
@@ -96,9 +96,9 @@ namespace DRALAZO
             return new List<string>(keySort.Values);
         }
 
-        public List<Tuple<string, DralazoElement>> GetList(string keyBase)
+        public List<Tuple<string, SnmpElement>> GetList(string keyBase)
         {
-            SortedList<uint, Tuple<string, DralazoElement>> itemSort = new SortedList<uint, Tuple<string, DralazoElement>>();
+            SortedList<uint, Tuple<string, SnmpElement>> itemSort = new SortedList<uint, Tuple<string, SnmpElement>>();
             string newKeyBase;
             if (keyBase == null || keyBase.Length == 0)
                 newKeyBase = "";
@@ -109,23 +109,23 @@ namespace DRALAZO
             {
                 if (kvp.Key.Length > newKeyBase.Length
                     && kvp.Key.Substring(0, newKeyBase.Length) == newKeyBase
-                    && kvp.Value.Access != DralazoElement.AccessType.None)
+                    && kvp.Value.Access != SnmpElement.AccessType.None)
                 {
                     uint tag = kvp.Value.Tag;
                     while (itemSort.ContainsKey(tag)) tag++; // A tag already taken moves on to the next free one
-                    itemSort.Add(tag, new Tuple<string, DralazoElement>(kvp.Key, kvp.Value));
+                    itemSort.Add(tag, new Tuple<string, SnmpElement>(kvp.Key, kvp.Value));
                 }
             }
-            return new List<Tuple<string, DralazoElement>>(itemSort.Values);
+            return new List<Tuple<string, SnmpElement>>(itemSort.Values);
         }
 
-        public DralazoElement TryGetValue(string key)
+        public SnmpElement TryGetValue(string key)
         {
             if (!Accessable(key)) return null;
             return this[key];
         }
 
-        public bool TryGetValueNP(string key, out DralazoElement work)
+        public bool TryGetValueNP(string key, out SnmpElement work)
         {
             work = null;
             if (TryGetValue(key, out work)) return true;
@@ -135,15 +135,15 @@ namespace DRALAZO
 
         public bool ContainsNonEmptyKey(string key)
         {
-            DralazoElement value;
+            SnmpElement value;
             if (TryGetValue(key, out value))
             {
                 if (value == null) return false;
                 if (value.IsError) return false;
                 if (!value.IsValid) return false;
-                if (value.BaseType == DralazoElement.Base.String)
+                if (value.BaseType == SnmpElement.Base.String)
                     return !string.IsNullOrEmpty(value.String);
-                else if (value.BaseType == DralazoElement.Base.Binary)
+                else if (value.BaseType == SnmpElement.Base.Binary)
                     return !string.IsNullOrEmpty(value.String);
                 else
                     return true;
@@ -151,12 +151,12 @@ namespace DRALAZO
             return false;
         }
 
-        public bool TryGetValue(string key, out DralazoElement work)
+        public bool TryGetValue(string key, out SnmpElement work)
         {
            
             if (!base.TryGetValue(key, out work))
                 return false;
-            if (work.Access == DralazoElement.AccessType.None)
+            if (work.Access == SnmpElement.AccessType.None)
                 return false;
             if (work.IsError)
             {
@@ -169,17 +169,17 @@ namespace DRALAZO
         public bool Accessable(string key)
         {
             if (!ContainsKey(key)) return false;
-            if (base[key].Access == DralazoElement.AccessType.None) return false;
+            if (base[key].Access == SnmpElement.AccessType.None) return false;
             return true;
         }
 
-        public DralazoElement.AccessType Access(string key)
+        public SnmpElement.AccessType Access(string key)
         {
-            if (!ContainsKey(key)) return DralazoElement.AccessType.None;
+            if (!ContainsKey(key)) return SnmpElement.AccessType.None;
             return base[key].Access;
         }
 
-        public DralazoElement Get(string key)
+        public SnmpElement Get(string key)
         {
             if (ContainsKey(key))
                 return base[key];
@@ -187,26 +187,26 @@ namespace DRALAZO
                 return null;
         }
 
-        public bool SetError(string key, DralazoElement.Error err)
+        public bool SetError(string key, SnmpElement.Error err)
         {
             if (ContainsKey(key))
             {
-                base[key].Value = new DralazoElement(this, err);
+                base[key].Value = new SnmpElement(this, err);
                 return false;
             }
             else
             {
-                Add(key, new DralazoElement(this, err));
+                Add(key, new SnmpElement(this, err));
                 return true;
             }
         }
 
-        public uint Set(DralazoSet input, bool merge = false)
+        public uint Set(SnmpSet input, bool merge = false)
         {
             if (input == null) return 0;
 
             uint updates = 0;
-            DralazoElement work;
+            SnmpElement work;
             foreach (var kvp in input)
             {
                 if(kvp.Value.IsError) continue;
@@ -229,34 +229,34 @@ namespace DRALAZO
                 else
                 {
                     updates++;
-                    DralazoElement value;
-                    Add(kvp.Key, value = new DralazoElement(this, kvp.Value));
-                    OnValueChanged(new DralazoSetChangeEventArgs(kvp.Key, value));
+                    SnmpElement value;
+                    Add(kvp.Key, value = new SnmpElement(this, kvp.Value));
+                    OnValueChanged(new SnmpSetChangeEventArgs(kvp.Key, value));
                 }
             }
             return updates;
         }
 
-        public uint Set(DralazoSet input, IEnumerable<string> keys)
+        public uint Set(SnmpSet input, IEnumerable<string> keys)
         {
             if (input == null) return 0;
             uint updates = 0;
             foreach (string key in keys)
             {
-                DralazoElement value = null;
+                SnmpElement value = null;
                 if (input.ContainsKey(key) && !input[key].IsError)
                 {
                     if (ContainsKey(key))
                         this[key].Value = input[key];
                     else
                     {
-                        this.Add(key, value = new DralazoElement(this, input[key]));
+                        this.Add(key, value = new SnmpElement(this, input[key]));
                         updates++;
                     }
                     this[key].Access = input[key].Access;
                     this[key].Tag = input[key].Tag;
                     if (value != null)
-                        OnValueChanged(new DralazoSetChangeEventArgs(key, value));
+                        OnValueChanged(new SnmpSetChangeEventArgs(key, value));
                 }
             }
             return updates;
@@ -271,10 +271,10 @@ namespace DRALAZO
         {
             if (ContainsKey(key))
             {
-                if (value is DralazoElement) 
+                if (value is SnmpElement) 
                 { 
-                    this[key] = (value as DralazoElement); 
-                    OnValueChanged(new DralazoSetChangeEventArgs(key, (value as DralazoElement)));
+                    this[key] = (value as SnmpElement); 
+                    OnValueChanged(new SnmpSetChangeEventArgs(key, (value as SnmpElement)));
                 }
                 else
                     this[key].Value = value;
@@ -282,12 +282,12 @@ namespace DRALAZO
             }
             else
             {
-                DralazoElement newValue;
-                if (value is DralazoElement)
-                    Add(key, newValue = (value as DralazoElement));
+                SnmpElement newValue;
+                if (value is SnmpElement)
+                    Add(key, newValue = (value as SnmpElement));
                 else
-                    Add(key, newValue = new DralazoElement(this, value));
-                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                    Add(key, newValue = new SnmpElement(this, value));
+                OnValueChanged(new SnmpSetChangeEventArgs(key, newValue));
                 return true;
             }
         }
@@ -296,10 +296,10 @@ namespace DRALAZO
         {
             if (ContainsKey(key))
             {
-                if (value is DralazoElement) 
+                if (value is SnmpElement) 
                 { 
-                    this[key] = (value as DralazoElement); 
-                    OnValueChanged(new DralazoSetChangeEventArgs(key, (value as DralazoElement)));
+                    this[key] = (value as SnmpElement); 
+                    OnValueChanged(new SnmpSetChangeEventArgs(key, (value as SnmpElement)));
                 }
                 else
                     this[key].Value = value;
@@ -307,11 +307,11 @@ namespace DRALAZO
             }
             else
             {
-                DralazoElement newValue;
-                if (value is DralazoElement)
-                    Add(key, newValue = (value as DralazoElement));
+                SnmpElement newValue;
+                if (value is SnmpElement)
+                    Add(key, newValue = (value as SnmpElement));
                 else
-                    Add(key, newValue = new DralazoElement(this, value));
+                    Add(key, newValue = new SnmpElement(this, value));
                 Comms.ObjectInfo oi;
                 Comms.ObjectName name = new Comms.ObjectName(key);
                 if(metadata.TryGetValue(name, out oi))
@@ -320,31 +320,31 @@ namespace DRALAZO
                     newValue.Tag = oi.Ordering;
                 }
 
-                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                OnValueChanged(new SnmpSetChangeEventArgs(key, newValue));
                 return true;
             }
         }
 
-        public bool Set(string key, string value, DralazoElement.Base btype)
+        public bool Set(string key, string value, SnmpElement.Base btype)
         {
             if (!ContainsKey(key))
             {
-                DralazoElement newValue = new DralazoElement(this, (DralazoElement)null);
+                SnmpElement newValue = new SnmpElement(this, (SnmpElement)null);
                 Add(key, newValue);
-                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                OnValueChanged(new SnmpSetChangeEventArgs(key, newValue));
             }
             this[key].set_payload(btype, value);
             return true;
         }
 
-        public bool Set(string key, object value, DralazoElement.AccessType access)
+        public bool Set(string key, object value, SnmpElement.AccessType access)
         {
             if (ContainsKey(key))
             {
-                if (value is DralazoElement)
+                if (value is SnmpElement)
                 {
-                    this[key] = (value as DralazoElement);
-                    OnValueChanged(new DralazoSetChangeEventArgs(key, (value as DralazoElement)));
+                    this[key] = (value as SnmpElement);
+                    OnValueChanged(new SnmpSetChangeEventArgs(key, (value as SnmpElement)));
                 }
                 else
                     this[key].Value = value;
@@ -353,20 +353,20 @@ namespace DRALAZO
             }
             else
             {
-                DralazoElement newValue;
-                if (value is DralazoElement)
-                    Add(key, newValue = (value as DralazoElement));
+                SnmpElement newValue;
+                if (value is SnmpElement)
+                    Add(key, newValue = (value as SnmpElement));
                 else
-                    Add(key, newValue = new DralazoElement(this, value));
+                    Add(key, newValue = new SnmpElement(this, value));
                 this[key].Access = access;
-                OnValueChanged(new DralazoSetChangeEventArgs(key, newValue));
+                OnValueChanged(new SnmpSetChangeEventArgs(key, newValue));
                 return true;
             }
         }
 
-        public DralazoElement.AccessType MaximumAccess(IEnumerable<string> keys)
+        public SnmpElement.AccessType MaximumAccess(IEnumerable<string> keys)
         {
-            DralazoElement.AccessType max = DralazoElement.AccessType.None;
+            SnmpElement.AccessType max = SnmpElement.AccessType.None;
             foreach (string key in keys)
             {
                 if (ContainsKey(key) && this[key].Access > max)
@@ -375,14 +375,14 @@ namespace DRALAZO
             return max;
         }
 
-        public DralazoElement.AccessType MinimumAccess(IEnumerable<string> keys)
+        public SnmpElement.AccessType MinimumAccess(IEnumerable<string> keys)
         {
-            DralazoElement.AccessType min = DralazoElement.AccessType.ReadWrite;
-            DralazoElement tmp;
+            SnmpElement.AccessType min = SnmpElement.AccessType.ReadWrite;
+            SnmpElement tmp;
             foreach (string key in keys)
             {
                 if(!TryGetValue(key, out tmp))
-                return DralazoElement.AccessType.None;
+                return SnmpElement.AccessType.None;
 
                 if (this[key].Access < min)
                     min = this[key].Access;
@@ -390,25 +390,25 @@ namespace DRALAZO
             return min;
         }
 
-        public bool SetAccess(string key, DralazoElement.AccessType access, uint tag)
+        public bool SetAccess(string key, SnmpElement.AccessType access, uint tag)
         {
             if (ContainsKey(key))
             {
-                if (this[key] == null) this[key] = new DralazoElement(this, DralazoElement.Error.NoObject);
+                if (this[key] == null) this[key] = new SnmpElement(this, SnmpElement.Error.NoObject);
                 this[key].Access = access;
                 this[key].Tag = tag;
                 return false;
             }
             else
             {
-                this.Add(key, new DralazoElement(this, (DralazoElement)null));
+                this.Add(key, new SnmpElement(this, (SnmpElement)null));
                 this[key].Access = access;
                 this[key].Tag = tag;
                 return true;
             }
         }
 
-        public bool SetAccess(string key, DralazoElement.AccessType access)
+        public bool SetAccess(string key, SnmpElement.AccessType access)
         {
             if (ContainsKey(key))
             {
@@ -417,17 +417,17 @@ namespace DRALAZO
             }
             else
             {
-                this.Add(key, new DralazoElement(this, (DralazoElement)null));
+                this.Add(key, new SnmpElement(this, (SnmpElement)null));
                 this[key].Access = access;
                 return true;
             }
         }
 
-        public Tuple<DralazoSet, DralazoSet, DralazoSet> Difference(DralazoSet compare)
+        public Tuple<SnmpSet, SnmpSet, SnmpSet> Difference(SnmpSet compare)
         {
-            DralazoSet inserting = new DralazoSet();
-            DralazoSet deleting = new DralazoSet();
-            DralazoSet changed = new DralazoSet();
+            SnmpSet inserting = new SnmpSet();
+            SnmpSet deleting = new SnmpSet();
+            SnmpSet changed = new SnmpSet();
 
             SortedSet<string> source = new SortedSet<string>(this.Keys);
             SortedSet<string> target = new SortedSet<string>(compare.Keys);
@@ -470,10 +470,10 @@ namespace DRALAZO
                     moreTarget = tEnum.MoveNext();
                 }
             }
-            return new Tuple<DralazoSet, DralazoSet, DralazoSet>(inserting, deleting, changed); 
+            return new Tuple<SnmpSet, SnmpSet, SnmpSet>(inserting, deleting, changed); 
         }
 
-        public void assume(DralazoSet input)
+        public void assume(SnmpSet input)
         {
             foreach (string key in input.Keys)
             {
@@ -482,15 +482,15 @@ namespace DRALAZO
             }
         }
 
-        public void merge(DralazoSet input)
+        public void merge(SnmpSet input)
         {
             foreach (string key in input.Keys)
             {
                 if (ContainsKey(key))
-                    this[key] = new DralazoElement(this, input[key]);
+                    this[key] = new SnmpElement(this, input[key]);
                 else
                 {
-                    this.Add(key, new DralazoElement(this, input[key]));
+                    this.Add(key, new SnmpElement(this, input[key]));
                     this[key].Access = input[key].Access;
                     this[key].Tag = input[key].Tag;
                 }
@@ -501,7 +501,7 @@ namespace DRALAZO
         {
             if (base.Remove(key))
             {
-                OnValueChanged(new DralazoSetChangeEventArgs(key, null));
+                OnValueChanged(new SnmpSetChangeEventArgs(key, null));
                 return true;
             }
             else

@@ -1,13 +1,13 @@
 using System;
 
-namespace DRALAZO
+namespace Snmp
 {
-    class DralazoSetChangeEventArgs : EventArgs
+    class SnmpSetChangeEventArgs : EventArgs
     {
         public string key;
-        public DralazoElement value;
+        public SnmpElement value;
 
-        public DralazoSetChangeEventArgs(string key, DralazoElement value)
+        public SnmpSetChangeEventArgs(string key, SnmpElement value)
         {
             this.key = key;
             this.value = value;

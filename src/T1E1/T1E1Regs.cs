@@ -200,7 +200,7 @@ namespace Comms
 			return validate_and_fill_registers();
 		}
 
-		public bool from_dralazo(DRALAZO.DralazoSet settings)
+		public bool from_snmp(Snmp.SnmpSet settings)
 		{
 			foreach (var el in settings)
 			{
@@ -432,9 +432,9 @@ namespace Comms
 			return valid;
 		}
 
-		public DRALAZO.DralazoSet to_dralazo()
+		public Snmp.SnmpSet to_snmp()
 		{
-			DRALAZO.DralazoSet settings = new DRALAZO.DralazoSet();
+			Snmp.SnmpSet settings = new Snmp.SnmpSet();
 
 			settings.Set("telecoms.mode", (int)this.mode);
 			settings.Set("telecoms.frequency.1", (int)this.p13Frequency);
@@ -459,7 +459,7 @@ namespace Comms
 			return settings;
 		}
 
-		public DRALAZO.DralazoSet from_registers(byte[] newRegisters)
+		public Snmp.SnmpSet from_registers(byte[] newRegisters)
 		{
 			uint[] r = new uint[17];
 			uint masked;
@@ -787,7 +787,7 @@ namespace Comms
 			}
 #endregion
 
-			return to_dralazo();
+			return to_snmp();
 		}
 
 		private bool validate_and_fill_registers()

@@ -15,7 +15,7 @@ using System.Management;
 using CommonForms;
 using Archive;
 using Comms;
-using DRALAZO;
+using Snmp;
 using ExtensionMethods;
 using UniversalUpgradeTool.Properties;
 
@@ -240,12 +240,12 @@ namespace UniversalUpgradeTool
                             {
                                 status.setup(plan.targetDescription);
 
-                                DralazoSet dralazoSet = new DralazoSet();
+                                SnmpSet snmpSet = new SnmpSet();
                                 if (!skipDHCP && connection.connectionInfo.Protocol != 2u)
                                 {
-                                    dralazoSet.Set("ipv4.dhcp.enable", null);
-                                    if (connection.Get(dralazoSet, default(CancellationToken)).Result == 0 &&
-                                        dralazoSet["ipv4.dhcp.enable"].Bool)
+                                    snmpSet.Set("ipv4.dhcp.enable", null);
+                                    if (connection.Get(snmpSet, default(CancellationToken)).Result == 0 &&
+                                        snmpSet["ipv4.dhcp.enable"].Bool)
                                     {
                                         status.status(false, "Clock has a dynamic IPv4 address (DHCP)");
                                         status.update("Clock has a dynamic IPv4 address (DHCP)\n" +

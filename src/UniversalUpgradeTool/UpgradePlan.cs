@@ -852,7 +852,7 @@ namespace UniversalUpgradeTool
                                 } else {
                                     Comms.ClockConnectionInfo newInfo = null;
 
-                                    var msg = new DRALAZO.DralazoSet();
+                                    var msg = new Snmp.SnmpSet();
                                     var retryCount = 25;
 
                                     int timeToWait;

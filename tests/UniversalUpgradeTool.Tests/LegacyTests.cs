@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Comms;
-using DRALAZO;
+using Snmp;
 using Xunit;
 
 namespace UniversalUpgradeTool.Tests
@@ -144,7 +144,7 @@ namespace UniversalUpgradeTool.Tests
             using (FakeClocks.Start("persona=scrambled,address=127.0.3.6,dhcp=1"))
             {
                 var connection = ClockDiscovery.GetClockConnection(Query("127.0.3.6"));
-                var values = new DralazoSet();
+                var values = new SnmpSet();
                 values.Set("ipv4.dhcp.enable", null);
                 Assert.Equal(Result.SUCCESS, connection.Get(values).Result);
                 Assert.True(values["ipv4.dhcp.enable"].Bool);
@@ -167,7 +167,7 @@ namespace UniversalUpgradeTool.Tests
         [Fact]
         public void ConfigToBinaryWritesEachSettingToItsOwnBits()
         {
-            var config = new DralazoSet();
+            var config = new SnmpSet();
             config.Set("host.options.dte_serial", true);
             var legacy = new RCMTranslator(true);
             var written = new RCMTranslator.ConfigAccessor(legacy.config_to_binary(Block(true), config), true);
@@ -175,7 +175,7 @@ namespace UniversalUpgradeTool.Tests
             Assert.Equal(0, Convert.ToByte(written.get("alt.function1")));
             Assert.True(legacy.binary_to_config(written.data)["host.options.dte_serial"].Bool);
 
-            config = new DralazoSet();
+            config = new SnmpSet();
             config.Set("test.clock.diagnostics", true);
             written = new RCMTranslator.ConfigAccessor(new RCMTranslator(false).config_to_binary(Block(false), config), false);
             Assert.Equal(0x80, Convert.ToByte(written.get("alt.function4")));
@@ -192,7 +192,7 @@ namespace UniversalUpgradeTool.Tests
                 Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 var regs = new T1E1Regs();
                 regs.from_simple(new Dictionary<string, string> { { "t1e1.mode", "E1" }, { "t1e1.p13.frequency", "2.048 MHz" } });
-                Assert.Equal(1, regs.to_dralazo()["telecoms.frequency.1"].Int32); // F2_048
+                Assert.Equal(1, regs.to_snmp()["telecoms.frequency.1"].Int32); // F2_048
             }
             finally
             {

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using Archive;
 using CommonForms;
 using Comms;
-using DRALAZO;
+using Snmp;
 using Xunit;
 
 namespace UniversalUpgradeTool.Tests
@@ -71,7 +71,7 @@ namespace UniversalUpgradeTool.Tests
         [Fact]
         public void PasswordPolicyRefusesShortLongFewKindsAndTheUserName()
         {
-            var set = new DralazoSet();
+            var set = new SnmpSet();
             set.Set("system.security_policy.password.min_length", 8u);
             set.Set("system.security_policy.password.max_length", 12u);
             set.Set("system.security_policy.password.n_of_four", 3u);
@@ -85,7 +85,7 @@ namespace UniversalUpgradeTool.Tests
             Assert.Null(frmPasswordChange.PolicyError(set, "clock2024#"));
 
             // a policy the clock did not give limits nothing; "false" lets the user name in
-            set = new DralazoSet();
+            set = new SnmpSet();
             set.Set("system.security_policy.password.cant_contain_username", false);
             set.Set("user.own.name", "admin");
             Assert.Null(frmPasswordChange.PolicyError(set, "admin"));

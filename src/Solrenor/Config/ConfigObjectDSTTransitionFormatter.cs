@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -16,7 +16,7 @@ namespace Solrenor.Config
             combinedNameFormat_ = combinedNameFormat;
         }
 
-        public override string get_name(DralazoSet data, string key, PrintItem item)
+        public override string get_name(SnmpSet data, string key, PrintItem item)
         {
             return item.Name = combinedNameFormat_;
         }
@@ -26,11 +26,11 @@ namespace Solrenor.Config
             return combinedNameFormat_;
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             item.Valid = true;
 
-            DralazoElement element;
+            SnmpElement element;
             String[] monthText = new String[] { 
                 F.S("config_translator.month.invalid", "Invalid"),
                 DateTimeFormatInfo.CurrentInfo.MonthNames[0],

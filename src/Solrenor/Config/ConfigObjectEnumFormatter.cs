@@ -43,11 +43,11 @@ namespace Solrenor.Config
         /// <param name="data">Data object</param>
         /// <param name="key">Property name to describe</param>
         /// <returns></returns>
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             item.Valid = true;
 
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
             if (data.TryGetValueNP(key, out k))
             {
                 item.Processed = new string[] { key };

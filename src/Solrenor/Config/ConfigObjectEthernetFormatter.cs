@@ -1,6 +1,6 @@
 using System;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -11,11 +11,11 @@ namespace Solrenor.Config
         {
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             item.Valid = true;
 
-            DralazoElement element;
+            SnmpElement element;
             ObjectName name = new ObjectName(key);
 
             Boolean isAutoNeg = true;

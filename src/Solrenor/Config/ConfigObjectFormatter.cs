@@ -105,7 +105,7 @@ namespace Solrenor.Config
             return namePattern_;
         }
 
-        public virtual string get_name(DRALAZO.DralazoSet data, string key, PrintItem item)
+        public virtual string get_name(Snmp.SnmpSet data, string key, PrintItem item)
         {
             if (namePattern_ == null)
             {
@@ -182,7 +182,7 @@ namespace Solrenor.Config
                         case "outputname":
                         numbersHandled = true;
 
-                        DRALAZO.DralazoElement ke;
+                        Snmp.SnmpElement ke;
                         if (data.TryGetValueNP(
                             string.Format("output.port_designator.{0}", name.ArrayIndex),
                             out ke))
@@ -273,20 +273,20 @@ namespace Solrenor.Config
             return item.Name = pp.ToString();
         }
 
-        public virtual string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public virtual string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             string res = null;
             item.Valid = true;
 
             item.Processed = new string[] { key };
 
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
 
             if (data.TryGetValueNP(key, out k))
             {
-                DRALAZO.DralazoElement.Base eType = k.BaseType;
+                Snmp.SnmpElement.Base eType = k.BaseType;
 
-                // The DRALAZO element returned is the "empty" element, which is not valid.
+                // The SNMP element returned is the "empty" element, which is not valid.
                 // Return with nothing
                 if (!k.IsValid)
                 {
@@ -294,7 +294,7 @@ namespace Solrenor.Config
                     // way we want it to be empty
                     res = "";
                 }
-                else if (key.Contains("subscription.ipv4_address") && eType != DRALAZO.DralazoElement.Base.IPAddress)
+                else if (key.Contains("subscription.ipv4_address") && eType != Snmp.SnmpElement.Base.IPAddress)
                 {
                     res = k.IPv4.ToString();
                 }
@@ -302,7 +302,7 @@ namespace Solrenor.Config
                 {
                     switch (eType)
                     {
-                        case DRALAZO.DralazoElement.Base.Boolean:
+                        case Snmp.SnmpElement.Base.Boolean:
                         if (PrintUnit_ == "invert")
                         {
                             res = k.Bool ? F.S("config_translator.boolean.false", "False") : F.S("config_translator.boolean.true", "True");
@@ -313,7 +313,7 @@ namespace Solrenor.Config
                         }
                         break;
 
-                        case DRALAZO.DralazoElement.Base.IPAddress:
+                        case Snmp.SnmpElement.Base.IPAddress:
                         res = k.IPv4.ToString();
                         break;
 

@@ -12,9 +12,9 @@ namespace Solrenor.Config
         {
         }
 
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
-            DRALAZO.DralazoElement val;
+            Snmp.SnmpElement val;
             bool subscriptionMask = data.TryGetValue(key, out val) && val.Bool;
 
             // a group mask has an additional declaration of geofence, so combine the geofence and

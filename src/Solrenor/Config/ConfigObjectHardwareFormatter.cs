@@ -1,6 +1,6 @@
 using System;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -14,7 +14,7 @@ namespace Solrenor.Config
             combinedNameFormat_ = combinedNameFormat;
         }
 
-        public override string get_name(DralazoSet data, string key, PrintItem item)
+        public override string get_name(SnmpSet data, string key, PrintItem item)
         {
             return item.Name = combinedNameFormat_;
         }
@@ -24,7 +24,7 @@ namespace Solrenor.Config
             return combinedNameFormat_;
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             ObjectName name = new ObjectName(key);
 
@@ -33,7 +33,7 @@ namespace Solrenor.Config
 
             String rev = null;
             String strap = null;
-            DralazoElement element;
+            SnmpElement element;
 
             if (data.TryGetValueNP("system.hardware.revision", out element))
             {

@@ -1,6 +1,6 @@
 using System;
 using Comms;
-using DRALAZO;
+using Snmp;
 using Solrenor.Config;
 
 namespace Solrenor.Config
@@ -12,11 +12,11 @@ namespace Solrenor.Config
         {
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             item.Valid = false;
             item.Processed = new String[] { key };
-            DralazoElement element;
+            SnmpElement element;
 
             if (data.TryGetValueNP(key, out element))
             {

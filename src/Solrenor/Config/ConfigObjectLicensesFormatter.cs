@@ -22,7 +22,7 @@ namespace Solrenor.Config
             combinedNameFormat_ = combinedNameFormat;
         }
 
-        public override string get_name(DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string get_name(Snmp.SnmpSet data, string key, PrintItem item)
         {
             return item.Name = combinedNameFormat_;
         }
@@ -38,7 +38,7 @@ namespace Solrenor.Config
         /// <param name="data">Data object</param>
         /// <param name="key">Property name to describe</param>
         /// <returns></returns>
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             item.Valid = true;
             item.Processed = new string[] {
@@ -49,7 +49,7 @@ namespace Solrenor.Config
                 "system.licenses.soft_prp"
             };
 
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
             StringBuilder vb = new StringBuilder();
             uint td = (uint)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalDays;
             foreach (var v in item.Processed)

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -12,13 +12,13 @@ namespace Solrenor.Config
         {
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             item.Valid = true;
             item.Processed = new String[] { key };
 
             Byte[] md5 = null;
-            DralazoElement element;
+            SnmpElement element;
 
             if (data.TryGetValueNP(key, out element) && element != null && element.IsValid)
             {

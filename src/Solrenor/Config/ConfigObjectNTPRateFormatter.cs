@@ -25,11 +25,11 @@ namespace Solrenor.Config
         /// <param name="data">Data object</param>
         /// <param name="key">Property name to describe</param>
         /// <returns></returns>
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             item.Processed = new string[] { key };
 
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
             if (data.TryGetValue(key, out k))
             {
                 item.Valid = true;

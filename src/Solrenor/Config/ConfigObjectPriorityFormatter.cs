@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -16,7 +16,7 @@ namespace Solrenor.Config
             combinedNameFormat_ = combinedNameFormat;
         }
 
-        public override string get_name(DralazoSet data, string key, PrintItem item)
+        public override string get_name(SnmpSet data, string key, PrintItem item)
         {
             return item.Name = combinedNameFormat_;
         }
@@ -26,7 +26,7 @@ namespace Solrenor.Config
             return combinedNameFormat_;
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             item.Valid = true;
             item.Processed = new String[]
@@ -37,7 +37,7 @@ namespace Solrenor.Config
                 "source.trimble.priority"
             };
 
-            DralazoElement element;
+            SnmpElement element;
             List<KeyValuePair<int, String>> list = new List<KeyValuePair<int, String>>();
             Boolean internalOsc = true;
 

@@ -66,7 +66,7 @@ namespace Solrenor.Config
         /// <param name="data">Data object</param>
         /// <param name="key">Property name to describe</param>
         /// <returns></returns>
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             ObjectName ln = new ObjectName(key);
             item.Valid = true;
@@ -78,7 +78,7 @@ namespace Solrenor.Config
             };
 
             // check for invalid combinations
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
             if (data.TryGetValueNP(string.Format("output.type.{0}", ln.ArrayIndex), out k) && k != null && k.IsValid)
             {
                 string sk = k.String;

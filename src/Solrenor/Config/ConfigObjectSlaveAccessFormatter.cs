@@ -25,7 +25,7 @@ namespace Solrenor.Config
         /// <param name="data">Data object</param> 
         /// <param name="key">Property/object name to describe</param>
         /// <returns>A human readable form of the property/object key/value pair</returns>
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             item.Valid = false;
             item.Processed = new string[] { key };
@@ -35,7 +35,7 @@ namespace Solrenor.Config
             int eps = Math.Max(sc, mc);
             List<string> res = new List<string>();
 
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
             if (eps > 0 && data.TryGetValueNP(key, out k))
             {
                 item.Valid = true;

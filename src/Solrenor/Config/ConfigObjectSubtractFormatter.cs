@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -20,9 +20,9 @@ namespace Solrenor.Config
                 FormattUnit_ = String.Copy(PrintUnit_);
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
-            DralazoElement element;
+            SnmpElement element;
             Int32 value = 0;
 
             item.Valid = true;

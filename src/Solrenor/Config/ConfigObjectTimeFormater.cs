@@ -1,6 +1,6 @@
 using System;
 using Comms;
-using DRALAZO;
+using Snmp;
 
 namespace Solrenor.Config
 {
@@ -74,19 +74,19 @@ namespace Solrenor.Config
         }
             
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, out String[] processed, out Boolean valid)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, out String[] processed, out Boolean valid)
         {
             valid = true;
-            DralazoElement d;
+            SnmpElement d;
             if (data.TryGetValueNP(key, out d)) {
                 if (d.IsValid)
                 {
-                    DralazoElement.Base bt = d.BaseType;
+                    SnmpElement.Base bt = d.BaseType;
                     switch (bt) {
-                        case DralazoElement.Base.Integer:
-                        case DralazoElement.Base.Unsigned:
-                        case DralazoElement.Base.Integer64:
-                        case DralazoElement.Base.Unsigned64:
+                        case SnmpElement.Base.Integer:
+                        case SnmpElement.Base.Unsigned:
+                        case SnmpElement.Base.Integer64:
+                        case SnmpElement.Base.Unsigned64:
                             break;
                         default:
                             try {

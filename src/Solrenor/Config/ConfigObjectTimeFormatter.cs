@@ -98,11 +98,11 @@ namespace Solrenor.Config
         /// <param name="data">Data object</param>
         /// <param name="key">Property name to describe</param>
         /// <returns></returns>
-        public override string describe(ObjectMetadata translation, DRALAZO.DralazoSet data, string key, PrintItem item)
+        public override string describe(ObjectMetadata translation, Snmp.SnmpSet data, string key, PrintItem item)
         {
             item.Valid = true;
 
-            DRALAZO.DralazoElement k;
+            Snmp.SnmpElement k;
             if (data.TryGetValueNP(key, out k) && k.IsValid)
             {
                 ObjectInfo info;
@@ -111,10 +111,10 @@ namespace Solrenor.Config
                 ulong ti = 0L;
 
                 // to support time stamps, pull these values out here
-                DRALAZO.DralazoElement.Base eType = k.BaseType;
+                Snmp.SnmpElement.Base eType = k.BaseType;
 
                 bool timeBasedConversion = false;
-                if (eType == DRALAZO.DralazoElement.Base.Binary)
+                if (eType == Snmp.SnmpElement.Base.Binary)
                 {
                     timeBasedConversion = true;
 

@@ -1,6 +1,6 @@
 using System;
 using Comms;
-using DRALAZO;
+using Snmp;
 using System.Globalization;
 
 namespace Solrenor.Config
@@ -15,7 +15,7 @@ namespace Solrenor.Config
             combinedNameFormat_ = combinedNameFormat;
         }
 
-        public override string get_name(DralazoSet data, string key, PrintItem item)
+        public override string get_name(SnmpSet data, string key, PrintItem item)
         {
             return item.Name = combinedNameFormat_;
         }
@@ -25,11 +25,11 @@ namespace Solrenor.Config
             return combinedNameFormat_;
         }
 
-        public override String describe(ObjectMetadata translation, DralazoSet data, String key, PrintItem item)
+        public override String describe(ObjectMetadata translation, SnmpSet data, String key, PrintItem item)
         {
             item.Valid = true;
 
-            DralazoElement element;
+            SnmpElement element;
             String[] monthText = new String[] { 
                 DateTimeFormatInfo.CurrentInfo.MonthNames[0],
                 DateTimeFormatInfo.CurrentInfo.MonthNames[1],

@@ -2,7 +2,7 @@
 *
 * FILENAME: ConfigTranslator.cs
 *
-* DESCRIPTION: Translate DralazoSets to text for export.
+* DESCRIPTION: Translate SnmpSets to text for export.
 *
 ***********************************************************************/
 
@@ -12,7 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using DRALAZO;
+using Snmp;
 using Parsing;
 using Comms;
 
@@ -40,38 +40,38 @@ namespace Solrenor.Config
 
 		static private ResHelpers.ResHelper F = new ResHelpers.ResHelper("[find]SharedControls", true);
 
-		public static void add_friendly_objects(DRALAZO.DralazoSet reference, DRALAZO.DralazoSet config)
+		public static void add_friendly_objects(Snmp.SnmpSet reference, Snmp.SnmpSet config)
 		{
-			DRALAZO.DralazoElement dralazoElement;
+			Snmp.SnmpElement snmpElement;
 			bool valid = false;
-			if (reference.TryGetValue("system.model", out dralazoElement) && dralazoElement.String.Contains("TCG"))
+			if (reference.TryGetValue("system.model", out snmpElement) && snmpElement.String.Contains("TCG"))
 			{
 				valid = true;
 			}
 
-			if (config.TryGetValue("output.suppressible_outputs", out dralazoElement))
+			if (config.TryGetValue("output.suppressible_outputs", out snmpElement))
 			{
 				bool validSuppressible = reference.ContainsKey("output.port_designator.1");
 
-				uint suppressible = dralazoElement.UInt32;
+				uint suppressible = snmpElement.UInt32;
 				for (int i = 1; i < 8; i++)
 				{
 					if ((!validSuppressible && reference.ContainsKey(string.Format("output.type.{0}", i))) || 
-					(reference.TryGetValue(string.Format("output.port_designator.{0}", i), out dralazoElement) && dralazoElement.String != "NF"))
+					(reference.TryGetValue(string.Format("output.port_designator.{0}", i), out snmpElement) && snmpElement.String != "NF"))
 					{
 						config.Set("output.suppressible", i, (suppressible >> (i * 2)) & 0x03);
-						config.SetAccess(string.Format("output.suppressible.{0}", i), DralazoElement.AccessType.ReadWrite, FakeObjects.Friendly((uint)i));
+						config.SetAccess(string.Format("output.suppressible.{0}", i), SnmpElement.AccessType.ReadWrite, FakeObjects.Friendly((uint)i));
 					}
 				}
-				if (reference.TryGetValue("serial.string.1", out dralazoElement))
+				if (reference.TryGetValue("serial.string.1", out snmpElement))
 				{
 					config.Set("serial.suppressible.1", (suppressible >> 30) & 0x03);
-					config.SetAccess("serial.suppressible.1", DralazoElement.AccessType.ReadWrite, FakeObjects.Friendly(15));
+					config.SetAccess("serial.suppressible.1", SnmpElement.AccessType.ReadWrite, FakeObjects.Friendly(15));
 				}
 				if (valid)
 				{
 					config.Set("output.amirig.suppressible", (suppressible >> 8) & 0x03);
-					config.SetAccess("output.amirig.suppressible", DralazoElement.AccessType.ReadWrite, FakeObjects.Friendly(4));
+					config.SetAccess("output.amirig.suppressible", SnmpElement.AccessType.ReadWrite, FakeObjects.Friendly(4));
 				}
 			}
 		}
@@ -82,7 +82,7 @@ namespace Solrenor.Config
 			get { return showSecret_; }
 		}
 
-		public static void remove_friendly_objects(DralazoSet config)
+		public static void remove_friendly_objects(SnmpSet config)
 		{
 			foreach (String item in config.Where(x => (x.Value.Tag & 0xFFFF0000u) == FakeObjects.SpecialTagFriendly).Select(x => x.Key).ToList())
 			{
@@ -358,7 +358,7 @@ namespace Solrenor.Config
 			}
 		}
 
-		internal PrintItem print(DralazoSet List, String key)
+		internal PrintItem print(SnmpSet List, String key)
 		{
 			var result = new PrintItem();
 			result.Name = key;
@@ -378,7 +378,7 @@ namespace Solrenor.Config
 				{
 					result.Formatter = null;
 					result.Processed = new String[] { key };
-					DralazoElement element;
+					SnmpElement element;
 					if (List.TryGetValueNP(key, out element) && element != null && element.IsValid)
 					{
 						result.Value = element.String;
@@ -1048,7 +1048,7 @@ namespace Solrenor.Config
 			}
 		}
 
-		public List<PrintItem> printSettings(IEnumerable<String> list, DralazoSet values, SortedSet<String> processed=null)
+		public List<PrintItem> printSettings(IEnumerable<String> list, SnmpSet values, SortedSet<String> processed=null)
 		{
 			if (processed == null)
 			{
@@ -1107,22 +1107,22 @@ namespace Solrenor.Config
 		/// <summary>
 		/// Goes through the changes and returns a list of things that need to be displayed, in a sorted fashion
 		/// </summary>
-		/// <param name="baseSettings">DRALAZO of existing settings, uses cached values if access permits, may be null - display will show uninitialised</param>
+		/// <param name="baseSettings">SNMP of existing settings, uses cached values if access permits, may be null - display will show uninitialised</param>
 		/// <param name="changes">List of intended changes, should be only the settings that are to be changed</param>
 		/// <param name="supervisor">Is the unit in supervisor mode so all values need to be displayed irrespective of the changes</param>
 		/// <returns>List of items to display, is guarunteed to be null if no settings need to be changed</returns>
-		public List<ChangeDescription> interperet_changes(DRALAZO.DralazoSet baseSettings, DRALAZO.DralazoSet changes, out DRALAZO.DralazoSet changeDRALAZOList, bool supervisor, bool log = false, bool summary = false)
+		public List<ChangeDescription> interperet_changes(Snmp.SnmpSet baseSettings, Snmp.SnmpSet changes, out Snmp.SnmpSet changeSnmpList, bool supervisor, bool log = false, bool summary = false)
 		{
 			SortedSet<string> processed = new SortedSet<string>();
 			List<Tuple<UInt32, ChangeDescription>> listItems = null;
-			changeDRALAZOList = new DralazoSet();
+			changeSnmpList = new SnmpSet();
 
 			if (baseSettings == null || changes == null || baseSettings.Count == 0 || changes.Count == 0)
 			{
 				return null;
 			}
 
-			DralazoSet filtered = new DralazoSet();
+			SnmpSet filtered = new SnmpSet();
 			if (baseSettings != null)
 			{
 				filtered.Set(baseSettings, true);
@@ -1136,8 +1136,8 @@ namespace Solrenor.Config
 			{
 				ChangeState change = ChangeState.OK;
 				var setting = new ObjectName(item.Key);
-				DralazoElement currentElement = null;
-				DralazoElement newElement = null;
+				SnmpElement currentElement = null;
+				SnmpElement newElement = null;
 				baseSettings.TryGetValue(item.Key, out currentElement);
 				bool found = filtered.TryGetValue(item.Key, out newElement);
                 if (newElement != null && newElement.IsValid)
@@ -1146,7 +1146,7 @@ namespace Solrenor.Config
 					{
 						if (supervisor || currentElement == null || !currentElement.IsValid || currentElement.String != newElement.String)
 						{
-							changeDRALAZOList.Add(item.Key, newElement);
+							changeSnmpList.Add(item.Key, newElement);
 						}
 					}
 
@@ -1154,7 +1154,7 @@ namespace Solrenor.Config
 					{
 						change = ChangeState.INACCESSABLE;
 					}
-					else if (baseSettings.Access(item.Key) != DralazoElement.AccessType.ReadWrite)
+					else if (baseSettings.Access(item.Key) != SnmpElement.AccessType.ReadWrite)
 					{
 						change = ChangeState.READONLY;
 					}
@@ -1190,7 +1190,7 @@ namespace Solrenor.Config
 						{
 							foreach (string prev in entryAfter.Processed)
 							{
-								if (entryAfter.Name != null && changeDRALAZOList.ContainsKey(prev))
+								if (entryAfter.Name != null && changeSnmpList.ContainsKey(prev))
 								{
 									if (entryAfter.Value != null || entryBefore.Value != null)
 									{

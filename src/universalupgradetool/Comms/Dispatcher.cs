@@ -6,8 +6,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using SolrenorDebug;
-using DRALAZO;
-using DRALAZO.AdvancedConfig;
+using Snmp;
+using Snmp.AdvancedConfig;
 
 namespace Comms
 {
@@ -401,8 +401,8 @@ namespace Comms
             public Type type;
             public Result result = Result.UNIMPLEMENTED;
 
-            public DralazoSet inputArgs;
-            public DralazoSet outputArgs;
+            public SnmpSet inputArgs;
+            public SnmpSet outputArgs;
             public byte[] fileData;
             public ManualResetEvent ev;
 
@@ -421,7 +421,7 @@ namespace Comms
                 fileData = null;
                 ev = new ManualResetEvent(false);
             }
-            public Transaction(Type tpe, DralazoSet args)
+            public Transaction(Type tpe, SnmpSet args)
             {
                 timer = timeout = 3000;
                 retries = 3;
@@ -458,14 +458,14 @@ namespace Comms
         {
             public ProxyData proxy;
 
-            public ProxyTransaction(ProxyData proxy, DralazoSet args)
+            public ProxyTransaction(ProxyData proxy, SnmpSet args)
                 : base(Transaction.Type.SET, args)
             {
                 this.proxy = proxy;
             }
         }
 
-        public Task<Result> ProxySet(ProxyData proxy, DralazoSet values)
+        public Task<Result> ProxySet(ProxyData proxy, SnmpSet values)
         {
             var task = Task<Result>.Factory.StartNew(() =>
             {
@@ -481,7 +481,7 @@ namespace Comms
             return task;
         }
 
-        public Task<Result> Set(DralazoSet values)
+        public Task<Result> Set(SnmpSet values)
         {
             var task = Task<Result>.Factory.StartNew(() =>
             {
@@ -501,7 +501,7 @@ namespace Comms
         {
             var task = Task<Result>.Factory.StartNew(() =>
             {
-                DralazoSet args = new DralazoSet();
+                SnmpSet args = new SnmpSet();
                 args.Set("login.relogin", relogin);
                 args.Set("user.own.name", username);
                 args.Set("login.password.authentication", authPass);
@@ -519,7 +519,7 @@ namespace Comms
             return task;
         }
 
-        public Task<Result> Get(DralazoSet values)
+        public Task<Result> Get(SnmpSet values)
         {
             var task = Task<Result>.Factory.StartNew(() =>
             {
@@ -555,7 +555,7 @@ namespace Comms
             return task;
         }
 
-        public bool UpdateSessionObjects(DralazoSet values)
+        public bool UpdateSessionObjects(SnmpSet values)
         {
             Transaction tact = new Transaction(Transaction.Type.SESSION, null);
             pendingTransactions.Enqueue(tact);
@@ -571,7 +571,7 @@ namespace Comms
             return conn.CheckPassword(priv, password);
         }
 
-        public Task<Result> GetAll(DralazoSet values)
+        public Task<Result> GetAll(SnmpSet values)
         {
             var task = Task<Result>.Factory.StartNew(() =>
             {
@@ -596,7 +596,7 @@ namespace Comms
 
         public Task<Tuple<Result, byte[]>> GetFile(string filename)
         {
-            DralazoSet parameters = new DralazoSet();
+            SnmpSet parameters = new SnmpSet();
             parameters.Set("filename", filename);
 
             var task = Task<Tuple<Result, byte[]>>.Factory.StartNew(() =>
@@ -626,7 +626,7 @@ namespace Comms
         private bool QueryClock(Subscription.Rate rate)
         {
             EventHandler<NotificationEventArgs> handler = null;
-            DralazoSet args = new DralazoSet();
+            SnmpSet args = new SnmpSet();
             bool keepGoing = true;
 
             // prepare a list of args for query, and an event handler
@@ -659,7 +659,7 @@ namespace Comms
             //send the query, and call the event handler on the result
             if (handler != null || args.Keys.Count > 0)
             {
-                DralazoElement tempElement;
+                SnmpElement tempElement;
                 
                 if (args.Keys.Count > 0)
                 {
@@ -732,7 +732,7 @@ namespace Comms
         /// <returns>false if the dispatch loop should abort</returns>
         private bool Set(Transaction tact)
         {
-            List<KeyValuePair<string, DralazoElement>> argList = null;
+            List<KeyValuePair<string, SnmpElement>> argList = null;
             if (!conn.IsOpen)
             {
                 conn.ReOpen(true, cancelTransactions.Token).Wait();
@@ -740,7 +740,7 @@ namespace Comms
 
             if (conn is ClockConnectionTNC)
             {
-                argList = metadata.SortDRALAZOSet(tact.inputArgs, !(tact is ProxyTransaction));
+                argList = metadata.SortSnmpSet(tact.inputArgs, !(tact is ProxyTransaction));
             }
             else
             {
@@ -849,7 +849,7 @@ namespace Comms
                 }
                 else
                 {
-                    var sendList = new List<List<KeyValuePair<string, DralazoElement>>>();
+                    var sendList = new List<List<KeyValuePair<string, SnmpElement>>>();
                     sendList.Add(argList);
 
                     int temperatureUnitsIndex = argList.FindLastIndex(x => x.Key.StartsWith("user.auth_protocol.") || x.Key == "system.security_policy.password_count");
@@ -879,7 +879,7 @@ namespace Comms
                     if (transactionResult == Result.SUCCESS)
                     {
                         var sysRestartArg = argList.FirstOrDefault(x => x.Key == "system.restart");
-                        if (!sysRestartArg.Equals(default(KeyValuePair<string, DralazoElement>)) && sysRestartArg.Value.UInt32 != 85u)
+                        if (!sysRestartArg.Equals(default(KeyValuePair<string, SnmpElement>)) && sysRestartArg.Value.UInt32 != 85u)
                         {
                             restart = true;
                             offlineRequested = true;
@@ -911,7 +911,7 @@ namespace Comms
 
         private bool GetLoginBanner(Transaction tact)
         {
-            tact.outputArgs = new DralazoSet();
+            tact.outputArgs = new SnmpSet();
 
             if (conn is ClockConnectionTNC)
             {
@@ -974,7 +974,7 @@ namespace Comms
                 }
 
 
-                // also, set up the DralazoSet for storage
+                // also, set up the SnmpSet for storage
 
                 if (banner.TrimEnd().Length == 0)
                 {
@@ -992,7 +992,7 @@ namespace Comms
             {
                 // if connected to RCM, we know the banner doesn't actually exist, map it to null
                 tact.outputArgs.Set("system.login_banner", null);
-                tact.outputArgs.SetAccess("system.login_banner", DralazoElement.AccessType.None, FakeObjects.Connection(1));
+                tact.outputArgs.SetAccess("system.login_banner", SnmpElement.AccessType.None, FakeObjects.Connection(1));
             }
 
             // clean up original transaction parameters, in case we're re-using the original transaction...
@@ -1063,7 +1063,7 @@ namespace Comms
             }
 
             if (tact.outputArgs == null)
-                { tact.outputArgs = new DralazoSet(); }
+                { tact.outputArgs = new SnmpSet(); }
 
             tact.outputArgs.Set(tact.inputArgs, false);
 
@@ -1189,8 +1189,8 @@ namespace Comms
 
         private bool GetFile(Transaction tact)
         {
-            tact.outputArgs = new DralazoSet();
-            DralazoElement filename;
+            tact.outputArgs = new SnmpSet();
+            SnmpElement filename;
 
             string localFile = "log";
             if (tact.inputArgs.TryGetValue("filename", out filename))
@@ -1247,7 +1247,7 @@ namespace Comms
             {
                 conn.ReOpen(true, cancelTransactions.Token).Wait();
             }
-            tact.outputArgs = new DralazoSet();
+            tact.outputArgs = new SnmpSet();
             Result r;
             try
             {
@@ -1437,7 +1437,7 @@ namespace Comms
                             success = UpdatePermissions(tact);
                             break;
                         case Transaction.Type.SESSION:
-                            tact.outputArgs = new DralazoSet();
+                            tact.outputArgs = new SnmpSet();
                             conn.UpdateSessionObjects(tact.outputArgs);
                             tact.result = Result.SUCCESS;
                             tact.ev.Set();
