@@ -97,10 +97,10 @@ namespace Asn1Ber
                     case DecodeState.TagSub:
                         {
                             tagSub <<= 7;
-                            tagSub |= (UInt32)tempUint & 0x7FU;
+                            tagSub |= tempUint & 0x7FU;
                             if ((tempUint & 0x80) == 0)
                             {
-                                tag = (UInt32)(tag | (tagSub << 8));
+                                tag = tag | (tagSub << 8);
                                 state = DecodeState.LengthFirst;
                             }
                         }
@@ -110,7 +110,7 @@ namespace Asn1Ber
                         {
                             if ((tempUint & 0x80) != 0)
                             {
-                                length = tempUint & (UInt32)0x7F;
+                                length = tempUint & 0x7F;
                                 position = 0;
                                 state = DecodeState.LengthSub;
                                 if (length == 0)
@@ -122,7 +122,7 @@ namespace Asn1Ber
                             }
                             else
                             {
-                                position = (UInt32)tempUint;
+                                position = tempUint;
                                 state = DecodeState.Payload;
                                 payloadPos = totalRead;
                             }

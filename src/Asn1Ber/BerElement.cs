@@ -15,7 +15,7 @@ namespace Asn1Ber
     {
         public BerElement()
         {
-            tag = (uint)0;
+            tag = 0;
         }
 
         public void Clear(uint newTag)
@@ -79,7 +79,7 @@ namespace Asn1Ber
             ulong resulting;
             if (GetNumber(out resulting)) { res = ((uint)resulting); return true; }
 
-            res = (uint)0;
+            res = 0;
             return false;
         }
 
@@ -88,7 +88,7 @@ namespace Asn1Ber
             ulong resulting;
             if (GetNumber(out resulting)) { res = ((long)resulting); return true; }
 
-            res = (long)0;
+            res = 0;
             return false;
         }
 
@@ -411,7 +411,7 @@ namespace Asn1Ber
             if (children == null) { children = new List<BerElement>(); }
 
             BerElement pair = new BerElement();
-            pair.Set((UInt32)objId, (UInt16)arrayIndex, BerTag.SolrenorObid);
+            pair.Set(objId, (UInt16)arrayIndex, BerTag.SolrenorObid);
             children.Add(pair);
             pair = new BerElement(BerTag.UniversalNull);
             children.Add(pair);
@@ -466,7 +466,7 @@ namespace Asn1Ber
         public uint Tag
         {
             get { return tag; }
-            set { tag = (UInt32)value; }
+            set { tag = value; }
         }
 
         public uint TotalLength
@@ -522,7 +522,7 @@ namespace Asn1Ber
 
         public uint ChildCount
         {
-            get { if (children != null) { return (UInt32)children.Count(); } else { return (UInt32)0; } }
+            get { if (children != null) { return (UInt32)children.Count(); } else { return 0; } }
         }
 
         public bool HasChildren
