@@ -170,11 +170,10 @@ namespace Asn1Ber
             if (rawData == null || rawData.Length == 0) { res.Add(0); return true; }
 
             uint accumulator = 0;
-            uint pairId = 0;
 
             for (int i = 0; i < rawData.Length; i++)
             {
-                if (pairId == 0)
+                if (i == 0)
                 {
                     accumulator = (uint)(rawData[i] / 40);
                     res.Add(accumulator);
@@ -191,8 +190,6 @@ namespace Asn1Ber
                         accumulator = 0;
                     }
                 }
-
-                pairId++;
             }
 
             return true;
