@@ -300,33 +300,33 @@ namespace Asn1Ber
         {
             children = null;
             tag = newTag;
-            uint byteCount = 0;
+            uint index = 0;
             uint length = 1;
 
             foreach (UInt32 value in res)
             {
-                if (byteCount > 1)
+                if (index > 1)
                 {
                     length += Encode7Bit(value, null, 0, 10);
                 }
-                byteCount++;
+                index++;
             }
 
-            byteCount = 0;
+            index = 0;
             UInt32 maxLength = length;
             rawData = new byte[length];
 
             if (res.Count == 0) { rawData[0] = 0; return; }
 
             length = 0;
-            byteCount = 0;
+            index = 0;
             foreach (UInt32 value in res)
             {
-                if (byteCount == 0) // First is part of 2nd element
+                if (index == 0) // First is part of 2nd element
                 {
                     rawData[length] = (byte)(value * 40);
                 }
-                else if (byteCount == 1) // Second goes in lower 7 bits of first element
+                else if (index == 1) // Second goes in lower 7 bits of first element
                 {
                     rawData[length] += (byte)value;
                     length++;
@@ -336,7 +336,7 @@ namespace Asn1Ber
                     length += Encode7Bit(value, rawData, length, maxLength - length);
                 }
 
-                byteCount++;
+                index++;
             }
         }
 
