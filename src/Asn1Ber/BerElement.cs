@@ -364,8 +364,7 @@ namespace Asn1Ber
             UInt32 byteCount = 0;
             foreach (Char c in val)
             {
-                uint v = (uint)c;
-                rawData[byteCount++] = (byte)v;
+                rawData[byteCount++] = (byte)c;
             }
         }
 
