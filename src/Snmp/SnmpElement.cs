@@ -321,10 +321,9 @@ namespace Snmp
             if( lowBit != 0 )
             {
                 byte carry = 0;
-                byte eight = 8;
                 for( int i = 0; i < buffer.Length; i++ )
                 {
-                    byte newCarry = (byte)(buffer[i] << ((byte)(eight - lowBit)));
+                    byte newCarry = (byte)(buffer[i] << ((byte)(8 - lowBit)));
                     buffer[i] >>= (byte)lowBit;
                     buffer[i] |= carry;
                     carry = newCarry;
