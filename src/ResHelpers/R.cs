@@ -7,33 +7,33 @@ namespace ResHelpers
 {
     static class R
     {
-        public static ResHelper r;
+        public static ResHelper helper;
 
         public static Stream FindManifestStream(string name)
         {
-            return r.FindManifestStream(name);
+            return helper.FindManifestStream(name);
         }
 
         public static Stream ManifestStream(string name)
         {
-            return r.ManifestStream(name);
+            return helper.ManifestStream(name);
         }
 
         public static Stream ResourceStream(string name)
         {
-            return r.rm.GetStream(name);
+            return helper.rm.GetStream(name);
         }
 
         public static object ResourceObject(string name)
         {
-            return r.rm.GetObject(name);
+            return helper.rm.GetObject(name);
         }
 
         public static string S(string name, string def = null)
         {
-            if (r == null)
+            if (helper == null)
                 return def;
-            return r.S(name, def);
+            return helper.S(name, def);
         }
 
         public static List<string> TranslateStatusString(string input)
