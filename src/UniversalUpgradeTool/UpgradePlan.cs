@@ -78,7 +78,7 @@ namespace UniversalUpgradeTool
 
 			switch (info.Protocol)
 			{
-				case 0x80: // irigb
+				case Comms.ClockConnectionInfo.ProtocolSerialBT: // irigb
 				{
 					item = firmwareSet.Get(26); // tester
 					if(item != null)
@@ -125,10 +125,10 @@ namespace UniversalUpgradeTool
 					}
 					break;
 				}
-				case (uint)0x4: // TIC
-				case (uint)0x8: // TAC02G
-				case (uint)0x20: // Universal485 (TCG01G)
-				case (uint)0x40:
+				case Comms.ClockConnectionInfo.ProtocolNetworkV1: // TIC
+				case Comms.ClockConnectionInfo.ProtocolNetworkV2: // TAC02G
+				case Comms.ClockConnectionInfo.ProtocolBootLoader: // Universal485 (TCG01G)
+				case Comms.ClockConnectionInfo.ProtocolBootLoader2:
 				{
 					uint currentNetVer = netInfo.netVersion;
 
@@ -144,11 +144,11 @@ namespace UniversalUpgradeTool
 							thisLoaderVersion = 0x01000000; //mimic how xctl build not set version.
 						}
 
-						if(info.Protocol == (uint)0x40) // native 485 (TCG01E/G)
+						if(info.Protocol == Comms.ClockConnectionInfo.ProtocolBootLoader2) // native 485 (TCG01E/G)
 						{
 							loaderNeeds = netInfo.netVersion;
 						}
-						else if(info.Protocol == (uint)0x08) // TAC02G
+						else if(info.Protocol == Comms.ClockConnectionInfo.ProtocolNetworkV2) // TAC02G
 						{
 							if(netInfo.netVersion < 0x021F0000)
 							{
@@ -193,7 +193,7 @@ namespace UniversalUpgradeTool
 					{
 						uint newVer = Comms.ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(item.version);
 
-						if(force || this.Count > 0 || info.Protocol == (uint)0x40 || (newVer > netInfo.netVersion))
+						if(force || this.Count > 0 || info.Protocol == Comms.ClockConnectionInfo.ProtocolBootLoader2 || (newVer > netInfo.netVersion))
 						{
 							currentNetVer = newVer;
 
@@ -314,8 +314,8 @@ namespace UniversalUpgradeTool
 					}
 					break;
                 }
-				case (uint)2: // XCTL
-				case (uint)0x10:
+				case Comms.ClockConnectionInfo.ProtocolSerialV3: // XCTL
+				case Comms.ClockConnectionInfo.ProtocolNetworkV3:
 				{
 					if(netInfo.device.ToString().Contains("TCG") || netInfo.subDevice > 0)
 					{
@@ -875,8 +875,8 @@ namespace UniversalUpgradeTool
                                         System.Threading.Thread.Sleep(timeToWait);
 
                                         string serialTarget = null;
-                                        uint protocol = 0x1ff; //scan all protocol
-                                        if ((conn.connectionInfo.Protocol & 2) != 0)
+                                        uint protocol = Comms.ClockConnectionInfo.ProtocolAny; //scan all protocol
+                                        if ((conn.connectionInfo.Protocol & Comms.ClockConnectionInfo.ProtocolSerialV3) != 0)
                                         {
                                             serialTarget = conn.connectionInfo.RemoteAddress;
                                             protocol = conn.connectionInfo.Protocol;
