@@ -776,7 +776,7 @@ namespace UniversalUpgradeTool
                         break;
                     }
 
-                    Comms.Result ret2 = Comms.Result.CANCELLED;
+                    Comms.Result fileResult = Comms.Result.CANCELLED;
 
                     switch (item.action)
                     {
@@ -786,15 +786,15 @@ namespace UniversalUpgradeTool
                         case UpgradeStep.Action.TRY_FILE:
                         case UpgradeStep.Action.SEND_FILE:
                             {
-                                ret2 = conn.PutFile(item.filename, item.payload, status.on_progress, ct).Result;
-                                if (ret2 == Comms.Result.SUCCESS || (item.action == UpgradeStep.Action.TRY_FILE))
+                                fileResult = conn.PutFile(item.filename, item.payload, status.on_progress, ct).Result;
+                                if (fileResult == Comms.Result.SUCCESS || (item.action == UpgradeStep.Action.TRY_FILE))
                                 {
                                     forceRetries = 0;
                                     status.section_done();
                                 }
                                 else
                                 {
-                                    if (ret2 == Comms.Result.CANCELLED)
+                                    if (fileResult == Comms.Result.CANCELLED)
                                     {
                                         aborted = true;
                                         status.status(false, "Upgrade cancelled.");
@@ -843,8 +843,8 @@ namespace UniversalUpgradeTool
                             {
                                 if (conn is Comms.ClockConnectionIRIGB)
                                 {
-                                    var ret3 = conn.Reboot(Comms.RebootLevel.COLD, ct).Result;
-                                    if (ret3 == Comms.Result.CANCELLED)
+                                    var rebootResult = conn.Reboot(Comms.RebootLevel.COLD, ct).Result;
+                                    if (rebootResult == Comms.Result.CANCELLED)
                                     {
                                         aborted = true;
                                         status.status(false, "Operation cancelled.");
