@@ -241,7 +241,7 @@ namespace UniversalUpgradeTool
                                 status.setup(plan.targetDescription);
 
                                 SnmpSet snmpSet = new SnmpSet();
-                                if (!skipDHCP && connection.connectionInfo.Protocol != 2u)
+                                if (!skipDHCP && connection.connectionInfo.Protocol != ClockConnectionInfo.ProtocolSerialV3)
                                 {
                                     snmpSet.Set("ipv4.dhcp.enable", null);
                                     if (connection.Get(snmpSet, default(CancellationToken)).Result == 0 &&
@@ -443,7 +443,7 @@ namespace UniversalUpgradeTool
                 }
             }
             if (hasTester)
-                discoHelper.discoMask |= 0x80;
+                discoHelper.discoMask |= ClockConnectionInfo.ProtocolSerialBT;
             else
                 discoHelper.discoMask &= 0x7Fu;
             lbFirmware.Items.Clear();
