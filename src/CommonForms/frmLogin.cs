@@ -251,26 +251,26 @@ namespace CommonForms
             {
                 Form pc;
                 //must call get to get the extra details
-                SnmpSet kb = new SnmpSet();
-                kb.Set("system.security_policy.password_count", null);
-                kb.Set("system.security_policy.password.min_length", null);
-                kb.Set("system.security_policy.password.max_length", null);
-                kb.Set("system.security_policy.password.n_of_four", null);
-                kb.Set("system.security_policy.password.cant_contain_username", null);
-                kb.Set("user.own.auth_method", null);
-                kb.Set("user.own.new_auth_method", null);
-                kb.Set("system.engine_id.auth", null);
+                SnmpSet values = new SnmpSet();
+                values.Set("system.security_policy.password_count", null);
+                values.Set("system.security_policy.password.min_length", null);
+                values.Set("system.security_policy.password.max_length", null);
+                values.Set("system.security_policy.password.n_of_four", null);
+                values.Set("system.security_policy.password.cant_contain_username", null);
+                values.Set("user.own.auth_method", null);
+                values.Set("user.own.new_auth_method", null);
+                values.Set("system.engine_id.auth", null);
                 DialogResult pRes = DialogResult.No;
                 Result res;
                 if(connection != null)
                 {
-                    res = connection.Get(kb, cancel.Token).Result;
+                    res = connection.Get(values, cancel.Token).Result;
                 }
                 else
                 {
-                    res = dispatcher.Get(kb).Result;
+                    res = dispatcher.Get(values).Result;
                 }
-                kb.Set("user.own.name", username);
+                values.Set("user.own.name", username);
                 if (res == Result.CANCELLED || this.cancelled)
                 {
                     return Result.CANCELLED;
@@ -279,21 +279,21 @@ namespace CommonForms
                 {
                     return Result.HARDWARE_ERROR;
                 }
-                AuthenticationMethod oldMethod = (AuthenticationMethod)kb["user.own.auth_method"].Int32;
-                AuthenticationMethod newMethod = (AuthenticationMethod)kb["user.own.new_auth_method"].Int32;
-                byte[] ss = kb["system.engine_id.auth"].ByteArray;
-                SnmpElement res2;
-                if (kb.TryGetValue("system.security_policy.password_count", out res2))
+                AuthenticationMethod oldMethod = (AuthenticationMethod)values["user.own.auth_method"].Int32;
+                AuthenticationMethod newMethod = (AuthenticationMethod)values["user.own.new_auth_method"].Int32;
+                byte[] engineId = values["system.engine_id.auth"].ByteArray;
+                SnmpElement passwordCountValue;
+                if (values.TryGetValue("system.security_policy.password_count", out passwordCountValue))
                 {
-                    passwordCount = res2.UInt32;
+                    passwordCount = passwordCountValue.UInt32;
                 }
                 if (passwordCount > 1)
                 {
-                    pc = new frmDualPasswordChange(kb, false, true);
+                    pc = new frmDualPasswordChange(values, false, true);
                 }
                 else
                 {
-                    pc = new frmPasswordChange(kb, true, true);
+                    pc = new frmPasswordChange(values, true, true);
                 }
                 this.Invoke((MethodInvoker)(() =>
                 {
@@ -307,40 +307,40 @@ namespace CommonForms
                     return Result.CANCELLED;
                 }
 
-                SnmpSet k2 = new SnmpSet();
-                if (kb.ContainsKey("password.auth.current"))
+                SnmpSet keyChanges = new SnmpSet();
+                if (values.ContainsKey("password.auth.current"))
                 {
-                    if (dispatcher != null && !dispatcher.CheckPassword(false, kb.Get("password.auth.current").String))
+                    if (dispatcher != null && !dispatcher.CheckPassword(false, values.Get("password.auth.current").String))
                     {
 
                         return Result.BAD_VALUE;
                     }
-                    else if (connection != null && !connection.CheckPassword(false, kb.Get("password.auth.current").String))
+                    else if (connection != null && !connection.CheckPassword(false, values.Get("password.auth.current").String))
                     {
                         return Result.BAD_VALUE;
                     }
 
-                    byte[] currentPass = ClockConnectionTNC.LocalisePassword(oldMethod, kb["password.auth.current"].String, ss);
-                    byte[] newPass = ClockConnectionTNC.LocalisePassword(newMethod, kb["password.auth.new"].String, ss);
+                    byte[] currentPass = ClockConnectionTNC.LocalisePassword(oldMethod, values["password.auth.current"].String, engineId);
+                    byte[] newPass = ClockConnectionTNC.LocalisePassword(newMethod, values["password.auth.new"].String, engineId);
                     byte[] change = ClockConnectionTNC.GeneratePasswordChange(false, newMethod, currentPass, newPass);
-                    k2.Set("user.own.auth_key_change", change);
+                    keyChanges.Set("user.own.auth_key_change", change);
                 }
-                if (kb.ContainsKey("password.priv.current"))
+                if (values.ContainsKey("password.priv.current"))
                 {
-                    if (dispatcher != null && !dispatcher.CheckPassword(false, kb.Get("password.priv.current").String))
+                    if (dispatcher != null && !dispatcher.CheckPassword(false, values.Get("password.priv.current").String))
                     {
                         return Result.BAD_VALUE;
                     }
-                    else if (connection != null && !connection.CheckPassword(false, kb.Get("password.priv.current").String))
+                    else if (connection != null && !connection.CheckPassword(false, values.Get("password.priv.current").String))
                     {
                         return Result.BAD_VALUE;
                     }
-                    byte[] currentPass = ClockConnectionTNC.LocalisePassword(oldMethod, kb["password.priv.current"].String, ss);
-                    byte[] newPass = ClockConnectionTNC.LocalisePassword(newMethod, kb["password.priv.new"].String, ss);
+                    byte[] currentPass = ClockConnectionTNC.LocalisePassword(oldMethod, values["password.priv.current"].String, engineId);
+                    byte[] newPass = ClockConnectionTNC.LocalisePassword(newMethod, values["password.priv.new"].String, engineId);
                     byte[] change = ClockConnectionTNC.GeneratePasswordChange(true, newMethod, currentPass, newPass);
-                    k2.Set("user.own.priv_key_change", change);
+                    keyChanges.Set("user.own.priv_key_change", change);
                 }
-                if (k2.Count < passwordCount)
+                if (keyChanges.Count < passwordCount)
                 {
                     return Result.CANCELLED;
                 }
@@ -352,11 +352,11 @@ namespace CommonForms
 
                 if (dispatcher != null)
                 {
-                    res = dispatcher.Set(k2).Result;
+                    res = dispatcher.Set(keyChanges).Result;
                 }
                 else if (connection != null)
                 {
-                    res = connection.Set(k2, cancel.Token).Result;
+                    res = connection.Set(keyChanges, cancel.Token).Result;
 
                 }
                 if (res == Result.CANCELLED || this.cancelled)
@@ -365,8 +365,8 @@ namespace CommonForms
                 }
                 else if(res == Result.SUCCESS)
                 {
-                    authPass = kb["password.auth.new"].String;
-                    privPass = passwordCount > 1 ? kb["password.priv.new"].String : authPass;
+                    authPass = values["password.auth.new"].String;
+                    privPass = passwordCount > 1 ? values["password.priv.new"].String : authPass;
                     System.Threading.Thread.Sleep(1000);
                     return Result.SUCCESS;
                 }
