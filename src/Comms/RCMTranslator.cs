@@ -208,7 +208,7 @@ namespace Comms
                 {
                     case "alt.system.unit_kind":
                         {
-                            unitKindRaw = (byte)Convert.ToByte(extractor.get(key));
+                            unitKindRaw = Convert.ToByte(extractor.get(key));
 
                             // we'll split the unit kind into the unit kind and unit index
                             binary_config.Set("rcm.system.unit_kind", unitKind = (byte)(unitKindRaw & 0x1F));
@@ -258,7 +258,7 @@ namespace Comms
                         }
                     case "alt.security.options":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             binary_config.Set("rcm.security.enable", (b & RCM_SECURITY_ENABLE) == RCM_SECURITY_ENABLE);
                             binary_config.Set("rcm.security.change", (b & RCM_SECURITY_PASSWORD_CHANGE) == RCM_SECURITY_PASSWORD_CHANGE);
                             binary_config.Set("rcm.write_check", (b & RCM_SECURITY_WRITE_CHECK) == RCM_SECURITY_WRITE_CHECK);
@@ -285,7 +285,7 @@ namespace Comms
                         }
                     case "alt.eth.vlan.enable":
                         {
-                            byte enabled = (byte)Convert.ToByte(extractor.get(key));
+                            byte enabled = Convert.ToByte(extractor.get(key));
                             if (enabled == 0)
                             {
                                 // Mask VLAN ID to zero regardless of set value
@@ -332,7 +332,7 @@ namespace Comms
                         }
                     case "alt.ntp.flags":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             binary_config.Set("ntp.enable", (b & RCM_NTP_ENABLE) != 0);
                             binary_config.Set("ntp.md5_auth", (b & RCM_NTP_USE_MD5) != 0);
                             binary_config.Set("ntp.ignore_when_unsynced", (b & RCM_NTP_SUPPRESS_NULL_TIMESTAMPS) != 0);
@@ -344,14 +344,14 @@ namespace Comms
                     case "alt.ntp.md5_key.value.4":
                     case "alt.ntp.md5_key.value.5":
                         {
-                            byte n = (byte)Convert.ToByte(key.Split('.').Last());
+                            byte n = Convert.ToByte(key.Split('.').Last());
                             binary_config.Set(string.Format("ntp.key.value.{0}", n), (byte[])extractor.get(key));
                             binary_config.Set(string.Format("ntp.key.broadcast.{0}", n), binary_config[string.Format("ntp.key.value.{0}", n)].ByteArray.Length != 0);
                             continue;
                         }
                     case "alt.ptp.flags":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             binary_config.Set("ptp.enable", (b & RCM_PTP_ACTIVE) != 0);
                             binary_config.Set("ptp.default.two_step", (b & RCM_PTP_TWO_STEP) != 0);
                             binary_config.Set("ptp.default.slave_only", (b & RCM_PTP_SLAVE_ONLY) != 0);
@@ -362,7 +362,7 @@ namespace Comms
                         }
                     case "alt.ptp.flags_2":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             if (!binary_config.ContainsKey("rcm.ptp_extended") || !binary_config["rcm.ptp_extended"].Bool)
                             {
                                 b = 0;
@@ -378,7 +378,7 @@ namespace Comms
                         }  
                     case "alt.function1":
                         {
-                            function1 = (byte)Convert.ToByte(extractor.get(key));
+                            function1 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("host.options.bpa", (function1 & 0x01) == 0x01);
                             binary_config.Set("input.event_recording.enable", (function1 & 0x02) == 0x02);
 
@@ -386,7 +386,7 @@ namespace Comms
                         }
                     case "alt.function2":
                         {
-                            function2 = (byte)Convert.ToByte(extractor.get(key));
+                            function2 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("host.options.fibre_slave", (function2 & 0x80) == 0x80);
                             binary_config.Set("host.options.dte_serial", (function2 & 0x04) == 0x04);
                             continue;
@@ -398,7 +398,7 @@ namespace Comms
                         }
                     case "alt.clock.sync_alarm_holdoff_hi":
                         {
-                            tmpValue = (uint)Convert.ToUInt16(extractor.get(key));
+                            tmpValue = Convert.ToUInt16(extractor.get(key));
                             if (tmpValue >= 0xFF)
                             {
                                 // alarm delay is suppressed, use default value specified by server
@@ -411,7 +411,7 @@ namespace Comms
                         }  
                     case "alt.output_config":
                         {
-                            outputConfig = (byte)Convert.ToByte(extractor.get(key));
+                            outputConfig = Convert.ToByte(extractor.get(key));
                             continue;
                         }    
                     case "alt.output.pulse.day.1":
@@ -457,26 +457,26 @@ namespace Comms
                         }
                     case "alt.localtime.lst_offset.sign":
                         {
-                            byte sign = (byte)Convert.ToByte(extractor.get(key));
+                            byte sign = Convert.ToByte(extractor.get(key));
                             if (sign != 255) continue;
                             lstOffset |= 0x80000000;
                             continue;
                         }
                     case "alt.localtime.lst_offset.hour":
                         {
-                            tmpValue = (uint)Convert.ToUInt32(extractor.get(key));
+                            tmpValue = Convert.ToUInt32(extractor.get(key));
                             lstOffset += tmpValue * 60;
                             continue;
                         }
                     case "alt.localtime.lst_offset.minute":
                         {
-                            tmpValue = (uint)Convert.ToUInt32(extractor.get(key));
+                            tmpValue = Convert.ToUInt32(extractor.get(key));
                             lstOffset += tmpValue;
                             continue;
                         }
                     case "alt.localtime.ldt_offset.sign":
                         {
-                            byte sign = (byte)Convert.ToByte(extractor.get(key));
+                            byte sign = Convert.ToByte(extractor.get(key));
                             if (sign != 255) continue;
                             ldtOffset |= 0x80000000;
                             continue;
@@ -495,7 +495,7 @@ namespace Comms
                         }
                     case "alt.localtime.ldt_on.sunday":
                         {
-                            byte ldt_on = (byte)Convert.ToByte(extractor.get(key));
+                            byte ldt_on = Convert.ToByte(extractor.get(key));
                             if ((ldt_on & 0x80) == 0x80)
                             {
                                 binary_config.Set("localtime.ldt_on.day_of_week", (byte)0);
@@ -510,7 +510,7 @@ namespace Comms
                         }
                     case "alt.localtime.ldt_off.sunday":
                         {
-                            byte ldt_off = (byte)Convert.ToByte(extractor.get(key));
+                            byte ldt_off = Convert.ToByte(extractor.get(key));
 
                             if ((ldt_off & 0x80) == 0x80)
                             {
@@ -532,7 +532,7 @@ namespace Comms
                         }
                     case "alt.switch1":
                         {
-                            switch1 = (ushort)Convert.ToUInt16(extractor.get(key));
+                            switch1 = Convert.ToUInt16(extractor.get(key));
                             binary_config.Set("output.irig.binary_seconds.1", ((switch1 >> 15) & 0x1) == 1);
                             binary_config.Set("output.irig.ieee1344_extensions.1", ((switch1 >> 14) & 0x1) == 1);
                             binary_config.Set("output.irig.afnor_nf_s87_500.1", ((switch1 >> 13) & 0x1) == 1);
@@ -548,13 +548,13 @@ namespace Comms
                         }
                     case "alt.serial.bpa.flag":
                         {
-                            serialBpaFlag = (byte)Convert.ToByte(extractor.get(key));
+                            serialBpaFlag = Convert.ToByte(extractor.get(key));
                             binary_config.Set("time.local.suppress_automatic_dst", (serialBpaFlag & 0x80) == 0x80);
                             continue;
                         }
                     case "alt.switch2":
                         {
-                            switch2 = (byte)Convert.ToByte(extractor.get(key));
+                            switch2 = Convert.ToByte(extractor.get(key));
                                 binary_config.Set("input.irig.monitor", (switch2 & 0x04) == 0x04);
                                 binary_config.Set("alarms.suppress.power", (switch2 & 0x10) == 0x10);
                             continue;
@@ -572,23 +572,23 @@ namespace Comms
                     case "alt.serial.config.flags":
                         {
                             hasSerialConfig = true;
-                            serialConfigFlags = (byte)Convert.ToByte(extractor.get(key));
+                            serialConfigFlags = Convert.ToByte(extractor.get(key));
                             continue;
                         }
                     case "alt.function3":
                         {
-                            function3 = (byte)Convert.ToByte(extractor.get(key));
+                            function3 = Convert.ToByte(extractor.get(key));
                             continue;
                         }
                     case "alt.function4":
                         {
-                            byte function4 = (byte)Convert.ToByte(extractor.get(key));
+                            byte function4 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("test.clock.diagnostics", ((function4 >> 7) & 0x1) == 1);
                             continue;
                         }
                     case "alt.switch3":
                         {
-                            switch3 = (byte)Convert.ToByte(extractor.get(key));
+                            switch3 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("config.disable_serial_config", (switch3 & 0x10) == 0x10);
                             binary_config.Set("gps.disable", (switch3 & 0x20) == 0x20);
                             binary_config.Set("serial.9bit.1", (switch3 & 0x08) != 0);
@@ -684,7 +684,7 @@ namespace Comms
             // handle offset sign issues
             binary_config.Set("localtime.lst_offset", (int)((lstOffset & 0x80000000) != 0 ? (uint)(-(int)(lstOffset & 0x7FFFFFFF)) : lstOffset));
             binary_config.Set("localtime.ldt_offset", (int)((ldtOffset & 0x80000000) != 0 ? (uint)(-(int)(ldtOffset & 0x7FFFFFFF)) : ldtOffset));
-            binary_config.Set("clock.sync_alarm_holdoff", (uint)(holdoff * 10));
+            binary_config.Set("clock.sync_alarm_holdoff", holdoff * 10);
 
 	        bool INACC_SUPPRESSIONS = false;
 
@@ -1142,7 +1142,7 @@ namespace Comms
             {
                 if (binary_config.ContainsKey("gps.sat_count.max"))
                 {
-                    binary_config.Set("MaxSats", (int)binary_config["gps.sat_count.max"].Int32);
+                    binary_config.Set("MaxSats", binary_config["gps.sat_count.max"].Int32);
                 }
                 else
                 {
@@ -1592,7 +1592,7 @@ namespace Comms
                             continue;
                         }
 			    case "rcm.security.password.current":
-				    dest.set("alt.security.password.current", (byte []) value.Value.ByteArray);
+				    dest.set("alt.security.password.current", value.Value.ByteArray);
 				
 				    // Done this
 				    handled.Add(name);
@@ -1601,8 +1601,8 @@ namespace Comms
                     case "rcm.security.change":
                     case "rcm.security.enable":
                         {
-                            bool security_enable = (bool)current["rcm.security.enable"].Bool;
-                            bool password_change = (bool)current["rcm.security.change"].Bool ;
+                            bool security_enable = current["rcm.security.enable"].Bool;
+                            bool password_change = current["rcm.security.change"].Bool ;
 
                             // just completely reset our security flags
                             securityFlags &= unchecked((byte)~(RCM_SECURITY_ENABLE | RCM_SECURITY_PASSWORD_CHANGE));
@@ -1616,7 +1616,7 @@ namespace Comms
                                 {
                                     securityFlags |= (RCM_SECURITY_ENABLE | RCM_SECURITY_PASSWORD_CHANGE);
 
-                                    dest.set("alt.security.password.new", (byte[])current["rcm.security.password.new"].ByteArray);
+                                    dest.set("alt.security.password.new", current["rcm.security.password.new"].ByteArray);
 
                                 }
                             }
@@ -1650,14 +1650,14 @@ namespace Comms
                                     case 3:/* 3 = tap2 */
                                     case 0x80:/* 128 = ntp trap every request */
                                         if (snmptrap > 5) break;
-                                        dest.set(k("alt.snmp.trap.destination.ipv4", snmptrap++), (byte[])current[k("subscription.ipv4_address", idx)].ByteArray);
+                                        dest.set(k("alt.snmp.trap.destination.ipv4", snmptrap++), current[k("subscription.ipv4_address", idx)].ByteArray);
                                         break;
 
                                     case 0x87:/* 135 = syslog */
                                     case 0x07:/* 7 = te style syslog */
                                         if (index <= 2)
                                         {
-                                            dest.set(k("alt.syslog.destination.ipv4", index++), (byte[])current[k("subscription.ipv4_address", idx)].ByteArray);
+                                            dest.set(k("alt.syslog.destination.ipv4", index++), current[k("subscription.ipv4_address", idx)].ByteArray);
                                         }
                                         break;
                                 }
@@ -1687,7 +1687,7 @@ namespace Comms
                         }     
                     case "ntp.key.value":
                         {
-                            dest.set(k("alt.ntp.md5_key.value", idx), (byte[])current[k("ntp.key.value", idx)].ByteArray);
+                            dest.set(k("alt.ntp.md5_key.value", idx), current[k("ntp.key.value", idx)].ByteArray);
                             handled.Add(k("ntp.key.value",idx));
                             break;
                         }    
@@ -3231,17 +3231,17 @@ namespace Comms
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "ipv4.address";
-                    default_ = (Byte[]) new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "ipv4.router";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "ipv4.mask";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.Byte;
@@ -3275,27 +3275,27 @@ namespace Comms
                     // first set of trap address
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.1";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.2";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.3";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.4";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.5";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.Binary;
