@@ -213,7 +213,7 @@ namespace Comms
                             // we'll split the unit kind into the unit kind and unit index
                             binary_config.Set("rcm.system.unit_kind", unitKind = (byte)(unitKindRaw & 0x1F));
                             binary_config.Set("rcm.system.unit_index", unitIndex = (byte)(unitKindRaw >> 5));
-                            binary_config.Set("rcm.system.is_ttm", unitKind == 1);
+                            binary_config.Set("rcm.system.is_ttm", (UnitKind)unitKind == UnitKind.TTM);
 
                             if ((unitKind > 0) && (unitKind <= unitModRev.Length))
                             {
@@ -771,17 +771,17 @@ namespace Comms
             hasDualSupplies = false;
 
             isTTM = false;
-            if (unitKind == 1)
+            if ((UnitKind)unitKind == UnitKind.TTM)
             {
                 isTTM = true;
                 detectedUnitKind = UnitKind.TTM;
             }
-            else if (unitKind == 12)
+            else if ((UnitKind)unitKind == UnitKind.N1)
             {
                 isTTM = true;
                 detectedUnitKind = UnitKind.N1;
             }
-            else if (unitKind == 4)
+            else if ((UnitKind)unitKind == UnitKind.OTCCM300)
             {
                 isTTM = true;
                 detectedUnitKind = UnitKind.OTCCM300;
@@ -2207,7 +2207,7 @@ namespace Comms
             // just restore our bits
 	        if(ptpFlags2 != 0)
 	        {
-                ptpFlags |= 0x01;
+                ptpFlags |= RCM_PTP_MORE;
 	        }
 
             dest.set("alt.ntp.flags", ntpFlags);
