@@ -1102,7 +1102,7 @@ namespace Comms
                 binary_config.Set(string.Format("subscription.mask.{0}", j), uint.MaxValue);
             }
 
-            string sysUpTime = (string)extractor.get("system.version");
+            string systemVersion = (string)extractor.get("system.version");
 
 		    // next lets add in explicit dependencies for StrSysDescr and StrSysUpTime
 
@@ -1110,17 +1110,17 @@ namespace Comms
             {
                 if (gpsVersion != null)
                 {
-                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}, {3}]", unitKindStr, version, sysUpTime, gpsVersion));
+                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}, {3}]", unitKindStr, version, systemVersion, gpsVersion));
                     binary_config.Set("gps.version", gpsVersion);
                 }
                 else
                 {
-                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}]", unitKindStr, version, sysUpTime));
+                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}]", unitKindStr, version, systemVersion));
                 }
             }
             else
             {
-                binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}]", unitKindStr, sysUpTime));
+                binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}]", unitKindStr, systemVersion));
             }
             
             binary_config.Set("user.own.group", 1);
