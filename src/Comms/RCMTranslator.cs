@@ -1488,17 +1488,17 @@ namespace Comms
 	        int snmptrap = 1;
 	        bool ipv6SuppressZero = false;
 
-	        int vlanCurrent1 = -1;
-	        int vlanCurrent2 = -1;
+	        int vlanId = -1;
+	        int vlanPriority = -1;
 
 
 	        foreach (KeyValuePair<string, SnmpElement> value in config)
 	        {
 		        if (value.Key == "eth.vlan.id") {
-			        vlanCurrent1 = (int) value.Value.UInt32;
+			        vlanId = (int) value.Value.UInt32;
 		        }
 		        if (value.Key == "eth.vlan.priority") {
-			        vlanCurrent2 = (int) value.Value.UInt32;
+			        vlanPriority = (int) value.Value.UInt32;
 		        }
                 // is it in the ones we've handled already
                 if (handled.Contains(value.Key))
@@ -2171,22 +2171,22 @@ namespace Comms
 	        dest.set("alt.t1e1.regs",final.Registers);
             }
 
-    		if (vlanCurrent1 != -1 || vlanCurrent2 != -1) {
+    		if (vlanId != -1 || vlanPriority != -1) {
 	    		Boolean vlanCurrentlyEnabled = (Convert.ToByte(dest.get("alt.eth.vlan.enable")) != 0);
-	    		if (vlanCurrent1 == -1) {
-					vlanCurrent1 = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.id")) : 0;
+	    		if (vlanId == -1) {
+					vlanId = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.id")) : 0;
 	    		}
-	    		if (vlanCurrent2 == -1) {
-					vlanCurrent2 = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.priority")) : 0;
+	    		if (vlanPriority == -1) {
+					vlanPriority = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.priority")) : 0;
 	    		}
-				if (vlanCurrent2 != 0 || vlanCurrent1 != 0) {
+				if (vlanPriority != 0 || vlanId != 0) {
 					dest.set("alt.eth.vlan.enable", 0x01);
 				} else {
 					dest.set("alt.eth.vlan.enable", 0x00);
 				}
 
-				dest.set("eth.vlan.id", vlanCurrent1);
-				dest.set("eth.vlan.priority", vlanCurrent2);
+				dest.set("eth.vlan.id", vlanId);
+				dest.set("eth.vlan.priority", vlanPriority);
 	    	}
 
             if (ipv6SuppressZero)
