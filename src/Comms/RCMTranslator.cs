@@ -1484,9 +1484,9 @@ namespace Comms
             byte outputConfig = (byte) dest.get("alt.output_config");
             byte securityFlags = Convert.ToByte(dest.get("alt.security.options"));
             
-            int index = 1;
+            int syslog = 1;
 	        int snmptrap = 1;
-	        bool ipv6SuppressZero = false;
+	        bool clearRemainingDestinations = false;
 
 	        int vlanId = -1;
 	        int vlanPriority = -1;
@@ -1640,7 +1640,7 @@ namespace Comms
                     case "subscription.type":
                     case "subscription.ipv4_address":
                         {
-                            ipv6SuppressZero = true;
+                            clearRemainingDestinations = true;
                             if (BitConverter.ToUInt32(current[k("subscription.ipv4_address",idx)].ByteArray, 0) != 0)
                             {
                                 switch (current[k("subscription.type", idx)].Int32)
@@ -1655,9 +1655,9 @@ namespace Comms
 
                                     case 0x87:/* 135 = syslog */
                                     case 0x07:/* 7 = te style syslog */
-                                        if (index <= 2)
+                                        if (syslog <= 2)
                                         {
-                                            dest.set(k("alt.syslog.destination.ipv4", index++), current[k("subscription.ipv4_address", idx)].ByteArray);
+                                            dest.set(k("alt.syslog.destination.ipv4", syslog++), current[k("subscription.ipv4_address", idx)].ByteArray);
                                         }
                                         break;
                                 }
@@ -2189,7 +2189,7 @@ namespace Comms
 				dest.set("eth.vlan.priority", vlanPriority);
 	    	}
 
-            if (ipv6SuppressZero)
+            if (clearRemainingDestinations)
             {
                 // clear the remaining SNMP trap destinations
                 while (snmptrap <= 5)
@@ -2198,9 +2198,9 @@ namespace Comms
                 }
 
                 // clear the remaining syslog destinations
-                while (index <= 2)
+                while (syslog <= 2)
                 {
-                    dest.set(k("alt.syslog.destination.ipv4", index++), new byte[4]);
+                    dest.set(k("alt.syslog.destination.ipv4", syslog++), new byte[4]);
                 }
             }
 
