@@ -1185,7 +1185,7 @@ namespace Comms
             return binary_config;
         }
 
-        public string k(string key, int index)
+        public string indexed_key(string key, int index)
         {
 	        return string.Format("{0}.{1}", key, index);
         }
@@ -1641,30 +1641,30 @@ namespace Comms
                     case "subscription.ipv4_address":
                         {
                             clearRemainingDestinations = true;
-                            if (BitConverter.ToUInt32(current[k("subscription.ipv4_address",idx)].ByteArray, 0) != 0)
+                            if (BitConverter.ToUInt32(current[indexed_key("subscription.ipv4_address",idx)].ByteArray, 0) != 0)
                             {
-                                switch (current[k("subscription.type", idx)].Int32)
+                                switch (current[indexed_key("subscription.type", idx)].Int32)
                                 {
                                     case 0:/* 0 = trap */
                                     case 1:/* 1 = inform */
                                     case 3:/* 3 = tap2 */
                                     case 0x80:/* 128 = ntp trap every request */
                                         if (snmptrap > 5) break;
-                                        dest.set(k("alt.snmp.trap.destination.ipv4", snmptrap++), current[k("subscription.ipv4_address", idx)].ByteArray);
+                                        dest.set(indexed_key("alt.snmp.trap.destination.ipv4", snmptrap++), current[indexed_key("subscription.ipv4_address", idx)].ByteArray);
                                         break;
 
                                     case 0x87:/* 135 = syslog */
                                     case 0x07:/* 7 = te style syslog */
                                         if (syslog <= 2)
                                         {
-                                            dest.set(k("alt.syslog.destination.ipv4", syslog++), current[k("subscription.ipv4_address", idx)].ByteArray);
+                                            dest.set(indexed_key("alt.syslog.destination.ipv4", syslog++), current[indexed_key("subscription.ipv4_address", idx)].ByteArray);
                                         }
                                         break;
                                 }
                             }
                             
-                            handled.Add(k("subscription.type",idx));
-                            handled.Add(k("subscription.ipv4_address", idx));
+                            handled.Add(indexed_key("subscription.type",idx));
+                            handled.Add(indexed_key("subscription.ipv4_address", idx));
                             break;
                         } 
                     case "ntp.enable":
@@ -1687,8 +1687,8 @@ namespace Comms
                         }     
                     case "ntp.key.value":
                         {
-                            dest.set(k("alt.ntp.md5_key.value", idx), current[k("ntp.key.value", idx)].ByteArray);
-                            handled.Add(k("ntp.key.value",idx));
+                            dest.set(indexed_key("alt.ntp.md5_key.value", idx), current[indexed_key("ntp.key.value", idx)].ByteArray);
+                            handled.Add(indexed_key("ntp.key.value",idx));
                             break;
                         }    
                     case "ptp.enable":
@@ -1984,7 +1984,7 @@ namespace Comms
 					        if(outputIndex == 1 || outputIndex == 2)
 					        {
 						        // top bit
-						        byte d = (byte)dest.get(k("alt.output.pulse.day",outputIndex));
+						        byte d = (byte)dest.get(indexed_key("alt.output.pulse.day",outputIndex));
 						        if(value.Value.Bool)
 						        {
 							        d &= 0x7F;
@@ -1993,7 +1993,7 @@ namespace Comms
 						        {
                                     d |= 0x80;
 						        }
-					            dest.set(k("alt.output.pulse.day", outputIndex),d);
+					            dest.set(indexed_key("alt.output.pulse.day", outputIndex),d);
 					        }
 					        else if(outputIndex == 3)
 					        {
@@ -2039,23 +2039,23 @@ namespace Comms
 							        outputIndex = 1;
 						        }
 					        }
-					        OldPulseSpec ps = convert_pulse_spec((byte)current[k("output.pulse.frequency_base",idx)].UInt32,
-                                                                 current[k("output.pulse.frequency",idx)].UInt32, 
-                                                                 current[k("output.pulse.offset",idx)].UInt32);
+					        OldPulseSpec ps = convert_pulse_spec((byte)current[indexed_key("output.pulse.frequency_base",idx)].UInt32,
+                                                                 current[indexed_key("output.pulse.frequency",idx)].UInt32, 
+                                                                 current[indexed_key("output.pulse.offset",idx)].UInt32);
 
-					        d = (byte)dest.get(k("alt.output.pulse.day",outputIndex));
+					        d = (byte)dest.get(indexed_key("alt.output.pulse.day",outputIndex));
 					        d &= 0x80;
 					        d |= (byte) (ps.day & 0x7F);
 
-					        dest.set(k("alt.output.pulse.day",outputIndex),d);
+					        dest.set(indexed_key("alt.output.pulse.day",outputIndex),d);
 
-					        dest.set(k("alt.output.pulse.hour",outputIndex), ps.hour);
-					        dest.set(k("alt.output.pulse.minute",outputIndex), ps.minute);
-					        dest.set(k("alt.output.pulse.second",outputIndex), ps.second);
-					        dest.set(k("alt.output.pulse.hundredths",outputIndex), ps.hundredth);
-                            handled.Add(k("output.pulse.frequency_base",idx));
-                            handled.Add(k("output.pulse.frequency",idx));
-                            handled.Add(k("output.pulse.offset",idx));
+					        dest.set(indexed_key("alt.output.pulse.hour",outputIndex), ps.hour);
+					        dest.set(indexed_key("alt.output.pulse.minute",outputIndex), ps.minute);
+					        dest.set(indexed_key("alt.output.pulse.second",outputIndex), ps.second);
+					        dest.set(indexed_key("alt.output.pulse.hundredths",outputIndex), ps.hundredth);
+                            handled.Add(indexed_key("output.pulse.frequency_base",idx));
+                            handled.Add(indexed_key("output.pulse.frequency",idx));
+                            handled.Add(indexed_key("output.pulse.offset",idx));
                             break;
 
                         }
@@ -2194,13 +2194,13 @@ namespace Comms
                 // clear the remaining SNMP trap destinations
                 while (snmptrap <= 5)
                 {
-                    dest.set(k("alt.snmp.trap.destination.ipv4", snmptrap++), new byte[4]);
+                    dest.set(indexed_key("alt.snmp.trap.destination.ipv4", snmptrap++), new byte[4]);
                 }
 
                 // clear the remaining syslog destinations
                 while (syslog <= 2)
                 {
-                    dest.set(k("alt.syslog.destination.ipv4", syslog++), new byte[4]);
+                    dest.set(indexed_key("alt.syslog.destination.ipv4", syslog++), new byte[4]);
                 }
             }
 
