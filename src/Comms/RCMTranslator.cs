@@ -1190,7 +1190,7 @@ namespace Comms
 	        return string.Format("{0}.{1}", key, index);
         }
 
-        public uint bc(SnmpElement elt, uint flags, uint flag)
+        public uint apply_flag(SnmpElement elt, uint flags, uint flag)
         {
 	        if(elt.Bool)
 	        {
@@ -1669,19 +1669,19 @@ namespace Comms
                         } 
                     case "ntp.enable":
                         {
-                            ntpFlags = (byte)bc(value.Value,ntpFlags, RCM_NTP_ENABLE);
+                            ntpFlags = (byte)apply_flag(value.Value,ntpFlags, RCM_NTP_ENABLE);
                             handled.Add(name);
                             break;
                         }   
                     case "ntp.md5_auth":
                         {
-                            ntpFlags = (byte)bc(value.Value,ntpFlags, RCM_NTP_USE_MD5);
+                            ntpFlags = (byte)apply_flag(value.Value,ntpFlags, RCM_NTP_USE_MD5);
                             handled.Add(name);
                             break;
                         }    
                     case "ntp.ignore_when_unsynced":
                         {
-                            ntpFlags = (byte)bc(value.Value,ntpFlags, RCM_NTP_SUPPRESS_NULL_TIMESTAMPS);
+                            ntpFlags = (byte)apply_flag(value.Value,ntpFlags, RCM_NTP_SUPPRESS_NULL_TIMESTAMPS);
                             handled.Add(name);
                             break;
                         }     
@@ -1693,19 +1693,19 @@ namespace Comms
                         }    
                     case "ptp.enable":
                         {
-                            ptpFlags = (byte)bc(value.Value, ptpFlags, RCM_PTP_ACTIVE);
+                            ptpFlags = (byte)apply_flag(value.Value, ptpFlags, RCM_PTP_ACTIVE);
                             handled.Add(name);
                             break;
                         }     
                     case "ptp.default.two_step":
                         {
-                            ptpFlags = (byte)bc(value.Value,ptpFlags, RCM_PTP_TWO_STEP);
+                            ptpFlags = (byte)apply_flag(value.Value,ptpFlags, RCM_PTP_TWO_STEP);
                             handled.Add(name);
                             break;
                         }      
                     case "ptp.default.slave_only":
                         {
-                            ptpFlags = (byte)bc(value.Value, ptpFlags, RCM_PTP_SLAVE_ONLY);
+                            ptpFlags = (byte)apply_flag(value.Value, ptpFlags, RCM_PTP_SLAVE_ONLY);
                             handled.Add(name);
                             break;
                         }        
@@ -1729,108 +1729,108 @@ namespace Comms
                         }     
                     case "ptp.default.pdelay_alt":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_PDELAY_ALTERNATIVE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_PDELAY_ALTERNATIVE);
                             handled.Add(value.Key);
                             break;
                         }     
                     case "ptp.tlv.localtime.require":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_REQUIRE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_REQUIRE);
                             handled.Add(value.Key);
                             break;
                         }         
                     case "ptp.tlv.localtime.enable":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_ENABLE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_ENABLE);
                             handled.Add(value.Key);
                             break;
                         }      
                     case "ptp.tlv.localtime.utc_relative":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_RELATIVE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_RELATIVE);
                             handled.Add(value.Key);
                             break;
                         }          
                     case "ptp.tlv.localtime.utc_time":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_TIME);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_TIME);
                             handled.Add(value.Key);
                             break;
                         }       
                     case "ptp.tlv.c37_238.require":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_C37_238_TLV_REQUIRE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_C37_238_TLV_REQUIRE);
                             handled.Add(value.Key);
                             break;
                         }          
                     case "ptp.tlv.approx_moon_phase_enable":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_MOON_PHASE_ENABLE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_MOON_PHASE_ENABLE);
                             handled.Add(value.Key);
                             break;
                         }
                     case "host.options.fibre_slave":
                         {
-                            function2 = (byte)bc(value.Value, function2, 0x80);
+                            function2 = (byte)apply_flag(value.Value, function2, 0x80);
                             handled.Add(value.Key);
                             break;
                         }   
                     case "host.options.bpa":
                         {
-                            function1 = (byte)bc(value.Value, function1, 0x01);
+                            function1 = (byte)apply_flag(value.Value, function1, 0x01);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "host.options.dte_serial":
                         {
-                            function2 = (byte)bc(value.Value, function2, 0x04);
+                            function2 = (byte)apply_flag(value.Value, function2, 0x04);
                             handled.Add(value.Key);
                             break;
                         }
                     case "output.irig.binary_seconds":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x8000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x8000U);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "output.irig.ieee1344_extensions":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x4000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x4000U);
                             handled.Add(value.Key);
                             break;
                         }   
                     case "output.irig.afnor_nf_s87_500":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x2000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x2000U);
                             handled.Add(value.Key);
                             break;
                         }        
                     case "output.irig.use_utc_time":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x1000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x1000U);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "output.irig.odd_parity":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x20U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x20U);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "output.dcf77.use_utc_time":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x800U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x800U);
                             handled.Add(value.Key);
                             break;
                         }      
                     case "gps.mobile_gps":
                         {     
-                            function2 = (byte)bc(value.Value, function2, 0x20);
+                            function2 = (byte)apply_flag(value.Value, function2, 0x20);
                             break;
                         }    
                     case "serial.string.use_utc_time":
                         {  
-                            switch1 = (ushort)bc(value.Value, switch1, 0x400);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x400);
                             handled.Add(value.Key);
                             break;
                         }        
@@ -1842,49 +1842,49 @@ namespace Comms
                         }    
                     case "input.irig.monitor":
                         {   
-                            switch2 = (byte)bc(value.Value, switch2, 0x4U);
+                            switch2 = (byte)apply_flag(value.Value, switch2, 0x4U);
                             handled.Add(value.Key);
                             break;
                         }         
                     case "alarms.suppress.power":
                         {
-                            switch2 = (byte)bc(value.Value, switch2, 0x10U);
+                            switch2 = (byte)apply_flag(value.Value, switch2, 0x10U);
                             handled.Add(value.Key);
                               break;
                         }          
                     case "input.event_recording.enable":
                         {
-                            function1 = (byte)bc(value.Value, function1, 0x02);
+                            function1 = (byte)apply_flag(value.Value, function1, 0x02);
                             handled.Add(value.Key);
                             break;
                         }         
                     case "clock.force_in_sync":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x200U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x200U);
                             handled.Add(value.Key);
                             break;
                         }        
                     case "clock.suppress_out_of_sync_indicators":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x100U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x100U);
                             handled.Add(value.Key);
                             break;
                         }   
                     case "test.clock.diagnostics":
                         {
-                            function4 = (byte)bc(value.Value, function4, 0x80U);
+                            function4 = (byte)apply_flag(value.Value, function4, 0x80U);
                             handled.Add(value.Key);
                             break;
                         }
                     case "clock.suppress_outputs_when_out_of_sync":
                         {  
-                            switch1 = (ushort)bc(value.Value, switch1, 0x80U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x80U);
                             handled.Add(value.Key);
                             break;
                         }                            
                     case "time.local.suppress_automatic_dst":
                         {  
-                            serialFlag = (byte) bc(value.Value, serialFlag, 0x80U);
+                            serialFlag = (byte) apply_flag(value.Value, serialFlag, 0x80U);
                             handled.Add(value.Key);
                             break;
                         }                    
@@ -1900,19 +1900,19 @@ namespace Comms
                         }
                     case "serial.9bit":
                         {
-                            switch3 = (byte)bc(value.Value, switch3, 0x08);
+                            switch3 = (byte)apply_flag(value.Value, switch3, 0x08);
                             handled.Add(value.Key);
                             break;
                         }
                     case "config.disable_serial_config":
                         {
-                            switch3 = (byte)bc(value.Value, switch3, 0x10);
+                            switch3 = (byte)apply_flag(value.Value, switch3, 0x10);
                             handled.Add(value.Key);
                             break;
                         }
                     case "gps.disable":
                         {
-                            switch3 = (byte)bc(value.Value, switch3, 0x20);
+                            switch3 = (byte)apply_flag(value.Value, switch3, 0x20);
                             handled.Add(value.Key);
                             break;
                         }
@@ -1997,7 +1997,7 @@ namespace Comms
 					        }
 					        else if(outputIndex == 3)
 					        {
-						        outputConfig = (byte) bc(value.Value, outputConfig,0x1);
+						        outputConfig = (byte) apply_flag(value.Value, outputConfig,0x1);
 					        }
                             break;
                         }
