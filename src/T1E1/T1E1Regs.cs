@@ -1037,7 +1037,7 @@ namespace Comms
 
 			r[CONFIG_132] &= ~CONFIG_X32_IMPEDANCE_MASK;
 			r[CONFIG_032] &= ~CONFIG_X32_IMPEDANCE_MASK;
-			uint resistor = 0;
+			uint resistor = CONFIG_X23_W_SHAPER_75_OHM;
 			switch (p15ImpedanceMatching)
 			{
 				case Impedance.Internal75:
@@ -1051,16 +1051,16 @@ namespace Comms
 					break;
 				case Impedance.Internal120:
 					r[CONFIG_132] |= CONFIG_X32_IMPEDANCE_120_INT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_120_OHM;
 					break;
 				case Impedance.External9_4:
 					r[CONFIG_132] |= CONFIG_X32_IMPEDANCE_9_4_EXT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_EXTERNAL;
 					break;
 			}
 			if (mode == Mode.E1)
 				r[CONFIG_123] |= resistor;
-			resistor = 0;
+			resistor = CONFIG_X23_W_SHAPER_75_OHM;
 			switch (p16ImpedanceMatching)
 			{
 				case Impedance.Internal75:
@@ -1074,11 +1074,11 @@ namespace Comms
 					break;
 				case Impedance.Internal120:
 					r[CONFIG_032] |= CONFIG_X32_IMPEDANCE_120_INT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_120_OHM;
 					break;
 				case Impedance.External9_4:
 					r[CONFIG_032] |= CONFIG_X32_IMPEDANCE_9_4_EXT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_EXTERNAL;
 					break;
 			}
 			if (mode == Mode.E1)
