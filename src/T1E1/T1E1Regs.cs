@@ -330,7 +330,7 @@ namespace Comms
 					break;
 				case Framing.BasicFrame:
 				case Framing.CRCMultiFrame:
-				case Framing.MofifiedCRCMultiframe:
+				case Framing.ModifiedCRCMultiframe:
 				case Framing.CASMultiframe:
 					if (mode != Mode.E1)
 					{
@@ -560,7 +560,7 @@ namespace Comms
 								p15Framing = Framing.CRCMultiFrame;
 								break;
 							case CONFIG_X62_FRAMING_MOD_CRC_MULTI:
-								p15Framing = Framing.MofifiedCRCMultiframe;
+								p15Framing = Framing.ModifiedCRCMultiframe;
 								break;
 							case CONFIG_X62_FRAMING_CAS_MULTI:
 								p15Framing = Framing.CASMultiframe;
@@ -609,7 +609,7 @@ namespace Comms
 								p16Framing = Framing.CRCMultiFrame;
 								break;
 							case CONFIG_X62_FRAMING_MOD_CRC_MULTI:
-								p16Framing = Framing.MofifiedCRCMultiframe;
+								p16Framing = Framing.ModifiedCRCMultiframe;
 								break;
 							case CONFIG_X62_FRAMING_CAS_MULTI:
 								p16Framing = Framing.CASMultiframe;
@@ -924,7 +924,7 @@ namespace Comms
 				case Framing.CRCMultiFrame:
 					r[CONFIG_162] |= CONFIG_X62_FRAMING_CRC_MULTI;
 					break;
-				case Framing.MofifiedCRCMultiframe:
+				case Framing.ModifiedCRCMultiframe:
 					r[CONFIG_162] |= CONFIG_X62_FRAMING_MOD_CRC_MULTI;
 					break;
 				case Framing.CASMultiframe:
@@ -954,7 +954,7 @@ namespace Comms
 				case Framing.CRCMultiFrame:
 					r[CONFIG_062] |= CONFIG_X62_FRAMING_CRC_MULTI;
 					break;
-				case Framing.MofifiedCRCMultiframe:
+				case Framing.ModifiedCRCMultiframe:
 					r[CONFIG_062] |= CONFIG_X62_FRAMING_MOD_CRC_MULTI;
 					break;
 				case Framing.CASMultiframe:
@@ -1172,7 +1172,7 @@ namespace Comms
 			SLC_96,
 			BasicFrame,
 			CRCMultiFrame,
-			MofifiedCRCMultiframe,
+			ModifiedCRCMultiframe,
 			CASMultiframe,
 		};
 
