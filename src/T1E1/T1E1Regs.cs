@@ -41,13 +41,13 @@ namespace Comms
 
 		private Frequency string_to_frequency(string val)
 		{
-			double maxval;
+			double megahertz;
 
-			if (double.TryParse(val.Split(' ')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out maxval))
+			if (double.TryParse(val.Split(' ')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out megahertz))
 			{
-				if (maxval < 2)
+				if (megahertz < 2)
 					return Frequency.F1_544;
-				else if (maxval < 3)
+				else if (megahertz < 3)
 					return Frequency.F2_048;
 			}
 
