@@ -207,12 +207,12 @@ namespace Comms
 				int index = 0;
 				string full_key = el.Key;
 				var key_parts = el.Key.Split('.');
-				string head_key = key_parts.Last();
+				string tail_key = key_parts.Last();
 
-				if (!int.TryParse(head_key, out index))
+				if (!int.TryParse(tail_key, out index))
 					index = 0;
 				else
-					full_key = full_key.Substring(0, full_key.Length - head_key.Length - 1);
+					full_key = full_key.Substring(0, full_key.Length - tail_key.Length - 1);
 
 				switch (full_key)
 				{
