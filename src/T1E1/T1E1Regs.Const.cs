@@ -28,7 +28,7 @@ namespace Comms
 
 		private const uint CONFIG_X22_ENCODING_MASK = 0x01;
 		private const uint CONFIG_X22_ENCODING_AMI = 0x01;
-		private const uint CONFIG_X22_ENCODING_B8ZF_HDB3 = 0x00;
+		private const uint CONFIG_X22_ENCODING_B8ZS_HDB3 = 0x00;
 
 		private const uint CONFIG_022 = 0x03;
 		private const uint CONFIG_122 = 0x04;

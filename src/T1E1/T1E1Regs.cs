@@ -72,7 +72,7 @@ namespace Comms
 				case 'a':
 					return Encoding.AMI;
 				case 'b':
-					return Encoding.B8ZF;
+					return Encoding.B8ZS;
 				case 'h':
 					return Encoding.HDB3;
 				default:
@@ -351,7 +351,7 @@ namespace Comms
 			{
 				case Encoding.AMI:
 					break;
-				case Encoding.B8ZF:
+				case Encoding.B8ZS:
 					if (mode == Mode.E1)
 					{
 						input = Encoding.AMI;
@@ -512,7 +512,7 @@ namespace Comms
 			}
 			else
 			{
-				p15Encoding = mode != Mode.E1 ? Encoding.B8ZF : Encoding.HDB3;
+				p15Encoding = mode != Mode.E1 ? Encoding.B8ZS : Encoding.HDB3;
 			}
 
 			if ((r[CONFIG_022] & CONFIG_X22_ENCODING_MASK) == CONFIG_X22_ENCODING_AMI)
@@ -521,7 +521,7 @@ namespace Comms
 			}
 			else
 			{
-				p16Encoding = mode != Mode.E1 ? Encoding.B8ZF : Encoding.HDB3;
+				p16Encoding = mode != Mode.E1 ? Encoding.B8ZS : Encoding.HDB3;
 			}
 
 			if ((r[CONFIG_162] & CONFIG_X62_FRAMING_MASK) == CONFIG_X62_FRAMING_NONE)
@@ -881,9 +881,9 @@ namespace Comms
 				case Encoding.AMI:
 					r[CONFIG_122] |= CONFIG_X22_ENCODING_AMI;
 					break;
-				case Encoding.B8ZF:
+				case Encoding.B8ZS:
 				case Encoding.HDB3:
-					r[CONFIG_122] |= CONFIG_X22_ENCODING_B8ZF_HDB3;
+					r[CONFIG_122] |= CONFIG_X22_ENCODING_B8ZS_HDB3;
 					break;
 			}
 			switch (p16Encoding)
@@ -891,9 +891,9 @@ namespace Comms
 				case Encoding.AMI:
 					r[CONFIG_022] |= CONFIG_X22_ENCODING_AMI;
 					break;
-				case Encoding.B8ZF:
+				case Encoding.B8ZS:
 				case Encoding.HDB3:
-					r[CONFIG_022] |= CONFIG_X22_ENCODING_B8ZF_HDB3;
+					r[CONFIG_022] |= CONFIG_X22_ENCODING_B8ZS_HDB3;
 					break;
 			}
 
@@ -1179,7 +1179,7 @@ namespace Comms
 		private enum Encoding
 		{
 			AMI = 0,
-			B8ZF,
+			B8ZS,
 			HDB3
 		};
 
