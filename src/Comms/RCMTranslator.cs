@@ -1517,16 +1517,16 @@ namespace Comms
 
 		        string name = value.Key;
 
-                string[] tmpStr = value.Key.Split('.');
-                string tmpIdx = tmpStr[tmpStr.Length-1];
+                string[] keyParts = value.Key.Split('.');
+                string indexText = keyParts[keyParts.Length-1];
 
-		        if(!Int32.TryParse(tmpIdx,out idx))
+		        if(!Int32.TryParse(indexText,out idx))
 		        {
 			        idx = 0;
 		        }
 		        else
 		        {
-			        name = name.Substring(0, name.Length - (tmpIdx.Length+1));
+			        name = name.Substring(0, name.Length - (indexText.Length+1));
 		        }
 
                 switch (name)
