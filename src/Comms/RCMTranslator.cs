@@ -208,12 +208,12 @@ namespace Comms
                 {
                     case "alt.system.unit_kind":
                         {
-                            unitKindRaw = (byte)Convert.ToByte(extractor.get(key));
+                            unitKindRaw = Convert.ToByte(extractor.get(key));
 
                             // we'll split the unit kind into the unit kind and unit index
                             binary_config.Set("rcm.system.unit_kind", unitKind = (byte)(unitKindRaw & 0x1F));
                             binary_config.Set("rcm.system.unit_index", unitIndex = (byte)(unitKindRaw >> 5));
-                            binary_config.Set("rcm.system.is_ttm", unitKind == 1);
+                            binary_config.Set("rcm.system.is_ttm", (UnitKind)unitKind == UnitKind.TTM);
 
                             if ((unitKind > 0) && (unitKind <= unitModRev.Length))
                             {
@@ -258,7 +258,7 @@ namespace Comms
                         }
                     case "alt.security.options":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             binary_config.Set("rcm.security.enable", (b & RCM_SECURITY_ENABLE) == RCM_SECURITY_ENABLE);
                             binary_config.Set("rcm.security.change", (b & RCM_SECURITY_PASSWORD_CHANGE) == RCM_SECURITY_PASSWORD_CHANGE);
                             binary_config.Set("rcm.write_check", (b & RCM_SECURITY_WRITE_CHECK) == RCM_SECURITY_WRITE_CHECK);
@@ -285,7 +285,7 @@ namespace Comms
                         }
                     case "alt.eth.vlan.enable":
                         {
-                            byte enabled = (byte)Convert.ToByte(extractor.get(key));
+                            byte enabled = Convert.ToByte(extractor.get(key));
                             if (enabled == 0)
                             {
                                 // Mask VLAN ID to zero regardless of set value
@@ -332,7 +332,7 @@ namespace Comms
                         }
                     case "alt.ntp.flags":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             binary_config.Set("ntp.enable", (b & RCM_NTP_ENABLE) != 0);
                             binary_config.Set("ntp.md5_auth", (b & RCM_NTP_USE_MD5) != 0);
                             binary_config.Set("ntp.ignore_when_unsynced", (b & RCM_NTP_SUPPRESS_NULL_TIMESTAMPS) != 0);
@@ -344,14 +344,14 @@ namespace Comms
                     case "alt.ntp.md5_key.value.4":
                     case "alt.ntp.md5_key.value.5":
                         {
-                            byte n = (byte)Convert.ToByte(key.Split('.').Last());
+                            byte n = Convert.ToByte(key.Split('.').Last());
                             binary_config.Set(string.Format("ntp.key.value.{0}", n), (byte[])extractor.get(key));
                             binary_config.Set(string.Format("ntp.key.broadcast.{0}", n), binary_config[string.Format("ntp.key.value.{0}", n)].ByteArray.Length != 0);
                             continue;
                         }
                     case "alt.ptp.flags":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             binary_config.Set("ptp.enable", (b & RCM_PTP_ACTIVE) != 0);
                             binary_config.Set("ptp.default.two_step", (b & RCM_PTP_TWO_STEP) != 0);
                             binary_config.Set("ptp.default.slave_only", (b & RCM_PTP_SLAVE_ONLY) != 0);
@@ -362,7 +362,7 @@ namespace Comms
                         }
                     case "alt.ptp.flags_2":
                         {
-                            byte b = (byte)Convert.ToByte(extractor.get(key));
+                            byte b = Convert.ToByte(extractor.get(key));
                             if (!binary_config.ContainsKey("rcm.ptp_extended") || !binary_config["rcm.ptp_extended"].Bool)
                             {
                                 b = 0;
@@ -378,7 +378,7 @@ namespace Comms
                         }  
                     case "alt.function1":
                         {
-                            function1 = (byte)Convert.ToByte(extractor.get(key));
+                            function1 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("host.options.bpa", (function1 & 0x01) == 0x01);
                             binary_config.Set("input.event_recording.enable", (function1 & 0x02) == 0x02);
 
@@ -386,7 +386,7 @@ namespace Comms
                         }
                     case "alt.function2":
                         {
-                            function2 = (byte)Convert.ToByte(extractor.get(key));
+                            function2 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("host.options.fibre_slave", (function2 & 0x80) == 0x80);
                             binary_config.Set("host.options.dte_serial", (function2 & 0x04) == 0x04);
                             continue;
@@ -398,7 +398,7 @@ namespace Comms
                         }
                     case "alt.clock.sync_alarm_holdoff_hi":
                         {
-                            tmpValue = (uint)Convert.ToUInt16(extractor.get(key));
+                            tmpValue = Convert.ToUInt16(extractor.get(key));
                             if (tmpValue >= 0xFF)
                             {
                                 // alarm delay is suppressed, use default value specified by server
@@ -411,7 +411,7 @@ namespace Comms
                         }  
                     case "alt.output_config":
                         {
-                            outputConfig = (byte)Convert.ToByte(extractor.get(key));
+                            outputConfig = Convert.ToByte(extractor.get(key));
                             continue;
                         }    
                     case "alt.output.pulse.day.1":
@@ -457,26 +457,26 @@ namespace Comms
                         }
                     case "alt.localtime.lst_offset.sign":
                         {
-                            byte sign = (byte)Convert.ToByte(extractor.get(key));
+                            byte sign = Convert.ToByte(extractor.get(key));
                             if (sign != 255) continue;
                             lstOffset |= 0x80000000;
                             continue;
                         }
                     case "alt.localtime.lst_offset.hour":
                         {
-                            tmpValue = (uint)Convert.ToUInt32(extractor.get(key));
+                            tmpValue = Convert.ToUInt32(extractor.get(key));
                             lstOffset += tmpValue * 60;
                             continue;
                         }
                     case "alt.localtime.lst_offset.minute":
                         {
-                            tmpValue = (uint)Convert.ToUInt32(extractor.get(key));
+                            tmpValue = Convert.ToUInt32(extractor.get(key));
                             lstOffset += tmpValue;
                             continue;
                         }
                     case "alt.localtime.ldt_offset.sign":
                         {
-                            byte sign = (byte)Convert.ToByte(extractor.get(key));
+                            byte sign = Convert.ToByte(extractor.get(key));
                             if (sign != 255) continue;
                             ldtOffset |= 0x80000000;
                             continue;
@@ -495,7 +495,7 @@ namespace Comms
                         }
                     case "alt.localtime.ldt_on.sunday":
                         {
-                            byte ldt_on = (byte)Convert.ToByte(extractor.get(key));
+                            byte ldt_on = Convert.ToByte(extractor.get(key));
                             if ((ldt_on & 0x80) == 0x80)
                             {
                                 binary_config.Set("localtime.ldt_on.day_of_week", (byte)0);
@@ -510,7 +510,7 @@ namespace Comms
                         }
                     case "alt.localtime.ldt_off.sunday":
                         {
-                            byte ldt_off = (byte)Convert.ToByte(extractor.get(key));
+                            byte ldt_off = Convert.ToByte(extractor.get(key));
 
                             if ((ldt_off & 0x80) == 0x80)
                             {
@@ -532,7 +532,7 @@ namespace Comms
                         }
                     case "alt.switch1":
                         {
-                            switch1 = (ushort)Convert.ToUInt16(extractor.get(key));
+                            switch1 = Convert.ToUInt16(extractor.get(key));
                             binary_config.Set("output.irig.binary_seconds.1", ((switch1 >> 15) & 0x1) == 1);
                             binary_config.Set("output.irig.ieee1344_extensions.1", ((switch1 >> 14) & 0x1) == 1);
                             binary_config.Set("output.irig.afnor_nf_s87_500.1", ((switch1 >> 13) & 0x1) == 1);
@@ -548,13 +548,13 @@ namespace Comms
                         }
                     case "alt.serial.bpa.flag":
                         {
-                            serialBpaFlag = (byte)Convert.ToByte(extractor.get(key));
+                            serialBpaFlag = Convert.ToByte(extractor.get(key));
                             binary_config.Set("time.local.suppress_automatic_dst", (serialBpaFlag & 0x80) == 0x80);
                             continue;
                         }
                     case "alt.switch2":
                         {
-                            switch2 = (byte)Convert.ToByte(extractor.get(key));
+                            switch2 = Convert.ToByte(extractor.get(key));
                                 binary_config.Set("input.irig.monitor", (switch2 & 0x04) == 0x04);
                                 binary_config.Set("alarms.suppress.power", (switch2 & 0x10) == 0x10);
                             continue;
@@ -572,23 +572,23 @@ namespace Comms
                     case "alt.serial.config.flags":
                         {
                             hasSerialConfig = true;
-                            serialConfigFlags = (byte)Convert.ToByte(extractor.get(key));
+                            serialConfigFlags = Convert.ToByte(extractor.get(key));
                             continue;
                         }
                     case "alt.function3":
                         {
-                            function3 = (byte)Convert.ToByte(extractor.get(key));
+                            function3 = Convert.ToByte(extractor.get(key));
                             continue;
                         }
                     case "alt.function4":
                         {
-                            byte function4 = (byte)Convert.ToByte(extractor.get(key));
+                            byte function4 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("test.clock.diagnostics", ((function4 >> 7) & 0x1) == 1);
                             continue;
                         }
                     case "alt.switch3":
                         {
-                            switch3 = (byte)Convert.ToByte(extractor.get(key));
+                            switch3 = Convert.ToByte(extractor.get(key));
                             binary_config.Set("config.disable_serial_config", (switch3 & 0x10) == 0x10);
                             binary_config.Set("gps.disable", (switch3 & 0x20) == 0x20);
                             binary_config.Set("serial.9bit.1", (switch3 & 0x08) != 0);
@@ -684,7 +684,7 @@ namespace Comms
             // handle offset sign issues
             binary_config.Set("localtime.lst_offset", (int)((lstOffset & 0x80000000) != 0 ? (uint)(-(int)(lstOffset & 0x7FFFFFFF)) : lstOffset));
             binary_config.Set("localtime.ldt_offset", (int)((ldtOffset & 0x80000000) != 0 ? (uint)(-(int)(ldtOffset & 0x7FFFFFFF)) : ldtOffset));
-            binary_config.Set("clock.sync_alarm_holdoff", (uint)(holdoff * 10));
+            binary_config.Set("clock.sync_alarm_holdoff", holdoff * 10);
 
 	        bool INACC_SUPPRESSIONS = false;
 
@@ -771,17 +771,17 @@ namespace Comms
             hasDualSupplies = false;
 
             isTTM = false;
-            if (unitKind == 1)
+            if ((UnitKind)unitKind == UnitKind.TTM)
             {
                 isTTM = true;
                 detectedUnitKind = UnitKind.TTM;
             }
-            else if (unitKind == 12)
+            else if ((UnitKind)unitKind == UnitKind.N1)
             {
                 isTTM = true;
                 detectedUnitKind = UnitKind.N1;
             }
-            else if (unitKind == 4)
+            else if ((UnitKind)unitKind == UnitKind.OTCCM300)
             {
                 isTTM = true;
                 detectedUnitKind = UnitKind.OTCCM300;
@@ -1102,7 +1102,7 @@ namespace Comms
                 binary_config.Set(string.Format("subscription.mask.{0}", j), uint.MaxValue);
             }
 
-            string sysUpTime = (string)extractor.get("system.version");
+            string systemVersion = (string)extractor.get("system.version");
 
 		    // next lets add in explicit dependencies for StrSysDescr and StrSysUpTime
 
@@ -1110,17 +1110,17 @@ namespace Comms
             {
                 if (gpsVersion != null)
                 {
-                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}, {3}]", unitKindStr, version, sysUpTime, gpsVersion));
+                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}, {3}]", unitKindStr, version, systemVersion, gpsVersion));
                     binary_config.Set("gps.version", gpsVersion);
                 }
                 else
                 {
-                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}]", unitKindStr, version, sysUpTime));
+                    binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}, {2}]", unitKindStr, version, systemVersion));
                 }
             }
             else
             {
-                binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}]", unitKindStr, sysUpTime));
+                binary_config.Set("snmp.sysDescr", string.Format("{0} [{1}]", unitKindStr, systemVersion));
             }
             
             binary_config.Set("user.own.group", 1);
@@ -1142,7 +1142,7 @@ namespace Comms
             {
                 if (binary_config.ContainsKey("gps.sat_count.max"))
                 {
-                    binary_config.Set("MaxSats", (int)binary_config["gps.sat_count.max"].Int32);
+                    binary_config.Set("MaxSats", binary_config["gps.sat_count.max"].Int32);
                 }
                 else
                 {
@@ -1185,12 +1185,12 @@ namespace Comms
             return binary_config;
         }
 
-        public string k(string key, int index)
+        public string indexed_key(string key, int index)
         {
 	        return string.Format("{0}.{1}", key, index);
         }
 
-        public uint bc(SnmpElement elt, uint flags, uint flag)
+        public uint apply_flag(SnmpElement elt, uint flags, uint flag)
         {
 	        if(elt.Bool)
 	        {
@@ -1484,21 +1484,21 @@ namespace Comms
             byte outputConfig = (byte) dest.get("alt.output_config");
             byte securityFlags = Convert.ToByte(dest.get("alt.security.options"));
             
-            int index = 1;
+            int syslog = 1;
 	        int snmptrap = 1;
-	        bool ipv6SuppressZero = false;
+	        bool clearRemainingDestinations = false;
 
-	        int vlanCurrent1 = -1;
-	        int vlanCurrent2 = -1;
+	        int vlanId = -1;
+	        int vlanPriority = -1;
 
 
 	        foreach (KeyValuePair<string, SnmpElement> value in config)
 	        {
 		        if (value.Key == "eth.vlan.id") {
-			        vlanCurrent1 = (int) value.Value.UInt32;
+			        vlanId = (int) value.Value.UInt32;
 		        }
 		        if (value.Key == "eth.vlan.priority") {
-			        vlanCurrent2 = (int) value.Value.UInt32;
+			        vlanPriority = (int) value.Value.UInt32;
 		        }
                 // is it in the ones we've handled already
                 if (handled.Contains(value.Key))
@@ -1517,16 +1517,16 @@ namespace Comms
 
 		        string name = value.Key;
 
-                string[] tmpStr = value.Key.Split('.');
-                string tmpIdx = tmpStr[tmpStr.Length-1];
+                string[] keyParts = value.Key.Split('.');
+                string indexText = keyParts[keyParts.Length-1];
 
-		        if(!Int32.TryParse(tmpIdx,out idx))
+		        if(!Int32.TryParse(indexText,out idx))
 		        {
 			        idx = 0;
 		        }
 		        else
 		        {
-			        name = name.Substring(0, name.Length - (tmpIdx.Length+1));
+			        name = name.Substring(0, name.Length - (indexText.Length+1));
 		        }
 
                 switch (name)
@@ -1592,7 +1592,7 @@ namespace Comms
                             continue;
                         }
 			    case "rcm.security.password.current":
-				    dest.set("alt.security.password.current", (byte []) value.Value.ByteArray);
+				    dest.set("alt.security.password.current", value.Value.ByteArray);
 				
 				    // Done this
 				    handled.Add(name);
@@ -1601,8 +1601,8 @@ namespace Comms
                     case "rcm.security.change":
                     case "rcm.security.enable":
                         {
-                            bool security_enable = (bool)current["rcm.security.enable"].Bool;
-                            bool password_change = (bool)current["rcm.security.change"].Bool ;
+                            bool security_enable = current["rcm.security.enable"].Bool;
+                            bool password_change = current["rcm.security.change"].Bool ;
 
                             // just completely reset our security flags
                             securityFlags &= unchecked((byte)~(RCM_SECURITY_ENABLE | RCM_SECURITY_PASSWORD_CHANGE));
@@ -1616,7 +1616,7 @@ namespace Comms
                                 {
                                     securityFlags |= (RCM_SECURITY_ENABLE | RCM_SECURITY_PASSWORD_CHANGE);
 
-                                    dest.set("alt.security.password.new", (byte[])current["rcm.security.password.new"].ByteArray);
+                                    dest.set("alt.security.password.new", current["rcm.security.password.new"].ByteArray);
 
                                 }
                             }
@@ -1640,72 +1640,72 @@ namespace Comms
                     case "subscription.type":
                     case "subscription.ipv4_address":
                         {
-                            ipv6SuppressZero = true;
-                            if (BitConverter.ToUInt32(current[k("subscription.ipv4_address",idx)].ByteArray, 0) != 0)
+                            clearRemainingDestinations = true;
+                            if (BitConverter.ToUInt32(current[indexed_key("subscription.ipv4_address",idx)].ByteArray, 0) != 0)
                             {
-                                switch (current[k("subscription.type", idx)].Int32)
+                                switch (current[indexed_key("subscription.type", idx)].Int32)
                                 {
                                     case 0:/* 0 = trap */
                                     case 1:/* 1 = inform */
                                     case 3:/* 3 = tap2 */
                                     case 0x80:/* 128 = ntp trap every request */
                                         if (snmptrap > 5) break;
-                                        dest.set(k("alt.snmp.trap.destination.ipv4", snmptrap++), (byte[])current[k("subscription.ipv4_address", idx)].ByteArray);
+                                        dest.set(indexed_key("alt.snmp.trap.destination.ipv4", snmptrap++), current[indexed_key("subscription.ipv4_address", idx)].ByteArray);
                                         break;
 
                                     case 0x87:/* 135 = syslog */
                                     case 0x07:/* 7 = te style syslog */
-                                        if (index <= 2)
+                                        if (syslog <= 2)
                                         {
-                                            dest.set(k("alt.syslog.destination.ipv4", index++), (byte[])current[k("subscription.ipv4_address", idx)].ByteArray);
+                                            dest.set(indexed_key("alt.syslog.destination.ipv4", syslog++), current[indexed_key("subscription.ipv4_address", idx)].ByteArray);
                                         }
                                         break;
                                 }
                             }
                             
-                            handled.Add(k("subscription.type",idx));
-                            handled.Add(k("subscription.ipv4_address", idx));
+                            handled.Add(indexed_key("subscription.type",idx));
+                            handled.Add(indexed_key("subscription.ipv4_address", idx));
                             break;
                         } 
                     case "ntp.enable":
                         {
-                            ntpFlags = (byte)bc(value.Value,ntpFlags, RCM_NTP_ENABLE);
+                            ntpFlags = (byte)apply_flag(value.Value,ntpFlags, RCM_NTP_ENABLE);
                             handled.Add(name);
                             break;
                         }   
                     case "ntp.md5_auth":
                         {
-                            ntpFlags = (byte)bc(value.Value,ntpFlags, RCM_NTP_USE_MD5);
+                            ntpFlags = (byte)apply_flag(value.Value,ntpFlags, RCM_NTP_USE_MD5);
                             handled.Add(name);
                             break;
                         }    
                     case "ntp.ignore_when_unsynced":
                         {
-                            ntpFlags = (byte)bc(value.Value,ntpFlags, RCM_NTP_SUPPRESS_NULL_TIMESTAMPS);
+                            ntpFlags = (byte)apply_flag(value.Value,ntpFlags, RCM_NTP_SUPPRESS_NULL_TIMESTAMPS);
                             handled.Add(name);
                             break;
                         }     
                     case "ntp.key.value":
                         {
-                            dest.set(k("alt.ntp.md5_key.value", idx), (byte[])current[k("ntp.key.value", idx)].ByteArray);
-                            handled.Add(k("ntp.key.value",idx));
+                            dest.set(indexed_key("alt.ntp.md5_key.value", idx), current[indexed_key("ntp.key.value", idx)].ByteArray);
+                            handled.Add(indexed_key("ntp.key.value",idx));
                             break;
                         }    
                     case "ptp.enable":
                         {
-                            ptpFlags = (byte)bc(value.Value, ptpFlags, RCM_PTP_ACTIVE);
+                            ptpFlags = (byte)apply_flag(value.Value, ptpFlags, RCM_PTP_ACTIVE);
                             handled.Add(name);
                             break;
                         }     
                     case "ptp.default.two_step":
                         {
-                            ptpFlags = (byte)bc(value.Value,ptpFlags, RCM_PTP_TWO_STEP);
+                            ptpFlags = (byte)apply_flag(value.Value,ptpFlags, RCM_PTP_TWO_STEP);
                             handled.Add(name);
                             break;
                         }      
                     case "ptp.default.slave_only":
                         {
-                            ptpFlags = (byte)bc(value.Value, ptpFlags, RCM_PTP_SLAVE_ONLY);
+                            ptpFlags = (byte)apply_flag(value.Value, ptpFlags, RCM_PTP_SLAVE_ONLY);
                             handled.Add(name);
                             break;
                         }        
@@ -1729,108 +1729,108 @@ namespace Comms
                         }     
                     case "ptp.default.pdelay_alt":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_PDELAY_ALTERNATIVE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_PDELAY_ALTERNATIVE);
                             handled.Add(value.Key);
                             break;
                         }     
                     case "ptp.tlv.localtime.require":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_REQUIRE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_REQUIRE);
                             handled.Add(value.Key);
                             break;
                         }         
                     case "ptp.tlv.localtime.enable":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_ENABLE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_ENABLE);
                             handled.Add(value.Key);
                             break;
                         }      
                     case "ptp.tlv.localtime.utc_relative":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_RELATIVE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_RELATIVE);
                             handled.Add(value.Key);
                             break;
                         }          
                     case "ptp.tlv.localtime.utc_time":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_TIME);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_ALT_OFFSET_UTC_TIME);
                             handled.Add(value.Key);
                             break;
                         }       
                     case "ptp.tlv.c37_238.require":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_C37_238_TLV_REQUIRE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_C37_238_TLV_REQUIRE);
                             handled.Add(value.Key);
                             break;
                         }          
                     case "ptp.tlv.approx_moon_phase_enable":
                         {
-                            ptpFlags2 = (byte)bc(value.Value, ptpFlags2, RCM_PTP_MOON_PHASE_ENABLE);
+                            ptpFlags2 = (byte)apply_flag(value.Value, ptpFlags2, RCM_PTP_MOON_PHASE_ENABLE);
                             handled.Add(value.Key);
                             break;
                         }
                     case "host.options.fibre_slave":
                         {
-                            function2 = (byte)bc(value.Value, function2, 0x80);
+                            function2 = (byte)apply_flag(value.Value, function2, 0x80);
                             handled.Add(value.Key);
                             break;
                         }   
                     case "host.options.bpa":
                         {
-                            function1 = (byte)bc(value.Value, function1, 0x01);
+                            function1 = (byte)apply_flag(value.Value, function1, 0x01);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "host.options.dte_serial":
                         {
-                            function2 = (byte)bc(value.Value, function2, 0x04);
+                            function2 = (byte)apply_flag(value.Value, function2, 0x04);
                             handled.Add(value.Key);
                             break;
                         }
                     case "output.irig.binary_seconds":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x8000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x8000U);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "output.irig.ieee1344_extensions":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x4000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x4000U);
                             handled.Add(value.Key);
                             break;
                         }   
                     case "output.irig.afnor_nf_s87_500":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x2000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x2000U);
                             handled.Add(value.Key);
                             break;
                         }        
                     case "output.irig.use_utc_time":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x1000U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x1000U);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "output.irig.odd_parity":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x20U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x20U);
                             handled.Add(value.Key);
                             break;
                         }    
                     case "output.dcf77.use_utc_time":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x800U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x800U);
                             handled.Add(value.Key);
                             break;
                         }      
                     case "gps.mobile_gps":
                         {     
-                            function2 = (byte)bc(value.Value, function2, 0x20);
+                            function2 = (byte)apply_flag(value.Value, function2, 0x20);
                             break;
                         }    
                     case "serial.string.use_utc_time":
                         {  
-                            switch1 = (ushort)bc(value.Value, switch1, 0x400);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x400);
                             handled.Add(value.Key);
                             break;
                         }        
@@ -1842,49 +1842,49 @@ namespace Comms
                         }    
                     case "input.irig.monitor":
                         {   
-                            switch2 = (byte)bc(value.Value, switch2, 0x4U);
+                            switch2 = (byte)apply_flag(value.Value, switch2, 0x4U);
                             handled.Add(value.Key);
                             break;
                         }         
                     case "alarms.suppress.power":
                         {
-                            switch2 = (byte)bc(value.Value, switch2, 0x10U);
+                            switch2 = (byte)apply_flag(value.Value, switch2, 0x10U);
                             handled.Add(value.Key);
                               break;
                         }          
                     case "input.event_recording.enable":
                         {
-                            function1 = (byte)bc(value.Value, function1, 0x02);
+                            function1 = (byte)apply_flag(value.Value, function1, 0x02);
                             handled.Add(value.Key);
                             break;
                         }         
                     case "clock.force_in_sync":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x200U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x200U);
                             handled.Add(value.Key);
                             break;
                         }        
                     case "clock.suppress_out_of_sync_indicators":
                         {
-                            switch1 = (ushort)bc(value.Value, switch1, 0x100U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x100U);
                             handled.Add(value.Key);
                             break;
                         }   
                     case "test.clock.diagnostics":
                         {
-                            function4 = (byte)bc(value.Value, function4, 0x80U);
+                            function4 = (byte)apply_flag(value.Value, function4, 0x80U);
                             handled.Add(value.Key);
                             break;
                         }
                     case "clock.suppress_outputs_when_out_of_sync":
                         {  
-                            switch1 = (ushort)bc(value.Value, switch1, 0x80U);
+                            switch1 = (ushort)apply_flag(value.Value, switch1, 0x80U);
                             handled.Add(value.Key);
                             break;
                         }                            
                     case "time.local.suppress_automatic_dst":
                         {  
-                            serialFlag = (byte) bc(value.Value, serialFlag, 0x80U);
+                            serialFlag = (byte) apply_flag(value.Value, serialFlag, 0x80U);
                             handled.Add(value.Key);
                             break;
                         }                    
@@ -1900,19 +1900,19 @@ namespace Comms
                         }
                     case "serial.9bit":
                         {
-                            switch3 = (byte)bc(value.Value, switch3, 0x08);
+                            switch3 = (byte)apply_flag(value.Value, switch3, 0x08);
                             handled.Add(value.Key);
                             break;
                         }
                     case "config.disable_serial_config":
                         {
-                            switch3 = (byte)bc(value.Value, switch3, 0x10);
+                            switch3 = (byte)apply_flag(value.Value, switch3, 0x10);
                             handled.Add(value.Key);
                             break;
                         }
                     case "gps.disable":
                         {
-                            switch3 = (byte)bc(value.Value, switch3, 0x20);
+                            switch3 = (byte)apply_flag(value.Value, switch3, 0x20);
                             handled.Add(value.Key);
                             break;
                         }
@@ -1984,7 +1984,7 @@ namespace Comms
 					        if(outputIndex == 1 || outputIndex == 2)
 					        {
 						        // top bit
-						        byte d = (byte)dest.get(k("alt.output.pulse.day",outputIndex));
+						        byte d = (byte)dest.get(indexed_key("alt.output.pulse.day",outputIndex));
 						        if(value.Value.Bool)
 						        {
 							        d &= 0x7F;
@@ -1993,11 +1993,11 @@ namespace Comms
 						        {
                                     d |= 0x80;
 						        }
-					            dest.set(k("alt.output.pulse.day", outputIndex),d);
+					            dest.set(indexed_key("alt.output.pulse.day", outputIndex),d);
 					        }
 					        else if(outputIndex == 3)
 					        {
-						        outputConfig = (byte) bc(value.Value, outputConfig,0x1);
+						        outputConfig = (byte) apply_flag(value.Value, outputConfig,0x1);
 					        }
                             break;
                         }
@@ -2039,23 +2039,23 @@ namespace Comms
 							        outputIndex = 1;
 						        }
 					        }
-					        OldPulseSpec ps = convert_pulse_spec((byte)current[k("output.pulse.frequency_base",idx)].UInt32,
-                                                                 current[k("output.pulse.frequency",idx)].UInt32, 
-                                                                 current[k("output.pulse.offset",idx)].UInt32);
+					        OldPulseSpec ps = convert_pulse_spec((byte)current[indexed_key("output.pulse.frequency_base",idx)].UInt32,
+                                                                 current[indexed_key("output.pulse.frequency",idx)].UInt32, 
+                                                                 current[indexed_key("output.pulse.offset",idx)].UInt32);
 
-					        d = (byte)dest.get(k("alt.output.pulse.day",outputIndex));
+					        d = (byte)dest.get(indexed_key("alt.output.pulse.day",outputIndex));
 					        d &= 0x80;
 					        d |= (byte) (ps.day & 0x7F);
 
-					        dest.set(k("alt.output.pulse.day",outputIndex),d);
+					        dest.set(indexed_key("alt.output.pulse.day",outputIndex),d);
 
-					        dest.set(k("alt.output.pulse.hour",outputIndex), ps.hour);
-					        dest.set(k("alt.output.pulse.minute",outputIndex), ps.minute);
-					        dest.set(k("alt.output.pulse.second",outputIndex), ps.second);
-					        dest.set(k("alt.output.pulse.hundredths",outputIndex), ps.hundredth);
-                            handled.Add(k("output.pulse.frequency_base",idx));
-                            handled.Add(k("output.pulse.frequency",idx));
-                            handled.Add(k("output.pulse.offset",idx));
+					        dest.set(indexed_key("alt.output.pulse.hour",outputIndex), ps.hour);
+					        dest.set(indexed_key("alt.output.pulse.minute",outputIndex), ps.minute);
+					        dest.set(indexed_key("alt.output.pulse.second",outputIndex), ps.second);
+					        dest.set(indexed_key("alt.output.pulse.hundredths",outputIndex), ps.hundredth);
+                            handled.Add(indexed_key("output.pulse.frequency_base",idx));
+                            handled.Add(indexed_key("output.pulse.frequency",idx));
+                            handled.Add(indexed_key("output.pulse.offset",idx));
                             break;
 
                         }
@@ -2171,43 +2171,43 @@ namespace Comms
 	        dest.set("alt.t1e1.regs",final.Registers);
             }
 
-    		if (vlanCurrent1 != -1 || vlanCurrent2 != -1) {
+    		if (vlanId != -1 || vlanPriority != -1) {
 	    		Boolean vlanCurrentlyEnabled = (Convert.ToByte(dest.get("alt.eth.vlan.enable")) != 0);
-	    		if (vlanCurrent1 == -1) {
-					vlanCurrent1 = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.id")) : 0;
+	    		if (vlanId == -1) {
+					vlanId = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.id")) : 0;
 	    		}
-	    		if (vlanCurrent2 == -1) {
-					vlanCurrent2 = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.priority")) : 0;
+	    		if (vlanPriority == -1) {
+					vlanPriority = vlanCurrentlyEnabled ? Convert.ToInt32(dest.get("eth.vlan.priority")) : 0;
 	    		}
-				if (vlanCurrent2 != 0 || vlanCurrent1 != 0) {
+				if (vlanPriority != 0 || vlanId != 0) {
 					dest.set("alt.eth.vlan.enable", 0x01);
 				} else {
 					dest.set("alt.eth.vlan.enable", 0x00);
 				}
 
-				dest.set("eth.vlan.id", vlanCurrent1);
-				dest.set("eth.vlan.priority", vlanCurrent2);
+				dest.set("eth.vlan.id", vlanId);
+				dest.set("eth.vlan.priority", vlanPriority);
 	    	}
 
-            if (ipv6SuppressZero)
+            if (clearRemainingDestinations)
             {
                 // clear the remaining SNMP trap destinations
                 while (snmptrap <= 5)
                 {
-                    dest.set(k("alt.snmp.trap.destination.ipv4", snmptrap++), new byte[4]);
+                    dest.set(indexed_key("alt.snmp.trap.destination.ipv4", snmptrap++), new byte[4]);
                 }
 
                 // clear the remaining syslog destinations
-                while (index <= 2)
+                while (syslog <= 2)
                 {
-                    dest.set(k("alt.syslog.destination.ipv4", index++), new byte[4]);
+                    dest.set(indexed_key("alt.syslog.destination.ipv4", syslog++), new byte[4]);
                 }
             }
 
             // just restore our bits
 	        if(ptpFlags2 != 0)
 	        {
-                ptpFlags |= 0x01;
+                ptpFlags |= RCM_PTP_MORE;
 	        }
 
             dest.set("alt.ntp.flags", ntpFlags);
@@ -3231,17 +3231,17 @@ namespace Comms
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "ipv4.address";
-                    default_ = (Byte[]) new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "ipv4.router";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "ipv4.mask";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.Byte;
@@ -3275,27 +3275,27 @@ namespace Comms
                     // first set of trap address
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.1";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.2";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.3";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.4";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.IPV4;
                     key = "alt.snmp.trap.destination.ipv4.5";
-                    default_ = (Byte[])new Byte[4];
+                    default_ = new Byte[4];
                     length = 4;
                     ConfigField.add(fields, key, type, ref offset, ref offsetL, default_, length);
                     type = ConfigType.Binary;

@@ -41,13 +41,13 @@ namespace Comms
 
 		private Frequency string_to_frequency(string val)
 		{
-			double maxval;
+			double megahertz;
 
-			if (double.TryParse(val.Split(' ')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out maxval))
+			if (double.TryParse(val.Split(' ')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out megahertz))
 			{
-				if (maxval < 2)
+				if (megahertz < 2)
 					return Frequency.F1_544;
-				else if (maxval < 3)
+				else if (megahertz < 3)
 					return Frequency.F2_048;
 			}
 
@@ -72,7 +72,7 @@ namespace Comms
 				case 'a':
 					return Encoding.AMI;
 				case 'b':
-					return Encoding.B8ZF;
+					return Encoding.B8ZS;
 				case 'h':
 					return Encoding.HDB3;
 				default:
@@ -207,12 +207,12 @@ namespace Comms
 				int index = 0;
 				string full_key = el.Key;
 				var key_parts = el.Key.Split('.');
-				string head_key = key_parts.Last();
+				string tail_key = key_parts.Last();
 
-				if (!int.TryParse(head_key, out index))
+				if (!int.TryParse(tail_key, out index))
 					index = 0;
 				else
-					full_key = full_key.Substring(0, full_key.Length - head_key.Length - 1);
+					full_key = full_key.Substring(0, full_key.Length - tail_key.Length - 1);
 
 				switch (full_key)
 				{
@@ -330,7 +330,7 @@ namespace Comms
 					break;
 				case Framing.BasicFrame:
 				case Framing.CRCMultiFrame:
-				case Framing.MofifiedCRCMultiframe:
+				case Framing.ModifiedCRCMultiframe:
 				case Framing.CASMultiframe:
 					if (mode != Mode.E1)
 					{
@@ -351,7 +351,7 @@ namespace Comms
 			{
 				case Encoding.AMI:
 					break;
-				case Encoding.B8ZF:
+				case Encoding.B8ZS:
 					if (mode == Mode.E1)
 					{
 						input = Encoding.AMI;
@@ -512,7 +512,7 @@ namespace Comms
 			}
 			else
 			{
-				p15Encoding = mode != Mode.E1 ? Encoding.B8ZF : Encoding.HDB3;
+				p15Encoding = mode != Mode.E1 ? Encoding.B8ZS : Encoding.HDB3;
 			}
 
 			if ((r[CONFIG_022] & CONFIG_X22_ENCODING_MASK) == CONFIG_X22_ENCODING_AMI)
@@ -521,7 +521,7 @@ namespace Comms
 			}
 			else
 			{
-				p16Encoding = mode != Mode.E1 ? Encoding.B8ZF : Encoding.HDB3;
+				p16Encoding = mode != Mode.E1 ? Encoding.B8ZS : Encoding.HDB3;
 			}
 
 			if ((r[CONFIG_162] & CONFIG_X62_FRAMING_MASK) == CONFIG_X62_FRAMING_NONE)
@@ -560,7 +560,7 @@ namespace Comms
 								p15Framing = Framing.CRCMultiFrame;
 								break;
 							case CONFIG_X62_FRAMING_MOD_CRC_MULTI:
-								p15Framing = Framing.MofifiedCRCMultiframe;
+								p15Framing = Framing.ModifiedCRCMultiframe;
 								break;
 							case CONFIG_X62_FRAMING_CAS_MULTI:
 								p15Framing = Framing.CASMultiframe;
@@ -609,7 +609,7 @@ namespace Comms
 								p16Framing = Framing.CRCMultiFrame;
 								break;
 							case CONFIG_X62_FRAMING_MOD_CRC_MULTI:
-								p16Framing = Framing.MofifiedCRCMultiframe;
+								p16Framing = Framing.ModifiedCRCMultiframe;
 								break;
 							case CONFIG_X62_FRAMING_CAS_MULTI:
 								p16Framing = Framing.CASMultiframe;
@@ -881,9 +881,9 @@ namespace Comms
 				case Encoding.AMI:
 					r[CONFIG_122] |= CONFIG_X22_ENCODING_AMI;
 					break;
-				case Encoding.B8ZF:
+				case Encoding.B8ZS:
 				case Encoding.HDB3:
-					r[CONFIG_122] |= CONFIG_X22_ENCODING_B8ZF_HDB3;
+					r[CONFIG_122] |= CONFIG_X22_ENCODING_B8ZS_HDB3;
 					break;
 			}
 			switch (p16Encoding)
@@ -891,9 +891,9 @@ namespace Comms
 				case Encoding.AMI:
 					r[CONFIG_022] |= CONFIG_X22_ENCODING_AMI;
 					break;
-				case Encoding.B8ZF:
+				case Encoding.B8ZS:
 				case Encoding.HDB3:
-					r[CONFIG_022] |= CONFIG_X22_ENCODING_B8ZF_HDB3;
+					r[CONFIG_022] |= CONFIG_X22_ENCODING_B8ZS_HDB3;
 					break;
 			}
 
@@ -924,7 +924,7 @@ namespace Comms
 				case Framing.CRCMultiFrame:
 					r[CONFIG_162] |= CONFIG_X62_FRAMING_CRC_MULTI;
 					break;
-				case Framing.MofifiedCRCMultiframe:
+				case Framing.ModifiedCRCMultiframe:
 					r[CONFIG_162] |= CONFIG_X62_FRAMING_MOD_CRC_MULTI;
 					break;
 				case Framing.CASMultiframe:
@@ -954,7 +954,7 @@ namespace Comms
 				case Framing.CRCMultiFrame:
 					r[CONFIG_062] |= CONFIG_X62_FRAMING_CRC_MULTI;
 					break;
-				case Framing.MofifiedCRCMultiframe:
+				case Framing.ModifiedCRCMultiframe:
 					r[CONFIG_062] |= CONFIG_X62_FRAMING_MOD_CRC_MULTI;
 					break;
 				case Framing.CASMultiframe:
@@ -1037,7 +1037,7 @@ namespace Comms
 
 			r[CONFIG_132] &= ~CONFIG_X32_IMPEDANCE_MASK;
 			r[CONFIG_032] &= ~CONFIG_X32_IMPEDANCE_MASK;
-			uint resistor = 0;
+			uint resistor = CONFIG_X23_W_SHAPER_75_OHM;
 			switch (p15ImpedanceMatching)
 			{
 				case Impedance.Internal75:
@@ -1051,16 +1051,16 @@ namespace Comms
 					break;
 				case Impedance.Internal120:
 					r[CONFIG_132] |= CONFIG_X32_IMPEDANCE_120_INT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_120_OHM;
 					break;
 				case Impedance.External9_4:
 					r[CONFIG_132] |= CONFIG_X32_IMPEDANCE_9_4_EXT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_EXTERNAL;
 					break;
 			}
 			if (mode == Mode.E1)
 				r[CONFIG_123] |= resistor;
-			resistor = 0;
+			resistor = CONFIG_X23_W_SHAPER_75_OHM;
 			switch (p16ImpedanceMatching)
 			{
 				case Impedance.Internal75:
@@ -1074,11 +1074,11 @@ namespace Comms
 					break;
 				case Impedance.Internal120:
 					r[CONFIG_032] |= CONFIG_X32_IMPEDANCE_120_INT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_120_OHM;
 					break;
 				case Impedance.External9_4:
 					r[CONFIG_032] |= CONFIG_X32_IMPEDANCE_9_4_EXT;
-					resistor = 1;
+					resistor = CONFIG_X23_W_SHAPER_EXTERNAL;
 					break;
 			}
 			if (mode == Mode.E1)
@@ -1172,14 +1172,14 @@ namespace Comms
 			SLC_96,
 			BasicFrame,
 			CRCMultiFrame,
-			MofifiedCRCMultiframe,
+			ModifiedCRCMultiframe,
 			CASMultiframe,
 		};
 
 		private enum Encoding
 		{
 			AMI = 0,
-			B8ZF,
+			B8ZS,
 			HDB3
 		};
 
