@@ -39,11 +39,11 @@ namespace Solrenor.Config
 
             SnmpElement element;
             List<KeyValuePair<int, String>> list = new List<KeyValuePair<int, String>>();
-            Boolean internalOsc = true;
+            Boolean multiGnssFound = true;
 
             if (data.ContainsKey("MaxSats"))
             {
-                internalOsc = data["MaxSats"].Int32 > 14;
+                multiGnssFound = data["MaxSats"].Int32 > 14;
             }
 
             foreach (String processed in item.Processed)
@@ -64,7 +64,7 @@ namespace Solrenor.Config
                             list.Add(new KeyValuePair<int, String>(element.Int32 * 10 + 2, F.S("clock_source.irigb", "IRIG-B")));
                         break;
                         case "trimble":
-                            list.Add(new KeyValuePair<int, String>((element.Int32 * 10 + 1), (internalOsc? F.S("gnss.constellation.multi", "GNSS") : F.S("gnss.constellation.gps", "GPS"))));
+                            list.Add(new KeyValuePair<int, String>((element.Int32 * 10 + 1), (multiGnssFound? F.S("gnss.constellation.multi", "GNSS") : F.S("gnss.constellation.gps", "GPS"))));
                         break;
                         default:
                         break;
