@@ -128,7 +128,7 @@ namespace Solrenor.Config
                 }
 
                 string res;
-                long milliseconds;
+                long ticks;
 
                 switch (unit_)
                 {
@@ -182,17 +182,17 @@ namespace Solrenor.Config
                         }
 
                         // the value is a second count since 1st January 1990, converted to ticks
-                        milliseconds = ((long)ti * 10000000) + new DateTime(1990, 1, 1).Ticks;
+                        ticks = ((long)ti * TimeSpan.TicksPerSecond) + new DateTime(1990, 1, 1).Ticks;
 
                         // out of range
-                        if (milliseconds > DateTime.MaxValue.Ticks || milliseconds < DateTime.MinValue.Ticks)
+                        if (ticks > DateTime.MaxValue.Ticks || ticks < DateTime.MinValue.Ticks)
                         {
                             return item.Value = 
                                 string.Format("{0}: {2} ({1})", timeZone,
                                 ti, ConfigObjectFormatter.F.S("config_translator.value_out_of_range", "Out of range"));
                         }
 
-                        DateTime vdt = new DateTime(milliseconds);
+                        DateTime vdt = new DateTime(ticks);
 
                         return item.Value = string.Format("{0}: {1}", timeZone, vdt);
                     }
