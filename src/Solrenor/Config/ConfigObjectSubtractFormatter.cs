@@ -31,14 +31,14 @@ namespace Solrenor.Config
             // first item is always the base.
             if (data.TryGetValueNP(objects_.First().Trim(), out element) && element.IsValid)
             {
-                value = (int)element.Int32;
+                value = element.Int32;
             }
 
             for (int i = 1; i < objects_.Length; i++)
             {
                 if (data.TryGetValueNP(objects_[i].Trim(), out element) && element.IsValid)
                 {
-                    value -= (int)element.Int32;
+                    value -= element.Int32;
                 }
             }
 
