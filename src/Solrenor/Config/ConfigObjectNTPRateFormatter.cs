@@ -33,39 +33,39 @@ namespace Solrenor.Config
             if (data.TryGetValue(key, out k))
             {
                 item.Valid = true;
-                int vv = k.Int32;
-                if (vv == 0 )
+                int seconds = k.Int32;
+                if (seconds == 0 )
                 {
                     return item.Value = F.S("config_translator.ntp_rate_off", "Off");
                 }
 
-                double vo = vv;
-                string ud = F.S("config_translator.unit.second", "second");
-                if (vv > (60 * 60 * 24))
+                double value = seconds;
+                string unit = F.S("config_translator.unit.second", "second");
+                if (seconds > (60 * 60 * 24))
                 {
-                    vo /= (60 * 60 * 24);
-                    ud = F.S("config_translator.unit.day", "day");
+                    value /= (60 * 60 * 24);
+                    unit = F.S("config_translator.unit.day", "day");
                 }
-                else if (vv > (60 * 60))
+                else if (seconds > (60 * 60))
                 {
-                    vo /= (60 * 60);
-                    ud = F.S("config_translator.unit.hour", "hour");
+                    value /= (60 * 60);
+                    unit = F.S("config_translator.unit.hour", "hour");
                 }
-                else if (vv > 60)
+                else if (seconds > 60)
                 {
-                    vo /= 60;
-                    ud = F.S("config_translator.unit.minute", "minute");
+                    value /= 60;
+                    unit = F.S("config_translator.unit.minute", "minute");
                 }
 
                 bool plural = CultureInfo.CurrentCulture.TwoLetterISOLanguageName == "en";
 
-                if (vo == Math.Floor(vo))
+                if (value == Math.Floor(value))
                 {
-                    return item.Value = string.Format("{0} {1}{2}", (int)vo, ud, (plural && vo > 1.0f) ? "s" : "");
+                    return item.Value = string.Format("{0} {1}{2}", (int)value, unit, (plural && value > 1.0f) ? "s" : "");
                 }
                 else
                 {
-                    return item.Value = string.Format("{0:F} {1}{2}", vo, ud, (plural && vo > 1.0f) ? "s" : "");
+                    return item.Value = string.Format("{0:F} {1}{2}", value, unit, (plural && value > 1.0f) ? "s" : "");
                 }
             }
 
