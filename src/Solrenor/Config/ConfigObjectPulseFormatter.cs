@@ -108,14 +108,14 @@ namespace Solrenor.Config
 
             if (c == 4)
             {
-                string oil = F.S("config_translator.unit.second", "second");
+                string intervalUnit = F.S("config_translator.unit.second", "second");
                 switch (values[2])
                 {
-                    case 0: oil = F.S("config_translator.unit.day", "day"); break;
-                    case 1: oil = F.S("config_translator.unit.hour", "hour"); break;
-                    case 2: oil = F.S("config_translator.unit.minute", "minute"); break;
+                    case 0: intervalUnit = F.S("config_translator.unit.day", "day"); break;
+                    case 1: intervalUnit = F.S("config_translator.unit.hour", "hour"); break;
+                    case 2: intervalUnit = F.S("config_translator.unit.minute", "minute"); break;
                     case 3:
-                    oil = F.S("config_translator.unit.second", "second");
+                    intervalUnit = F.S("config_translator.unit.second", "second");
                     if (values[1] == 1000)  // case 3 might be a 1kHz signal
                     {
                         return item.Value = F.S("config_translator.pulse_type.1khz_square", "1Khz Square wave");
@@ -132,7 +132,7 @@ namespace Solrenor.Config
                 // (number of pulses) pulses of (duration of pulse), first pulse (offset) after (time unit) on time
                 return item.Value = F.S("config_translator.lable.pulses_per.format", "{count} {duration} pulse{plural} per {interval} offset by {offset}")
                     .FormatWith(new { count = values[1], duration = convert_hundredths(values[0], false), plural = plural && values[1] > 1 ? "s" : "", 
-                        interval = oil, offset = convert_hundredths(values[3], true) });
+                        interval = intervalUnit, offset = convert_hundredths(values[3], true) });
             }
 
             item.Processed = new string[] { };
