@@ -90,7 +90,7 @@ namespace Solrenor.Config
                             break;
                         default:
                             try {
-                                decimal dec = Convert.ToDecimal(d.String);
+                                Convert.ToDecimal(d.String);
                             }
                             catch (FormatException) {
                                 return base.describe(translation, data, key, out processed, out valid);    
