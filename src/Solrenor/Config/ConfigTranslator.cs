@@ -43,10 +43,10 @@ namespace Solrenor.Config
 		public static void add_friendly_objects(Snmp.SnmpSet reference, Snmp.SnmpSet config)
 		{
 			Snmp.SnmpElement snmpElement;
-			bool valid = false;
+			bool isTcg = false;
 			if (reference.TryGetValue("system.model", out snmpElement) && snmpElement.String.Contains("TCG"))
 			{
-				valid = true;
+				isTcg = true;
 			}
 
 			if (config.TryGetValue("output.suppressible_outputs", out snmpElement))
@@ -68,7 +68,7 @@ namespace Solrenor.Config
 					config.Set("serial.suppressible.1", (suppressible >> 30) & 0x03);
 					config.SetAccess("serial.suppressible.1", SnmpElement.AccessType.ReadWrite, FakeObjects.Friendly(15));
 				}
-				if (valid)
+				if (isTcg)
 				{
 					config.Set("output.amirig.suppressible", (suppressible >> 8) & 0x03);
 					config.SetAccess("output.amirig.suppressible", SnmpElement.AccessType.ReadWrite, FakeObjects.Friendly(4));
