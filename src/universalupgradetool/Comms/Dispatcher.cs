@@ -852,14 +852,14 @@ namespace Comms
                     var sendList = new List<List<KeyValuePair<string, SnmpElement>>>();
                     sendList.Add(argList);
 
-                    int temperatureUnitsIndex = argList.FindLastIndex(x => x.Key.StartsWith("user.auth_protocol.") || x.Key == "system.security_policy.password_count");
-                    if (temperatureUnitsIndex != -1)
+                    int adminIndex = argList.FindLastIndex(x => x.Key.StartsWith("user.auth_protocol.") || x.Key == "system.security_policy.password_count");
+                    if (adminIndex != -1)
                     {
-                        temperatureUnitsIndex = argList.FindIndex(x => x.Key.StartsWith("user.admin."));
-                        if (temperatureUnitsIndex >= 0)
+                        adminIndex = argList.FindIndex(x => x.Key.StartsWith("user.admin."));
+                        if (adminIndex >= 0)
                         {
-                            sendList.Add(argList.GetRange(temperatureUnitsIndex, argList.Count - temperatureUnitsIndex));
-                            argList.RemoveRange(temperatureUnitsIndex, argList.Count - temperatureUnitsIndex);
+                            sendList.Add(argList.GetRange(adminIndex, argList.Count - adminIndex));
+                            argList.RemoveRange(adminIndex, argList.Count - adminIndex);
                         }
                     }
 
