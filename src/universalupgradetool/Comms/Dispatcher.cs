@@ -1292,7 +1292,6 @@ namespace Comms
         {
             if (args.values.ContainsKey("special.notification"))
             {
-                var b = args.values["special.notification"].Int32;
                 kickedOff = true;
                 lock (cancelTransactions)
                 {
