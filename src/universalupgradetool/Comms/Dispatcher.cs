@@ -808,7 +808,7 @@ namespace Comms
                     }
                     ts -= sec_from_hclock_to_utc;
 
-                    var t = new DateTime(1970, 1, 1) + new TimeSpan(ts*10*1000*1000);
+                    var t = new DateTime(1970, 1, 1) + new TimeSpan(ts*TimeSpan.TicksPerSecond);
 
                     if (!c.send_set_time(t))
                     {
