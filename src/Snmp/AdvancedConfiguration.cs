@@ -77,12 +77,12 @@ namespace Snmp
 
 			public int CompareTo(KeySeg b)
 			{
-				int a1 = this.Index;
-				int b1 = b.Index;
+				int index = this.Index;
+				int otherIndex = b.Index;
 
-				if (a1 != b1)
+				if (index != otherIndex)
 				{
-					return a1 - b1;
+					return index - otherIndex;
 				}
 				return ComparableName.CompareTo(b.ComparableName);
 			}
@@ -139,10 +139,10 @@ namespace Snmp
 
 			public int CompareTo(Key key)
 			{
-				int a1, a2 = PreIndex;
-				int b2 = key.PreIndex;
-				if (a2 != b2)
-					return a2 - b2;
+				int cmp, preIndex = PreIndex;
+				int otherPreIndex = key.PreIndex;
+				if (preIndex != otherPreIndex)
+					return preIndex - otherPreIndex;
 
 				int keyLength = Math.Max(key.Count, Count);
 				for (int idx = 0; idx < keyLength; idx++)
@@ -152,8 +152,8 @@ namespace Snmp
 					if (idx >= key.Count)
 						return 1;
 
-					if ((a1 = this[idx].CompareTo(key[idx])) != 0)
-						return a1;
+					if ((cmp = this[idx].CompareTo(key[idx])) != 0)
+						return cmp;
 				}
 				return 0;
 			}
