@@ -802,7 +802,7 @@ namespace Snmp
 			int i;
 			if (int.TryParse(input, out i))
 			{
-				UInt32 result = (UInt32)1;
+				UInt32 result = 1;
 				for (; i > 0; i--)
 					result <<= 1;
 				return result.ToString();
@@ -821,11 +821,11 @@ namespace Snmp
 				int index = 0;
 				int bestIndex = 0;
 				decimal expVal = 1;
-				decimal best = (decimal)32768;
+				decimal best = 32768;
 				do
 				{
-					decimal diff = (decimal)raw - expVal;
-					if (diff < (decimal)0)
+					decimal diff = raw - expVal;
+					if (diff < 0)
 						diff = -diff;
 					if (diff < best)
 					{
