@@ -908,15 +908,15 @@ namespace Snmp
 			nextTest.SubDeviceIndex = subDeviceIdx;
 
 			// check for proxy stuff that follows it
-			int proxyBits, proxyVal;
+			int proxySetIdx, proxyOrder;
 			if (proxy != null
 				&& key.Last().HasAttribute("proxy_set")
 				&& key.Last().HasAttribute("proxy_order")
-				&& int.TryParse(key.Last().attributes["proxy_set"], out proxyBits)
-				&& int.TryParse(key.Last().attributes["proxy_order"], out proxyVal)
+				&& int.TryParse(key.Last().attributes["proxy_set"], out proxySetIdx)
+				&& int.TryParse(key.Last().attributes["proxy_order"], out proxyOrder)
 				)
 			{
-				proxy.getSet(proxyBits).addObject(nextTest.Full, proxyVal);
+				proxy.getSet(proxySetIdx).addObject(nextTest.Full, proxyOrder);
 			}
 
 			if (TrySetting(key, metadata, settings, nextTest, value))
