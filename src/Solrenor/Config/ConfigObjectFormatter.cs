@@ -142,9 +142,9 @@ namespace Solrenor.Config
                 if ((s = namePattern_.IndexOf('}', i + 1)) > -1)
                 {
                     // extract token name
-                    string en = namePattern_.Substring(i + 1, s - (i + 1));
+                    string token = namePattern_.Substring(i + 1, s - (i + 1));
 
-                    switch (en)
+                    switch (token)
                     {
                         case "0":
                         case "index":
