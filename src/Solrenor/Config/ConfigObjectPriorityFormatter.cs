@@ -50,9 +50,9 @@ namespace Solrenor.Config
             {
                 if (data.TryGetValueNP(processed, out element))
                 {
-                    String nameWildcard = processed.Split('.')[1];
+                    String sourceName = processed.Split('.')[1];
 
-                    switch (nameWildcard)
+                    switch (sourceName)
                     {
                         case "ntp":
                             list.Add(new KeyValuePair<int, String>(element.Int32 * 10 + 4, F.S("clock_source.sntp", "SNTP")));
