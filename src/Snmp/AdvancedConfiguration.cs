@@ -77,12 +77,12 @@ namespace Snmp
 
 			public int CompareTo(KeySeg b)
 			{
-				int a1 = this.Index;
-				int b1 = b.Index;
+				int index = this.Index;
+				int otherIndex = b.Index;
 
-				if (a1 != b1)
+				if (index != otherIndex)
 				{
-					return a1 - b1;
+					return index - otherIndex;
 				}
 				return ComparableName.CompareTo(b.ComparableName);
 			}
@@ -139,10 +139,10 @@ namespace Snmp
 
 			public int CompareTo(Key key)
 			{
-				int a1, a2 = PreIndex;
-				int b2 = key.PreIndex;
-				if (a2 != b2)
-					return a2 - b2;
+				int cmp, preIndex = PreIndex;
+				int otherPreIndex = key.PreIndex;
+				if (preIndex != otherPreIndex)
+					return preIndex - otherPreIndex;
 
 				int keyLength = Math.Max(key.Count, Count);
 				for (int idx = 0; idx < keyLength; idx++)
@@ -152,8 +152,8 @@ namespace Snmp
 					if (idx >= key.Count)
 						return 1;
 
-					if ((a1 = this[idx].CompareTo(key[idx])) != 0)
-						return a1;
+					if ((cmp = this[idx].CompareTo(key[idx])) != 0)
+						return cmp;
 				}
 				return 0;
 			}
@@ -802,7 +802,7 @@ namespace Snmp
 			int i;
 			if (int.TryParse(input, out i))
 			{
-				UInt32 result = (UInt32)1;
+				UInt32 result = 1;
 				for (; i > 0; i--)
 					result <<= 1;
 				return result.ToString();
@@ -821,11 +821,11 @@ namespace Snmp
 				int index = 0;
 				int bestIndex = 0;
 				decimal expVal = 1;
-				decimal best = (decimal)32768;
+				decimal best = 32768;
 				do
 				{
-					decimal diff = (decimal)raw - expVal;
-					if (diff < (decimal)0)
+					decimal diff = raw - expVal;
+					if (diff < 0)
 						diff = -diff;
 					if (diff < best)
 					{
@@ -908,15 +908,15 @@ namespace Snmp
 			nextTest.SubDeviceIndex = subDeviceIdx;
 
 			// check for proxy stuff that follows it
-			int proxyBits, proxyVal;
+			int proxySetIdx, proxyOrder;
 			if (proxy != null
 				&& key.Last().HasAttribute("proxy_set")
 				&& key.Last().HasAttribute("proxy_order")
-				&& int.TryParse(key.Last().attributes["proxy_set"], out proxyBits)
-				&& int.TryParse(key.Last().attributes["proxy_order"], out proxyVal)
+				&& int.TryParse(key.Last().attributes["proxy_set"], out proxySetIdx)
+				&& int.TryParse(key.Last().attributes["proxy_order"], out proxyOrder)
 				)
 			{
-				proxy.getSet(proxyBits).addObject(nextTest.Full, proxyVal);
+				proxy.getSet(proxySetIdx).addObject(nextTest.Full, proxyOrder);
 			}
 
 			if (TrySetting(key, metadata, settings, nextTest, value))

@@ -808,7 +808,7 @@ namespace Comms
                     }
                     ts -= sec_from_hclock_to_utc;
 
-                    var t = new DateTime(1970, 1, 1) + new TimeSpan(ts*10*1000*1000);
+                    var t = new DateTime(1970, 1, 1) + new TimeSpan(ts*TimeSpan.TicksPerSecond);
 
                     if (!c.send_set_time(t))
                     {
@@ -852,14 +852,14 @@ namespace Comms
                     var sendList = new List<List<KeyValuePair<string, SnmpElement>>>();
                     sendList.Add(argList);
 
-                    int temperatureUnitsIndex = argList.FindLastIndex(x => x.Key.StartsWith("user.auth_protocol.") || x.Key == "system.security_policy.password_count");
-                    if (temperatureUnitsIndex != -1)
+                    int adminIndex = argList.FindLastIndex(x => x.Key.StartsWith("user.auth_protocol.") || x.Key == "system.security_policy.password_count");
+                    if (adminIndex != -1)
                     {
-                        temperatureUnitsIndex = argList.FindIndex(x => x.Key.StartsWith("user.admin."));
-                        if (temperatureUnitsIndex >= 0)
+                        adminIndex = argList.FindIndex(x => x.Key.StartsWith("user.admin."));
+                        if (adminIndex >= 0)
                         {
-                            sendList.Add(argList.GetRange(temperatureUnitsIndex, argList.Count - temperatureUnitsIndex));
-                            argList.RemoveRange(temperatureUnitsIndex, argList.Count - temperatureUnitsIndex);
+                            sendList.Add(argList.GetRange(adminIndex, argList.Count - adminIndex));
+                            argList.RemoveRange(adminIndex, argList.Count - adminIndex);
                         }
                     }
 
@@ -1292,7 +1292,6 @@ namespace Comms
         {
             if (args.values.ContainsKey("special.notification"))
             {
-                var b = args.values["special.notification"].Int32;
                 kickedOff = true;
                 lock (cancelTransactions)
                 {
