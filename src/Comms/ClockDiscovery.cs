@@ -597,7 +597,7 @@ namespace Comms
 				List<Task<byte[]>> receivers = new List<Task<byte[]>>(); ;
 				byte counter = 0;
 
-				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | 32 | 256)) != 0)
+				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | ClockConnectionInfo.ProtocolBootLoader | ClockConnectionInfo.ProtocolTCPV3)) != 0)
 				{
 					foreach (Tuple<IPAddress, IPAddress> m in ipAddresses)
 					{
@@ -615,7 +615,7 @@ namespace Comms
 							clientSock = null;
 						}
 
-						if ((protocolMask & 32) != 0)
+						if ((protocolMask & ClockConnectionInfo.ProtocolBootLoader) != 0)
 						{
 							IPEndPoint tftpl = new IPEndPoint(m.Item1, 9999);
 							try
@@ -809,7 +809,7 @@ namespace Comms
 
 						if (widx != -1)
 						{
-							uint proto = 0x1ff;
+							uint proto = ClockConnectionInfo.ProtocolAny;
 
 							DiscoveryState state = null;
 							SerialProbe sub = null;
@@ -875,7 +875,7 @@ namespace Comms
 									if (info.RequireDetail)
 									{
 										byte[] device_req = null;
-										if ((info.Protocol & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | 32 | 256)) != 0 || info.Protocol == ClockConnectionInfo.DeviceProtocol.Serial)
+										if ((info.Protocol & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | ClockConnectionInfo.ProtocolBootLoader | ClockConnectionInfo.ProtocolTCPV3)) != 0 || info.Protocol == ClockConnectionInfo.DeviceProtocol.Serial)
 										{
 											device_req = GetDetailRequest(info);
 											if (device_req == null)
@@ -959,11 +959,11 @@ namespace Comms
 			{
 				case ClockConnectionInfo.DeviceProtocol.Serial:
 				case ClockConnectionInfo.DeviceProtocol.Network:
-				case 256:
+				case ClockConnectionInfo.ProtocolTCPV3:
 					return new ClockConnectionTNC(info);
 				case ClockConnectionInfo.DeviceProtocol.Encrypted:
 				case ClockConnectionInfo.DeviceProtocol.Legacy:
-				case 32:
+				case ClockConnectionInfo.ProtocolBootLoader:
 				case ClockConnectionInfo.DeviceProtocol.TFTP:
 					return new ClockConnectionRCM(info);
 				case ClockConnectionInfo.DeviceProtocol.IRIGB:
@@ -1018,7 +1018,7 @@ namespace Comms
 					}
 				}
 
-				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | 32 | 256)) != 0)
+				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | ClockConnectionInfo.ProtocolBootLoader | ClockConnectionInfo.ProtocolTCPV3)) != 0)
 				{
 					IPEndPoint listen = new IPEndPoint(IPAddress.Any, 0);
 					IPEndPoint remoteClock = Helpers.StringToEP(address, 9997);
@@ -1189,7 +1189,7 @@ namespace Comms
 
 				uint serial = ((uint)(data[4]) << 8) | ((uint)(data[5]));
 
-				ClockConnectionInfo cmp = new ClockConnectionInfo(32, new string(macName));
+				ClockConnectionInfo cmp = new ClockConnectionInfo(ClockConnectionInfo.ProtocolBootLoader, new string(macName));
 				cmp.Name = BitConverter.ToString(mac).Replace('-', ':');
 				cmp.ModuleSerial = string.Format("{0}", serial);
 
@@ -1226,7 +1226,7 @@ namespace Comms
 
 				uint serial = ((uint)(data[4]) << 8) | ((uint)(data[5]));
 
-				cmp = new ClockConnectionInfo(64, new string(macName));
+				cmp = new ClockConnectionInfo(ClockConnectionInfo.ProtocolBootLoader2, new string(macName));
 				cmp.Name = BitConverter.ToString(mac).Replace('-', ':');
 
 				uint bslver = 1;
@@ -1294,7 +1294,7 @@ namespace Comms
 
 		public static ClockConnectionInfo ProcessLegacyDiscoMessage(bool manual, string portName, ClockConnectionInfoList res, byte[] data, IPEndPoint ep)
 		{
-			uint proto = 0x1ff;
+			uint proto = ClockConnectionInfo.ProtocolAny;
 			uint min = 0;
 
 			if (data.Length < 8)

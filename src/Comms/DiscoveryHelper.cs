@@ -30,7 +30,7 @@ namespace Comms {
         public bool discoInProgress = false;
         public bool selChanged = false;
         public ClockDiscovery disco = new ClockDiscovery();
-        public UInt32 discoMask = 511;
+        public UInt32 discoMask = ClockConnectionInfo.ProtocolAny;
         public bool bulkMode = false;
 
         public class ClockInfo {
@@ -185,7 +185,7 @@ namespace Comms {
                 if (cinfo == null || cinfo.Seen) {
                     continue;
                 }
-                if (cinfo.info.Protocol == 32 || cinfo.info.Protocol == 64) {
+                if (cinfo.info.Protocol == ClockConnectionInfo.ProtocolBootLoader || cinfo.info.Protocol == ClockConnectionInfo.ProtocolBootLoader2) {
                     forRemoval.Add(i);
                     continue;
                 }
@@ -415,7 +415,7 @@ namespace Comms {
                     IPAddress tmpIP;
                     if (entryParams.ContainsKey("address") && IPAddress.TryParse(entryParams["address"], out tmpIP)) {
                         ++count;
-                        queries.Add(disco.QueryClock(380, tmpIP.ToString(), ct));
+                        queries.Add(disco.QueryClock(ClockConnectionInfo.ProtocolNetwork, tmpIP.ToString(), ct));
                     }
                 }
             } catch { }
@@ -445,7 +445,7 @@ namespace Comms {
                 var cinfo = item.Tag as ClockInfo;
 
                 if (cinfo != null && cinfo.info.RemoteAddress != null) {
-                    if ((cinfo.info.Protocol & 18u) != 0) {
+                    if ((cinfo.info.Protocol & ClockConnectionInfo.ProtocolV3) != 0) {
                         var idBytes = new List<byte>();
                         foreach (char c in cinfo.info.ClockId) {
                             idBytes.Add((byte) c);
@@ -478,7 +478,7 @@ namespace Comms {
                                                                         R.S("window.manual_add.heading", "Add Clock"), 
                                                                         R.S("window.manual_add.message", "Contacting {address}").Replace("\n", Environment.NewLine).FormatWith(new { address }))) {
                 //get device info
-                disco.QueryClock(380, address, ct).ContinueWith(x => {
+                disco.QueryClock(ClockConnectionInfo.ProtocolNetwork, address, ct).ContinueWith(x => {
                     form.Invoke(new MethodInvoker(delegate {
                         if (x.Exception == null && x.Result != null) {
                             store.Close();

@@ -35,7 +35,7 @@ namespace Comms
 			this.port.PortName = portName;
 			this.port.DataReceived -= new SerialDataReceivedEventHandler(data_serial_bt);
 			this.port.DataReceived -= new SerialDataReceivedEventHandler(data_serial_v3);
-			if (protocol == 0x80)
+			if (protocol == ClockConnectionInfo.DeviceProtocol.IRIGB)
 				this.port.DataReceived += new SerialDataReceivedEventHandler(data_serial_bt);
 			else
 				this.port.DataReceived += new SerialDataReceivedEventHandler(data_serial_v3);
