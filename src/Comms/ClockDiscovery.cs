@@ -154,7 +154,7 @@ namespace Comms
 
 			seq = new Asn1Ber.BerElement(0xF0);
 
-			seq.AddChild().Set((int)17, 2);
+			seq.AddChild().Set(17, 2);
 			seq.AddChild().Set(clockIdBytes, 0, (uint)clockIdBytes.Length, 4);
 			seq.AddChild().Set(0, 2);
 			seq.AddChild().Set(0, 2);
@@ -195,7 +195,7 @@ namespace Comms
 
 			seq = new Asn1Ber.BerElement(0xF0);
 
-			seq.AddChild().Set((int)17, 2);
+			seq.AddChild().Set(17, 2);
 			seq.AddChild().Set("", 4);
 			seq.AddChild().Set(0, 2);
 			seq.AddChild().Set(0, 2);
@@ -440,7 +440,7 @@ namespace Comms
 
 					if (buff != null && buff.Length > 0)
 					{
-						return ProcessDiscoveryResult(true, null, sock, buff, (uint)info.Protocol, ep, info.RemoteAddress);
+						return ProcessDiscoveryResult(true, null, sock, buff, info.Protocol, ep, info.RemoteAddress);
 					}
 				}
 				else
@@ -514,7 +514,7 @@ namespace Comms
 								{
 									if (!f)
 									{
-										ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)info.Protocol, ep, info.RemoteAddress);
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, info.Protocol, ep, info.RemoteAddress);
 										if (ret != null && ret.ClockId == info.ClockId)
 										{
 											f = true;
@@ -817,12 +817,12 @@ namespace Comms
 
 							if (receivers[widx].AsyncState is DiscoveryState)
 							{
-								proto = (uint)ClockConnectionInfo.DeviceProtocol.Network;
+								proto = ClockConnectionInfo.DeviceProtocol.Network;
 								state = (DiscoveryState)receivers[widx].AsyncState;
 							}
 							else if (receivers[widx].AsyncState is SerialProbe)
 							{
-								proto = (uint)ClockConnectionInfo.DeviceProtocol.Serial;
+								proto = ClockConnectionInfo.DeviceProtocol.Serial;
 								sub = (SerialProbe)receivers[widx].AsyncState;
 							}
 
@@ -1013,7 +1013,7 @@ namespace Comms
 
 					if (buff != null && buff.Length > 0)
 					{
-						ret = ProcessDiscoveryResult(true, null, sock, buff, (uint)ClockConnectionInfo.DeviceProtocol.Serial, ep, address);
+						ret = ProcessDiscoveryResult(true, null, sock, buff, ClockConnectionInfo.DeviceProtocol.Serial, ep, address);
 						return ret;
 					}
 				}
@@ -1061,7 +1061,7 @@ namespace Comms
 								{
 									if (ret == null)
 									{
-										ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)ClockConnectionInfo.DeviceProtocol.Network, state.e, address);
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, ClockConnectionInfo.DeviceProtocol.Network, state.e, address);
 										if (ret != null)
 										{
 											ret.RemoteAddress = state.e.ToString();
@@ -1309,11 +1309,11 @@ namespace Comms
 					switch (test)
 					{
 						case 0:
-							proto = (uint)ClockConnectionInfo.DeviceProtocol.Legacy;
+							proto = ClockConnectionInfo.DeviceProtocol.Legacy;
 							min = 11 - 4;
 							break;
 						case 1:
-							proto = (uint)ClockConnectionInfo.DeviceProtocol.Encrypted;
+							proto = ClockConnectionInfo.DeviceProtocol.Encrypted;
 							min = 11 - 3;
 							break;
 						default:
@@ -1630,7 +1630,7 @@ namespace Comms
 					else
 					{
 						byte idx = (byte)(cur >> 13);
-						cur &= (uint)0x1fff;
+						cur &= 0x1fff;
 						switch (cur)
 						{
 							case 10:
