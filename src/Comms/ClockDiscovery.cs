@@ -1517,14 +1517,14 @@ namespace Comms
 			string user = "", auth = "";
 			string model = null;
 			string name = null;
-			string local_addr = null;
-			string clock = null;
+			string moduleSerial = null;
+			string clockSerial = null;
 
-			int bts = -1;
-			int etc = -1;
+			int boots = -1;
+			int engineTime = -1;
 			uint pass_count = 2;
 			uint insecure = 0;
-			uint crank = 0;
+			uint supervisor = 0;
 			string[] sub = new string[5];
 			uint[] substate = new uint[5];
 
@@ -1577,12 +1577,12 @@ namespace Comms
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out bts)))
+			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out boots)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out etc)))
+			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out engineTime)))
 			{
 				return false;
 			}
@@ -1638,7 +1638,7 @@ namespace Comms
 								{
 									break;
 								}
-								t.Get(out local_addr);
+								t.Get(out moduleSerial);
 								break;
 							case 11:
 								top = false;
@@ -1688,7 +1688,7 @@ namespace Comms
 								{
 									break;
 								}
-								t.Get(out clock);
+								t.Get(out clockSerial);
 								break;
 							case 319:
 								if (t.Tag != 0x04)
@@ -1717,7 +1717,7 @@ namespace Comms
 								{
 									break;
 								}
-								t.Get(out crank);
+								t.Get(out supervisor);
 								break;
 
 							default:
@@ -1728,7 +1728,7 @@ namespace Comms
 				}
 			}
 
-			if (bts != -1 && etc != -1)
+			if (boots != -1 && engineTime != -1)
 			{
 				if (model != null)
 				{
@@ -1741,16 +1741,16 @@ namespace Comms
 					{
 						rv.AuthID = auth;
 					}
-					rv.EngineBoots = (uint)bts;
-					rv.EngineTime = etc;
-					rv.ModuleSerial = local_addr;
-					rv.ClockSerial = clock;
+					rv.EngineBoots = (uint)boots;
+					rv.EngineTime = engineTime;
+					rv.ModuleSerial = moduleSerial;
+					rv.ClockSerial = clockSerial;
 					rv.Name = name;
 					rv.Model = model;
 					rv.PassCount = pass_count;
 					rv.Status = status;
 					rv.Insecure = insecure == 1 ? true : false;
-					rv.SupervisorMode = crank == 1 ? true : false;
+					rv.SupervisorMode = supervisor == 1 ? true : false;
 					rv.ProductCode = prodCode;
 
 					if (top)
@@ -1763,14 +1763,14 @@ namespace Comms
 						}
 
 						// subdevice discovery
-						for (int feh = 0; feh < 5; ++feh)
+						for (int i = 0; i < 5; ++i)
 						{
-							if (sub[feh] == null)
+							if (sub[i] == null)
 							{
 								break;
 							}
-							uint t1 = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(sub[feh]);
-							m.subDeviceVersions.Add(new Tuple<uint, uint>(substate[feh], t1));
+							uint version = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(sub[i]);
+							m.subDeviceVersions.Add(new Tuple<uint, uint>(substate[i], version));
 						}
 						m.RequireDetail = false;
 						info = m;
