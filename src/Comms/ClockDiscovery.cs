@@ -1540,17 +1540,17 @@ namespace Comms
 
 			bool top = true;
 
-			if ((t = dec.Decode(s, 0xf0)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.SolrenorSequence)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out ver)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null || !(t.Get(out ver)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null || !(t.Get(out auth)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null || !(t.Get(out auth)))
 			{
 				return false;
 			}
@@ -1560,54 +1560,54 @@ namespace Comms
 				return false;
 			}
 
-			if (t.Tag == 0x04)
+			if (t.Tag == Asn1Ber.BerTag.UniversalOctetString)
 			{
 				if (!t.Get(out user))
 				{
 					return false;
 				}
 
-				if ((t = dec.Decode(s, 0x02)) == null)
+				if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null)
 				{
 					return false;
 				}
 			}
-			else if (t.Tag != 0x02)
+			else if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out boots)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null || !(t.Get(out boots)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out engineTime)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null || !(t.Get(out engineTime)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null)
 			{
 				return false;
 			}
@@ -1617,7 +1617,7 @@ namespace Comms
 				return false;
 			}
 
-			if (t.Tag == 0xa9)
+			if (t.Tag == Asn1Ber.BerTag.SolrenorResult)
 			{
 				uint cur = 0;
 				int odd_even = 0;
@@ -1634,7 +1634,7 @@ namespace Comms
 						switch (cur)
 						{
 							case 10:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
@@ -1642,56 +1642,56 @@ namespace Comms
 								break;
 							case 11:
 								top = false;
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out name);
 								break;
 							case 12:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out model);
 								break;
 							case 13:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out status);
 								break;
 							case 14:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
 								t.Get(out pass_count);
 								break;
 							case 18:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out prodCode);
 								break;
 							case 22:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
 								t.Get(out insecure);
 								break;
 							case 24:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out clockSerial);
 								break;
 							case 319:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
@@ -1702,7 +1702,7 @@ namespace Comms
 								t.Get(out sub[idx - 1]);
 								break;
 							case 823:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
@@ -1713,7 +1713,7 @@ namespace Comms
 								t.Get(out substate[idx - 1]);
 								break;
 							case 715:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
