@@ -292,8 +292,8 @@ namespace Comms
 
 		private class DiscoveryState
 		{
-			public UdpClient u;
-			public IPEndPoint e;
+			public UdpClient client;
+			public IPEndPoint endPoint;
 			public IPAddress mask;
 			public IPAddress dest;
 		}
@@ -396,10 +396,10 @@ namespace Comms
 		private static uint openPorts = 0;
 		private byte[] DiscoveryEndReceive(IAsyncResult a)
 		{
-			UdpClient c = ((DiscoveryState)a.AsyncState).u;
+			UdpClient c = ((DiscoveryState)a.AsyncState).client;
 			try
 			{
-				return c.EndReceive(a, ref ((DiscoveryState)a.AsyncState).e); ;
+				return c.EndReceive(a, ref ((DiscoveryState)a.AsyncState).endPoint); ;
 			}
 			catch (Exception)
 			{
@@ -445,23 +445,23 @@ namespace Comms
 				}
 				else
 				{
-					byte[] lg = null;
-					int n = 1;
-					int q = 0;
-					bool f = false;
+					byte[] request = null;
+					int sends = 1;
+					int sent = 0;
+					bool matched = false;
 
 					switch (info.Protocol)
 					{
 						case ClockConnectionInfo.DeviceProtocol.Legacy:
-							lg = BuildLegacyDiscovery(info.ClockId, 1, false);
-							n = 2;
+							request = BuildLegacyDiscovery(info.ClockId, 1, false);
+							sends = 2;
 							break;
 						case ClockConnectionInfo.DeviceProtocol.Encrypted:
-							lg = BuildLegacyDiscovery(info.ClockId, 1, true);
-							n = 2;
+							request = BuildLegacyDiscovery(info.ClockId, 1, true);
+							sends = 2;
 							break;
 						case ClockConnectionInfo.DeviceProtocol.Network:
-							lg = BuildV3Discovery(true);
+							request = BuildV3Discovery(true);
 							break;
 						default:
 							return info;
@@ -469,16 +469,16 @@ namespace Comms
 
 					try
 					{
-						if (lg != null)
+						if (request != null)
 						{
-							IPEndPoint cep;
+							IPEndPoint local;
 							if (info.LocalAddress != null)
 							{
-								cep = Helpers.StringToEP(info.LocalAddress.Split(':')[0]);
+								local = Helpers.StringToEP(info.LocalAddress.Split(':')[0]);
 							}
 							else
 							{
-								cep = new IPEndPoint(IPAddress.Any, 0);
+								local = new IPEndPoint(IPAddress.Any, 0);
 							}
 
 							IPEndPoint remoteClock = Helpers.StringToEP(info.RemoteAddress, 9997);
@@ -488,20 +488,20 @@ namespace Comms
 								remoteClock.Address = IPAddress.Broadcast;
 							}
 
-							sock = new UdpClient(cep);
+							sock = new UdpClient(local);
 
-							while (q < n)
+							while (sent < sends)
 							{
-								sock.Send(lg, lg.Length, remoteClock);
-								if(++q < n)
+								sock.Send(request, request.Length, remoteClock);
+								if(++sent < sends)
 								{
 									Thread.Sleep(100);
 								}
 							}
 
 							DiscoveryState state = new DiscoveryState();
-							state.u = sock;
-							state.e = cep;
+							state.client = sock;
+							state.endPoint = local;
 							state.mask = null;
 							Stopwatch sw = new Stopwatch();
 							sw.Reset();
@@ -512,13 +512,13 @@ namespace Comms
 								Task<byte[]> t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
 								if (t.Wait((int)((long)timeout - sw.ElapsedMilliseconds)))
 								{
-									if (!f)
+									if (!matched)
 									{
 										ret = ProcessDiscoveryResult(true, null, sock, t.Result, info.Protocol, ep, info.RemoteAddress);
 										if (ret != null && ret.ClockId == info.ClockId)
 										{
-											f = true;
-											if (q <= 1)
+											matched = true;
+											if (sent <= 1)
 											{
 												break;
 											}
@@ -643,8 +643,8 @@ namespace Comms
 					foreach (SockInfo si in sockets)
 					{
 						DiscoveryState temp = new DiscoveryState();
-						temp.u = si.client;
-						temp.e = new IPEndPoint(((IPEndPoint)si.client.Client.LocalEndPoint).Address,
+						temp.client = si.client;
+						temp.endPoint = new IPEndPoint(((IPEndPoint)si.client.Client.LocalEndPoint).Address,
 							((IPEndPoint)si.client.Client.LocalEndPoint).Port);
 						temp.mask = si.mask;
 						si.state = temp;
@@ -830,8 +830,8 @@ namespace Comms
 
 							if (receivers[widx].Status == TaskStatus.RanToCompletion && receivers[widx].Result != null)
 							{
-								IPEndPoint ep = state == null ? null : state.e;
-								UdpClient client = state == null ? null : state.u;
+								IPEndPoint ep = state == null ? null : state.endPoint;
+								UdpClient client = state == null ? null : state.client;
 
 								var ip = ep != null ? new IPEndPoint(ep.Address, ep.Port) : null;
 
@@ -924,7 +924,7 @@ namespace Comms
 
 							if (state != null)
 							{
-								receivers.Add(Task<byte[]>.Factory.FromAsync(state.u.BeginReceive, DiscoveryEndReceive, state));
+								receivers.Add(Task<byte[]>.Factory.FromAsync(state.client.BeginReceive, DiscoveryEndReceive, state));
 							}
 							else if (sub != null)
 							{
@@ -1042,8 +1042,8 @@ namespace Comms
 						Thread.Sleep(10);
 
 						DiscoveryState state = new DiscoveryState();
-						state.u = sock;
-						state.e = listen;
+						state.client = sock;
+						state.endPoint = listen;
 						state.mask = null;
 						Stopwatch sw = new Stopwatch();
 						sw.Reset();
@@ -1061,11 +1061,11 @@ namespace Comms
 								{
 									if (ret == null)
 									{
-										ret = ProcessDiscoveryResult(true, null, sock, t.Result, ClockConnectionInfo.DeviceProtocol.Network, state.e, address);
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, ClockConnectionInfo.DeviceProtocol.Network, state.endPoint, address);
 										if (ret != null)
 										{
-											ret.RemoteAddress = state.e.ToString();
-											ret.LocalNetwork = is_on_local_network(state.e.Address);
+											ret.RemoteAddress = state.endPoint.ToString();
+											ret.LocalNetwork = is_on_local_network(state.endPoint.Address);
 											timeout = (int)sw.ElapsedMilliseconds + 100;
 										}
 									}
@@ -1099,7 +1099,7 @@ namespace Comms
 									{
 										if (t.Wait((int)(timeout - sw.ElapsedMilliseconds), ct))
 										{
-											ProcessDiscoveryResult(true, detail, sock, t.Result, ret.Protocol, state.e, null);
+											ProcessDiscoveryResult(true, detail, sock, t.Result, ret.Protocol, state.endPoint, null);
 											if (!ret.RequireDetail || !SendDetailRequest(ret, sock, remoteClock))
 											{
 												timeout = (int)sw.ElapsedMilliseconds + 100;
@@ -1347,12 +1347,12 @@ namespace Comms
 			}
 
 			// serial number etc
-			char[] s1 = new char[5];
-			Array.Copy(data, 3, s1, 1, 4);
-			s1[0] = (char)data[2];
-			string str1 = new string(s1);
+			char[] idChars = new char[5];
+			Array.Copy(data, 3, idChars, 1, 4);
+			idChars[0] = (char)data[2];
+			string clockId = new string(idChars);
 
-			ClockConnectionInfo cmp = new ClockConnectionInfo(proto, str1);
+			ClockConnectionInfo cmp = new ClockConnectionInfo(proto, clockId);
 
 			if (manual && portName != null)
 			{
@@ -1472,17 +1472,17 @@ namespace Comms
 				case ClockConnectionIRIGB.Packet.Type.DESCRIPTOR:
 					if (m != null && p.payload != null && p.payload.Length >= 16)
 					{
-						uint Ser32 = 0;
+						uint serialNumber = 0;
 						byte[] cser = new byte[12];
 						byte[] uni = new byte[16];
 						Array.Copy(p.payload, 4, cser, 0, 12);
 
 						for (int i = 0; i < 4; i++)
 						{
-							Ser32 = (Ser32 << 8) | p.payload[i];
+							serialNumber = (serialNumber << 8) | p.payload[i];
 						}
 
-						if (Ser32 == 0xffffffff && p.payload.Length >= 32)
+						if (serialNumber == 0xffffffff && p.payload.Length >= 32)
 						{
 							Array.Copy(p.payload, 16, uni, 0, 16);
 							int si;
@@ -1492,7 +1492,7 @@ namespace Comms
 						}
 						else
 						{
-							m.ClockSerial = String.Format("{0}", Ser32);
+							m.ClockSerial = String.Format("{0}", serialNumber);
 						}
 						m.ModuleSerial = m.ClockSerial;
 						m.RequireDetail = false;
