@@ -816,8 +816,7 @@ namespace Comms
 				Name = other.Name;
 			else
 			{
-				string srlCplus = other.ClockSerial + " : ";
-				Name = srlCplus + other.Name;
+				Name = other.ClockSerial + " : " + other.Name;
 			}
             Status = other.Status;
             fnVersion = other.fnVersion;
@@ -845,8 +844,7 @@ namespace Comms
 				Name = other.Name;
 			else
 			{
-				string srlCplus = other.ClockSerial + " : ";
-				Name = srlCplus + other.Name;
+				Name = other.ClockSerial + " : " + other.Name;
 			}
 			
             fnVersion = other.fnVersion;
