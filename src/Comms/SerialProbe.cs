@@ -18,7 +18,7 @@ namespace Comms
 		private byte state;
 		private int length;
 		private int lengthLength;
-		private MemoryStream rs = new MemoryStream();
+		private MemoryStream received = new MemoryStream();
 		private byte[] response;
 		private readonly object sync = new object();
 		private ClockConnectionIRIGB.Packet parser = new ClockConnectionIRIGB.Packet();
@@ -63,7 +63,7 @@ namespace Comms
 					}
 					evt.Dispose();
 					giveup.Dispose();
-					rs.Dispose();
+					received.Dispose();
 				}
 			}
 			this.disposed = true;
@@ -124,10 +124,10 @@ namespace Comms
 							break;
 						}
 						if (state > 0) {
-							rs.WriteByte (c);
+							received.WriteByte (c);
 						}
 						if (state == 4) {
-							response = rs.ToArray ();
+							response = received.ToArray ();
 							evt.Set ();
 							state = 0;
 						}
@@ -147,14 +147,14 @@ namespace Comms
 					foreach (var c in buffer) {
 						switch (parser.ParseChar (c)) {
 						case -1:
-							rs.SetLength (0);
+							received.SetLength (0);
 							break;
 						case 0:
-							rs.WriteByte (c);
+							received.WriteByte (c);
 							break;
 						case 1:
-							rs.WriteByte (c);
-							response = rs.ToArray ();
+							received.WriteByte (c);
+							response = received.ToArray ();
 							evt.Set ();
 							break;
 						default:
@@ -171,7 +171,7 @@ namespace Comms
 				state = 0;
 				length = 0;
 				lengthLength = 0;
-				rs = new MemoryStream ();
+				received = new MemoryStream ();
 				parser.reset ();
 			}
 			try
@@ -200,7 +200,7 @@ namespace Comms
 								state = 0;
 								length = 0;
 								lengthLength = 0;
-								rs = new MemoryStream ();
+								received = new MemoryStream ();
 								parser.reset ();
 							}
 							try {
@@ -251,7 +251,7 @@ namespace Comms
 		public static List<string> EnumSerialPorts()
 		{
 			List<string> ports = new List<string> ();
-			List<string> irig3 = new List<string> ();
+			List<string> irigAddresses = new List<string> ();
 			if (Type.GetType ("Mono.Runtime") != null) return ports; // no WMI under Mono: no ports, network discovery goes on
 			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnpEntity WHERE ClassGuid=\"{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}\"")) {
 				var opt = new EnumerationOptions ();
@@ -261,7 +261,7 @@ namespace Comms
 				foreach (ManagementObject queryObj in searcher.Get()) {
 					if ((queryObj.GetPropertyValue ("Name").ToString ().ToUpperInvariant ().StartsWith ("SOLRENOR IRIG TESTER")) ||
 					    (queryObj.GetPropertyValue ("Name").ToString ().ToUpperInvariant ().StartsWith ("SOLRENOR IRIG ANALYZER"))) {
-						irig3.Add (queryObj.GetPropertyValue ("DeviceID").ToString ().Split ('_').Last ());
+						irigAddresses.Add (queryObj.GetPropertyValue ("DeviceID").ToString ().Split ('_').Last ());
 					}
 				}
 			}
@@ -275,30 +275,30 @@ namespace Comms
 					bool usb = false;
 					bool irig = false;
 					string comport = null;
-					foreach (PropertyData myvar in queryObj.Properties) {
-						if (myvar.Value != null) {
-							if (myvar.Name == "PNPDeviceID") {
+					foreach (PropertyData property in queryObj.Properties) {
+						if (property.Value != null) {
+							if (property.Name == "PNPDeviceID") {
 								try {
-								if (myvar.Value.ToString ().StartsWith ("BTHENUM\\")) {
-										if (myvar.Value.ToString ().Contains ("VID&00010047_PID&F000")) {
+								if (property.Value.ToString ().StartsWith ("BTHENUM\\")) {
+										if (property.Value.ToString ().Contains ("VID&00010047_PID&F000")) {
 											valid = true;
 											irig = true;
 										}
-										foreach (var address in irig3) {
-											if (myvar.Value.ToString().Split('&').Last().StartsWith(address))
+										foreach (var address in irigAddresses) {
+											if (property.Value.ToString().Split('&').Last().StartsWith(address))
 											{
 												valid = true;
 												irig = true;
 											}
 										}
 									} else {
-										if (myvar.Value.ToString().Substring(0, 22) == "USB\\VID_0483&PID_5740\\") {
+										if (property.Value.ToString().Substring(0, 22) == "USB\\VID_0483&PID_5740\\") {
 											valid = true;
-										} else if (myvar.Value.ToString().Substring(0, 22) == "USB\\VID_28D7&PID_0001\\") {
+										} else if (property.Value.ToString().Substring(0, 22) == "USB\\VID_28D7&PID_0001\\") {
 											valid = true;
 										}
 									}
-									if (myvar.Value.ToString().Substring(0, 4) == "USB\\") {
+									if (property.Value.ToString().Substring(0, 4) == "USB\\") {
 										usb = true;
 									}
 								}
@@ -307,8 +307,8 @@ namespace Comms
 									// Ignore; it's not a valid node and there's nothing to do for it ...
 								}
 							}
-							if ((myvar.Name == "Name") && myvar.Value.ToString ().Contains ('(')) {
-								comport = myvar.Value.ToString ().Split ('(').Last ().Trim (new char[] { '(', ')' });
+							if ((property.Name == "Name") && property.Value.ToString ().Contains ('(')) {
+								comport = property.Value.ToString ().Split ('(').Last ().Trim (new char[] { '(', ')' });
 							}
 						}
 					}
