@@ -179,17 +179,17 @@ internal class ObjectMetadata
             return r;
         if (r == null)
             r = new SnmpSet();
-        foreach (KeyValuePair<ObjectName, ObjectInfo> idx in
+        foreach (KeyValuePair<ObjectName, ObjectInfo> flag in
             data.Where(x => x.Value.Parent == id))
         {
-            if ((changes & (1 << (int)idx.Value.Bit)) != 0)
+            if ((changes & (1 << (int)flag.Value.Bit)) != 0)
             {
-                ObjectName name = new ObjectName(idx.Key.Full);
+                ObjectName name = new ObjectName(flag.Key.Full);
                 
                 name.SubDeviceIndex = index;
-                r.Set(name.Full, ((value & (1 << (int)idx.Value.Bit)) != 0), idx.Value.GetAccess(index));
+                r.Set(name.Full, ((value & (1 << (int)flag.Value.Bit)) != 0), flag.Value.GetAccess(index));
             }
-            value &= ~(1u << (int)idx.Value.Bit);
+            value &= ~(1u << (int)flag.Value.Bit);
         }
         
         // if there are any remaining bits, generate residual. These can be of the form snmp.flags
@@ -332,7 +332,7 @@ internal class ObjectMetadata
             }
             else
                 parts = line.Split(',');
-            SnmpElement.Base items = SnmpElement.Base.Null;
+            SnmpElement.Base baseType = SnmpElement.Base.Null;
 
             bool ro = true;
             switch (parts[3])
@@ -343,22 +343,22 @@ internal class ObjectMetadata
             }
             switch (parts[1])
             {
-                case "i8": case "i16": case "i32": items = SnmpElement.Base.Integer; break;
-                case "i64": items = SnmpElement.Base.Integer64; break;
-                case "u8": case "u16": case "u32": items = SnmpElement.Base.Unsigned; break;
-                case "u64": items = SnmpElement.Base.Unsigned64; break;
-                case "e8": case "e16": case "e32": items = SnmpElement.Base.Unsigned; break;
-                case "bol": items = SnmpElement.Base.Boolean; break;
-                case "str": items = SnmpElement.Base.String; break;
+                case "i8": case "i16": case "i32": baseType = SnmpElement.Base.Integer; break;
+                case "i64": baseType = SnmpElement.Base.Integer64; break;
+                case "u8": case "u16": case "u32": baseType = SnmpElement.Base.Unsigned; break;
+                case "u64": baseType = SnmpElement.Base.Unsigned64; break;
+                case "e8": case "e16": case "e32": baseType = SnmpElement.Base.Unsigned; break;
+                case "bol": baseType = SnmpElement.Base.Boolean; break;
+                case "str": baseType = SnmpElement.Base.String; break;
                 case "bin":
                     switch (parts[2])
                     {
-                        case "ip": items = SnmpElement.Base.IPAddress; break;
-                        case "rvn": items = SnmpElement.Base.Binary; break;
-                        default: items = SnmpElement.Base.Binary; break;
+                        case "ip": baseType = SnmpElement.Base.IPAddress; break;
+                        case "rvn": baseType = SnmpElement.Base.Binary; break;
+                        default: baseType = SnmpElement.Base.Binary; break;
                     }
                     break;
-                case "oid": items = SnmpElement.Base.OID; break;
+                case "oid": baseType = SnmpElement.Base.OID; break;
                 default: break;
             }
             ObjectInfo info = new ObjectInfo();
@@ -411,7 +411,7 @@ internal class ObjectMetadata
                         info.VArrayLength = varArray;
                 }
             }
-            info.BaseType = items;
+            info.BaseType = baseType;
             info.ReadOnly = ro;
             if (hints != null)
             {
@@ -433,11 +433,11 @@ internal class ObjectMetadata
         }
         return false;
     }
-    public bool TryGetValue(ObjectName nme, out ObjectInfo info)
+    public bool TryGetValue(ObjectName name, out ObjectInfo info)
     {
         ObjectInfo value;
 
-        if (data.TryGetValue(nme.WithIndex, out value))
+        if (data.TryGetValue(name.WithIndex, out value))
         {
             info = new ObjectInfo(value);
             return true;
@@ -449,16 +449,16 @@ internal class ObjectMetadata
     {
         return data.ContainsKey(id.WithIndex);
     }
-    public bool Remove(ObjectName nme)
+    public bool Remove(ObjectName name)
     {
-        try { return data.Remove(nme.WithIndex); } 
+        try { return data.Remove(name.WithIndex); } 
         catch { return false; }
     }
-    public bool Set(ObjectName nme, ObjectInfo info)
+    public bool Set(ObjectName name, ObjectInfo info)
     {
         ObjectInfo v;
 
-        if (data.TryGetValue(nme.WithIndex, out v))
+        if (data.TryGetValue(name.WithIndex, out v))
         {
             SnmpElement.AccessType[] access = (info.access == null) ? null : info.access.ToArray();
 
@@ -486,7 +486,7 @@ internal class ObjectMetadata
         }
         else
         {
-            data.Add(nme.WithIndex, new ObjectInfo(info));
+            data.Add(name.WithIndex, new ObjectInfo(info));
             indexDirty = true;
             return true;
         }
@@ -560,11 +560,11 @@ internal class ObjectMetadata
         }
         return r;
     }
-    public static UInt32[] PrivMethodToOID(PrivacyMethod auth)
+    public static UInt32[] PrivMethodToOID(PrivacyMethod priv)
     {
         UInt32[] r = { 1, 3, 6, 1, 6, 3, 10, 1, 2, 0 };
 
-        switch (auth)
+        switch (priv)
         {
             case PrivacyMethod.PRIV_DES: r[9] = 2; break;
             case PrivacyMethod.PRIV_AES: r[9] = 4; break;
