@@ -584,7 +584,7 @@ namespace Comms {
             }
         }
 
-        public void lvCLocks_KeyPress(object sender, KeyPressEventArgs e) {
+        public void lvClocks_KeyPress(object sender, KeyPressEventArgs e) {
             if (e.KeyChar == '\r' && lvClocks.SelectedItems.Count > 0) {
                 if (lvClocks.SelectedItems[0].Tag is ClockInfo) {
                     if (DoubleClickSelect != null) {

@@ -44,7 +44,7 @@ namespace UniversalUpgradeTool
             this.Text = String.Format("{0} {1}", Program.Title, Program.Version);
 
             lvClocks.Click += discoHelper.lvClocks_Click;
-            lvClocks.KeyPress += discoHelper.lvCLocks_KeyPress;
+            lvClocks.KeyPress += discoHelper.lvClocks_KeyPress;
             lvClocks.ItemSelectionChanged += discoHelper.lvClocks_ItemSelectionChanged;
             lvClocks.DoubleClick += discoHelper.lvClocks_DoubleClick;
             lvClocks.Resize += discoHelper.lvClocks_Resize;
