@@ -93,13 +93,13 @@ namespace Comms
             }
             public Packet(byte[] packet)
             {
-                bool f = false;
+                bool parsed = false;
                 foreach (byte b in packet)
                 {
-                    if (f = Parse(b))
+                    if (parsed = Parse(b))
                         break;
                 }
-                if (!f)
+                if (!parsed)
                     type = Type.UNKNOWN;
             }
             public Packet(Type type, UInt32 address, byte[] payload)
