@@ -250,7 +250,6 @@ namespace Comms
 			// optional for clocks > 1m
 			if (uniqueId != null)
 			{
-				int n = uniqueId.Length;
 				byte[] m_id = new byte[4];
 				for (int i = 1; i < 5 && i < uniqueId.Length; i++)
 				{
