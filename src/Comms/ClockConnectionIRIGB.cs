@@ -505,11 +505,11 @@ namespace Comms
                 ct = tasks.Token;
             return Task<Result>.Factory.StartNew((a) =>
             {
-                uint bseversion = new ClockConnectionInfo.NewVersionBreakdown(connectionInfo.Model).netVersion;
+                uint netVersion = new ClockConnectionInfo.NewVersionBreakdown(connectionInfo.Model).netVersion;
                 Snmp.SnmpElement key;
                 Byte[] packet = null;
 
-                if (bseversion < 0x01030000) // EEPROM map: serial number is at $000000
+                if (netVersion < 0x01030000) // EEPROM map: serial number is at $000000
                 {
                     UInt32 i;
                     if (values.TryGetValue("system.serial_number", out key) && UInt32.TryParse(key.String, out i))
