@@ -93,13 +93,13 @@ namespace Comms
             }
             public Packet(byte[] packet)
             {
-                bool f = false;
+                bool parsed = false;
                 foreach (byte b in packet)
                 {
-                    if (f = Parse(b))
+                    if (parsed = Parse(b))
                         break;
                 }
-                if (!f)
+                if (!parsed)
                     type = Type.UNKNOWN;
             }
             public Packet(Type type, UInt32 address, byte[] payload)
@@ -505,11 +505,11 @@ namespace Comms
                 ct = tasks.Token;
             return Task<Result>.Factory.StartNew((a) =>
             {
-                uint bseversion = new ClockConnectionInfo.NewVersionBreakdown(connectionInfo.Model).netVersion;
+                uint netVersion = new ClockConnectionInfo.NewVersionBreakdown(connectionInfo.Model).netVersion;
                 Snmp.SnmpElement key;
                 Byte[] packet = null;
 
-                if (bseversion < 0x01030000) // EEPROM map: serial number is at $000000
+                if (netVersion < 0x01030000) // EEPROM map: serial number is at $000000
                 {
                     UInt32 i;
                     if (values.TryGetValue("system.serial_number", out key) && UInt32.TryParse(key.String, out i))

@@ -154,7 +154,7 @@ namespace Comms
 
 			seq = new Asn1Ber.BerElement(0xF0);
 
-			seq.AddChild().Set((int)17, 2);
+			seq.AddChild().Set(17, 2);
 			seq.AddChild().Set(clockIdBytes, 0, (uint)clockIdBytes.Length, 4);
 			seq.AddChild().Set(0, 2);
 			seq.AddChild().Set(0, 2);
@@ -195,7 +195,7 @@ namespace Comms
 
 			seq = new Asn1Ber.BerElement(0xF0);
 
-			seq.AddChild().Set((int)17, 2);
+			seq.AddChild().Set(17, 2);
 			seq.AddChild().Set("", 4);
 			seq.AddChild().Set(0, 2);
 			seq.AddChild().Set(0, 2);
@@ -250,7 +250,6 @@ namespace Comms
 			// optional for clocks > 1m
 			if (uniqueId != null)
 			{
-				int n = uniqueId.Length;
 				byte[] m_id = new byte[4];
 				for (int i = 1; i < 5 && i < uniqueId.Length; i++)
 				{
@@ -292,8 +291,8 @@ namespace Comms
 
 		private class DiscoveryState
 		{
-			public UdpClient u;
-			public IPEndPoint e;
+			public UdpClient client;
+			public IPEndPoint endPoint;
 			public IPAddress mask;
 			public IPAddress dest;
 		}
@@ -396,10 +395,10 @@ namespace Comms
 		private static uint openPorts = 0;
 		private byte[] DiscoveryEndReceive(IAsyncResult a)
 		{
-			UdpClient c = ((DiscoveryState)a.AsyncState).u;
+			UdpClient c = ((DiscoveryState)a.AsyncState).client;
 			try
 			{
-				return c.EndReceive(a, ref ((DiscoveryState)a.AsyncState).e); ;
+				return c.EndReceive(a, ref ((DiscoveryState)a.AsyncState).endPoint); ;
 			}
 			catch (Exception)
 			{
@@ -440,28 +439,28 @@ namespace Comms
 
 					if (buff != null && buff.Length > 0)
 					{
-						return ProcessDiscoveryResult(true, null, sock, buff, (uint)info.Protocol, ep, info.RemoteAddress);
+						return ProcessDiscoveryResult(true, null, sock, buff, info.Protocol, ep, info.RemoteAddress);
 					}
 				}
 				else
 				{
-					byte[] lg = null;
-					int n = 1;
-					int q = 0;
-					bool f = false;
+					byte[] request = null;
+					int sends = 1;
+					int sent = 0;
+					bool matched = false;
 
 					switch (info.Protocol)
 					{
 						case ClockConnectionInfo.DeviceProtocol.Legacy:
-							lg = BuildLegacyDiscovery(info.ClockId, 1, false);
-							n = 2;
+							request = BuildLegacyDiscovery(info.ClockId, 1, false);
+							sends = 2;
 							break;
 						case ClockConnectionInfo.DeviceProtocol.Encrypted:
-							lg = BuildLegacyDiscovery(info.ClockId, 1, true);
-							n = 2;
+							request = BuildLegacyDiscovery(info.ClockId, 1, true);
+							sends = 2;
 							break;
 						case ClockConnectionInfo.DeviceProtocol.Network:
-							lg = BuildV3Discovery(true);
+							request = BuildV3Discovery(true);
 							break;
 						default:
 							return info;
@@ -469,16 +468,16 @@ namespace Comms
 
 					try
 					{
-						if (lg != null)
+						if (request != null)
 						{
-							IPEndPoint cep;
+							IPEndPoint local;
 							if (info.LocalAddress != null)
 							{
-								cep = Helpers.StringToEP(info.LocalAddress.Split(':')[0]);
+								local = Helpers.StringToEP(info.LocalAddress.Split(':')[0]);
 							}
 							else
 							{
-								cep = new IPEndPoint(IPAddress.Any, 0);
+								local = new IPEndPoint(IPAddress.Any, 0);
 							}
 
 							IPEndPoint remoteClock = Helpers.StringToEP(info.RemoteAddress, 9997);
@@ -488,20 +487,20 @@ namespace Comms
 								remoteClock.Address = IPAddress.Broadcast;
 							}
 
-							sock = new UdpClient(cep);
+							sock = new UdpClient(local);
 
-							while (q < n)
+							while (sent < sends)
 							{
-								sock.Send(lg, lg.Length, remoteClock);
-								if(++q < n)
+								sock.Send(request, request.Length, remoteClock);
+								if(++sent < sends)
 								{
 									Thread.Sleep(100);
 								}
 							}
 
 							DiscoveryState state = new DiscoveryState();
-							state.u = sock;
-							state.e = cep;
+							state.client = sock;
+							state.endPoint = local;
 							state.mask = null;
 							Stopwatch sw = new Stopwatch();
 							sw.Reset();
@@ -512,13 +511,13 @@ namespace Comms
 								Task<byte[]> t = Task<byte[]>.Factory.FromAsync(sock.BeginReceive, DiscoveryEndReceive, state);
 								if (t.Wait((int)((long)timeout - sw.ElapsedMilliseconds)))
 								{
-									if (!f)
+									if (!matched)
 									{
-										ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)info.Protocol, ep, info.RemoteAddress);
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, info.Protocol, ep, info.RemoteAddress);
 										if (ret != null && ret.ClockId == info.ClockId)
 										{
-											f = true;
-											if (q <= 1)
+											matched = true;
+											if (sent <= 1)
 											{
 												break;
 											}
@@ -597,7 +596,7 @@ namespace Comms
 				List<Task<byte[]>> receivers = new List<Task<byte[]>>(); ;
 				byte counter = 0;
 
-				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | 32 | 256)) != 0)
+				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | ClockConnectionInfo.ProtocolBootLoader | ClockConnectionInfo.ProtocolTCPV3)) != 0)
 				{
 					foreach (Tuple<IPAddress, IPAddress> m in ipAddresses)
 					{
@@ -615,7 +614,7 @@ namespace Comms
 							clientSock = null;
 						}
 
-						if ((protocolMask & 32) != 0)
+						if ((protocolMask & ClockConnectionInfo.ProtocolBootLoader) != 0)
 						{
 							IPEndPoint tftpl = new IPEndPoint(m.Item1, 9999);
 							try
@@ -643,8 +642,8 @@ namespace Comms
 					foreach (SockInfo si in sockets)
 					{
 						DiscoveryState temp = new DiscoveryState();
-						temp.u = si.client;
-						temp.e = new IPEndPoint(((IPEndPoint)si.client.Client.LocalEndPoint).Address,
+						temp.client = si.client;
+						temp.endPoint = new IPEndPoint(((IPEndPoint)si.client.Client.LocalEndPoint).Address,
 							((IPEndPoint)si.client.Client.LocalEndPoint).Port);
 						temp.mask = si.mask;
 						si.state = temp;
@@ -809,7 +808,7 @@ namespace Comms
 
 						if (widx != -1)
 						{
-							uint proto = 0x1ff;
+							uint proto = ClockConnectionInfo.ProtocolAny;
 
 							DiscoveryState state = null;
 							SerialProbe sub = null;
@@ -817,12 +816,12 @@ namespace Comms
 
 							if (receivers[widx].AsyncState is DiscoveryState)
 							{
-								proto = (uint)ClockConnectionInfo.DeviceProtocol.Network;
+								proto = ClockConnectionInfo.DeviceProtocol.Network;
 								state = (DiscoveryState)receivers[widx].AsyncState;
 							}
 							else if (receivers[widx].AsyncState is SerialProbe)
 							{
-								proto = (uint)ClockConnectionInfo.DeviceProtocol.Serial;
+								proto = ClockConnectionInfo.DeviceProtocol.Serial;
 								sub = (SerialProbe)receivers[widx].AsyncState;
 							}
 
@@ -830,8 +829,8 @@ namespace Comms
 
 							if (receivers[widx].Status == TaskStatus.RanToCompletion && receivers[widx].Result != null)
 							{
-								IPEndPoint ep = state == null ? null : state.e;
-								UdpClient client = state == null ? null : state.u;
+								IPEndPoint ep = state == null ? null : state.endPoint;
+								UdpClient client = state == null ? null : state.client;
 
 								var ip = ep != null ? new IPEndPoint(ep.Address, ep.Port) : null;
 
@@ -875,7 +874,7 @@ namespace Comms
 									if (info.RequireDetail)
 									{
 										byte[] device_req = null;
-										if ((info.Protocol & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | 32 | 256)) != 0 || info.Protocol == ClockConnectionInfo.DeviceProtocol.Serial)
+										if ((info.Protocol & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | ClockConnectionInfo.ProtocolBootLoader | ClockConnectionInfo.ProtocolTCPV3)) != 0 || info.Protocol == ClockConnectionInfo.DeviceProtocol.Serial)
 										{
 											device_req = GetDetailRequest(info);
 											if (device_req == null)
@@ -924,7 +923,7 @@ namespace Comms
 
 							if (state != null)
 							{
-								receivers.Add(Task<byte[]>.Factory.FromAsync(state.u.BeginReceive, DiscoveryEndReceive, state));
+								receivers.Add(Task<byte[]>.Factory.FromAsync(state.client.BeginReceive, DiscoveryEndReceive, state));
 							}
 							else if (sub != null)
 							{
@@ -959,11 +958,11 @@ namespace Comms
 			{
 				case ClockConnectionInfo.DeviceProtocol.Serial:
 				case ClockConnectionInfo.DeviceProtocol.Network:
-				case 256:
+				case ClockConnectionInfo.ProtocolTCPV3:
 					return new ClockConnectionTNC(info);
 				case ClockConnectionInfo.DeviceProtocol.Encrypted:
 				case ClockConnectionInfo.DeviceProtocol.Legacy:
-				case 32:
+				case ClockConnectionInfo.ProtocolBootLoader:
 				case ClockConnectionInfo.DeviceProtocol.TFTP:
 					return new ClockConnectionRCM(info);
 				case ClockConnectionInfo.DeviceProtocol.IRIGB:
@@ -1013,12 +1012,12 @@ namespace Comms
 
 					if (buff != null && buff.Length > 0)
 					{
-						ret = ProcessDiscoveryResult(true, null, sock, buff, (uint)ClockConnectionInfo.DeviceProtocol.Serial, ep, address);
+						ret = ProcessDiscoveryResult(true, null, sock, buff, ClockConnectionInfo.DeviceProtocol.Serial, ep, address);
 						return ret;
 					}
 				}
 
-				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | 32 | 256)) != 0)
+				if ((protocolMask & (ClockConnectionInfo.DeviceProtocol.Network | ClockConnectionInfo.DeviceProtocol.Legacy | ClockConnectionInfo.DeviceProtocol.Encrypted | ClockConnectionInfo.DeviceProtocol.TFTP | ClockConnectionInfo.ProtocolBootLoader | ClockConnectionInfo.ProtocolTCPV3)) != 0)
 				{
 					IPEndPoint listen = new IPEndPoint(IPAddress.Any, 0);
 					IPEndPoint remoteClock = Helpers.StringToEP(address, 9997);
@@ -1042,8 +1041,8 @@ namespace Comms
 						Thread.Sleep(10);
 
 						DiscoveryState state = new DiscoveryState();
-						state.u = sock;
-						state.e = listen;
+						state.client = sock;
+						state.endPoint = listen;
 						state.mask = null;
 						Stopwatch sw = new Stopwatch();
 						sw.Reset();
@@ -1061,11 +1060,11 @@ namespace Comms
 								{
 									if (ret == null)
 									{
-										ret = ProcessDiscoveryResult(true, null, sock, t.Result, (uint)ClockConnectionInfo.DeviceProtocol.Network, state.e, address);
+										ret = ProcessDiscoveryResult(true, null, sock, t.Result, ClockConnectionInfo.DeviceProtocol.Network, state.endPoint, address);
 										if (ret != null)
 										{
-											ret.RemoteAddress = state.e.ToString();
-											ret.LocalNetwork = is_on_local_network(state.e.Address);
+											ret.RemoteAddress = state.endPoint.ToString();
+											ret.LocalNetwork = is_on_local_network(state.endPoint.Address);
 											timeout = (int)sw.ElapsedMilliseconds + 100;
 										}
 									}
@@ -1099,7 +1098,7 @@ namespace Comms
 									{
 										if (t.Wait((int)(timeout - sw.ElapsedMilliseconds), ct))
 										{
-											ProcessDiscoveryResult(true, detail, sock, t.Result, ret.Protocol, state.e, null);
+											ProcessDiscoveryResult(true, detail, sock, t.Result, ret.Protocol, state.endPoint, null);
 											if (!ret.RequireDetail || !SendDetailRequest(ret, sock, remoteClock))
 											{
 												timeout = (int)sw.ElapsedMilliseconds + 100;
@@ -1189,7 +1188,7 @@ namespace Comms
 
 				uint serial = ((uint)(data[4]) << 8) | ((uint)(data[5]));
 
-				ClockConnectionInfo cmp = new ClockConnectionInfo(32, new string(macName));
+				ClockConnectionInfo cmp = new ClockConnectionInfo(ClockConnectionInfo.ProtocolBootLoader, new string(macName));
 				cmp.Name = BitConverter.ToString(mac).Replace('-', ':');
 				cmp.ModuleSerial = string.Format("{0}", serial);
 
@@ -1226,7 +1225,7 @@ namespace Comms
 
 				uint serial = ((uint)(data[4]) << 8) | ((uint)(data[5]));
 
-				cmp = new ClockConnectionInfo(64, new string(macName));
+				cmp = new ClockConnectionInfo(ClockConnectionInfo.ProtocolBootLoader2, new string(macName));
 				cmp.Name = BitConverter.ToString(mac).Replace('-', ':');
 
 				uint bslver = 1;
@@ -1294,7 +1293,7 @@ namespace Comms
 
 		public static ClockConnectionInfo ProcessLegacyDiscoMessage(bool manual, string portName, ClockConnectionInfoList res, byte[] data, IPEndPoint ep)
 		{
-			uint proto = 0x1ff;
+			uint proto = ClockConnectionInfo.ProtocolAny;
 			uint min = 0;
 
 			if (data.Length < 8)
@@ -1309,11 +1308,11 @@ namespace Comms
 					switch (test)
 					{
 						case 0:
-							proto = (uint)ClockConnectionInfo.DeviceProtocol.Legacy;
+							proto = ClockConnectionInfo.DeviceProtocol.Legacy;
 							min = 11 - 4;
 							break;
 						case 1:
-							proto = (uint)ClockConnectionInfo.DeviceProtocol.Encrypted;
+							proto = ClockConnectionInfo.DeviceProtocol.Encrypted;
 							min = 11 - 3;
 							break;
 						default:
@@ -1347,12 +1346,12 @@ namespace Comms
 			}
 
 			// serial number etc
-			char[] s1 = new char[5];
-			Array.Copy(data, 3, s1, 1, 4);
-			s1[0] = (char)data[2];
-			string str1 = new string(s1);
+			char[] idChars = new char[5];
+			Array.Copy(data, 3, idChars, 1, 4);
+			idChars[0] = (char)data[2];
+			string clockId = new string(idChars);
 
-			ClockConnectionInfo cmp = new ClockConnectionInfo(proto, str1);
+			ClockConnectionInfo cmp = new ClockConnectionInfo(proto, clockId);
 
 			if (manual && portName != null)
 			{
@@ -1472,17 +1471,17 @@ namespace Comms
 				case ClockConnectionIRIGB.Packet.Type.DESCRIPTOR:
 					if (m != null && p.payload != null && p.payload.Length >= 16)
 					{
-						uint Ser32 = 0;
+						uint serialNumber = 0;
 						byte[] cser = new byte[12];
 						byte[] uni = new byte[16];
 						Array.Copy(p.payload, 4, cser, 0, 12);
 
 						for (int i = 0; i < 4; i++)
 						{
-							Ser32 = (Ser32 << 8) | p.payload[i];
+							serialNumber = (serialNumber << 8) | p.payload[i];
 						}
 
-						if (Ser32 == 0xffffffff && p.payload.Length >= 32)
+						if (serialNumber == 0xffffffff && p.payload.Length >= 32)
 						{
 							Array.Copy(p.payload, 16, uni, 0, 16);
 							int si;
@@ -1492,7 +1491,7 @@ namespace Comms
 						}
 						else
 						{
-							m.ClockSerial = String.Format("{0}", Ser32);
+							m.ClockSerial = String.Format("{0}", serialNumber);
 						}
 						m.ModuleSerial = m.ClockSerial;
 						m.RequireDetail = false;
@@ -1517,14 +1516,14 @@ namespace Comms
 			string user = "", auth = "";
 			string model = null;
 			string name = null;
-			string local_addr = null;
-			string clock = null;
+			string moduleSerial = null;
+			string clockSerial = null;
 
-			int bts = -1;
-			int etc = -1;
+			int boots = -1;
+			int engineTime = -1;
 			uint pass_count = 2;
 			uint insecure = 0;
-			uint crank = 0;
+			uint supervisor = 0;
 			string[] sub = new string[5];
 			uint[] substate = new uint[5];
 
@@ -1540,17 +1539,17 @@ namespace Comms
 
 			bool top = true;
 
-			if ((t = dec.Decode(s, 0xf0)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.SolrenorSequence)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out ver)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null || !(t.Get(out ver)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null || !(t.Get(out auth)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null || !(t.Get(out auth)))
 			{
 				return false;
 			}
@@ -1560,54 +1559,54 @@ namespace Comms
 				return false;
 			}
 
-			if (t.Tag == 0x04)
+			if (t.Tag == Asn1Ber.BerTag.UniversalOctetString)
 			{
 				if (!t.Get(out user))
 				{
 					return false;
 				}
 
-				if ((t = dec.Decode(s, 0x02)) == null)
+				if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null)
 				{
 					return false;
 				}
 			}
-			else if (t.Tag != 0x02)
+			else if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out bts)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null || !(t.Get(out boots)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null || !(t.Get(out etc)))
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null || !(t.Get(out engineTime)))
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x02)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalInteger)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null)
 			{
 				return false;
 			}
 
-			if ((t = dec.Decode(s, 0x04)) == null)
+			if ((t = dec.Decode(s, Asn1Ber.BerTag.UniversalOctetString)) == null)
 			{
 				return false;
 			}
@@ -1617,7 +1616,7 @@ namespace Comms
 				return false;
 			}
 
-			if (t.Tag == 0xa9)
+			if (t.Tag == Asn1Ber.BerTag.SolrenorResult)
 			{
 				uint cur = 0;
 				int odd_even = 0;
@@ -1630,68 +1629,68 @@ namespace Comms
 					else
 					{
 						byte idx = (byte)(cur >> 13);
-						cur &= (uint)0x1fff;
+						cur &= 0x1fff;
 						switch (cur)
 						{
 							case 10:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
-								t.Get(out local_addr);
+								t.Get(out moduleSerial);
 								break;
 							case 11:
 								top = false;
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out name);
 								break;
 							case 12:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out model);
 								break;
 							case 13:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out status);
 								break;
 							case 14:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
 								t.Get(out pass_count);
 								break;
 							case 18:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
 								t.Get(out prodCode);
 								break;
 							case 22:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
 								t.Get(out insecure);
 								break;
 							case 24:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
-								t.Get(out clock);
+								t.Get(out clockSerial);
 								break;
 							case 319:
-								if (t.Tag != 0x04)
+								if (t.Tag != Asn1Ber.BerTag.UniversalOctetString)
 								{
 									break;
 								}
@@ -1702,7 +1701,7 @@ namespace Comms
 								t.Get(out sub[idx - 1]);
 								break;
 							case 823:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
@@ -1713,11 +1712,11 @@ namespace Comms
 								t.Get(out substate[idx - 1]);
 								break;
 							case 715:
-								if (t.Tag != 0x02)
+								if (t.Tag != Asn1Ber.BerTag.UniversalInteger)
 								{
 									break;
 								}
-								t.Get(out crank);
+								t.Get(out supervisor);
 								break;
 
 							default:
@@ -1728,7 +1727,7 @@ namespace Comms
 				}
 			}
 
-			if (bts != -1 && etc != -1)
+			if (boots != -1 && engineTime != -1)
 			{
 				if (model != null)
 				{
@@ -1741,16 +1740,16 @@ namespace Comms
 					{
 						rv.AuthID = auth;
 					}
-					rv.EngineBoots = (uint)bts;
-					rv.EngineTime = etc;
-					rv.ModuleSerial = local_addr;
-					rv.ClockSerial = clock;
+					rv.EngineBoots = (uint)boots;
+					rv.EngineTime = engineTime;
+					rv.ModuleSerial = moduleSerial;
+					rv.ClockSerial = clockSerial;
 					rv.Name = name;
 					rv.Model = model;
 					rv.PassCount = pass_count;
 					rv.Status = status;
 					rv.Insecure = insecure == 1 ? true : false;
-					rv.SupervisorMode = crank == 1 ? true : false;
+					rv.SupervisorMode = supervisor == 1 ? true : false;
 					rv.ProductCode = prodCode;
 
 					if (top)
@@ -1763,14 +1762,14 @@ namespace Comms
 						}
 
 						// subdevice discovery
-						for (int feh = 0; feh < 5; ++feh)
+						for (int i = 0; i < 5; ++i)
 						{
-							if (sub[feh] == null)
+							if (sub[i] == null)
 							{
 								break;
 							}
-							uint t1 = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(sub[feh]);
-							m.subDeviceVersions.Add(new Tuple<uint, uint>(substate[feh], t1));
+							uint version = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(sub[i]);
+							m.subDeviceVersions.Add(new Tuple<uint, uint>(substate[i], version));
 						}
 						m.RequireDetail = false;
 						info = m;
