@@ -1107,7 +1107,7 @@ namespace Solrenor.Config
 		/// <summary>
 		/// Goes through the changes and returns a list of things that need to be displayed, in a sorted fashion
 		/// </summary>
-		/// <param name="baseSettings">SNMP of existing settings, uses cached values if access permits, may be null - display will show uninitialised</param>
+		/// <param name="baseSettings">SnmpSet of existing settings, uses cached values if access permits, may be null - display will show uninitialised</param>
 		/// <param name="changes">List of intended changes, should be only the settings that are to be changed</param>
 		/// <param name="supervisor">Is the unit in supervisor mode so all values need to be displayed irrespective of the changes</param>
 		/// <returns>List of items to display, is guarunteed to be null if no settings need to be changed</returns>
